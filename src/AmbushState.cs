@@ -1,0 +1,19 @@
+using System.Xml.Schema;
+using static ARC.Lua;
+
+namespace Derelicts
+{
+    /// <summary>
+    /// This is not a flags enum, so a Critical variant replaces its plain counterpart rather than
+    /// adding to it.
+    /// </summary>
+    public enum AmbushState
+    {
+        None,
+        PlayerAmbush,
+        PlayerAmbushCritical,
+        EnemyAmbush,
+        EnemyAmbushCritical
+    }
+
+}

@@ -1,0 +1,16 @@
+using DG.Tweening;
+using System.Xml.Schema;
+using static ARC.Lua;
+
+namespace Derelicts
+{
+    /// <summary>
+    /// None is the zero value, so an unset field is None rather than Effects.
+    /// </summary>
+    public enum AudioMixerType
+    {
+        None,
+        Effects,
+        UI
+    }
+}

@@ -1,0 +1,18 @@
+using System.Xml.Schema;
+using static ARC.Lua;
+
+namespace Derelicts
+{
+    /// <summary>
+    /// None is the default; DisabledCardType repeats these five categories and adds more.
+    /// </summary>
+    public enum CardType
+    {
+        None,
+        Weapon,
+        Tech,
+        Medical,
+        Speech,
+        Scavenging,
+    }
+}

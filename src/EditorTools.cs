@@ -1,0 +1,7 @@
+using InControl;
+using System.Xml.Schema;
+using static ARC.Lua;
+
+namespace Derelicts
+{
+}

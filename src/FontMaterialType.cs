@@ -1,0 +1,19 @@
+using System.Xml.Schema;
+using static ARC.Lua;
+
+namespace Derelicts
+{
+    /// <summary>
+    /// Normal is first and so is the default material type.
+    /// </summary>
+    public enum FontMaterialType
+    {
+        Normal,
+        ActiveGlow,
+        Hover,
+        Outline,
+        SoftMask
+    }
+
+   
+}

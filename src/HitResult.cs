@@ -1,0 +1,18 @@
+using System.Xml.Schema;
+using static ARC.Lua;
+
+namespace Derelicts
+{
+    /// <summary>
+    /// Not a flags enum, so a shot carries exactly one outcome; None is the zero value.
+    /// </summary>
+    public enum HitResult
+    {
+        None,
+        Missed,
+        Evaded,
+        Hit,
+        Misfire,
+        Retargeted
+    }
+}
