@@ -78,12 +78,12 @@ namespace Derelicts {
                 // Without a specialization, levels 4 to 10 are cleared, then level 4 gets either
                 // the choose prompt (-1) or the unlock hint (-2).
                 for (var level = 4; level <= 10; level++) {
-                    abilityLayout.SetAbility(level, false, null, 0);
+                    abilityLayout.SetAbility(level, false, null, 0, false);
                 }
                 if (_character.Level >= 4) {
                     abilityLayout.SetAbility(4, false, null, -1, true);
                 } else {
-                    abilityLayout.SetAbility(4, false, null, -2);
+                    abilityLayout.SetAbility(4, false, null, -2, false);
                 }
             }
             var points = _character.GetAvailableAbilityPoints();

@@ -1,7 +1,6 @@
 using Polenter.Serialization;
 using System.Collections.Generic;
 using System.Xml.Schema;
-using static ARC.Lua;
 
 namespace Derelicts
 {

@@ -1,6 +1,5 @@
 using DG.Tweening;
 using System.Xml.Schema;
-using static ARC.Lua;
 
 namespace Derelicts
 {

@@ -88,7 +88,7 @@ namespace Derelicts {
                     alignment = SpeechBubbleAlignment == TextAnchor.LowerLeft ? TextAnchor.MiddleLeft : TextAnchor.MiddleRight;
                 }
 
-                speechBubble.SetText(subtitle.formattedText.text, alignment);
+                speechBubble.SetText(subtitle.formattedText.text, alignment, Color.white);
                 StartCoroutine(ShowBark(speechBubble, alignment));
             }
         }

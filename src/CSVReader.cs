@@ -224,8 +224,8 @@ namespace Derelicts
                 Parse(asset.text, _tables);
             }
 
-            SaveData data = GameManager.SaveManager.DLC;
-            int[] dlcs = data.GetInstalledDLCs();
+            IDLCManager data = GameManager.SaveManager.DLC;
+            List<int> dlcs = data.GetInstalledDLCs();
             
             foreach (int dlcId in dlcs)
             {

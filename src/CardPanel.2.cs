@@ -1,7 +1,6 @@
 using InControl;
 using System.Xml.Schema;
 using UnityEngine;
-using static ARC.Lua;
 
 namespace Derelicts
 {

@@ -1,6 +1,5 @@
 using DG.Tweening;
 using Language.Lua;
-using PixelCrushers.DialogueSystem.UnityGUI;
 using System;
 using TMPro;
 using UnityEngine;
@@ -150,7 +149,7 @@ namespace Derelicts
                 }
                 else if (Card.Character != null)
                 {
-                    v = Card.ExpandValues(Card.SymbolText, Card.Character.Stats);
+                    v = Card.ExpandValues(Card.SymbolText, Card.Character.Stats, true);
                 }
                 else
                 {

@@ -79,7 +79,7 @@ namespace Derelicts
 			_handPanel.ShowHiddenCards = CombatUIManager.Instance.AreEnemyCardsVisible;
 			_handPanel.ShowHand(Unit.Hand);
 			_handPanel.IsActive = true;
-			_handPanel.LayoutCards();
+			_handPanel.LayoutCards(false);
 		}
 	
 		public void Show(bool show)

@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using I2.Loc;
 
 #pragma warning disable 0649
 

@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using DG.Tweening;
-using I2.Loc;
 using PixelCrushers.DialogueSystem;
 
 #pragma warning disable 0649

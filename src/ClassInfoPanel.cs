@@ -161,7 +161,7 @@ namespace Derelicts
                     index += 2;
 
                 abilitySlots[index].GetComponentInChildren<TextMeshProUGUI>().text = a.LocalizedName;
-                abilitySlots[index].GetComponent<DetailsTooltip>().SetText(UIHelpers.GetAbilityDetailsText(a));
+                abilitySlots[index].GetComponent<DetailsTooltip>().SetText(UIHelpers.GetAbilityDetailsText(a, 0, false));
             }
         }
 

@@ -181,7 +181,7 @@ namespace Derelicts
 
 			cg.alpha = 1;
 			
-			InputManager.Instance.SetupNavigation(listLayout);
+			InputManager.Instance.SetupNavigation(listLayout, false);
 		}
 
 		private void OnToggleChanged(int index, bool isOn)

@@ -536,7 +536,7 @@ namespace Derelicts
                             // With discard set, the unit discards before each forced card is
                             // drawn.
                             if (force.discard)
-                                unit.Discard();
+                                unit.Discard(new List<Card>(unit.Hand.Cards));
 
                             unit.Hand.AddCard(unit.Deck.DrawCard(ii));
                             drawn = true;

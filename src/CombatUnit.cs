@@ -5,11 +5,7 @@ using System.Text;
 
 using UnityEngine;
 using PixelCrushers.DialogueSystem;
-using Derelicts.Grid;
-using Derelicts.Data;
-using Derelicts.Location;
 using Language.Lua;
-using Derelicts.UI;
 
 namespace Derelicts
 {
@@ -528,7 +524,7 @@ namespace Derelicts
 					card.IsHidden = true;
 				}
 				_hand.AddCard(card);
-				Events.HandChanged(this, true, card);
+				Events.HandChanged(this, true, new[] { card });
 			}
 
 			return card;
@@ -586,7 +582,7 @@ namespace Derelicts
 				_deck.AddToDiscardPile(card);
 			}
 
-			Events.HandChanged(this, false, card);
+			Events.HandChanged(this, false, new[] { card });
 		}
 
 		/// <summary>
@@ -604,7 +600,7 @@ namespace Derelicts
 			if (index != -1)
 			{
 				_hand.Discard(index);
-				Events.HandChanged(this, false, card);
+				Events.HandChanged(this, false, new[] { card });
 			}
 			
 			if (!card.HasProperty("environmental"))
@@ -888,7 +884,7 @@ namespace Derelicts
 			for (var i = _effects.Count - 1; i >= 0; --i)
 			{
 				var effect = _effects[i];
-				if ((flags.HasFlag(StatFlags.CancelsPositive) && effect.IsPositive()) || (flags.HasFlag(StatFlags.CancelsNegative) && effect.IsNegative()))
+				if ((flags.HasFlag(StatFlags.PositiveEffect) && effect.IsPositive()) || (flags.HasFlag(StatFlags.NegativeEffect) && effect.IsNegative()))
 				{
 					CombatManager.Instance.CardTargets.Add(this);					
 					effect.Cancel();

@@ -251,7 +251,7 @@ namespace Derelicts
 
                 if (!string.IsNullOrEmpty(DialogueLua.GetQuestField(quest, "Item_Goal").AsString))
                 {
-                    DialogueHelpers.ClearItemGoal(quest, 0);
+                    DialogueHelpers.ClearItemGoal(quest, 0, true);
                 }
                 // Entry item goals are numbered from 1. This loop stops before the last entry; the
                 // contract's own goal uses index 0.
@@ -259,7 +259,7 @@ namespace Derelicts
                 {
                     if (!string.IsNullOrEmpty(DialogueLua.GetQuestField(quest, QuestTracker.GetEntryItemGoalFieldName(i)).AsString))
                     {
-                        DialogueHelpers.ClearItemGoal(quest, i);
+                        DialogueHelpers.ClearItemGoal(quest, i, true);
                     }
                 }
 

@@ -2,7 +2,6 @@ using Polenter.Serialization;
 using System;
 using System.Xml;
 using System.Xml.Schema;
-using static ARC.Lua;
 
 namespace Derelicts
 {

@@ -204,11 +204,11 @@ public static class DatabaseManager
     public static void SaveCardsToXML()
     {
         Card[] cards = Database.Instance.GetEntries<Card>();
-        // Cards of type NONE_NONE are never saved.
+        // Cards of type None are never saved.
         CardType[] types = (CardType[])System.Enum.GetValues(typeof(CardType));
         foreach (CardType type in types)
         {
-            if (type == CardType.NONE_NONE)
+            if (type == CardType.None)
                 continue;
 
             Card[] typeCards = cards.Where(c => c.Type == type).ToArray();

@@ -5,7 +5,6 @@ using DG.Tweening;
 using PixelCrushers.DialogueSystem;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Animations;
 using UnityEngine.UI;
 using Component = UnityEngine.Component;
 using Object = UnityEngine.Object;

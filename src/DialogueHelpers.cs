@@ -1944,7 +1944,7 @@ namespace Derelicts
         {
             var tile = GameManager.Player.CurrentTile;
             var map = GameManager.Instance.MapView;
-            var enemyGenerator = new EnemySpawnGenerator(map.Map);
+            var enemyGenerator = new EnemySpawnGenerator(map.Map, null);
             var spawn = enemyGenerator.CreateEnemySpawn(GameManager.Instance.CurrentShipLevel, null, GameManager.Instance.CurrentShip.Info.ShipParameters, true);
             var spawnData = new EnemySpawnData();
             var pathList = new List<string>();
@@ -2058,7 +2058,7 @@ namespace Derelicts
             }
 
             var map2 = GameManager.Instance.MapView;
-            var enemyGenerator = new EnemySpawnGenerator(map2.Map);
+            var enemyGenerator = new EnemySpawnGenerator(map2.Map, null);
             var tags = string.IsNullOrEmpty(tag) ? null : new string[] { tag };
             var spawn = enemyGenerator.CreateEnemySpawn(level, tags, GameManager.Instance.CurrentShip.Info.ShipParameters, true);
             if (spawn == null)

@@ -1,6 +1,5 @@
 using InControl;
 using System.Xml.Schema;
-using static ARC.Lua;
 
 namespace Derelicts
 {

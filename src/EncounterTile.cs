@@ -83,7 +83,7 @@ namespace Derelicts
 					sneaky.HasBeenSpotted = true;
 				}
 				// If either party was ambushed try to start combat
-				if (ambushed != AmbushState.Normal)
+				if (ambushed != AmbushState.None)
 				{
 					HideTalkButton();
 					GameManager.Player.StartCombat();

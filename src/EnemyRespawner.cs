@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Linq;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 namespace Derelicts
 {
@@ -45,7 +46,7 @@ namespace Derelicts
 
 		private void SpawnNewEnemies(int numSpawns)
 		{
-			var spawnGenerator = new EnemySpawnGenerator(GameManager.Instance.MapView.Map);
+			var spawnGenerator = new EnemySpawnGenerator(GameManager.Instance.MapView.Map, null);
 			var spawnLocations = spawnGenerator.PlaceSpawns(GameManager.Instance.CurrentShip.Info.ShipParameters, numSpawns, null, IsTileValidForSpawn);
 			foreach (var location in spawnLocations)
 			{

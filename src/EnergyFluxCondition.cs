@@ -29,7 +29,7 @@ namespace Derelicts
 
         public MapTile.StatusFlags GetRoomConditions(MapTile tile, MapTile.StatusFlags current)
         {
-            current &= ~(MapTile.StatusFlags.Force);
+            current &= ~(MapTile.StatusFlags.EnergySurge);
             current |= MapTile.StatusFlags.EnergyFlux;
             return current;
         }

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Serialization;
 using UnityEngine;
-using static LuaWrappers;
+using static Derelicts.LuaWrappers;
 
 namespace Derelicts
 {

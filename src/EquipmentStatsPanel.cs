@@ -70,7 +70,7 @@ namespace Derelicts
 
             foreach (Stat bonusStat in c.BonusStats)
             {
-                contents.Append(Stat.MakeDescription(bonusStat.StatType, bonusStat.Value, bonus: true));
+                contents.Append(Stat.MakeDescription(bonusStat.StatType, bonusStat.Value, signed: true));
                 if (bonusStat.Source is GenericStatSource genericStatSource)
                 {
                     string str = Localize.GetText(genericStatSource.LocalizedNameKey, Localize.TextTable.ActorsQuests);

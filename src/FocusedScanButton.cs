@@ -67,7 +67,7 @@ namespace Derelicts
                 {
                     return map.Distance(GameManager.Player.Position, t.Position) <= radius &&
                            !t.HasStatus(MapTile.StatusFlags.MagneticInterference) &&
-                           t.Coverage != MapTile.CoverageType.None;
+                           t.Coverage != TileCoverage.Invisible;
                 })
                 .ToArray();
             // With nothing to pick, the scanner and top menu stay enabled.

@@ -438,7 +438,7 @@ namespace Derelicts
                 if (startFromGovernor)
                 {
                     var governorScreen = BaseUIManager.Instance.governorScreen.GetComponent<GovernorOfficeScreen>();
-                    BaseUIManager.Instance.VisitGovernor();
+                    BaseUIManager.Instance.VisitGovernor(false);
                     GameSceneManager.Instance.ShowLoadingScreen(false, delegate()
                     {
                         governorScreen.StartGovernor();

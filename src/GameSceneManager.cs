@@ -615,7 +615,7 @@ namespace Derelicts
 					// Characters with zero health are left out of combat.
 					if( derelictChar.Health > 0)
 					{
-						CombatInstance unit = CombatManager.Instance.AddUnit(derelictChar.GetCombatUnit(), derelictChar.UnitView, derelictChar.CharacterMap);
+						CombatUnit unit = CombatManager.Instance.AddUnit(derelictChar.GetCombatUnit(), derelictChar.UnitView, derelictChar.CharacterMap);
 						unit.View.ShowHUD(false);
 					}
 				}

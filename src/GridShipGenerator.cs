@@ -1056,7 +1056,7 @@ namespace Derelicts
 
 				foreach (var t in spreadTiles)
 				{
-					ShipContentGenerator.CreateDebris(t);
+					ShipContentGenerator.CreateDebris(t, 0, true);
 				}
 			}
 

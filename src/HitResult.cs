@@ -1,5 +1,4 @@
 using System.Xml.Schema;
-using static ARC.Lua;
 
 namespace Derelicts
 {

@@ -1,5 +1,4 @@
 using Polenter.Serialization;
-using static ARC.Lua;
 
 namespace Derelicts
 {

@@ -2,7 +2,6 @@ using DG.Tweening;
 using InControl;
 using System.Collections.Generic;
 using System.Xml.Schema;
-using static ARC.Lua;
 
 namespace Derelicts
 {

@@ -1,6 +1,5 @@
 using System.Xml.Schema;
 using UnityEngine;
-using static ARC.Lua;
 
 namespace Derelicts
 {

@@ -160,7 +160,7 @@ namespace Derelicts
             }
         }
 
-        public int GetItemCount(string name)
+        public int GetItemCount(string name = null)
         {
             if (name == null)
             {

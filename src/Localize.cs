@@ -301,7 +301,7 @@ namespace Derelicts
             // Make sure our database is loaded, since quips reference personalities.
             if (!Database.HasInstance())
             {
-                DatabaseManager.Load(dontDestroy: false);
+                DatabaseManager.Load();
             }
 
             _quipCollection = new CharacterQuipCollection();

@@ -1,7 +1,6 @@
 using TMPro;
 using PixelCrushers.DialogueSystem;
 using UnityEngine;
-using PixelCrushers.DialogueSystem.UnityGUI;
 using Derelicts;
 using System;
 using System.Linq;

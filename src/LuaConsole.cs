@@ -70,6 +70,15 @@ namespace Derelicts
             _clearButton.onClick.AddListener(ClearMemoryConsole);
         }
 
+        private void Update()
+        {
+            // The console key opens and closes the console; its own keys are read while it shows.
+            if (IsConsoleKeyEvent())
+                ShowLuaConsole();
+            else if (IsVisible)
+                ProcessInputKeys();
+        }
+
         private void GetPanelWindowComponents()
         {
             //panel window components

@@ -156,7 +156,7 @@ namespace Derelicts
 			else
 				stat.Source = CombatManager.Instance.GetCurrentCard();
 
-			stats.AddStats(stat);
+			stats.AddStats(new[] { stat });
 			return LuaNil.Nil;
 		}
 

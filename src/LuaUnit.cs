@@ -280,7 +280,7 @@ public static class LuaUnit
             if (card != null)
             {
                 // HandChanged is raised before the card is actually added to the hand.
-                Events.HandChanged(unit, true, card);
+                Events.HandChanged(unit, true, new[] { card });
                 unit.Hand.AddCard(card);
             }
             return LuaWrappers.Card(card);

@@ -982,4 +982,12 @@ namespace Derelicts
 			return new Vector2i(x, y);
 		}
 	}
+
+	public static class LuaValueArrayExtensions
+	{
+		public static bool CheckArguments(this LuaValue[] args, string wrapper, string function, bool isMethod, params System.Type[] types)
+		{
+			return LuaWrappers.CheckArguments(wrapper, function, isMethod, args, types);
+		}
+	}
 }

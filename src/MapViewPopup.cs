@@ -129,7 +129,7 @@ namespace Derelicts {
 			_additionalText = "";
 			// Content tooltips come only from tiles the player has explored and that are not
 			// covered.
-			if (tile.Coverage != TileCoverage.Unexplored && tile.Coverage != TileCoverage.Covered) {
+			if (tile.Coverage != TileCoverage.Invisible && tile.Coverage != TileCoverage.Covered) {
 				foreach (TileContents c in tile.Contents) {
 					string text = c.GetTooltip ();
 					if(!string.IsNullOrEmpty(text)) {

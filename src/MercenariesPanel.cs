@@ -299,7 +299,7 @@ namespace Derelicts
             if (inspectButton.interactable)
             {
                 inspectScreen.SetMercenaryRoster(_mercenaries);
-                inspectScreen.Show(_crewSelected ? MercenaryInspectScreen.InspectMode.Crew : MercenaryInspectScreen.InspectMode.Mercenary, _selectedMercenary);
+                inspectScreen.Show(_crewSelected ? MercenaryInspectScreen.InspectMode.Crew : MercenaryInspectScreen.InspectMode.Mercenaries, _selectedMercenary);
             }
         }
 

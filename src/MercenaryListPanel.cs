@@ -35,7 +35,7 @@ namespace Derelicts
                 // Passing -1 makes the row show health instead of cost.
                 AddElement(mercs[i].Character, i, hireMode ? mercs[i].HireCost : -1, false);
             }
-            InputManager.Instance.SetupNavigation(layout);
+            InputManager.Instance.SetupNavigation(layout, false);
         }
 
         public void SetCharacters(List<Character> characters)

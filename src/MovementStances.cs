@@ -49,7 +49,7 @@ namespace Derelicts
 			// Ambush, if successful, will grant bonuses to the ambushing side in the initial combat encounter only. 
 			// </summary>
 			AmbushState result = AmbushState.None;
-			if (GameManager.State.Stance == MovementStance.Cautious)
+			if (GameManager.State.Stance == MovementStance.Normal)
 			{
 				return result;
 			}

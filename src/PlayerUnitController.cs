@@ -687,7 +687,7 @@ namespace Derelicts
                 {
                     break;
                 }
-                if (queuedCard == null || queuedCard.nextCardType == CardType.Any || _unit.Hand[i].IsQueued)
+                if (queuedCard == null || queuedCard.nextCardType == CardType.None || _unit.Hand[i].IsQueued)
                 {
                     _handPanel.CardPanels[i].SetEnabled(_unit.Hand.Cards[i].Enabled);
                 }
@@ -883,7 +883,7 @@ namespace Derelicts
             {
                 QueuedCard queuedCard = _queuedCards[_queuedCards.Count - 1];
                 Card queued = _unit.Hand[index];
-                if (queuedCard.nextCardType != CardType.Any && queued.Type != queuedCard.nextCardType)
+                if (queuedCard.nextCardType != CardType.None && queued.Type != queuedCard.nextCardType)
                 {
                     return;
                 }

@@ -161,6 +161,34 @@ namespace Derelicts
             }
         }
 
+        /// <summary>
+        /// Flashes, fades out, jumps to the position while hidden (where onHidden runs), fades back
+        /// in, then calls callback; the same steps as MovingEnemy.BlinkingMovement.
+        /// </summary>
+        public void BlinkingMovement(Vector3 position, Action callback = null, Action onHidden = null)
+        {
+            var realPosition = new Vector3(position.x, position.y, -0.2f);
+            IsMoving = true;
+            var s = DOTween.Sequence();
+            s.Append(DOTween.To(() => _spriteRenderer.color, c => _spriteRenderer.color = c, _flashColor,
+                flashDuration * goWhiteDuration).SetEase(Ease.InCubic));
+            s.AppendInterval(flashDuration * waitAsWhiteDuration);
+            s.Append(DOTween.To(() => _spriteRenderer.color, c => _spriteRenderer.color = c, Color.clear,
+                flashDuration * turnInvisibleDuration).SetEase(Ease.InCubic));
+            s.AppendCallback(() =>
+            {
+                transform.position = realPosition;
+                onHidden?.Invoke();
+            });
+            s.Append(DOTween.To(() => _spriteRenderer.color, c => _spriteRenderer.color = c, _origColor,
+                flashDuration * bringToVisible).SetEase(Ease.OutCubic));
+            s.AppendInterval(flashDuration * waitBeforeAnotherTweenDuration).OnComplete(() =>
+            {
+                IsMoving = false;
+                callback?.Invoke();
+            });
+        }
+
         public void ResetPlayerIcon()
         {
             _spriteRenderer.color = _origColor;

@@ -60,7 +60,7 @@ namespace Derelicts
                             tile.Coverage = TileCoverage.Scanned;
                             tile.SetStatusFlag(MapTile.StatusFlags.Powered, true);
                             tile.SetStatusFlag(MapTile.StatusFlags.Scanned, true);
-                        } else if (distance == (powerGen.saveData.Range + 1) && tile.Coverage == TileCoverage.Unknown)
+                        } else if (distance == (powerGen.saveData.Range + 1) && tile.Coverage == TileCoverage.Invisible)
                         {
                             tile.Coverage = TileCoverage.Covered;
                         }

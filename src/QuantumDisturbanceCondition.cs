@@ -269,11 +269,11 @@ namespace Derelicts
 
                 // Tiles that are not empty become covered again, so their contents must be
                 // rescanned after the warp.
-                if (!warpSource.IsEmpty && warpSource.Coverage == TileCoverage.Uncovered)
+                if (!warpSource.IsEmpty && warpSource.Coverage == TileCoverage.Scanned)
                 {
                     warpSource.Coverage = TileCoverage.Covered;
                 }
-                if (!warpDestination.IsEmpty && warpDestination.Coverage == TileCoverage.Uncovered)
+                if (!warpDestination.IsEmpty && warpDestination.Coverage == TileCoverage.Scanned)
                 {
                     warpDestination.Coverage = TileCoverage.Covered;
                 }

@@ -79,7 +79,7 @@ namespace Derelicts
                 saveData.IsActive = true;
                 Tile.SetStatusFlag(MapTile.StatusFlags.Scanned, true);
                 Tile.IsExplored = true;
-                GameManager.Player.ScanTile(Tile.Position);
+                GameManager.Player.ScanTile(Tile.Position, 0);
                 // Tracked content already on the tile when the quest turns active counts toward
                 // progress right away.
                 if (!string.IsNullOrEmpty(saveData.TrackedContentDataType))

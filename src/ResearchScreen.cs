@@ -133,7 +133,7 @@ namespace Derelicts
             }
 
             GameManager.State.UseCredits(_selectedUpgrade.UnlockCost);
-            GameManager.State.SetResearch(_selectedUpgrade.DatabaseID.ToString());
+            GameManager.State.SetResearch(_selectedUpgrade.DatabaseID.ToString(), true);
             // Every upgrade in this group grants energy on purchase.
             if (_selectedUpgrade.Group._IDSurrogate == "Research_Group_Energy_Reserve")
             {

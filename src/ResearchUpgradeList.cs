@@ -31,7 +31,7 @@ namespace Derelicts
             // once per initialization until Cleanup.
             if (_isInitialized)
             {
-                InputManager.Instance.SetupNavigation(layout);
+                InputManager.Instance.SetupNavigation(layout, false);
                 return;
             }
 
@@ -82,7 +82,7 @@ namespace Derelicts
                 onGroupSelected.SafeInvoke(_elements[0].Group);
             }
 
-            InputManager.Instance.SetupNavigation(layout);
+            InputManager.Instance.SetupNavigation(layout, false);
         }
 
         public void SetSelectedGroup(ResearchGroup group)

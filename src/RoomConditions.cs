@@ -80,7 +80,7 @@ namespace Derelicts
                                 Description = "Map/Hazard/HullBreach/Name",
                                 LocalizedDescription = Localize.GetText("Map/Hazard/HullBreach/Name")
                             };
-                            modifier = new StatModifier(StatType.Initiative, -3, -1, source);
+                            modifier = new StatModifier(StatType.Initiative, -3, -1, source, "");
                             character.StatModifiers.Add(modifier);
                             // The flag is set when the modifier is newly created, despite its
                             // name. That way a fresh modifier starts at -3 and only existing ones
@@ -139,7 +139,7 @@ namespace Derelicts
                                 Description = "Map/Hazard/Blizzard/Name",
                                 LocalizedDescription = Localize.GetText("Map/Hazard/Blizzard/Name")
                             };
-                            modifier = new StatModifier(StatType.Initiative, -2, -1, source);
+                            modifier = new StatModifier(StatType.Initiative, -2, -1, source, "");
                             character.StatModifiers.Add(modifier);
                             statExisted = true;
                         }

@@ -238,7 +238,7 @@ namespace Derelicts
 
 		/// <summary>
 		/// Tiles are matched by encounter conversation title. If the earlier encounter is gone but
-		/// the next one remains, the next section's tiles have the Off flag cleared.
+		/// the next one remains, the next section's tiles are unlocked.
 		/// </summary>
 		public static void FixReminiscenceQuest(Map map)
 		{
@@ -265,7 +265,7 @@ namespace Derelicts
 				foreach (var tile in map.Tiles.Where(t => t.HasTag("EcondrusSection")))
 				{
 					var status = tile.Status;
-					status &= ~MapTile.StatusFlags.Off;
+					status &= ~MapTile.StatusFlags.Locked;
 					// Status is changed through the map rather than on the tile directly.
 					map.ChangeTileStatus(tile, status);
 				}
@@ -276,7 +276,7 @@ namespace Derelicts
 				foreach (var tile in map.Tiles.Where(t => t.HasTag("CronusSection")))
 				{
 					var status = tile.Status;
-					status &= ~MapTile.StatusFlags.Off;
+					status &= ~MapTile.StatusFlags.Locked;
 					map.ChangeTileStatus(tile, status);
 				}
 			}
@@ -398,7 +398,7 @@ namespace Derelicts
 
 					if (foundDataCount >= 2)
 					{
-						GameManager.State.AddLocationData(tier: 1);
+						GameManager.State.AddLocationData(tier: 1, numData: 2);
 						Debug.Log("Fixed tier 1 location data");
 					}
 				}
@@ -419,7 +419,7 @@ namespace Derelicts
 
 					if (foundDataCount >= 2)
 					{
-						GameManager.State.AddLocationData(tier: 2);
+						GameManager.State.AddLocationData(tier: 2, numData: 2);
 						Debug.Log("Fixed tier 2 location data");
 					}
 				}

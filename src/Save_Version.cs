@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Xml.Schema;
-using ARC.Storage;
-using ARC.Storage.Localization;
 using Polenter.Serialization;
-using static ARC.Lua;
 
 namespace Derelicts
 {

@@ -86,7 +86,7 @@ namespace Derelicts
                 LuaCombat.UpdateCurrentUnit(CrewUI.Instance.GetCurrentCharacter().GetCombatUnit());
                 foreach (var card in cards)
                 {
-                    card.Description = card.ExpandValues(card.LocalizedDescription, CrewUI.Instance.GetCurrentCharacter().Stats);
+                    card.Description = card.ExpandValues(card.LocalizedDescription, CrewUI.Instance.GetCurrentCharacter().Stats, true);
                 }
                 var hand = new Hand(cards);
 

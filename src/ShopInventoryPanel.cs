@@ -118,7 +118,7 @@ namespace Derelicts
 
         public int GetSlotsPerPage()
         {
-            UIHelpers.CalculateGridLayoutDimensions(inventorySlotLayout, out int cols, out int rows, useViewport: true);
+            UIHelpers.CalculateGridLayoutDimensions(inventorySlotLayout, out int cols, out int rows, true);
             return cols * rows;
         }
         

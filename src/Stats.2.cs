@@ -229,7 +229,7 @@ namespace Derelicts {
             // Only the rounding flag still applies.
             if (CheckOverride(key, out var overrideValue)) {
                 value = overrideValue;
-                if ((properties.flags & StatFlags.Rounded) > 0) {
+                if ((properties.flags & StatFlags.RoundToInt) > 0) {
                     value = RoundToInt(value);
                 }
 
@@ -254,7 +254,7 @@ namespace Derelicts {
             }
 
             value *= 1f + fixedpct + modpct;
-            if ((properties.flags & StatFlags.Rounded) > 0) {
+            if ((properties.flags & StatFlags.RoundToInt) > 0) {
                 value = RoundToInt(value);
             }
 
@@ -452,14 +452,14 @@ namespace Derelicts {
         }
 
         /// <summary>
-        /// Removes every modifier whose sign matches a requested flag. Passing both Positive and
-        /// Negative clears both kinds, and neutral modifiers stay.
+        /// Removes every modifier whose sign matches a requested flag. Passing both PositiveEffect and
+        /// NegativeEffect clears both kinds, and neutral modifiers stay.
         /// </summary>
         public void RemoveAllModifiers(StatFlags flags) {
             // iterate in reverse, removing all positive/negative statuses
             for (var i = modifiers.Count - 1; i >= 0; i--) {
                 var mod = modifiers[i];
-                if ((flags & StatFlags.Positive) > 0 && mod.IsPositive() || (flags & StatFlags.Negative) > 0 && mod.IsNegative()) {
+                if ((flags & StatFlags.PositiveEffect) > 0 && mod.IsPositive() || (flags & StatFlags.NegativeEffect) > 0 && mod.IsNegative()) {
                     modifiers.RemoveAt(i);
                     Events.StatModifierRemoved(owner as CombatUnit, mod);
                 }
@@ -1278,7 +1278,7 @@ namespace Derelicts {
                 attackStats[StatType.ShieldDrain] > 0) {
                 // ShieldDrain is a percentage of the total shield damage dealt. For example, 50
                 // with 20 shields removed heals 10.
-                attack.attacker.Heal(result.totalShieldDamage * attackStats[StatType.ShieldDrain] / 100f);
+                attack.attacker.Heal(result.totalShieldDamage * attackStats[StatType.ShieldDrain] / 100f, 0);
             }
 
             // lose invisibility whenever attacking

@@ -2,35 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 
 namespace Derelicts {
-	public enum StatusIconType {
-		None,
-		// status effect icons
-		MissChance,
-		Stun,
-		Overload,
-		Taunt,
-		Accuracy,
-		Evasion,
-		EnergyRegen,
-		EvationBuff,
-		Energize,
-		MentalDebuff,
-	}
-
-	/// <summary>
-	/// Bit flags meant to be combined with |; every test masks with &amp; and checks &gt; 0.
-	/// PositiveEffect and NegativeEffect are separate bits, and a stat may carry neither, as
-	/// DelayTurn and OverrideWeaponDamage do.
-	/// </summary>
-	public enum StatFlags {
-		None = 0,
-		PercentValue = 1 << 0,
-		Support = 1 << 1,
-		RoundToInt = 1 << 2,
-		PositiveEffect = 1 << 3,
-		NegativeEffect = 1 << 4,
-	}
-
 	/// <summary>
 	/// Percent-flagged stats hold whole percentages, so CriticalChance defaults to 5,
 	/// CriticalDamageMultiplier to 150 and ToHitChance to 100. InvisibilityDamageMultiplier lacks

@@ -107,13 +107,13 @@ namespace Derelicts
             }
 
             // Unseen and covered tiles never show an icon, even when locked.
-            if (Tile.Coverage == TileCoverage.None || Tile.Coverage == TileCoverage.Covered)
+            if (Tile.Coverage == TileCoverage.Invisible || Tile.Coverage == TileCoverage.Covered)
             {
                 _renderer.enabled = false;
                 return;
             }
 
-            if (Tile.HasStatus(MapTile.StatusFlags.Locked) && Tile.Coverage != TileCoverage.None)
+            if (Tile.HasStatus(MapTile.StatusFlags.Locked) && Tile.Coverage != TileCoverage.Invisible)
             {
                 _renderer.enabled = true;
                 _renderer.sprite = IconUtility.Instance.GetMapIcon(MapIconType.Locked);
@@ -184,12 +184,11 @@ namespace Derelicts
             }
             switch (coverage)
             {
-                case TileCoverage.None:
+                case TileCoverage.Invisible:
                     _renderer.enabled = false;
                     break;
                 
                 case TileCoverage.Fog:
-                case TileCoverage.Clear:
                 case TileCoverage.Scanned:
                     _renderer.enabled = true;
                     float fog = Tile.Coverage == TileCoverage.Fog ? _fogOpacity.a : 1f;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Tiles;
 using UnityEngine;
 
 namespace Derelicts
@@ -82,9 +81,9 @@ namespace Derelicts
         {
           if (neighbor != null)
           {
-            // NoRestrictions lets Invalid-coverage tiles be considered; locked tiles and corners
+            // NoRestrictions lets Invisible tiles be considered; locked tiles and corners
             // still block.
-            if ((neighbor.Coverage != TileCoverage.Invalid || options == PathFinderOptions.NoRestrictions))
+            if ((neighbor.Coverage != TileCoverage.Invisible || options == PathFinderOptions.NoRestrictions))
             {
               // Get Node information for the current tile
               if (IsTileBehindACorner(_nodes[current].tile, neighbor))

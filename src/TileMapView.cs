@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Polenter.Serialization;
-using Polenter.Serialization.Core;
 using UnityEngine;
 using UnityEngine.Events;
 using DG.Tweening;

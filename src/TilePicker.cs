@@ -106,7 +106,7 @@ namespace Derelicts
             foreach (var tile in _allowedTiles)
             {
                 mapView.FlashTile(tile, false);
-                mapView.Map.SetHighlightColors(tile.Position);
+                mapView.Map.SetHighlightColors(tile.Position, null, null);
             }
             mapView.RefreshTileColors();
 

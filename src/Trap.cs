@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Xml.Serialization;
 using Language.Lua;
-using PixelCrushers.DialogueSystem.Lua;
 using UnityEngine;
 
 namespace Derelicts

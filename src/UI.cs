@@ -1,7 +1,6 @@
 using Polenter.Serialization;
 using System;
 using System.Xml.Schema;
-using static ARC.Lua;
 
 namespace Derelicts
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Derelicts.Map.UI;
 using DG.Tweening;
 using InControl;
 using PixelCrushers.DialogueSystem;
@@ -968,7 +967,7 @@ namespace Derelicts {
             if (!pauseMenu.IsVisible) {
                 _cimsButtonBlinking = shiner.IsBlinking;
                 shiner.SetBlinking(false);
-                pauseMenu.Show();
+                pauseMenu.Show(true);
                 // Entering PauseMenu stores the screen underneath in _previousState.
                 // OnPauseMenuHide restores it, and Update ignores shortcuts while the menu is
                 // visible.

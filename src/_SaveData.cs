@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using ProtoBuf;
 using AssetPathAttribute;
-using Unity.Collections.LowLevel.Unsafe;
 using System.Linq;
 using TMPro;
 

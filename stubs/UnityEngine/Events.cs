@@ -1,0 +1,62 @@
+// Stands in for UnityEngine.Events: UnityEvent (0-4 arguments) and UnityAction, invoking their runtime listeners in order.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
+    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
+    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
+    public delegate void UnityAction<T0, T1, T2, T3>(T0 arg0, T1 arg1, T2 arg2, T3 arg3);
+
+    [Serializable]
+    public abstract class UnityEventBase
+    {
+        readonly List<Delegate> listeners = new List<Delegate>();
+        protected void Add(Delegate d) { if (d != null) listeners.Add(d); }
+        protected void Remove(Delegate d) { int i = listeners.LastIndexOf(d); if (i >= 0) listeners.RemoveAt(i); }
+        protected IEnumerable<T> Each<T>() where T : Delegate => listeners.ToList().Cast<T>();
+        public void RemoveAllListeners() => listeners.Clear();
+        public int GetPersistentEventCount() => 0;
+        internal int ListenerCount => listeners.Count;
+        // A listener's exception is logged and the remaining listeners still run, as in Unity.
+        protected static void Safe(Action a) { try { a(); } catch (Exception e) { Debug.LogException(e); if (Engine.RethrowExceptions) throw; } }
+    }
+    [Serializable]
+    public class UnityEvent : UnityEventBase
+    {
+        public void AddListener(UnityAction call) => Add(call);
+        public void RemoveListener(UnityAction call) => Remove(call);
+        public void Invoke() { foreach (var l in Each<UnityAction>()) Safe(() => l()); }
+    }
+    [Serializable]
+    public class UnityEvent<T0> : UnityEventBase
+    {
+        public void AddListener(UnityAction<T0> call) => Add(call);
+        public void RemoveListener(UnityAction<T0> call) => Remove(call);
+        public void Invoke(T0 a0) { foreach (var l in Each<UnityAction<T0>>()) Safe(() => l(a0)); }
+    }
+    [Serializable]
+    public class UnityEvent<T0, T1> : UnityEventBase
+    {
+        public void AddListener(UnityAction<T0, T1> call) => Add(call);
+        public void RemoveListener(UnityAction<T0, T1> call) => Remove(call);
+        public void Invoke(T0 a0, T1 a1) { foreach (var l in Each<UnityAction<T0, T1>>()) Safe(() => l(a0, a1)); }
+    }
+    [Serializable]
+    public class UnityEvent<T0, T1, T2> : UnityEventBase
+    {
+        public void AddListener(UnityAction<T0, T1, T2> call) => Add(call);
+        public void RemoveListener(UnityAction<T0, T1, T2> call) => Remove(call);
+        public void Invoke(T0 a0, T1 a1, T2 a2) { foreach (var l in Each<UnityAction<T0, T1, T2>>()) Safe(() => l(a0, a1, a2)); }
+    }
+    [Serializable]
+    public class UnityEvent<T0, T1, T2, T3> : UnityEventBase
+    {
+        public void AddListener(UnityAction<T0, T1, T2, T3> call) => Add(call);
+        public void RemoveListener(UnityAction<T0, T1, T2, T3> call) => Remove(call);
+        public void Invoke(T0 a0, T1 a1, T2 a2, T3 a3) { foreach (var l in Each<UnityAction<T0, T1, T2, T3>>()) Safe(() => l(a0, a1, a2, a3)); }
+    }
+}
