@@ -39,7 +39,7 @@ namespace Derelicts
             _actions.Add(new ExtractionBeaconAction());
             // The rest action is added only when that DLC is present, which moves later entries
             // down one slot.
-            if (GameManager.SaveManager.DLC.IsDLCInstalled(DLC.Type.Elderglade))
+            if (GameManager.SaveManager.DLC.IsDLCInstalled((int)DLCManager.DLCType.DLC1))
             {
                 _actions.Add(new RestAction());
             }

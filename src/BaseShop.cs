@@ -159,7 +159,7 @@ namespace Derelicts {
             // DLC Items:
 
             // Field Treatment Kit.
-            if (GameManager.SaveManager.DLC.IsDLCInstalled(DLCPackages.Resistance)) {
+            if (GameManager.SaveManager.DLC.IsDLCInstalled((int)DLCManager.DLCType.DLC1)) {
                 // Range(1, 2) always gives exactly 1.
                 int fieldKitCount = Random.Range(1, 2);
                 for (int i = 0; i < fieldKitCount; i++) {
@@ -168,7 +168,7 @@ namespace Derelicts {
                 }
 
                 // Marks the save as needing the DLC whenever it is installed at restock.
-                GameManager.SaveManager.SetDLCRequired(DLCPackages.Resistance);
+                GameManager.SaveManager.SetDLCRequired((int)DLCManager.DLCType.DLC1);
             }
 
             // Hazard Protection.

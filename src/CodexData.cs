@@ -105,7 +105,7 @@ namespace Derelicts
 
 				foreach (var f in table.fields.Where(f => groupRegexp.Match(f.name).Success)) {
 					// Entries whose key mentions DLC1 are hidden unless that add-on is installed.
-					if (f.name.Contains("DLC1") && !GameManager.SaveManager.DLC.IsDLCInstalled(DLCInfo.DLCID.DLC1)) continue;
+					if (f.name.Contains("DLC1") && !GameManager.SaveManager.DLC.IsDLCInstalled((int)DLCManager.DLCType.DLC1)) continue;
 				
 					entries.Add(new CodexEntry {
 						nameKey = f.name,

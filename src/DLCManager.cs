@@ -6,6 +6,17 @@ using Steamworks;
 namespace Derelicts
 {
 /// <summary>
+/// The DLC ids that IDLCManager takes: folder DLCn is n-1.
+/// </summary>
+public static class DLCManager
+{
+	public enum DLCType
+	{
+		DLC1 = 0
+	}
+}
+
+/// <summary>
 /// DLCs are identified by zero-based int indices.
 /// </summary>
 public interface IDLCManager
@@ -32,9 +43,10 @@ public class FileCheckDLCManager : IDLCManager
 			string dlcName = string.Format("DLC{0}/dlc{1}", index, index);
 			string path = Path.Combine(Path.Combine(Application.streamingAssetsPath, "AssetBundles"), dlcName);
 
-			if (File.Exists(path))
+			// A bundle may be a file or a folder of assets.
+			if (File.Exists(path) || Directory.Exists(path))
 			{
-				// The file existing is not enough; the bundle must also load. It is unloaded right
+				// The bundle existing is not enough; the bundle must also load. It is unloaded right
 				// after the check.
 				var bundle = AssetLoader.LoadBundle(dlcName);
 				if (bundle != null)

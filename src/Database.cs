@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
@@ -192,7 +191,8 @@ namespace Derelicts
                 }
                 _entryTypes = types
                     .Where(t => typeof(DatabaseEntry).IsAssignableFrom(t) && !t.IsAbstract && !t.IsGenericTypeDefinition)
-                    .ToDictionary(t => t.Name);
+                    .GroupBy(t => t.Name)
+                    .ToDictionary(g => g.Key, g => g.First());
             }
             return _entryTypes;
         }

@@ -680,7 +680,7 @@ namespace Derelicts
 			extraBundles.Add("shipoutlines");
 			extraBundles.Add("comicpaneleffects");
 			extraBundles.Add("comicpanelsounds");
-			if( GameManager.SaveManager.DLC.IsDLCInstalled( DLCManager.DLCID.FirstContact))
+			if( GameManager.SaveManager.DLC.IsDLCInstalled( (int)DLCManager.DLCType.DLC1))
 			{
 				extraBundles.Add("dlc1/comicpaneleffects");
 				extraBundles.Add("dlc1/comicpanelsounds");
@@ -705,7 +705,7 @@ namespace Derelicts
 
 			// Preload things that are scene-independent
 			AssetLoader.LoadAsset("comicpaneleffects", "_ComicPanelEffectsAtlas");
-			if (GameManager.SaveManager.DLC.IsDLCInstalled(DLCManager.DLCID.FirstContact))
+			if (GameManager.SaveManager.DLC.IsDLCInstalled((int)DLCManager.DLCType.DLC1))
 			{
 				AssetLoader.LoadAsset("dlc1/comicpaneleffects", "_ComicPanelEffectsAtlas");
 			}

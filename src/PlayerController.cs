@@ -9,7 +9,6 @@ using DG.Tweening;
 using InControl;
 using Language.Lua;
 using PixelCrushers.DialogueSystem;
-using ActionExtension = global::ActionExtension;
 
 namespace Derelicts
 {

@@ -49,7 +49,7 @@ namespace Derelicts
                 // DLC1-tagged quests are left out of the recipe table when the DLC is not
                 // installed, so they can never be picked.
                 if (GameManager.HasInstance
-                    && !GameManager.SaveManager.DLC.IsDLCInstalled(DLC.DLC1) && QuestTracker.QuestHasTag(quest, "DLC1")) {
+                    && !GameManager.SaveManager.DLC.IsDLCInstalled((int)DLCManager.DLCType.DLC1) && QuestTracker.QuestHasTag(quest, "DLC1")) {
                     continue;
                 }
 

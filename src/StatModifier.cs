@@ -126,7 +126,7 @@ namespace Derelicts
         /// </summary>
         public bool IsPositive()
         {
-            if ((StatType.GetProperties().flags & StatTypeFlags.PositiveWhenIncreased) > 0)
+            if ((StatType.GetProperties().flags & StatFlags.PositiveEffect) > 0)
             {
                 if (ModifierType == StatModifierType.Multiply)
                 {
@@ -137,7 +137,7 @@ namespace Derelicts
                     return Value > 0f;
                 }
             }
-            else if ((StatType.GetProperties().flags & StatTypeFlags.PositiveWhenDecreased) > 0)
+            else if ((StatType.GetProperties().flags & StatFlags.NegativeEffect) > 0)
             {
                 if (ModifierType == StatModifierType.Multiply)
                 {
@@ -154,7 +154,7 @@ namespace Derelicts
 
         public bool IsNegative()
         {
-            if ((StatType.GetProperties().flags & StatTypeFlags.PositiveWhenIncreased) > 0)
+            if ((StatType.GetProperties().flags & StatFlags.PositiveEffect) > 0)
             {
                 if (ModifierType == StatModifierType.Multiply)
                 {
@@ -165,7 +165,7 @@ namespace Derelicts
                     return Value < 0f;
                 }
             }
-            else if ((StatType.GetProperties().flags & StatTypeFlags.PositiveWhenDecreased) > 0)
+            else if ((StatType.GetProperties().flags & StatFlags.NegativeEffect) > 0)
             {
                 if (ModifierType == StatModifierType.Multiply)
                 {

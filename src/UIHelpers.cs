@@ -91,7 +91,7 @@ namespace Derelicts {
             }
         }
 
-        public static Vector2 GetRectTransformSize(RectTransform rt) {
+        public static Vector2 GetRectTransformSize(this RectTransform rt) {
             Vector3[] corners = new Vector3[4];
             rt.GetWorldCorners(corners);
 
@@ -304,7 +304,7 @@ namespace Derelicts {
             StringBuilder sb = new StringBuilder();
             if(effect is UnitEffect) {
                 UnitEffect ue = (UnitEffect)effect;
-                if(!string.IsNullOrEmpty(ue.description) && ue.iconType != UnitEffectIconType.None) {
+                if(!string.IsNullOrEmpty(ue.description) && ue.iconType != StatusIconType.None) {
                     // The source prefix is dropped when the source equals skipSource or has no
                     // localized description.
                     if(ModifierSourceExtensions.IsEqual(ue.Source, skipSource) || string.IsNullOrEmpty(ue.Source.LocalizedDescription)) {
@@ -403,7 +403,7 @@ namespace Derelicts {
         /// <summary>
         /// color is hex without the leading '#', e.g. "a94976".
         /// </summary>
-        public static string Colorize(string text, string color) {
+        public static string Colorize(this string text, string color) {
             return string.Format("<color=#{0}>{1}</color>", color, text);
         }
     }

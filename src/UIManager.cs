@@ -236,7 +236,7 @@ namespace Derelicts {
 
             // Stance toggles exist only with the PostApocalypse DLC; without it the panel is
             // hidden.
-            if (GameManager.SaveManager.DLC.IsDLCInstalled(PostApocalypse.DLCName)) {
+            if (GameManager.SaveManager.DLC.IsDLCInstalled((int)DLCManager.DLCType.DLC1)) {
                 UpdateStanceButtons();
             } else {
                 stanceButtonsPanel.SetActive(false);
@@ -328,7 +328,7 @@ namespace Derelicts {
         }
 
         public void UpdateStanceButtons() {
-            if (!GameManager.SaveManager.DLC.IsDLCInstalled(PostApocalypse.DLCName)) {
+            if (!GameManager.SaveManager.DLC.IsDLCInstalled((int)DLCManager.DLCType.DLC1)) {
                 return;
             }
 

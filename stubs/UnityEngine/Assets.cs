@@ -194,11 +194,16 @@ namespace UnityEngine
             var b = loaded.FirstOrDefault(x => x.dir == full);
             if (b != null) { Debug.LogError($"The AssetBundle '{path}' can't be loaded because another AssetBundle with the same files is already loaded."); return null; }
             if (!Directory.Exists(full)) { Debug.LogError($"Unable to open archive file: {path}"); return null; }
-            b = new AssetBundle(full) { objName = Path.GetFileName(full).ToLowerInvariant() };
+            var root = Path.GetFullPath(Path.Combine(Application.streamingAssetsPath, "AssetBundles"));
+            var rel = Path.GetRelativePath(root, full);
+            var name = rel.StartsWith("..") || Path.IsPathRooted(rel) ? Path.GetFileName(full) : rel.Replace('\\', '/');
+            b = new AssetBundle(full) { objName = name.ToLowerInvariant() };
             loaded.Add(b);
             return b;
         }
         public static AssetBundleCreateRequest LoadFromFileAsync(string path) { var r = new AssetBundleCreateRequest { assetBundle = LoadFromFile(path) }; r.CompleteNextFrame(); return r; }
+        /// <summary>Bundles loaded and not unloaded; each is named by its lower-case path under AssetBundles.</summary>
+        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => loaded.ToList();
         internal static void ResetAll() => loaded.Clear();
         public void Unload(bool unloadAllLoadedObjects) { loaded.Remove(this); destroyed = true; }
 

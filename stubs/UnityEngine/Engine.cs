@@ -481,6 +481,10 @@ namespace UnityEngine
         // ---------- filling of inspector references ----------
         /// <summary>Gives every serialized Component/GameObject field still null under root (game types only, not [HideInInspector])
         /// a new child object named after the field, recursively, stopping at a type already being filled higher up.</summary>
+        public delegate bool ReferenceHook(Component owner, string field, Type type, out Object value);
+        /// <summary>Host hook, asked before a child is made for a null reference: true = handled, the field gets value
+        /// (e.g. a prefab asset, or null to leave it empty); false = make the child.</summary>
+        public static ReferenceHook ReferenceSource;
         public static void FillReferences(GameObject root)
         {
             var path = new List<Type>();
@@ -496,6 +500,8 @@ namespace UnityEngine
                 if (ft != typeof(GameObject) && !typeof(Component).IsAssignableFrom(ft)) continue;
                 if (ft.IsAbstract || ft == typeof(Component) || ft == typeof(Behaviour) || ft == typeof(MonoBehaviour) || path.Contains(ft)) continue;
                 if (f.IsDefined(typeof(HideInInspector)) || (Object)f.GetValue(c) != null) continue;
+                if (ReferenceSource != null && ReferenceSource(c, f.Name, ft, out var given))
+                { if (given != null && ft.IsInstanceOfType(given)) f.SetValue(c, given); continue; }
                 var child = new GameObject(f.Name);
                 if (c.transform is RectTransform) child.AddComponent<RectTransform>();
                 child.tr.SetParent(c.transform, false);

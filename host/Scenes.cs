@@ -1,0 +1,505 @@
+// The start's scene builders: each scene's root objects as the scene would hold them, the few values it sets, and its buttons' listeners.
+using System;
+using System.Collections.Generic;
+using Derelicts;
+using InControl;
+using PixelCrushers.DialogueSystem;
+using Panda;
+using TMPro;
+using UnityEngine;
+using UnityEngine.Audio;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+using UnityEngine.Rendering.PostProcessing;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using UnityEngine.Video;
+using Object = UnityEngine.Object;
+
+namespace Host
+{
+    /// <summary>Scene-held assets come from Resources: ScriptableObjects under "Config/", prefabs under "Prefabs/"
+    /// ("Prefabs/&lt;Class&gt;.&lt;field&gt;" or "Prefabs/&lt;field&gt;" for any *Prefab field left empty), static and arena maps under "Maps/".</summary>
+    public static class Scenes
+    {
+        public const string ArenaScene = "Arena";
+        static readonly HashSet<string> loading = new HashSet<string>();
+
+        public static void Register()
+        {
+            Engine.ReferenceSource = PrefabFor;
+            Scene("SplashScreen", 0, Splash);
+            Scene("Managers", 1, Managers);
+            Scene("LoadingScene", -1, Loading);
+            Scene("MainMenu", -1, MainMenuScene);
+            Scene("Base", -1, BaseScene);
+            Scene("LuaConsole", -1, LuaConsoleScene);
+            Scene("ExplorationUI", -1, ExplorationUI);
+            Scene("Background", -1, Background);
+            Scene("Combat", -1, CombatScene);
+            Scene("EndGame", -1, EndGame);
+            // Ship scenes: the generated ship, the arena and each static map named by the configuration.
+            Scene("Ship", -1, () => Ship(null));
+            Scene(ArenaScene, -1, () => Ship(Resources.Load<TextAsset>("Maps/" + ArenaScene)));
+            var config = Config<GameConfiguration>("GameConfiguration");
+            if (config != null && config.defaultStarmapContents != null)
+                foreach (var info in config.defaultStarmapContents)
+                    if (info != null && !string.IsNullOrEmpty(info.mapName) && info.mapName != "Ship")
+                    {
+                        string map = info.mapName;
+                        Scene(map, -1, () => Ship(Resources.Load<TextAsset>("Maps/" + map)));
+                    }
+        }
+
+        // The builder makes the roots; then every root's references are filled and its panels and controls set up, before anything wakes.
+        static void Scene(string name, int buildIndex, Action build) => SceneManager.RegisterScene(name, buildIndex, () =>
+        {
+            build();
+            foreach (var root in SceneManager.GetSceneByName(name).GetRootGameObjects()) Finish(root);
+        });
+
+        // ---------- helpers ----------
+        static T Config<T>(string name) where T : Object => Resources.Load<T>("Config/" + name);
+
+        // A *Prefab field is an asset: Resources "Prefabs/<Class>.<field>" or "Prefabs/<field>", else it stays empty.
+        static bool PrefabFor(Component owner, string field, Type type, out Object value)
+        {
+            value = null;
+            if (!field.EndsWith("Prefab", StringComparison.OrdinalIgnoreCase)) return false;
+            foreach (var path in new[] { "Prefabs/" + owner.GetType().Name + "." + field, "Prefabs/" + field })
+            {
+                if (!loading.Add(path)) continue;   // a prefab naming itself
+                try
+                {
+                    var g = Resources.Load<GameObject>(path);
+                    if (g != null) { value = type == typeof(GameObject) ? g : g.GetComponent(type); break; }
+                }
+                finally { loading.Remove(path); }
+            }
+            return true;
+        }
+
+        static GameObject Go(string name, Transform parent = null, bool ui = false)
+        {
+            var g = new GameObject(name);
+            if (ui || (parent != null && parent is RectTransform)) g.AddComponent<RectTransform>();
+            if (parent != null) g.transform.SetParent(parent, false);
+            return g;
+        }
+        static T Add<T>(GameObject g) where T : Component { var c = g.GetComponent<T>(); return c != null ? c : g.AddComponent<T>(); }
+        static T Ui<T>(string name, Transform parent) where T : Component => Add<T>(Go(name, parent, true));
+        static GameObject Canvas(string name) { var g = Go(name, null, true); Add<Canvas>(g); Add<CanvasGroup>(g); return g; }
+        static Camera Cam(string name, bool main = false, Transform parent = null)
+        {
+            var g = Go(name, parent);
+            if (main) g.tag = "MainCamera";
+            return Add<Camera>(g);
+        }
+        static TextMeshProUGUI Label(Transform parent, string text)
+        {
+            var t = parent.GetComponentInChildren<TextMeshProUGUI>(true);
+            if (t == null) t = Ui<TextMeshProUGUI>("Text", parent);
+            if (string.IsNullOrEmpty(t.text)) t.text = text;
+            return t;
+        }
+        // A button as the scene holds it: a labelled Button whose onClick calls the scene's handler.
+        static Button Btn(GameObject g, string label, UnityAction onClick)
+        {
+            Add<Image>(g);
+            var b = Add<Button>(g);
+            Label(g.transform, label);
+            if (onClick != null) b.onClick.AddListener(onClick);
+            return b;
+        }
+        static Button Btn(Transform parent, string name, string label, UnityAction onClick) => Btn(Go(name, parent, true), label, onClick);
+        static Button Btn(Button b, string label, UnityAction onClick) => Btn(b.gameObject, label, onClick);
+
+        static void InputAndEvents(Transform parent = null)
+        {
+            Add<InputManager>(Go("InputManager", parent));
+            var es = Go("EventSystem", parent);
+            Add<EventSystem>(es);
+            Add<InControlInputModule>(es);
+        }
+
+        // Panels shown and hidden through PanelFader sit inactive in the scene with a CanvasGroup and a PanelFader.
+        static void Faded<T>(GameObject root, bool hidden) where T : Component
+        {
+            foreach (var p in root.GetComponentsInChildren<T>(true))
+            {
+                Add<CanvasGroup>(p.gameObject);
+                Add<PanelFader>(p.gameObject);
+                if (hidden) p.gameObject.SetActive(false);
+            }
+        }
+
+        // Fills the inspector references now (the load would do it after the builder) so that panels can be set up before they wake.
+        static void Finish(GameObject root)
+        {
+            Engine.FillReferences(root);
+            foreach (var t in root.GetComponentsInChildren<ToggleButton>(true)) Btn(t.gameObject, t.name, null);
+            foreach (var r in root.GetComponentsInChildren<ScrollRect>(true))
+            {
+                if (r.viewport == null) r.viewport = Go("Viewport", r.transform, true).GetComponent<RectTransform>();
+                if (r.content == null) r.content = Go("Content", r.viewport, true).GetComponent<RectTransform>();
+            }
+            foreach (var b in root.GetComponentsInChildren<TMPSpeechBubble>(true))
+                if (b.transform.childCount == 0) Ui<TextMeshProUGUI>("Text", Ui<Image>("Frame", Go("Layout", b.transform, true).transform).transform);
+            foreach (var d in root.GetComponentsInChildren<ConfirmDialog>(true))
+            {
+                Btn(d.cancelButton, "Cancel", d.OnCancelButton);
+                Btn(d.optionButton, "Option", d.OnOptionButton);
+                Btn(d.transform, "ConfirmButton", "OK", d.OnConfirmButton);
+            }
+            foreach (var p in root.GetComponentsInChildren<SaveSlotPanel>(true))
+            {
+                Add<LocalizedTMP>(Btn(p.startButton, "OK", p.OnOkButton).GetComponentInChildren<TextMeshProUGUI>().gameObject);
+                Btn(p.cancelButton, "Cancel", p.OnCancelButton);
+            }
+            foreach (var p in root.GetComponentsInChildren<GameSettingsPanel>(true))
+            {
+                Btn(p.applyButton, "Apply", p.OnApplyButton);
+                Btn(p.transform, "BackButton", "Back", p.OnBackButton);
+            }
+            foreach (var p in root.GetComponentsInChildren<PauseMenu>(true))
+            {
+                Btn(p.transform, "SaveButton", "Save", p.OnSaveButton);
+                Btn(p.transform, "LoadButton", "Load", p.OnLoadButton);
+                Btn(p.transform, "OptionsButton", "Options", p.OnOptionsButton);
+                Btn(p.transform, "CodexButton", "Codex", p.OnCodexButton);
+                Btn(p.transform, "MainMenuButton", "Main Menu", p.OnMainMenuButton);
+                Btn(p.transform, "QuitButton", "Save and Quit", p.OnSaveAndQuitButton);
+            }
+            foreach (var c in root.GetComponentsInChildren<ContractsPanel>(true)) Btn(c.acceptButton, "Accept", c.OnAcceptButton);
+            foreach (var p in root.GetComponentsInChildren<ShopPanel>(true))
+            {
+                Btn(p.transform, "AcceptButton", "Accept", p.OnAcceptButton);
+                Btn(p.transform, "SellJunkButton", "Sell Junk", p.OnSellJunkButton);
+                Btn(p.transform, "EnergyButton", "Energy", p.OnEnergyButton);
+                Btn(p.transform, "CloseButton", "Close", p.OnCloseButton);
+            }
+            Faded<ConfirmDialog>(root, true);
+            Faded<SaveSlotPanel>(root, true);
+            Faded<GameSettingsPanel>(root, true);
+            Faded<CrewCreationPanel>(root, true);
+            Faded<ClassInfoPanel>(root, true);
+            Faded<PortraitSelectorPanel>(root, true);
+            Faded<CodexPanel>(root, true);
+            Faded<PauseMenu>(root, true);
+            Faded<ListBox>(root, true);
+            Faded<TextDropdown>(root, true);
+            Faded<CardTipPanel>(root, true);
+            Faded<MercenaryInspectScreen>(root, true);
+            Faded<NPCContractsPanel>(root, true);
+            Faded<ShopPanel>(root, true);
+            Faded<CrewActionMenu>(root, true);
+            Faded<AbilitySpecializationPanel>(root, true);
+            Faded<QuestLogPanel>(root, false);
+            Faded<StarmapScreen>(root, false);
+            Faded<GovernorOfficeScreen>(root, false);
+            Faded<BarScreen>(root, false);
+            Faded<BaseShop>(root, false);
+            Faded<MedicalScreen>(root, false);
+            Faded<ResearchScreen>(root, false);
+            foreach (var c in root.GetComponentsInChildren<CreditsPanel>(true))
+            {
+                Add<CanvasGroup>(c.gameObject);
+                Btn(c.backButton, "Back", c.Hide);
+                c.gameObject.SetActive(false);
+            }
+        }
+
+        // ---------- 0: splash, loading and the persistent managers ----------
+        static void Splash()
+        {
+            var camera = Cam("Main Camera", true);
+            Add<PlatformManager>(Go("PlatformManager"));
+            InputAndEvents();
+            var canvas = Canvas("SplashCanvas");
+            var splash = Add<SplashScreen>(canvas);
+            splash.mainCamera = camera;
+            splash.logoWait = 2f;
+            splash.clip = Resources.Load<VideoClip>("Video/Intro");
+            splash.videoPlayer = Add<VideoPlayer>(camera.gameObject);
+            splash.videoPlayer.playOnAwake = false;
+            splash.logoCanvas = Ui<CanvasGroup>("Logo", canvas.transform);
+            splash.logoCanvas.alpha = 0;
+            splash.loadingCanvas = Ui<CanvasGroup>("Loading", canvas.transform);
+        }
+
+        static void Loading()
+        {
+            var camera = Cam("LoadingCamera");
+            var canvas = Canvas("LoadingScreen");
+            Add<LoadingScene>(canvas).loadingCamera = camera.gameObject;
+            Label(canvas.transform, "Loading...");
+        }
+
+        // Build index 1: Awake order DialogueManager → GameManager → GameSceneManager → AudioManager.
+        static void Managers()
+        {
+            var dm = Go("DialogueManager");
+            var controller = Add<DialogueSystemController>(dm);
+            Add<DialogueSystemEvents>(dm);
+            Add<DialogueHelpers>(dm);
+            var ui = Canvas("Dialogue UI");
+            ui.transform.SetParent(dm.transform, false);
+            Add<DerelictsDialogueUI>(ui).dialogueCanvas = ui.GetComponent<Canvas>();
+            controller.displaySettings.dialogueUI = ui;
+
+            var gm = Go("GameManager");
+            var manager = Add<GameManager>(gm);
+            manager.config = Config<GameConfiguration>("GameConfiguration");
+            Add<QuestTracker>(gm);
+            Add<GameClock>(gm);
+            Add<GameSettings>(gm);
+            Add<AchievementTracker>(gm);
+            Add<GridShipGenerator>(gm);
+            Add<ShipGenerator>(gm);
+            Add<QuestContentGenerator>(gm);
+            Add<PandaBehaviour>(gm);
+
+            var sm = Canvas("GameSceneManager");
+            var scenes = Add<GameSceneManager>(sm);
+            scenes.shaderVariants = new ShaderVariantCollection();
+            Add<LoadingScreen>(sm).loadingText = Label(sm.transform, "Loading...").gameObject;
+            Add<SceneColorManager>(sm).colorThemes = Config<ShipColorThemes>("ShipColorThemes");
+            Add<PostProcessVolume>(Go("PostProcess", sm.transform));
+            sm.GetComponent<Canvas>().enabled = false;
+
+            var am = Go("AudioManager");
+            var audio = Add<AudioManager>(am);
+            Add<AudioSource>(am);
+            audio.masterMixer = new AudioMixer();
+            audio.musicMixer = new AudioMixer();
+            audio.effectsMixer = new AudioMixer();
+            audio.uiMixer = new AudioMixer();
+            audio.effectsGroup = audio.effectsMixer.FindMatchingGroups("Effects")[0];
+            audio.uiGroup = audio.uiMixer.FindMatchingGroups("UI")[0];
+        }
+
+        // ---------- menus and base ----------
+        static void MainMenuScene()
+        {
+            Cam("Main Camera", true);
+            InputAndEvents();
+            var canvas = Canvas("MainMenuCanvas");
+            var menu = Add<MainMenu>(canvas);
+            menu.arenaSceneName = ArenaScene;
+            menu.starfieldSpeed = 0.01f;
+            menu.menuLayoutGroup = Ui<CanvasGroup>("MenuButtons", canvas.transform);
+            var t = menu.menuLayoutGroup.transform;
+            menu.continueButton = Btn(t, "ContinueButton", "Continue", menu.OnContinueButton);
+            menu.campaignButton = Btn(t, "CampaignButton", "New Campaign", menu.OnNewGameButton);
+            menu.loadGameButton = Btn(t, "LoadGameButton", "Load Game", menu.OnLoadGameButton);
+            menu.menuButtons = new[]
+            {
+                menu.continueButton, menu.campaignButton, menu.loadGameButton,
+                Btn(t, "ArenaButton", "Arena", menu.OnArenaButton),
+                Btn(t, "SettingsButton", "Settings", menu.OnOptionsButton),
+                Btn(t, "CreditsButton", "Credits", menu.OnCreditsButton),
+                Btn(t, "QuitButton", "Quit", menu.OnQuitButton),
+            };
+
+            var crew = Ui<CrewCreationPanel>("CrewPanel", canvas.transform);
+            menu.crewPanel = crew;
+            crew.characterPanels = new[]
+            {
+                Ui<CharacterCreationPanel>("Character1", crew.transform),
+                Ui<CharacterCreationPanel>("Character2", crew.transform),
+                Ui<CharacterCreationPanel>("Character3", crew.transform),
+            };
+            crew.startButton = Btn(crew.transform, "StartButton", "Start", crew.OnStartButton);
+            crew.backButton = Btn(crew.transform, "BackButton", "Back", crew.OnBackButton);
+            Btn(crew.transform, "RandomizeButton", "Randomize", crew.OnRandomizeButton);
+            var difficulty = Ui<DifficultyPanel>("DifficultyPanel", crew.transform);
+            crew.difficultyPanel = difficulty;
+            var group = Add<ToggleGroup>(difficulty.gameObject);
+            difficulty.normalToggle = Ui<Toggle>("NormalToggle", difficulty.transform);
+            difficulty.hardcoreToggle = Ui<Toggle>("HardcoreToggle", difficulty.transform);
+            foreach (var toggle in new[] { difficulty.normalToggle, difficulty.hardcoreToggle })
+            {
+                toggle.group = group;
+                Label(toggle.transform, toggle == difficulty.normalToggle ? "Normal" : "Hardcore");
+                toggle.onValueChanged.AddListener(on => difficulty.OnToggleValueChanged());
+            }
+            difficulty.normalToggle.isOn = true;
+        }
+
+        static void CrewUICanvas(out GameObject canvas, out CrewUI crewUI)
+        {
+            canvas = Canvas("CrewUICanvas");
+            var g = Go("CrewUI", canvas.transform);
+            Add<CanvasGroup>(g);
+            crewUI = Add<CrewUI>(g);
+            var layout = Go("PanelLayout", g.transform);
+            Ui<AbilityPanel>("AbilityPanel", layout.transform);
+            var character = Ui<CharacterPanel>("CharacterPanel", layout.transform);
+            Ui<SkillsPanel>("SkillsPanel", Go("Frame", character.transform).transform);
+            Ui<EquipmentPanel>("EquipmentPanel", layout.transform);
+            Ui<InventoryPanel>("InventoryPanel", layout.transform);
+            Ui<HandPanel>("HandPanel", g.transform);
+            crewUI.confirmPanelCanvas = Go("ConfirmPanelCanvas", canvas.transform);
+            Add<CanvasGroup>(crewUI.confirmPanelCanvas);
+            crewUI.confirmDialog = Ui<ConfirmDialog>("ConfirmDialog", crewUI.confirmPanelCanvas.transform);
+            crewUI.crewButton = Ui<ToggleButton>("CrewButton", g.transform);
+            crewUI.inventoryButton = Ui<ToggleButton>("InventoryButton", g.transform);
+            Add<Button>(crewUI.crewButton.gameObject);
+            Add<Button>(crewUI.inventoryButton.gameObject);
+        }
+
+        static void BaseScene()
+        {
+            Cam("Main Camera", true);
+            InputAndEvents();
+            CrewUICanvas(out var crewCanvas, out _);
+            var canvas = Canvas("BaseCanvas");
+            var ui = Add<BaseUIManager>(canvas);
+            ui.crewUICanvas = crewCanvas;
+            Btn(canvas.transform, "ScannerButton", "Scanner", null);
+            ui.menuButton = Btn(canvas.transform, "MenuButton", "Menu", null);
+            ui.crewButton = Btn(canvas.transform, "CrewButton", "Crew", null);
+            ui.inventoryButton = Btn(canvas.transform, "InventoryButton", "Inventory", null);
+            ui.closeScannerButton = Btn(canvas.transform, "CloseScannerButton", "Close", null);
+            ui.questLogButton = Ui<ToggleButton>("QuestLogButton", canvas.transform);
+            Btn(ui.questLogButton.gameObject, "Quests", null);
+            ui.starmapTitle = Go("StarmapTitle", canvas.transform);
+            Add<CanvasGroup>(ui.starmapTitle);
+            ui.starmapScreen = Ui<StarmapScreen>("StarmapScreen", canvas.transform);
+            Btn(ui.starmapScreen.transform, "LaunchButton", "Launch", ui.starmapScreen.OnLaunchButtonClicked);
+            ui.governorScreen = Ui<GovernorOfficeScreen>("GovernorScreen", canvas.transform);
+            ui.governorScreen.introConversation = "Governor/Intro";
+            ui.barScreen = Ui<BarScreen>("BarScreen", canvas.transform);
+            Btn(ui.barScreen.transform, "ContractsButton", "Contracts", ui.barScreen.OnContractsButton);
+            Btn(ui.barScreen.transform, "MercenariesButton", "Mercenaries", ui.barScreen.OnMercenariesButton);
+            Btn(ui.barScreen.transform, "CloseButton", "Close", ui.barScreen.OnCloseButton);
+            ui.baseShop = Ui<BaseShop>("BaseShop", canvas.transform);
+            ui.medicalScreen = Ui<MedicalScreen>("MedicalScreen", canvas.transform);
+            Btn(ui.medicalScreen.transform, "CloseButton", "Close", ui.medicalScreen.OnCloseButton);
+            ui.researchScreen = Ui<ResearchScreen>("ResearchScreen", canvas.transform);
+            Btn(ui.researchScreen.transform, "AcceptButton", "Accept", ui.researchScreen.OnAcceptButton);
+            Btn(ui.researchScreen.transform, "CloseButton", "Close", ui.researchScreen.OnCloseButton);
+            var buttons = Go("BaseButtons", canvas.transform);
+            Add<CanvasGroup>(buttons);
+            ui.menuButton.transform.SetParent(buttons.transform, false);
+            ui.baseButtons = new[]
+            {
+                Btn(buttons.transform, "ShipButton", "Ship", ui.OnShipButton),
+                Btn(buttons.transform, "GovernorButton", "Governor", ui.OnGovernorButton),
+                Btn(buttons.transform, "BarButton", "Bar", ui.OnBarButton),
+                Btn(buttons.transform, "ShopButton", "Shop", ui.OnShopButton),
+                Btn(buttons.transform, "MedicalButton", "Medical", ui.OnMedicalButton),
+                Btn(buttons.transform, "ResearchButton", "Research", ui.OnResearchButton),
+            };
+        }
+
+        static void LuaConsoleScene()
+        {
+            var canvas = Canvas("LuaConsoleCanvas");
+            var console = Add<LuaConsole>(canvas);
+            console.luaConsolePanel = Go("LuaConsolePanel", canvas.transform, true);
+            Add<LuaConsolePanelScript>(console.luaConsolePanel);
+        }
+
+        // ---------- a ship: the map scene and its companions ----------
+        static void Ship(TextAsset xmlMap)
+        {
+            Cam("Main Camera", true);
+            var view = Go("TileMapView");
+            Add<MeshFilter>(view);
+            Add<MeshRenderer>(view);
+            Add<TileMapView>(view).xmlMapAsset = xmlMap;
+            Go("Contents", view.transform);
+            var pc = Go("PlayerController");
+            var player = Add<PlayerController>(pc);
+            Add<PathController>(pc);
+            Add<LowEnergyBark>(Go("LowEnergyBark", pc.transform));
+            player.cameraSizeMin = 3;
+            player.cameraSizeMax = 12;
+            player.followCameraMargins = new Vector2(0.2f, 0.2f);
+            player.zoomSensitivity = player.triggerZoomSensitivity = 1;
+            player.scrollSensitivity = player.mouseScrollSensitivity = player.stickScrollSensitivity = 1;
+            player.edgeScrollAreaPct = new Vector2(0.02f, 0.02f);
+            player.maxEdgeScrollSpeed = new Vector2(10, 10);
+            player.tilesToMoveBeforeSpeedup = 3;
+            player.speedIncreasePerTile = 0.5f;
+            player.minSpeed = 4;
+            Add<SpriteRenderer>(Go("ShipLayout"));
+            Add<EnemyRespawner>(Go("EnemyRespawner"));
+            Add<MapBorder>(Go("MapBorder"));
+        }
+
+        static void ExplorationUI()
+        {
+            InputAndEvents();
+            Cam("UICamera");
+            var map = Canvas("MapCanvas");
+            var ui = Add<UIManager>(map);
+            Add<TilePicker>(map);
+            ui.mapIcons = Config<MapIconList>("MapIcons");
+            Btn(map.transform, "CloseButton", "Close", null);
+            Go("ScannerConsolePanel", map.transform, true);
+            ui.waitButton = Btn(map.transform, "WaitButton", "Wait", null);
+            Ui<TextMeshProUGUI>("EnergyCostText", Go("Layout", ui.waitButton.transform, true).transform);
+            ui.scanButton = Btn(map.transform, "ScanButton", "Scan", null);
+            ui.focusedScanButton = Btn(map.transform, "FocusedScanButton", "Focused Scan", null);
+            ui.pauseMenuButton = Btn(map.transform, "PauseMenuButton", "Menu", null);
+            foreach (var name in new[] { "CrewButton", "InventoryButton", "QuestLogButton", "ScannerButton" })
+                Btn(Ui<ToggleButton>(name, map.transform).gameObject, name.Replace("Button", ""), null);
+            ui.crewButton = map.transform.Find("CrewButton").GetComponent<ToggleButton>();
+            ui.inventoryButton = map.transform.Find("InventoryButton").GetComponent<ToggleButton>();
+            ui.questLogButton = map.transform.Find("QuestLogButton").GetComponent<ToggleButton>();
+            ui.scannerButton = map.transform.Find("ScannerButton").GetComponent<ToggleButton>();
+            ui.characterHealthPanels = new CharacterScannerHealthPanel[3];
+            for (int i = 0; i < 3; i++) ui.characterHealthPanels[i] = Ui<CharacterScannerHealthPanel>("CharacterHealthPanel" + (i + 1), map.transform);
+            ui.stanceButtonsPanel = Go("StanceButtons", map.transform, true);
+            ui.stanceButtons = new Toggle[3];
+            for (int i = 0; i < 3; i++) ui.stanceButtons[i] = Ui<Toggle>("Stance" + (i + 1), ui.stanceButtonsPanel.transform);
+            ui.hazardIcons = new Image[0];
+            var room = Canvas("RoomUICanvas");
+            Btn(room.transform, "ScannerButton", "CIMS", null);
+            CrewUICanvas(out var crewCanvas, out _);
+        }
+
+        static void Background()
+        {
+            Cam("Main Camera", true);
+            var g = Go("SceneGenerator");
+            var generator = Add<SceneGenerator>(g);
+            for (int i = 1; i <= SceneGenerator.NumLayers; i++) Go("Layer " + i, g.transform);
+            generator.backgroundCamera = Cam("BackgroundCamera", false, g.transform);
+            generator.foregroundCamera = Cam("ForegroundCamera", false, g.transform);
+        }
+
+        static void CombatScene()
+        {
+            var cm = Go("CombatManager");
+            Add<CombatManager>(cm);
+            Add<CombatLog>(cm);
+            Add<Battlefield>(Go("Battlefield"));
+            Add<CombatUIManager>(Canvas("CombatUIManager"));
+            Add<AnimationManager>(Go("AnimationManager"));
+            Add<ComicSceneDirector>(Go("ComicSceneDirector"));
+            Add<AudioListener>(Cam("CombatCamera").gameObject);
+            Cam("BattlefieldCamera");
+        }
+
+        static void EndGame()
+        {
+            Cam("Main Camera", true);
+            var canvas = Canvas("EndGameCanvas");
+            var end = Add<EndGameSequence>(canvas);
+            end.fadeInTime = 1; end.scrollDuration = 5; end.panelFadeInTime = end.panelFadeOutTime = 0.5f;
+            end.speechBubbleTimeOffset = 0.5f; end.waitAfterScrollTime = 1; end.endSequenceFadeOutTime = 1; end.waitBeforeCreditsTime = 1;
+            end.panel1Time = 1; end.panel1Duration = 2; end.panel2Time = 3; end.panel2Duration = 2; end.panel3Time = 5; end.panel4Time = 7;
+            end.scrollRect = Ui<ScrollRect>("Scroll", canvas.transform);
+            var panels = new CanvasGroup[4];
+            for (int i = 0; i < 4; i++)
+            {
+                panels[i] = Ui<CanvasGroup>("Panel" + (i + 1), end.scrollRect.transform);
+                Ui<CanvasGroup>("Speech", panels[i].transform);
+            }
+            end.panel1 = panels[0]; end.panel2 = panels[1]; end.panel3 = panels[2]; end.panel4 = panels[3];
+        }
+    }
+}
