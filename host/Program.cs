@@ -136,19 +136,28 @@ namespace Host
             return txt != null ? txt.text : "";
         }
 
-        // The texts a player would see: enabled Text/TMP_Text components on active objects.
+        // Shown: active, enabled, under no disabled Canvas and no fully transparent CanvasGroup.
+        static bool Shown(Behaviour b)
+        {
+            if (!b.isActiveAndEnabled) return false;
+            foreach (var c in b.GetComponentsInParent<Canvas>()) if (!c.enabled) return false;
+            foreach (var g in b.GetComponentsInParent<CanvasGroup>()) if (g.alpha <= 0) return false;
+            return true;
+        }
+
+        // The texts a player would see.
         static void Texts()
         {
             var list = new List<(string path, string text)>();
-            foreach (var t in Object.FindObjectsOfType<TMP_Text>()) if (t.enabled && !string.IsNullOrWhiteSpace(t.text)) list.Add((PathOf(t.transform), t.text));
-            foreach (var t in Object.FindObjectsOfType<Text>()) if (t.enabled && !string.IsNullOrWhiteSpace(t.text)) list.Add((PathOf(t.transform), t.text));
+            foreach (var t in Object.FindObjectsOfType<TMP_Text>()) if (Shown(t) && !string.IsNullOrWhiteSpace(t.text)) list.Add((PathOf(t.transform), t.text));
+            foreach (var t in Object.FindObjectsOfType<Text>()) if (Shown(t) && !string.IsNullOrWhiteSpace(t.text)) list.Add((PathOf(t.transform), t.text));
             foreach (var (path, text) in list.OrderBy(x => x.path, StringComparer.Ordinal))
                 Console.WriteLine($"{path}: {text.Replace("\n", "\n    ")}");
         }
 
         static void Buttons()
         {
-            foreach (var s in Object.FindObjectsOfType<Selectable>().Where(s => s.IsInteractable()).OrderBy(s => PathOf(s.transform), StringComparer.Ordinal))
+            foreach (var s in Object.FindObjectsOfType<Selectable>().Where(s => s.IsInteractable() && Shown(s)).OrderBy(s => PathOf(s.transform), StringComparer.Ordinal))
                 Console.WriteLine($"{s.name} ({s.GetType().Name}) {PathOf(s.transform)} \"{Label(s)}\"");
         }
     }

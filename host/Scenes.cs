@@ -138,6 +138,7 @@ namespace Host
         {
             Engine.FillReferences(root);
             foreach (var t in root.GetComponentsInChildren<ToggleButton>(true)) Btn(t.gameObject, t.name, null);
+            foreach (var a in root.GetComponentsInChildren<ConversationScrollArea>(true)) Add<ScrollRect>(a.gameObject);
             foreach (var r in root.GetComponentsInChildren<ScrollRect>(true))
             {
                 if (r.viewport == null) r.viewport = Go("Viewport", r.transform, true).GetComponent<RectTransform>();
@@ -244,8 +245,25 @@ namespace Host
             Add<DialogueHelpers>(dm);
             var ui = Canvas("Dialogue UI");
             ui.transform.SetParent(dm.transform, false);
-            Add<DerelictsDialogueUI>(ui).dialogueCanvas = ui.GetComponent<Canvas>();
+            var dialogue = Add<DerelictsDialogueUI>(ui);
+            dialogue.dialogueCanvas = ui.GetComponent<Canvas>();
             controller.displaySettings.dialogueUI = ui;
+            // The conversation panel (log, portraits, names, credits, subtitle and response panels) stays closed until a conversation opens it.
+            var main = Ui<PixelCrushers.UIPanel>("Main Panel", ui.transform);
+            var elements = dialogue.conversationUIElements;
+            elements.mainPanel = main;
+            elements.defaultNPCSubtitlePanel = Ui<StandardUISubtitlePanel>("NPC Subtitle Panel", main.transform);
+            elements.defaultPCSubtitlePanel = Ui<StandardUISubtitlePanel>("PC Subtitle Panel", main.transform);
+            elements.defaultMenuPanel = Ui<StandardUIMenuPanel>("Response Menu Panel", main.transform);
+            dialogue.conversationArea = Ui<ConversationScrollArea>("Conversation Area", main.transform);
+            dialogue.PCPanel = Go("PC Panel", main.transform);
+            dialogue.NPCPanel = Go("NPC Panel", main.transform);
+            dialogue.PCPortrait = Ui<Image>("Portrait", dialogue.PCPanel.transform);
+            dialogue.NPCPortrait = Ui<Image>("Portrait", dialogue.NPCPanel.transform);
+            dialogue.PCName = Ui<TextMeshProUGUI>("Name", dialogue.PCPanel.transform);
+            dialogue.NPCName = Ui<TextMeshProUGUI>("Name", dialogue.NPCPanel.transform);
+            dialogue.creditPanel = Ui<CreditsDisplay>("Credits", main.transform);
+            main.gameObject.SetActive(false);
 
             var gm = Go("GameManager");
             var manager = Add<GameManager>(gm);

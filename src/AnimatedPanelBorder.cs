@@ -58,8 +58,8 @@ namespace Derelicts {
             for (int i = _activeEffects.Count - 1; i >= 0; i--) {
                 // Tweens are killed without completing, so FreeEffect is called here rather than
                 // by the fade callback.
-                DOTween.KillAll(false, _activeEffects[i].GetComponent<Image>());
-                DOTween.KillAll(false, _activeEffects[i]);
+                _activeEffects[i].GetComponent<Image>().DOKill();
+                _activeEffects[i].DOKill();
                 FreeEffect(_activeEffects[i]);
             }
         }

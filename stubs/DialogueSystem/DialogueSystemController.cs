@@ -31,7 +31,7 @@ namespace PixelCrushers.DialogueSystem
         public string text;
         public FormattedText(string text = "") { this.text = text ?? ""; }
 
-        /// <summary>Replaces [var=Name] with the Lua variable's value.</summary>
+        /// <summary>Replaces [var=Name] with the Lua variable's value and [lua(code)] with the code's result.</summary>
         public static FormattedText Parse(string rawText)
         {
             var s = rawText ?? "";
@@ -41,6 +41,12 @@ namespace PixelCrushers.DialogueSystem
                 int j = s.IndexOf(']', i);
                 if (j < 0) break;
                 s = s.Substring(0, i) + DialogueLua.GetVariable(s.Substring(i + 5, j - i - 5)).AsString + s.Substring(j + 1);
+            }
+            while ((i = s.IndexOf("[lua(", StringComparison.Ordinal)) >= 0)
+            {
+                int j = s.IndexOf(")]", i);
+                if (j < 0) break;
+                s = s.Substring(0, i) + Lua.Run("return " + s.Substring(i + 5, j - i - 5)).AsString + s.Substring(j + 2);
             }
             return new FormattedText(s);
         }
@@ -330,7 +336,7 @@ namespace PixelCrushers.DialogueSystem
         {
             var targets = new List<GameObject>();
             void Add(Component c) { if (c != null && !targets.Contains(c.gameObject)) targets.Add(c.gameObject); }
-            Add(CurrentActor); Add(CurrentConversant); Add(this); Add(dialogueUI as Component);
+            Add(CurrentActor); Add(CurrentConversant); Add(this); Add(DialogueUI as Component);
             bool Covered(GameObject g) => targets.Any(o => o != g && g.transform.IsChildOf(o.transform));
             foreach (var g in targets.Where(g => !Covered(g)).ToList())
                 if (g != null) Broadcast(g.transform, message, arg);
