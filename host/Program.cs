@@ -62,9 +62,9 @@ namespace Host
                 case "release": Input.SetKey(Key(rest), false); Engine.RunFrame(); break;
                 case "type": Input.inputString = rest; Engine.RunFrame(); break;
                 case "click":
-                    var target = Named(a.Length > 0 && (a[^1] == "right" || a[^1] == "middle" || a[^1] == "double") ? Trim(rest) : rest);
-                    var button = rest.Contains(" right") ? PointerEventData.InputButton.Right : rest.Contains(" middle") ? PointerEventData.InputButton.Middle : PointerEventData.InputButton.Left;
-                    EventSystem.current.Click(target, button, rest.EndsWith(" double") ? 2 : 1);
+                    var opts = a.Reverse().TakeWhile(w => w == "right" || w == "middle" || w == "double").ToList();
+                    var button = opts.Contains("right") ? PointerEventData.InputButton.Right : opts.Contains("middle") ? PointerEventData.InputButton.Middle : PointerEventData.InputButton.Left;
+                    EventSystem.current.Click(Named(string.Join(" ", a.Take(a.Length - opts.Count))), button, opts.Contains("double") ? 2 : 1);
                     Engine.RunFrame();
                     break;
                 case "submit": EventSystem.current.Submit(); Engine.RunFrame(); break;
@@ -102,8 +102,6 @@ namespace Host
             }
         }
 
-        static string Trim(string s) => s.Substring(0, s.LastIndexOf(' '));
-
         static KeyCode Key(string name)
         {
             var n = name.Trim().ToLowerInvariant();
@@ -130,6 +128,8 @@ namespace Host
 
         static string Label(Component c)
         {
+            if (c is TMP_InputField tf) return tf.text;
+            if (c is InputField f) return f.text;
             var tmp = c.GetComponentInChildren<TMP_Text>();
             if (tmp != null && !string.IsNullOrEmpty(tmp.text)) return tmp.text;
             var txt = c.GetComponentInChildren<Text>();
@@ -151,6 +151,8 @@ namespace Host
             var list = new List<(string path, string text)>();
             foreach (var t in Object.FindObjectsOfType<TMP_Text>()) if (Shown(t) && !string.IsNullOrWhiteSpace(t.text)) list.Add((PathOf(t.transform), t.text));
             foreach (var t in Object.FindObjectsOfType<Text>()) if (Shown(t) && !string.IsNullOrWhiteSpace(t.text)) list.Add((PathOf(t.transform), t.text));
+            foreach (var f in Object.FindObjectsOfType<TMP_InputField>()) if (Shown(f)) list.Add((PathOf(f.transform), "[" + f.text + "]"));
+            foreach (var f in Object.FindObjectsOfType<InputField>()) if (Shown(f)) list.Add((PathOf(f.transform), "[" + f.text + "]"));
             foreach (var (path, text) in list.OrderBy(x => x.path, StringComparer.Ordinal))
                 Console.WriteLine($"{path}: {text.Replace("\n", "\n    ")}");
         }

@@ -20,7 +20,7 @@ namespace Host
 {
     /// <summary>Scene-held assets come from Resources: ScriptableObjects under "Config/", prefabs under "Prefabs/"
     /// ("Prefabs/&lt;Class&gt;.&lt;field&gt;" or "Prefabs/&lt;field&gt;" for any *Prefab field left empty), static and arena maps under "Maps/".</summary>
-    public static class Scenes
+    public static partial class Scenes
     {
         public const string ArenaScene = "Arena";
         static readonly HashSet<string> loading = new HashSet<string>();
@@ -28,6 +28,7 @@ namespace Host
         public static void Register()
         {
             Engine.ReferenceSource = PrefabFor;
+            Engine.FillEmptyCollections = true;
             Scene("SplashScreen", 0, Splash);
             Scene("Managers", 1, Managers);
             Scene("LoadingScene", -1, Loading);
@@ -100,9 +101,18 @@ namespace Host
             var t = parent.GetComponentInChildren<TextMeshProUGUI>(true);
             if (t == null) t = Ui<TextMeshProUGUI>("Text", parent);
             if (string.IsNullOrEmpty(t.text)) t.text = text;
+            if (t.font == null) t.font = Resources.Load<TMP_FontAsset>("Fonts/Exo");
             return t;
         }
         // A button as the scene holds it: a labelled Button whose onClick calls the scene's handler.
+        // A text that follows the language: LocalizedTMP needs the text's font and material.
+        static TextMeshProUGUI Localized(TextMeshProUGUI t, string field)
+        {
+            if (t.font == null) t.font = Resources.Load<TMP_FontAsset>("Fonts/Exo");
+            if (t.fontSharedMaterial == null) t.fontSharedMaterial = Resources.Load<Material>("Fonts/Exo Normal");
+            Add<LocalizedTMP>(t.gameObject).fieldName = field;
+            return t;
+        }
         static Button Btn(GameObject g, string label, UnityAction onClick)
         {
             Add<Image>(g);
@@ -120,94 +130,6 @@ namespace Host
             var es = Go("EventSystem", parent);
             Add<EventSystem>(es);
             Add<InControlInputModule>(es);
-        }
-
-        // Panels shown and hidden through PanelFader sit inactive in the scene with a CanvasGroup and a PanelFader.
-        static void Faded<T>(GameObject root, bool hidden) where T : Component
-        {
-            foreach (var p in root.GetComponentsInChildren<T>(true))
-            {
-                Add<CanvasGroup>(p.gameObject);
-                Add<PanelFader>(p.gameObject);
-                if (hidden) p.gameObject.SetActive(false);
-            }
-        }
-
-        // Fills the inspector references now (the load would do it after the builder) so that panels can be set up before they wake.
-        static void Finish(GameObject root)
-        {
-            Engine.FillReferences(root);
-            foreach (var t in root.GetComponentsInChildren<ToggleButton>(true)) Btn(t.gameObject, t.name, null);
-            foreach (var a in root.GetComponentsInChildren<ConversationScrollArea>(true)) Add<ScrollRect>(a.gameObject);
-            foreach (var r in root.GetComponentsInChildren<ScrollRect>(true))
-            {
-                if (r.viewport == null) r.viewport = Go("Viewport", r.transform, true).GetComponent<RectTransform>();
-                if (r.content == null) r.content = Go("Content", r.viewport, true).GetComponent<RectTransform>();
-            }
-            foreach (var b in root.GetComponentsInChildren<TMPSpeechBubble>(true))
-                if (b.transform.childCount == 0) Ui<TextMeshProUGUI>("Text", Ui<Image>("Frame", Go("Layout", b.transform, true).transform).transform);
-            foreach (var d in root.GetComponentsInChildren<ConfirmDialog>(true))
-            {
-                Btn(d.cancelButton, "Cancel", d.OnCancelButton);
-                Btn(d.optionButton, "Option", d.OnOptionButton);
-                Btn(d.transform, "ConfirmButton", "OK", d.OnConfirmButton);
-            }
-            foreach (var p in root.GetComponentsInChildren<SaveSlotPanel>(true))
-            {
-                Add<LocalizedTMP>(Btn(p.startButton, "OK", p.OnOkButton).GetComponentInChildren<TextMeshProUGUI>().gameObject);
-                Btn(p.cancelButton, "Cancel", p.OnCancelButton);
-            }
-            foreach (var p in root.GetComponentsInChildren<GameSettingsPanel>(true))
-            {
-                Btn(p.applyButton, "Apply", p.OnApplyButton);
-                Btn(p.transform, "BackButton", "Back", p.OnBackButton);
-            }
-            foreach (var p in root.GetComponentsInChildren<PauseMenu>(true))
-            {
-                Btn(p.transform, "SaveButton", "Save", p.OnSaveButton);
-                Btn(p.transform, "LoadButton", "Load", p.OnLoadButton);
-                Btn(p.transform, "OptionsButton", "Options", p.OnOptionsButton);
-                Btn(p.transform, "CodexButton", "Codex", p.OnCodexButton);
-                Btn(p.transform, "MainMenuButton", "Main Menu", p.OnMainMenuButton);
-                Btn(p.transform, "QuitButton", "Save and Quit", p.OnSaveAndQuitButton);
-            }
-            foreach (var c in root.GetComponentsInChildren<ContractsPanel>(true)) Btn(c.acceptButton, "Accept", c.OnAcceptButton);
-            foreach (var p in root.GetComponentsInChildren<ShopPanel>(true))
-            {
-                Btn(p.transform, "AcceptButton", "Accept", p.OnAcceptButton);
-                Btn(p.transform, "SellJunkButton", "Sell Junk", p.OnSellJunkButton);
-                Btn(p.transform, "EnergyButton", "Energy", p.OnEnergyButton);
-                Btn(p.transform, "CloseButton", "Close", p.OnCloseButton);
-            }
-            Faded<ConfirmDialog>(root, true);
-            Faded<SaveSlotPanel>(root, true);
-            Faded<GameSettingsPanel>(root, true);
-            Faded<CrewCreationPanel>(root, true);
-            Faded<ClassInfoPanel>(root, true);
-            Faded<PortraitSelectorPanel>(root, true);
-            Faded<CodexPanel>(root, true);
-            Faded<PauseMenu>(root, true);
-            Faded<ListBox>(root, true);
-            Faded<TextDropdown>(root, true);
-            Faded<CardTipPanel>(root, true);
-            Faded<MercenaryInspectScreen>(root, true);
-            Faded<NPCContractsPanel>(root, true);
-            Faded<ShopPanel>(root, true);
-            Faded<CrewActionMenu>(root, true);
-            Faded<AbilitySpecializationPanel>(root, true);
-            Faded<QuestLogPanel>(root, false);
-            Faded<StarmapScreen>(root, false);
-            Faded<GovernorOfficeScreen>(root, false);
-            Faded<BarScreen>(root, false);
-            Faded<BaseShop>(root, false);
-            Faded<MedicalScreen>(root, false);
-            Faded<ResearchScreen>(root, false);
-            foreach (var c in root.GetComponentsInChildren<CreditsPanel>(true))
-            {
-                Add<CanvasGroup>(c.gameObject);
-                Btn(c.backButton, "Back", c.Hide);
-                c.gameObject.SetActive(false);
-            }
         }
 
         // ---------- 0: splash, loading and the persistent managers ----------
@@ -268,14 +190,10 @@ namespace Host
             var gm = Go("GameManager");
             var manager = Add<GameManager>(gm);
             manager.config = Config<GameConfiguration>("GameConfiguration");
-            Add<QuestTracker>(gm);
-            Add<GameClock>(gm);
-            Add<GameSettings>(gm);
-            Add<AchievementTracker>(gm);
-            Add<GridShipGenerator>(gm);
-            Add<ShipGenerator>(gm);
-            Add<QuestContentGenerator>(gm);
-            Add<PandaBehaviour>(gm);
+            Add<QuestTracker>(gm); Add<GameClock>(gm); Add<GameSettings>(gm); Add<AchievementTracker>(gm);
+            Add<GridShipGenerator>(gm); Add<ShipGenerator>(gm); Add<QuestContentGenerator>(gm);
+            Add<PandaBehaviour>(gm).enabled = false;   // QuestContentGenerator enables it to run a recipe
+            Add<Localize>(gm).languageFonts = Config<LanguageFonts>("LanguageFonts");
 
             var sm = Canvas("GameSceneManager");
             var scenes = Add<GameSceneManager>(sm);
@@ -288,10 +206,7 @@ namespace Host
             var am = Go("AudioManager");
             var audio = Add<AudioManager>(am);
             Add<AudioSource>(am);
-            audio.masterMixer = new AudioMixer();
-            audio.musicMixer = new AudioMixer();
-            audio.effectsMixer = new AudioMixer();
-            audio.uiMixer = new AudioMixer();
+            audio.masterMixer = new AudioMixer(); audio.musicMixer = new AudioMixer(); audio.effectsMixer = new AudioMixer(); audio.uiMixer = new AudioMixer();
             audio.effectsGroup = audio.effectsMixer.FindMatchingGroups("Effects")[0];
             audio.uiGroup = audio.uiMixer.FindMatchingGroups("UI")[0];
         }
@@ -321,12 +236,15 @@ namespace Host
 
             var crew = Ui<CrewCreationPanel>("CrewPanel", canvas.transform);
             menu.crewPanel = crew;
-            crew.characterPanels = new[]
+            crew.characterPanels = new CharacterCreationPanel[3];
+            for (int i = 0; i < 3; i++)
             {
-                Ui<CharacterCreationPanel>("Character1", crew.transform),
-                Ui<CharacterCreationPanel>("Character2", crew.transform),
-                Ui<CharacterCreationPanel>("Character3", crew.transform),
-            };
+                // Personality and the five skill values are texts whose parent carries their tooltip.
+                var c = crew.characterPanels[i] = Ui<CharacterCreationPanel>("Character" + (i + 1), crew.transform);
+                c.personalityText = Ui<TextMeshProUGUI>("Text", Ui<DetailsTooltip>("Personality", c.transform).transform);
+                c.skillLabels = Array.ConvertAll(new[] { "Weaponry", "Tech", "Medical", "Scavenging", "Speech" },
+                    skill => Ui<TextMeshProUGUI>("Value", Ui<DetailsTooltip>(skill, c.transform).transform));
+            }
             crew.startButton = Btn(crew.transform, "StartButton", "Start", crew.OnStartButton);
             crew.backButton = Btn(crew.transform, "BackButton", "Back", crew.OnBackButton);
             Btn(crew.transform, "RandomizeButton", "Randomize", crew.OnRandomizeButton);
@@ -344,12 +262,13 @@ namespace Host
             difficulty.normalToggle.isOn = true;
         }
 
-        static void CrewUICanvas(out GameObject canvas, out CrewUI crewUI)
+        // The crew screen's canvas, with the panels CrewUI finds by name.
+        static GameObject CrewUICanvas()
         {
-            canvas = Canvas("CrewUICanvas");
+            var canvas = Canvas("CrewUICanvas");
+            Add<DragAndDropHandler>(canvas);
             var g = Go("CrewUI", canvas.transform);
-            Add<CanvasGroup>(g);
-            crewUI = Add<CrewUI>(g);
+            var crewUI = Add<CrewUI>(g);
             var layout = Go("PanelLayout", g.transform);
             Ui<AbilityPanel>("AbilityPanel", layout.transform);
             var character = Ui<CharacterPanel>("CharacterPanel", layout.transform);
@@ -360,43 +279,33 @@ namespace Host
             crewUI.confirmPanelCanvas = Go("ConfirmPanelCanvas", canvas.transform);
             Add<CanvasGroup>(crewUI.confirmPanelCanvas);
             crewUI.confirmDialog = Ui<ConfirmDialog>("ConfirmDialog", crewUI.confirmPanelCanvas.transform);
-            crewUI.crewButton = Ui<ToggleButton>("CrewButton", g.transform);
-            crewUI.inventoryButton = Ui<ToggleButton>("InventoryButton", g.transform);
-            Add<Button>(crewUI.crewButton.gameObject);
-            Add<Button>(crewUI.inventoryButton.gameObject);
+            crewUI.crewButton = Ui<ToggleButton>("CrewButton", canvas.transform);
+            crewUI.inventoryButton = Ui<ToggleButton>("InventoryButton", canvas.transform);
+            return canvas;
         }
 
         static void BaseScene()
         {
             Cam("Main Camera", true);
             InputAndEvents();
-            CrewUICanvas(out var crewCanvas, out _);
             var canvas = Canvas("BaseCanvas");
             var ui = Add<BaseUIManager>(canvas);
-            ui.crewUICanvas = crewCanvas;
+            ui.crewUICanvas = CrewUICanvas();
             Btn(canvas.transform, "ScannerButton", "Scanner", null);
             ui.menuButton = Btn(canvas.transform, "MenuButton", "Menu", null);
             ui.crewButton = Btn(canvas.transform, "CrewButton", "Crew", null);
             ui.inventoryButton = Btn(canvas.transform, "InventoryButton", "Inventory", null);
             ui.closeScannerButton = Btn(canvas.transform, "CloseScannerButton", "Close", null);
             ui.questLogButton = Ui<ToggleButton>("QuestLogButton", canvas.transform);
-            Btn(ui.questLogButton.gameObject, "Quests", null);
             ui.starmapTitle = Go("StarmapTitle", canvas.transform);
             Add<CanvasGroup>(ui.starmapTitle);
             ui.starmapScreen = Ui<StarmapScreen>("StarmapScreen", canvas.transform);
-            Btn(ui.starmapScreen.transform, "LaunchButton", "Launch", ui.starmapScreen.OnLaunchButtonClicked);
             ui.governorScreen = Ui<GovernorOfficeScreen>("GovernorScreen", canvas.transform);
             ui.governorScreen.introConversation = "Governor/Intro";
             ui.barScreen = Ui<BarScreen>("BarScreen", canvas.transform);
-            Btn(ui.barScreen.transform, "ContractsButton", "Contracts", ui.barScreen.OnContractsButton);
-            Btn(ui.barScreen.transform, "MercenariesButton", "Mercenaries", ui.barScreen.OnMercenariesButton);
-            Btn(ui.barScreen.transform, "CloseButton", "Close", ui.barScreen.OnCloseButton);
             ui.baseShop = Ui<BaseShop>("BaseShop", canvas.transform);
             ui.medicalScreen = Ui<MedicalScreen>("MedicalScreen", canvas.transform);
-            Btn(ui.medicalScreen.transform, "CloseButton", "Close", ui.medicalScreen.OnCloseButton);
             ui.researchScreen = Ui<ResearchScreen>("ResearchScreen", canvas.transform);
-            Btn(ui.researchScreen.transform, "AcceptButton", "Accept", ui.researchScreen.OnAcceptButton);
-            Btn(ui.researchScreen.transform, "CloseButton", "Close", ui.researchScreen.OnCloseButton);
             var buttons = Go("BaseButtons", canvas.transform);
             Add<CanvasGroup>(buttons);
             ui.menuButton.transform.SetParent(buttons.transform, false);
@@ -424,24 +333,18 @@ namespace Host
         {
             Cam("Main Camera", true);
             var view = Go("TileMapView");
-            Add<MeshFilter>(view);
-            Add<MeshRenderer>(view);
+            Add<MeshFilter>(view); Add<MeshRenderer>(view);
             Add<TileMapView>(view).xmlMapAsset = xmlMap;
             Go("Contents", view.transform);
             var pc = Go("PlayerController");
             var player = Add<PlayerController>(pc);
             Add<PathController>(pc);
             Add<LowEnergyBark>(Go("LowEnergyBark", pc.transform));
-            player.cameraSizeMin = 3;
-            player.cameraSizeMax = 12;
-            player.followCameraMargins = new Vector2(0.2f, 0.2f);
+            player.cameraSizeMin = 3; player.cameraSizeMax = 12; player.followCameraMargins = new Vector2(0.2f, 0.2f);
             player.zoomSensitivity = player.triggerZoomSensitivity = 1;
             player.scrollSensitivity = player.mouseScrollSensitivity = player.stickScrollSensitivity = 1;
-            player.edgeScrollAreaPct = new Vector2(0.02f, 0.02f);
-            player.maxEdgeScrollSpeed = new Vector2(10, 10);
-            player.tilesToMoveBeforeSpeedup = 3;
-            player.speedIncreasePerTile = 0.5f;
-            player.minSpeed = 4;
+            player.edgeScrollAreaPct = new Vector2(0.02f, 0.02f); player.maxEdgeScrollSpeed = new Vector2(10, 10);
+            player.tilesToMoveBeforeSpeedup = 3; player.speedIncreasePerTile = 0.5f; player.minSpeed = 4;
             Add<SpriteRenderer>(Go("ShipLayout"));
             Add<EnemyRespawner>(Go("EnemyRespawner"));
             Add<MapBorder>(Go("MapBorder"));
@@ -455,28 +358,25 @@ namespace Host
             var ui = Add<UIManager>(map);
             Add<TilePicker>(map);
             ui.mapIcons = Config<MapIconList>("MapIcons");
-            Btn(map.transform, "CloseButton", "Close", null);
+            ui.closeButton = Btn(map.transform, "CloseButton", "Close", null);
             Go("ScannerConsolePanel", map.transform, true);
             ui.waitButton = Btn(map.transform, "WaitButton", "Wait", null);
             Ui<TextMeshProUGUI>("EnergyCostText", Go("Layout", ui.waitButton.transform, true).transform);
             ui.scanButton = Btn(map.transform, "ScanButton", "Scan", null);
             ui.focusedScanButton = Btn(map.transform, "FocusedScanButton", "Focused Scan", null);
             ui.pauseMenuButton = Btn(map.transform, "PauseMenuButton", "Menu", null);
-            foreach (var name in new[] { "CrewButton", "InventoryButton", "QuestLogButton", "ScannerButton" })
-                Btn(Ui<ToggleButton>(name, map.transform).gameObject, name.Replace("Button", ""), null);
-            ui.crewButton = map.transform.Find("CrewButton").GetComponent<ToggleButton>();
-            ui.inventoryButton = map.transform.Find("InventoryButton").GetComponent<ToggleButton>();
-            ui.questLogButton = map.transform.Find("QuestLogButton").GetComponent<ToggleButton>();
-            ui.scannerButton = map.transform.Find("ScannerButton").GetComponent<ToggleButton>();
+            ui.crewButton = Ui<ToggleButton>("CrewButton", map.transform);
+            ui.inventoryButton = Ui<ToggleButton>("InventoryButton", map.transform);
+            ui.questLogButton = Ui<ToggleButton>("QuestLogButton", map.transform);
+            ui.scannerButton = Ui<ToggleButton>("ScannerButton", map.transform);
             ui.characterHealthPanels = new CharacterScannerHealthPanel[3];
             for (int i = 0; i < 3; i++) ui.characterHealthPanels[i] = Ui<CharacterScannerHealthPanel>("CharacterHealthPanel" + (i + 1), map.transform);
             ui.stanceButtonsPanel = Go("StanceButtons", map.transform, true);
             ui.stanceButtons = new Toggle[3];
             for (int i = 0; i < 3; i++) ui.stanceButtons[i] = Ui<Toggle>("Stance" + (i + 1), ui.stanceButtonsPanel.transform);
-            ui.hazardIcons = new Image[0];
             var room = Canvas("RoomUICanvas");
             Btn(room.transform, "ScannerButton", "CIMS", null);
-            CrewUICanvas(out var crewCanvas, out _);
+            CrewUICanvas();
         }
 
         static void Background()
@@ -492,12 +392,11 @@ namespace Host
         static void CombatScene()
         {
             var cm = Go("CombatManager");
-            Add<CombatManager>(cm);
-            Add<CombatLog>(cm);
+            Add<CombatManager>(cm); Add<CombatLog>(cm);
             Add<Battlefield>(Go("Battlefield"));
             Add<CombatUIManager>(Canvas("CombatUIManager"));
             Add<AnimationManager>(Go("AnimationManager"));
-            Add<ComicSceneDirector>(Go("ComicSceneDirector"));
+            Add<ComicSceneDirector>(Canvas("ComicSceneDirector"));
             Add<AudioListener>(Cam("CombatCamera").gameObject);
             Cam("BattlefieldCamera");
         }

@@ -20,6 +20,7 @@ namespace UnityEngine
             objects (or arrays [x,y,...] for engine structs such as Vector3/Color) for [Serializable] classes and structs;
             for a UnityEngine.Object field: a string is a Resources path loaded as the field's type, and
             { "$ref": "Child/Path" } (prefab only, "" = prefab root) is that object or its component of the field's type.
+        A UnityEvent field (e.g. a Button's onClick): persistent calls [ { "target": { "$ref": "Path" }, "type": "Ns.Class", "method": "Name", "arg": value (optional) } ].
         Null references left in a prefab's game components are filled like a scene's (Engine.FillReferences). */
     internal static class AssetJson
     {
@@ -83,7 +84,8 @@ namespace UnityEngine
             var fs = Engine.SerializedFields(t);
             return fs.FirstOrDefault(f => f.Name == name)
                 ?? fs.FirstOrDefault(f => f.GetCustomAttributes<Serialization.FormerlySerializedAsAttribute>().Any(x => x.oldName == name))
-                ?? fs.FirstOrDefault(f => string.Equals(f.Name.TrimStart('_'), name.TrimStart('_'), StringComparison.OrdinalIgnoreCase));
+                ?? fs.FirstOrDefault(f => string.Equals(f.Name.TrimStart('_'), name.TrimStart('_'), StringComparison.OrdinalIgnoreCase))
+                ?? fs.FirstOrDefault(f => f.Name.StartsWith("m_") && string.Equals(f.Name.Substring(2), name, StringComparison.OrdinalIgnoreCase));
         }
         static void Apply(object target, JsonElement json, GameObject prefab)
         {
@@ -97,6 +99,11 @@ namespace UnityEngine
             (target as ISerializationCallbackReceiver)?.OnAfterDeserialize();
         }
 
+        static object ArgValue(JsonElement a) => a.ValueKind switch
+        {
+            JsonValueKind.String => a.GetString(), JsonValueKind.True => true, JsonValueKind.False => false,
+            JsonValueKind.Number => a.TryGetInt32(out var i) ? i : (object)a.GetSingle(), _ => null,
+        };
         internal static object Value(JsonElement e, Type t, GameObject prefab)
         {
             if (e.ValueKind == JsonValueKind.Null) return t.IsValueType ? Activator.CreateInstance(t) : null;
@@ -105,6 +112,18 @@ namespace UnityEngine
             if (t.IsEnum) return e.ValueKind == JsonValueKind.String ? Enum.Parse(t, e.GetString(), true) : Enum.ToObject(t, e.GetInt64());
             if (t.IsPrimitive || t == typeof(decimal))
                 return Convert.ChangeType(e.ValueKind == JsonValueKind.String ? e.GetString() : e.GetRawText(), t, CultureInfo.InvariantCulture);
+            if (typeof(Events.UnityEventBase).IsAssignableFrom(t) && e.ValueKind == JsonValueKind.Array)
+            {
+                var ev = (Events.UnityEventBase)Activator.CreateInstance(t, true);
+                foreach (var c in e.EnumerateArray())
+                {
+                    var type = Engine.FindType(Str(c, "type")) ?? typeof(GameObject);
+                    var target = c.TryGetProperty("target", out var tg) ? (Object)Value(tg, type, prefab) : null;
+                    bool hasArg = c.TryGetProperty("arg", out var arg);
+                    ev.persistent.Add(new Events.UnityEventBase.Call { target = target, method = Str(c, "method"), hasArg = hasArg, arg = hasArg ? ArgValue(arg) : null });
+                }
+                return ev;
+            }
             if (typeof(Object).IsAssignableFrom(t))
             {
                 if (e.ValueKind == JsonValueKind.String) return Resources.Load(e.GetString(), t);

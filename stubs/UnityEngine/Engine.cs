@@ -450,7 +450,13 @@ namespace UnityEngine
             if (v is Object o) return map.TryGetValue(o, out var m) ? m : o;
             var t = v.GetType();
             if (t.IsPrimitive || t.IsEnum || v is string || v is decimal) return v;
-            if (v is Events.UnityEventBase) return Activator.CreateInstance(t, true);
+            if (v is Events.UnityEventBase ev)
+            {
+                var evCopy = (Events.UnityEventBase)Activator.CreateInstance(t, true);
+                foreach (var c in ev.persistent)
+                    evCopy.persistent.Add(new Events.UnityEventBase.Call { target = c.target != null && map.TryGetValue(c.target, out var mt) ? mt : c.target, method = c.method, hasArg = c.hasArg, arg = c.arg });
+                return evCopy;
+            }
             if (depth > 10) return t.IsValueType ? v : null;
             if (v is Array a)
             {
@@ -485,6 +491,8 @@ namespace UnityEngine
         /// <summary>Host hook, asked before a child is made for a null reference: true = handled, the field gets value
         /// (e.g. a prefab asset, or null to leave it empty); false = make the child.</summary>
         public static ReferenceHook ReferenceSource;
+        /// <summary>Host: filling also gives null serialized arrays and lists an empty one, as Unity's deserialization does.</summary>
+        public static bool FillEmptyCollections;
         public static void FillReferences(GameObject root)
         {
             var path = new List<Type>();
@@ -497,6 +505,8 @@ namespace UnityEngine
             foreach (var f in SerializedFields(c.GetType()))
             {
                 var ft = f.FieldType;
+                if (FillEmptyCollections && (ft.IsArray || ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>)) && f.GetValue(c) == null)
+                { f.SetValue(c, ft.IsArray ? Array.CreateInstance(ft.GetElementType(), 0) : Activator.CreateInstance(ft)); continue; }
                 if (ft != typeof(GameObject) && !typeof(Component).IsAssignableFrom(ft)) continue;
                 if (ft.IsAbstract || ft == typeof(Component) || ft == typeof(Behaviour) || ft == typeof(MonoBehaviour) || path.Contains(ft)) continue;
                 if (f.IsDefined(typeof(HideInInspector)) || (Object)f.GetValue(c) != null) continue;
