@@ -81,9 +81,7 @@ namespace Derelicts
         {
           if (neighbor != null)
           {
-            // NoRestrictions lets Invisible tiles be considered; locked tiles and corners
-            // still block.
-            if ((neighbor.Coverage != TileCoverage.Invisible || options == PathFinderOptions.NoRestrictions))
+            // Every existing neighbour is considered; locked tiles and corners still block.
             {
               // Get Node information for the current tile
               if (IsTileBehindACorner(_nodes[current].tile, neighbor))
