@@ -17,6 +17,9 @@ namespace Game.Tests
 			Engine.RethrowExceptions = false;
 			string persistent = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
 			Application.persistentDataPath = persistent;
+			Application.streamingAssetsPath = null;
+			// A fresh process has no database yet; the game loads it only when none is there.
+			Derelicts.DatabaseManager.Load(true);
 			Host.Scenes.Register();
 			SceneManager.LoadScene(0);
 			Engine.RunUntil(() => SceneManager.GetActiveScene().name == "MainMenu", 3600);
