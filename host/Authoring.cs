@@ -14,6 +14,9 @@ namespace Host
         static void Finish(GameObject root)
         {
             Engine.FillReferences(root);
+            ShipParts(root);
+            SaveParts(root);
+            BasePanels(root);
             // Panels' buttons and their handlers, as the scene's persistent listeners hold them.
             foreach (var d in root.GetComponentsInChildren<ConfirmDialog>(true))
             {
@@ -101,6 +104,7 @@ namespace Host
             foreach (var b in root.GetComponentsInChildren<BugReportPanel>(true))
             {
                 var box = Go("BugReport", b.transform.parent);   // the panel shows and hides its parent
+                Add<CanvasGroup>(box);   // and fades it
                 b.transform.SetParent(box.transform, false);
                 box.SetActive(false);
             }
@@ -140,7 +144,7 @@ namespace Host
             Faded<ClassInfoPanel>(root, true); Faded<PortraitSelectorPanel>(root, true); Faded<CodexPanel>(root, true); Faded<PauseMenu>(root, true);
             Faded<ListBox>(root, true); Faded<TextDropdown>(root, true); Faded<CardTipPanel>(root, true); Faded<MercenaryInspectScreen>(root, true);
             Faded<NPCContractsPanel>(root, true); Faded<ShopPanel>(root, true); Faded<CrewActionMenu>(root, true); Faded<AbilitySpecializationPanel>(root, true);
-            Faded<QuestLogPanel>(root, false); Faded<StarmapScreen>(root, false); Faded<GovernorOfficeScreen>(root, false); Faded<BarScreen>(root, false);
+            Faded<QuestLogPanel>(root, false); Faded<StarmapScreen>(root, false); Faded<GovernorOfficeScreen>(root, true); Faded<BarScreen>(root, false);
             Faded<BaseShop>(root, false); Faded<MedicalScreen>(root, false); Faded<ResearchScreen>(root, false);
             foreach (var b in root.GetComponentsInChildren<BaseShop>(true)) b.shopPanel.gameObject.SetActive(true);   // shown through the BaseShop's fader
         }

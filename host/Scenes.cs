@@ -38,6 +38,7 @@ namespace Host
             Scene("ExplorationUI", -1, ExplorationUI);
             Scene("Background", -1, Background);
             Scene("Combat", -1, CombatScene);
+            Scene(CombatTestScene, -1, CombatTest);
             Scene("EndGame", -1, EndGame);
             // Ship scenes: the generated ship, the arena and each static map named by the configuration.
             Scene("Ship", -1, () => Ship(null));
@@ -66,6 +67,8 @@ namespace Host
         static bool PrefabFor(Component owner, string field, Type type, out Object value)
         {
             value = null;
+            // In game the settings panel has no dialog of its own: its code then uses the crew UI's.
+            if (owner is GameSettingsPanel && field == "confirmDialog" && owner.GetComponentInParent<PauseMenu>(true) != null) return true;
             if (!field.EndsWith("Prefab", StringComparison.OrdinalIgnoreCase)) return false;
             foreach (var path in new[] { "Prefabs/" + owner.GetType().Name + "." + field, "Prefabs/" + field })
             {
@@ -194,6 +197,7 @@ namespace Host
             Add<GridShipGenerator>(gm); Add<ShipGenerator>(gm); Add<QuestContentGenerator>(gm);
             Add<PandaBehaviour>(gm).enabled = false;   // QuestContentGenerator enables it to run a recipe
             Add<Localize>(gm).languageFonts = Config<LanguageFonts>("LanguageFonts");
+            Add<ObjectPool>(gm);   // pooled UI pieces (hand cards, popups, turn order cards) for every scene
 
             var sm = Canvas("GameSceneManager");
             var scenes = Add<GameSceneManager>(sm);
@@ -318,6 +322,7 @@ namespace Host
                 Btn(buttons.transform, "MedicalButton", "Medical", ui.OnMedicalButton),
                 Btn(buttons.transform, "ResearchButton", "Research", ui.OnResearchButton),
             };
+            BaseParts(ui);
         }
 
         static void LuaConsoleScene()
@@ -371,6 +376,7 @@ namespace Host
             ui.scannerButton = Ui<ToggleButton>("ScannerButton", map.transform);
             ui.characterHealthPanels = new CharacterScannerHealthPanel[3];
             for (int i = 0; i < 3; i++) ui.characterHealthPanels[i] = Ui<CharacterScannerHealthPanel>("CharacterHealthPanel" + (i + 1), map.transform);
+            ui.hazardIcons = new[] { Ui<Image>("HazardIcon1", map.transform), Ui<Image>("HazardIcon2", map.transform) };
             ui.stanceButtonsPanel = Go("StanceButtons", map.transform, true);
             ui.stanceButtons = new Toggle[3];
             for (int i = 0; i < 3; i++) ui.stanceButtons[i] = Ui<Toggle>("Stance" + (i + 1), ui.stanceButtonsPanel.transform);
@@ -394,9 +400,9 @@ namespace Host
             var cm = Go("CombatManager");
             Add<CombatManager>(cm); Add<CombatLog>(cm);
             Add<Battlefield>(Go("Battlefield"));
-            Add<CombatUIManager>(Canvas("CombatUIManager"));
+            CombatParts(Add<CombatUIManager>(Canvas("CombatUIManager")));
             Add<AnimationManager>(Go("AnimationManager"));
-            Add<ComicSceneDirector>(Canvas("ComicSceneDirector"));
+            ComicParts(Add<ComicSceneDirector>(Canvas("ComicSceneDirector")));
             Add<AudioListener>(Cam("CombatCamera").gameObject);
             Cam("BattlefieldCamera");
         }

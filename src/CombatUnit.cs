@@ -227,11 +227,12 @@ namespace Derelicts
 
 		/// <summary>
 		/// Unsubscribes from the static events; while subscribed, those events keep the unit
-		/// reachable, so this only runs if they have already released it.
+		/// reachable, so this only runs if they have already released it. A unit that was never
+		/// initialized has no hand.
 		/// </summary>
 		~CombatUnit()
 		{
-			_hand.OnCardAdded -= OnCardAdded;
+			if (_hand != null) _hand.OnCardAdded -= OnCardAdded;
 			Events.OnStatModifierAdded -= OnStatModifierAdded;
 			Events.OnStatModifierRemoved -= OnStatModifierRemoved;
 			Events.OnStatChanged -= OnStatChanged;

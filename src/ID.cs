@@ -22,6 +22,9 @@ namespace Derelicts
             _name = name;
         }
 
+        // SharpSerializer (V1 saves) makes an entry's ID empty; the entry's ID surrogate then sets the real one.
+        ID() : this(NoIDName) { }
+
         /// <summary>
         /// A null, empty or "NoID" name gives NoID.
         /// </summary>

@@ -56,8 +56,9 @@ namespace Derelicts
             // briefly for setup.
             startButton.SetActive(false);
 
+            // The button is inactive here, so its label is looked up among inactive children.
             if (StartButtonIsOk)
-                startButton.GetComponentInChildren<LocalizedTMP>().fieldName = "Menu/Ok";
+                startButton.GetComponentInChildren<LocalizedTMP>(true).fieldName = "Menu/Ok";
 
             cancelButton.SetActive(ShowCancelButton);
 

@@ -101,8 +101,9 @@ namespace Derelicts
 
             // Actions left icon
 
+            // The turn buttons were hidden above, so the search has to include inactive objects.
             _actionsLeftIcon = _turnButtonsRT.Find("ActionsLeftIcon").gameObject;
-            _actionsLeftText = _actionsLeftIcon.transform.GetComponentInChildren<TextMeshProUGUI>();
+            _actionsLeftText = _actionsLeftIcon.transform.GetComponentInChildren<TextMeshProUGUI>(true);
 
             // Round indicator
 
