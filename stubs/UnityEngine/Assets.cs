@@ -218,13 +218,15 @@ namespace UnityEngine
             return Files().Where(f =>
             {
                 var r = Rel(f); var noExt = r.Substring(0, r.Length - Path.GetExtension(r).Length);
-                return r == n || noExt == n || Path.GetFileName(r) == n || Path.GetFileNameWithoutExtension(r) == n || n.EndsWith("/" + r) || n.EndsWith("/" + noExt);
+                var nn = n.Substring(0, n.Length - Path.GetExtension(n).Length);
+                return r == n || noExt == n || noExt == nn || Path.GetFileName(r) == n || Path.GetFileNameWithoutExtension(r) == n
+                    || Path.GetFileNameWithoutExtension(r) == nn || n.EndsWith("/" + r) || n.EndsWith("/" + noExt) || nn.EndsWith("/" + noExt);
             });
         }
         Object Get(IEnumerable<string> files, Type type)
         {
             var key = (string.Join("|", files), type);
-            if (cache.TryGetValue(key, out var o)) return o;
+            if (cache.TryGetValue(key, out var o) && o != null) return o;
             var load = typeof(Component).IsAssignableFrom(type) ? typeof(GameObject) : type;
             o = AssetFiles.Load(files, load);
             if (o is GameObject g && load != type) o = g.GetComponent(type);
@@ -235,7 +237,13 @@ namespace UnityEngine
         public Object LoadAsset(string name, Type type) => Get(Matching(name), type);
         public Object[] LoadAssetWithSubAssets(string name) => LoadAssetWithSubAssets(name, typeof(Object));
         public T[] LoadAssetWithSubAssets<T>(string name) where T : Object => LoadAssetWithSubAssets(name, typeof(T)).Cast<T>().ToArray();
-        public Object[] LoadAssetWithSubAssets(string name, Type type) { var o = LoadAsset(name, type); return o == null ? new Object[0] : new[] { o }; }
+        // An image's sub-asset is its Sprite, as an imported sprite texture has.
+        public Object[] LoadAssetWithSubAssets(string name, Type type)
+        {
+            var o = LoadAsset(name, type);
+            if (o == null) return new Object[0];
+            return o is Texture2D && type.IsAssignableFrom(typeof(Sprite)) ? new[] { o, LoadAsset(name, typeof(Sprite)) } : new[] { o };
+        }
         public Object[] LoadAllAssets() => LoadAllAssets(typeof(Object));
         public T[] LoadAllAssets<T>() where T : Object => LoadAllAssets(typeof(T)).Cast<T>().ToArray();
         public Object[] LoadAllAssets(Type type) =>

@@ -507,6 +507,10 @@ namespace UnityEngine
                 var ft = f.FieldType;
                 if (FillEmptyCollections && (ft.IsArray || ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>)) && f.GetValue(c) == null)
                 { f.SetValue(c, ft.IsArray ? Array.CreateInstance(ft.GetElementType(), 0) : Activator.CreateInstance(ft)); continue; }
+                // A [Serializable] class field is never null once Unity has deserialized it.
+                if (FillEmptyCollections && ft.IsClass && ft.IsDefined(typeof(SerializableAttribute), false) && !typeof(Object).IsAssignableFrom(ft)
+                    && !typeof(Delegate).IsAssignableFrom(ft) && ft.GetConstructor(Type.EmptyTypes) != null && f.GetValue(c) == null)
+                { f.SetValue(c, Activator.CreateInstance(ft)); continue; }
                 if (ft != typeof(GameObject) && !typeof(Component).IsAssignableFrom(ft)) continue;
                 if (ft.IsAbstract || ft == typeof(Component) || ft == typeof(Behaviour) || ft == typeof(MonoBehaviour) || path.Contains(ft)) continue;
                 if (f.IsDefined(typeof(HideInInspector)) || (Object)f.GetValue(c) != null) continue;

@@ -236,9 +236,10 @@ namespace UnityEngine
         public Vector2[] uv = new Vector2[0];
         public int[] triangles = new int[0];
         public Color[] colors = new Color[0];
-        public Color32[] colors32 = new Color32[0];
+        // One colour store, as in the engine: colors32 reads and writes the same colours.
+        public Color32[] colors32 { get => colors.Select(c => (Color32)c).ToArray(); set => colors = value.Select(c => (Color)c).ToArray(); }
         public Bounds bounds;
-        public void Clear() { vertices = new Vector3[0]; normals = new Vector3[0]; uv = new Vector2[0]; triangles = new int[0]; colors = new Color[0]; colors32 = new Color32[0]; }
+        public void Clear() { vertices = new Vector3[0]; normals = new Vector3[0]; uv = new Vector2[0]; triangles = new int[0]; colors = new Color[0]; }
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetColors(List<Color> c) => colors = c.ToArray();
         public void SetColors(List<Color32> c) => colors32 = c.ToArray();
