@@ -124,8 +124,17 @@ namespace Host
                 if (r.viewport == null) r.viewport = Go("Viewport", r.transform, true).GetComponent<RectTransform>();
                 if (r.content == null) r.content = Go("Content", r.viewport, true).GetComponent<RectTransform>();
             }
+            // Speech bubbles: Layout and Frame are vertical layout groups around the text; the tail points at the speaker.
             foreach (var b in root.GetComponentsInChildren<TMPSpeechBubble>(true))
-                if (b.transform.childCount == 0) Ui<TextMeshProUGUI>("Text", Ui<Image>("Frame", Go("Layout", b.transform, true).transform).transform);
+                if (b.transform.childCount == 0)
+                {
+                    var layout = Go("Layout", b.transform, true);
+                    Add<VerticalLayoutGroup>(layout);
+                    var frame = Ui<Image>("Frame", layout.transform);
+                    Add<VerticalLayoutGroup>(frame.gameObject);
+                    Ui<TextMeshProUGUI>("Text", frame.transform);
+                    Add<UIFlippable>(Ui<Image>("Tail", b.transform).gameObject);
+                }
 
             // The game's UI panels fade through a CanvasGroup of their own; every control has a background image and, first, a label in a font.
             foreach (var m in root.GetComponentsInChildren<MonoBehaviour>(true))

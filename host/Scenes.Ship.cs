@@ -43,16 +43,6 @@ namespace Host
                     if (m.listElement != null) Object.DestroyImmediate(m.listElement);
                     m.listElement = Resources.Load<GameObject>("Prefabs/ActionsMenu.listElement");
                 }
-            // Speech bubbles (the landing pilot's bark): Layout and Frame are vertical layout groups around the text.
-            foreach (var b in root.GetComponentsInChildren<TMPSpeechBubble>(true))
-                if (b.transform.childCount == 0)
-                {
-                    var layout = Go("Layout", b.transform, true);
-                    Add<UnityEngine.UI.VerticalLayoutGroup>(layout);
-                    var frame = Ui<UnityEngine.UI.Image>("Frame", layout.transform);
-                    Add<UnityEngine.UI.VerticalLayoutGroup>(frame.gameObject);
-                    Ui<TextMeshProUGUI>("Text", frame.transform);
-                }
             foreach (var p in root.GetComponentsInChildren<StarmapScreen>(true))
             {
                 // Seven info rows (name, registry, distance, level, mass, two hazards): a label, then the value text.

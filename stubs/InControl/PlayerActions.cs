@@ -64,6 +64,66 @@ namespace InControl
 			_bindings.AddRange(_defaultBindings);
 		}
 
+		/// <summary>Options for listening on this action; null uses the owning set's.</summary>
+		public BindingListenOptions ListenOptions;
+		private bool _listening;
+		private BindingSource _replacing;
+
+		public void ListenForBinding() => ListenForBindingReplacing(null);
+
+		public void ListenForBindingReplacing(BindingSource binding)
+		{
+			_replacing = binding;
+			_listening = true;
+		}
+
+		public void StopListeningForBinding()
+		{
+			if (!_listening)
+				return;
+			_listening = false;
+			_replacing = null;
+			(ListenOptions ?? Owner?.ListenOptions)?.OnBindingEnded?.Invoke(this);
+		}
+
+		// Polled when read, like the action's state: a key that went down this frame becomes the binding.
+		public bool IsListeningForBinding
+		{
+			get
+			{
+				if (_listening)
+					PollForBinding();
+				return _listening;
+			}
+		}
+
+		private void PollForBinding()
+		{
+			BindingListenOptions options = ListenOptions ?? Owner?.ListenOptions;
+			foreach (Key key in Enum.GetValues(typeof(Key)))
+			{
+				KeyCode? code = KeyCombo.ToKeyCode(key);
+				if (key == Key.None || code == null || !Input.GetKeyDown(code.Value))
+					continue;
+				var binding = new KeyBindingSource(key);
+				if (options?.OnBindingFound != null && !options.OnBindingFound(this, binding))
+				{
+					if (!_listening)
+						return;
+					continue;
+				}
+				// A replaced binding keeps its place; a key already bound stays bound once.
+				int index = _replacing == null ? -1 : _bindings.IndexOf(_replacing);
+				if (index >= 0)
+					_bindings.RemoveAt(index);
+				if (!_bindings.Contains(binding))
+					_bindings.Insert(index >= 0 ? index : _bindings.Count, binding);
+				options?.OnBindingAdded?.Invoke(this, binding);
+				StopListeningForBinding();
+				return;
+			}
+		}
+
 		private bool Active => Owner == null || Owner.Enabled;
 
 		private float Read(bool lastFrame)
@@ -155,6 +215,7 @@ namespace InControl
 
 		public ReadOnlyCollection<PlayerAction> Actions { get; private set; }
 		public bool Enabled { get; set; } = true;
+		public BindingListenOptions ListenOptions = new BindingListenOptions();
 
 		public event Action<BindingSourceType> OnLastInputTypeChanged;
 
