@@ -204,7 +204,7 @@ namespace UnityEngine
         public static AssetBundleCreateRequest LoadFromFileAsync(string path) { var r = new AssetBundleCreateRequest { assetBundle = LoadFromFile(path) }; r.CompleteNextFrame(); return r; }
         /// <summary>Bundles loaded and not unloaded; each is named by its lower-case path under AssetBundles.</summary>
         public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => loaded.ToList();
-        internal static void ResetAll() => loaded.Clear();
+        internal static void ResetAll() { foreach (var b in loaded) b.destroyed = true; loaded.Clear(); }
         public void Unload(bool unloadAllLoadedObjects) { loaded.Remove(this); destroyed = true; }
 
         IEnumerable<string> Files() => Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories).Where(f => !f.EndsWith(".meta", StringComparison.OrdinalIgnoreCase));

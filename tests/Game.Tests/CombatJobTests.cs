@@ -21,7 +21,6 @@ namespace Game.Tests
 		void Boot(params string[] units)
 		{
 			Engine.Reset();
-			ForgetOpenedBundles();
 			Engine.RethrowExceptions = false;
 			Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
 			Application.logMessageReceived += (text, stack, type) =>
@@ -36,9 +35,6 @@ namespace Game.Tests
 			Events.OnTurnStarted += u => _turnStartedAt = Time.time;
 		}
 		static float _turnStartedAt;
-		// The AssetPath stand-in keeps the bundles it opened across Engine.Reset, with their destroyed assets cached: start clean.
-		static void ForgetOpenedBundles() =>
-			((System.Collections.IDictionary)typeof(AssetPathAttribute.AssetPath).GetField("s_Bundles", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
 		const string Merc = "UnitTemplates/Combat/Combat Test Merc", Drone = "UnitTemplates/Enemies/Scrapper Drone";
 
 		void NoErrors()
@@ -273,13 +269,12 @@ namespace Game.Tests
 		[Fact]
 		public void ArenaEncounterIsFoughtRewardedAndClearedFromTheMap()
 		{
-			ForgetOpenedBundles();
 			GameBoot.ToMainMenu();
-			// Known faults elsewhere are left out: the map mesh's colours (ship) and the crew's unit view path (base, below).
+			// Missing item icons and unopened placeholder bundles only log.
 			Application.logMessageReceived += (text, stack, type) =>
 			{
-				if ((type == LogType.Exception || type == LogType.Error) && !text.Contains("itemicons") && !text.Contains("Unable to open")
-					&& !stack.Contains("TileMapMesh") && !stack.Contains("ShowPlayerCharacters")) _log.Add(type + ": " + text + "\n" + stack);
+				if ((type == LogType.Exception || type == LogType.Error) && !text.Contains("itemicons") && !text.Contains("Unable to open"))
+					_log.Add(type + ": " + text + "\n" + stack);
 			};
 			GameBoot.Click("ArenaButton");
 			Engine.RunFrames(60);
@@ -287,9 +282,6 @@ namespace Game.Tests
 			Engine.RunFrames(60);
 			GameBoot.Click("startButton");
 			Engine.RunUntil(() => GameManager.Player != null && GameSceneManager.Instance.ActiveScene == ActiveScene.Room && !GameSceneManager.Instance.IsInTransition, 3000);
-			// The class templates name their view "….prefab", which the asset-bundle stand-in does not find: give the crew the merc's view.
-			foreach (var c in GameManager.State.Characters)
-				if (c.UnitView == null) c.UnitView = AssetPathAttribute.AssetPath.LoadFromBundle<GameObject>("UnitViews/combat_merc", "Combat Merc");
 
 			UIManager.Instance.CIMSButton.onClick.Invoke();
 			Engine.RunUntil(() => GameSceneManager.Instance.ActiveScene == ActiveScene.Map && !GameSceneManager.Instance.IsInTransition, 600);

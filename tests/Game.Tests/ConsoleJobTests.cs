@@ -8,8 +8,6 @@ namespace Game.Tests
 {
 	public class ConsoleJobTests
 	{
-		public ConsoleJobTests() => ForgetBundles();
-
 		static void Key(KeyCode key) { Input.SetKey(key, true); Engine.RunFrame(); Input.SetKey(key, false); Engine.RunFrame(); }
 		static void Type(string text) { Input.inputString = text; Engine.RunFrame(); }
 

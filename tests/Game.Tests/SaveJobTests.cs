@@ -13,11 +13,6 @@ namespace Game.Tests
 {
 	public class SaveJobTests
 	{
-		// Each test, like each restart, is a fresh program: the AssetPath stand-in's opened bundles (kept across Engine.Reset) go too.
-		public SaveJobTests() => ForgetBundles();
-		internal static void ForgetBundles() => ((System.Collections.IDictionary)typeof(AssetPathAttribute.AssetPath)
-			.GetField("s_Bundles", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
-
 		// The local saves of the Steam cloud stand-in.
 		internal static string Cloud => Path.Combine(Application.persistentDataPath, "SteamCloud");
 		internal static string[] SaveFiles => Directory.Exists(Cloud) ? Directory.GetFiles(Cloud, "*.sav").Select(Path.GetFileName).OrderBy(n => n).ToArray() : new string[0];
@@ -49,7 +44,6 @@ namespace Game.Tests
 			string persistent = Application.persistentDataPath;
 			Application.Quit();
 			Engine.Reset();
-			ForgetBundles();
 			whileClosed?.Invoke();
 			Engine.RethrowExceptions = false;
 			Application.persistentDataPath = persistent;
