@@ -320,7 +320,9 @@ namespace UnityEngine
     public static class Random
     {
         static System.Random rng = new System.Random(0);
-        public static void InitState(int seed) => rng = new System.Random(seed);
+        /// <summary>Host or tests: a seed used in place of any the game asks for (the game seeds from the clock).</summary>
+        public static int? SeedOverride;
+        public static void InitState(int seed) => rng = new System.Random(SeedOverride ?? seed);
         public static float value => (float)rng.NextDouble();
         public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
         public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
