@@ -10,27 +10,6 @@ namespace Game.Tests
 	/// <summary>The station jobs, reached as the player does: a new campaign from the main menu, then the base's screens.</summary>
 	public class BaseJobTests
 	{
-		/// <summary>New campaign with the randomized crew, the first save slot, and the governor's intro played to its end.</summary>
-		static void NewCampaignToBase(bool hardcore = false)
-		{
-			GameBoot.ToMainMenu();
-			GameBoot.Click("CampaignButton");
-			Engine.RunFrames(30);
-			if (hardcore) GameBoot.Click("HardcoreToggle");
-			GameBoot.Click("StartButton");
-			Engine.RunFrames(120);
-			GameBoot.Click("startButton");
-			Engine.RunUntil(() => DialogueManager.IsConversationActive, 1200);
-			Engine.RunFrames(60);
-			GameBoot.Click("Conversation Area");
-			Engine.RunFrames(60);
-			GameBoot.Click("Response 1");
-			Engine.RunFrames(200);
-			GameBoot.Click("Conversation Area");
-			Engine.RunUntil(() => BaseUIManager.Instance.State == BaseUIManager.UIState.Base, 1200);
-			Engine.RunFrames(30);
-		}
-
 		static int Credits => GameManager.State.Credits;
 
 		/// <summary>Clicks the active object whose hierarchy path ends with this path (e.g. "Patient1/SmallHealButton").</summary>
@@ -52,7 +31,7 @@ namespace Game.Tests
 		[Fact]
 		public void NewCampaignCreatesTheCrewSavesAndMeetsTheGovernorAtTheBase()
 		{
-			NewCampaignToBase();
+			GameBoot.NewCampaignToBase();
 
 			Assert.Equal("Base", SceneManager.GetActiveScene().name);
 			Assert.Equal(3, GameManager.State.Characters.Count);
@@ -72,7 +51,7 @@ namespace Game.Tests
 		[Fact]
 		public void ResearchBuysTheGroupsUpgradesInOrderAndAppliesTheirEffects()
 		{
-			NewCampaignToBase();
+			GameBoot.NewCampaignToBase();
 			GameBoot.Click("ResearchButton");
 			Engine.RunFrames(60);
 
@@ -102,7 +81,7 @@ namespace Game.Tests
 		[Fact]
 		public void MedicalHealsByPercentageAtTheCostPerPointAndRevivesAtTheReviveCost()
 		{
-			NewCampaignToBase();
+			GameBoot.NewCampaignToBase();
 			var c = GameManager.State.Characters[0];
 			var down = GameManager.State.Characters[1];
 			c.Health = c.MaxHealth - 20;   // as a fight would leave them
@@ -128,7 +107,7 @@ namespace Game.Tests
 		[Fact]
 		public void ShopSellsItsRestockBuysJunkAndRefillsEnergy()
 		{
-			NewCampaignToBase();
+			GameBoot.NewCampaignToBase();
 			GameManager.State.Inventory.AddItem(InventoryItem.CreateItemNamed("Scrap Metal"));   // salvage brought home
 			GameManager.State.Inventory.AddItem(InventoryItem.CreateItemNamed("Scrap Metal"));
 			GameManager.State.Energy = GameManager.State.MaxEnergy - 100;
@@ -165,7 +144,7 @@ namespace Game.Tests
 		[Fact]
 		public void BarContractIsTakenFilledWithItsItemsAndPaidOnCompletion()
 		{
-			NewCampaignToBase();
+			GameBoot.NewCampaignToBase();
 			GameBoot.Click("BarButton");
 			Engine.RunFrames(60);
 
@@ -195,7 +174,7 @@ namespace Game.Tests
 		[Fact]
 		public void BarMercenariesAreInspectedDismissedAndHired()
 		{
-			NewCampaignToBase();
+			GameBoot.NewCampaignToBase();
 			GameBoot.Click("BarButton");
 			Engine.RunFrames(30);
 			Click("BarScreen/mercenariesButton");
@@ -239,7 +218,7 @@ namespace Game.Tests
 		[Fact]
 		public void CrewScreenLevelsUpAndAppliesAnAbilityRank()
 		{
-			NewCampaignToBase();
+			GameBoot.NewCampaignToBase();
 			GameBoot.Click("ScannerButton");
 			Engine.RunFrames(60);
 			var crewUI = CrewUI.Instance;
@@ -272,7 +251,7 @@ namespace Game.Tests
 		[Fact]
 		public void HardcoreDifficultyIsKeptInTheNewCampaignsSave()
 		{
-			NewCampaignToBase(hardcore: true);
+			GameBoot.NewCampaignToBase(hardcore: true);
 
 			Assert.Equal(SaveMode.Hardcore, GameManager.SaveManager.SaveMode);
 			var save = GameManager.SaveManager.GetAllSaveFiles().Single(f => f.Filename.EndsWith(GameManager.Instance.SaveFileName));
@@ -307,7 +286,7 @@ namespace Game.Tests
 		[Fact]
 		public void QuestLogListsActiveQuestsAndTheCodexShowsItsTabs()
 		{
-			NewCampaignToBase();
+			GameBoot.NewCampaignToBase();
 			QuestLog.StartQuest("Salvage_Contract");
 			GameBoot.Click("ScannerButton");
 			Engine.RunFrames(60);
@@ -340,7 +319,7 @@ namespace Game.Tests
 		[Fact]
 		public void GovernorButtonOpensTheOfficeConversationAndReturnsToTheBase()
 		{
-			NewCampaignToBase();
+			GameBoot.NewCampaignToBase();
 			DialogueLua.SetVariable("GovernorMet", false);
 			GameBoot.Click("GovernorButton");
 			Engine.RunUntil(() => DialogueManager.IsConversationActive, 600);
@@ -385,7 +364,7 @@ namespace Game.Tests
 		[Fact]
 		public void MedicalChargesOnlyTheMissingHealthAndNeedsTheReviveCost()
 		{
-			NewCampaignToBase();
+			GameBoot.NewCampaignToBase();
 			var c = GameManager.State.Characters[0];
 			var down = GameManager.State.Characters[2];
 			c.Health = c.MaxHealth - 1;
@@ -407,7 +386,7 @@ namespace Game.Tests
 		[Fact]
 		public void ContractsAboveTheUnlockedTierAreHiddenAndHiringNeedsTheCost()
 		{
-			NewCampaignToBase();
+			GameBoot.NewCampaignToBase();
 			GameBoot.Click("BarButton");
 			Engine.RunFrames(30);
 			var panel = Object.FindObjectOfType<ContractsPanel>();

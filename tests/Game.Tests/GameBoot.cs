@@ -4,6 +4,8 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
+using Derelicts;
+using PixelCrushers.DialogueSystem;
 using Object = UnityEngine.Object;
 
 namespace Game.Tests
@@ -19,12 +21,33 @@ namespace Game.Tests
 			Application.persistentDataPath = persistent;
 			Application.streamingAssetsPath = null;
 			// A fresh process has no database yet; the game loads it only when none is there.
-			Derelicts.DatabaseManager.Load(true);
+			DatabaseManager.Load(true);
 			Host.Scenes.Register();
 			SceneManager.LoadScene(0);
 			Engine.RunUntil(() => SceneManager.GetActiveScene().name == "MainMenu", 3600);
 			Engine.RunFrames(60);
 			return persistent;
+		}
+
+		/// <summary>New campaign with the randomized crew, the first save slot, and the governor's intro played to its end.</summary>
+		public static void NewCampaignToBase(bool hardcore = false)
+		{
+			ToMainMenu();
+			Click("CampaignButton");
+			Engine.RunFrames(30);
+			if (hardcore) Click("HardcoreToggle");
+			Click("StartButton");
+			Engine.RunFrames(120);
+			Click("startButton");
+			Engine.RunUntil(() => DialogueManager.IsConversationActive, 1200);
+			Engine.RunFrames(60);
+			Click("Conversation Area");
+			Engine.RunFrames(60);
+			Click("Response 1");
+			Engine.RunFrames(200);
+			Click("Conversation Area");
+			Engine.RunUntil(() => BaseUIManager.Instance.State == BaseUIManager.UIState.Base, 1200);
+			Engine.RunFrames(30);
 		}
 
 		/// <summary>Clicks the active object with this name (or path ending), as the player's mouse would, then runs a frame.</summary>

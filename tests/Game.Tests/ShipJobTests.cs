@@ -14,25 +14,6 @@ namespace Game.Tests
 	/// <summary>The ship jobs, reached as the player does: a new campaign, the star map, then the derelict's map and rooms.</summary>
 	public class ShipJobTests
 	{
-		static void NewCampaignToBase()
-		{
-			GameBoot.ToMainMenu();
-			GameBoot.Click("CampaignButton");
-			Engine.RunFrames(30);
-			GameBoot.Click("StartButton");
-			Engine.RunFrames(120);
-			GameBoot.Click("startButton");
-			Engine.RunUntil(() => DialogueManager.IsConversationActive, 1200);
-			Engine.RunFrames(60);
-			GameBoot.Click("Conversation Area");
-			Engine.RunFrames(60);
-			GameBoot.Click("Response 1");
-			Engine.RunFrames(200);
-			GameBoot.Click("Conversation Area");
-			Engine.RunUntil(() => GameObject.Find("GovernorButton") != null, 1200);
-			Engine.RunFrames(30);
-		}
-
 		static bool Settled => !GameSceneManager.Instance.IsInTransition && GameManager.Player != null
 			&& GameManager.Player.PlayerState == ExplorationState.Standing && !DialogueManager.IsConversationActive;
 
@@ -86,7 +67,7 @@ namespace Game.Tests
 		[Fact]
 		public void StarmapLaunchRefillsTheEnergyForCreditsAndFliesToTheChosenShip()
 		{
-			NewCampaignToBase();
+			GameBoot.NewCampaignToBase();
 			Assert.Equal(2, GameManager.State.Starmap.Count);   // the first tier: one level-1 and one level-2 ship
 			Assert.All(GameManager.State.Starmap, s => Assert.StartsWith("ShipNames/Level" + s.ShipParameters.ShipLevel + "/", s.ShipName));
 			GameManager.State.SetEnergy(GameManager.State.MaxEnergy - 300);
@@ -108,7 +89,7 @@ namespace Game.Tests
 		[Fact]
 		public void ShipGenerationBuildsTheGridFromPiecesWithLandingsSpawnsLootTrapAndHazard()
 		{
-			NewCampaignToBase();
+			GameBoot.NewCampaignToBase();
 			Launch();
 
 			var map = CurrentMap;
@@ -132,7 +113,7 @@ namespace Game.Tests
 		[Fact]
 		public void MapMovementWalksForEnergyScansAndDrainsTheCrewToGameOverWithoutEnergy()
 		{
-			NewCampaignToBase();
+			GameBoot.NewCampaignToBase();
 			Launch();
 			ToMap();
 			var start = GameManager.Player.CurrentTile;
@@ -185,7 +166,7 @@ namespace Game.Tests
 		[Fact]
 		public void RoomLootIsSearchedAndTakenAndAnEnergyCellActionRefillsEnergy()
 		{
-			NewCampaignToBase();
+			GameBoot.NewCampaignToBase();
 			Launch();
 			ToMap();
 			var lootTile = CurrentMap.Tiles.First(t => t.ContentTitle == "Loot");
@@ -225,7 +206,7 @@ namespace Game.Tests
 		[Fact]
 		public void TrapIsSpottedOnEntryAndItsConversationDisarmsOrTriggersIt()
 		{
-			NewCampaignToBase();
+			GameBoot.NewCampaignToBase();
 			Launch();
 			ToMap();
 			var trapTile = CurrentMap.Tiles.Single(t => t.GetContentData<TrapTileData>() != null);
@@ -250,7 +231,7 @@ namespace Game.Tests
 		[Fact]
 		public void EnemyRoomOpensItsEncounterConversationWhichStartsCombatUnlessTheCrewIsAmbushed()
 		{
-			NewCampaignToBase();
+			GameBoot.NewCampaignToBase();
 			Launch();
 			ToMap();
 			var enemyTile = CurrentMap.Tiles.First(t => t.GetContentData<EnemySpawnData>() != null);
@@ -271,7 +252,7 @@ namespace Game.Tests
 		[Fact]
 		public void ReturnToStationSavesTheShipAndAutosavesAtTheBase()
 		{
-			NewCampaignToBase();
+			GameBoot.NewCampaignToBase();
 			Launch();
 			var info = GameManager.Instance.CurrentShip.Info;
 
@@ -289,7 +270,7 @@ namespace Game.Tests
 		[Fact]
 		public void LandingOnARevisitPicksAmongTheUnlockedLandingTiles()
 		{
-			NewCampaignToBase();
+			GameBoot.NewCampaignToBase();
 			Launch();
 			var second = CurrentMap.LandingTiles[1];
 			ToMap();
