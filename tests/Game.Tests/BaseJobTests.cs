@@ -125,6 +125,13 @@ namespace Game.Tests
 			Click("shopPanel/acceptButton");
 			Assert.Equal(500 - item.AdjustedBuyPrice, Credits);
 			Assert.Equal(items + 1, GameManager.State.Inventory.GetItemCount());
+			// An energy cell of the restock is charged its price.
+			Click(Object.FindObjectOfType<ShopPanel>().GetComponentsInChildren<InventoryPanelSlotView>().First(v => (v.Item as InventoryItem)?.Name.EndsWith("Energy Cell") == true).gameObject);
+			var cell = sip.GetSelectedItem();
+			int credits = Credits;
+			Click("shopPanel/acceptButton");
+			Assert.True(cell.AdjustedBuyPrice > 0);
+			Assert.Equal(credits - cell.AdjustedBuyPrice, Credits);
 
 			// Sell junk (in sell mode): both scrap pieces go for their sell price.
 			Click("shopPanel/sellButton");
@@ -169,6 +176,28 @@ namespace Game.Tests
 			Assert.Equal(QuestState.Success, QuestLog.GetQuestState("Salvage_Contract"));
 			Assert.Equal(500 + reward, Credits);
 			Assert.Equal(0, GameManager.State.Inventory.GetItemCount("Scrap Metal"));
+		}
+
+		[Fact]
+		public void TierTwoContractIsHandedInAtTheBarForItsPaymentAndItsFiveScrap()
+		{
+			GameBoot.NewCampaignToBase();
+			GameManager.State.MaxTierUnlocked = 2;
+			GameBoot.Click("BarButton");
+			Engine.RunFrames(60);
+			ContractButton Deep() => Object.FindObjectOfType<ContractsPanel>().contractListLayout.GetComponentsInChildren<ContractButton>().Single(b => b.titleText.text == "DEEP SALVAGE");
+			Click(Deep().gameObject);
+			Click("contractsPanel/acceptButton");
+			for (int i = 0; i < 6; i++) GameManager.State.Inventory.AddItem(InventoryItem.CreateItemNamed("Scrap Metal"));
+			Assert.Equal(QuestState.Active, QuestLog.GetQuestState("Deep_Salvage_Contract"));
+
+			Click("contractsButton");
+			Engine.RunFrames(5);
+			Click(Deep().gameObject);
+			Click("contractsPanel/acceptButton");
+			Assert.Equal(QuestState.Success, QuestLog.GetQuestState("Deep_Salvage_Contract"));
+			Assert.Equal(500 + GameManager.State.GetQuestRewardWithBonus(300), Credits);
+			Assert.Equal(1, GameManager.State.Inventory.GetItemCount("Scrap Metal"));
 		}
 
 		[Fact]
