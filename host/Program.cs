@@ -1,4 +1,5 @@
 // The start: plays the engine — registers the scene builders, loads the first scene, runs frames and reads the player's keyboard and mouse from stdin.
+using Derelicts;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -16,8 +17,9 @@ namespace Host
     {
         const string Help =
 @"commands: key K | hold K | release K | type TEXT | click NAME [right|middle] [double] | submit | move up|down|left|right
-          pick NAME INDEX | mouse X Y | mclick X Y [right] | scroll D | frames N | wait S
-          texts | buttons | scenes | find NAME | help | quit        (K: a KeyCode name such as F8, Return, Escape, A)";
+          pick NAME INDEX | drag FROM TO | mouse X Y | mclick X Y [right] | scroll D | frames N | wait S
+          map | tile X Y | texts | buttons | scenes | find NAME | help | quit
+          (K: a KeyCode name such as F8, Return, Backspace, Escape, A; NAME#2: the second of that name, as buttons numbers them)";
 
         public static int Main(string[] args)
         {
@@ -76,14 +78,27 @@ namespace Host
                     Named(string.Join(" ", a.Take(a.Length - 1))).GetComponent<Dropdown>().Pick(int.Parse(a[^1], CultureInfo.InvariantCulture));
                     Engine.RunFrame();
                     break;
-                case "mouse": EventSystem.current.SetPointerOver(null); Input.mousePosition = Pos(a); Engine.RunFrame(); break;
-                case "mclick":
-                    int b = a.Length > 2 && a[2] == "right" ? 1 : 0;
-                    EventSystem.current.SetPointerOver(null);
-                    Input.mousePosition = Pos(a);
-                    Input.SetMouseButton(b, true); Engine.RunFrame();
-                    Input.SetMouseButton(b, false); Engine.RunFrame();
+                case "drag":
+                    // Press on FROM, move past the drag threshold, hover TO, release over it.
+                    var start = Input.mousePosition;
+                    Input.SetMouseButton(0, true);
+                    var press = EventSystem.current.Press(Named(a[0]));
+                    Engine.RunFrame();
+                    Input.mousePosition = start + new Vector3(100, 0, 0); Engine.RunFrame();
+                    Input.mousePosition = start;
+                    EventSystem.current.SetPointerOver(Named(a[1])); Engine.RunFrame();
+                    Input.SetMouseButton(0, false);
+                    EventSystem.current.Release(press);
+                    Engine.RunFrame();
                     break;
+                case "mouse": EventSystem.current.SetPointerOver(null); Input.mousePosition = Pos(a); Engine.RunFrame(); break;
+                case "mclick": MouseClick(Pos(a), a.Length > 2 && a[2] == "right" ? 1 : 0); break;
+                case "tile":
+                    var view = GameManager.HasInstance ? GameManager.Instance.MapView : null;
+                    if (view == null) throw new ArgumentException("no map");
+                    MouseClick(Camera.main.WorldToScreenPoint(view.TileToWorldPosition(new Vector2i(int.Parse(a[0], CultureInfo.InvariantCulture), int.Parse(a[1], CultureInfo.InvariantCulture)))), 0);
+                    break;
+                case "map": Map(); break;
                 case "scroll": Input.mouseScrollDelta = new Vector2(0, float.Parse(rest, CultureInfo.InvariantCulture)); Engine.RunFrame(); break;
                 case "frames": Engine.RunFrames(int.Parse(rest, CultureInfo.InvariantCulture)); break;
                 case "wait": Engine.RunSeconds(float.Parse(rest, CultureInfo.InvariantCulture)); break;
@@ -102,6 +117,14 @@ namespace Host
             }
         }
 
+        static void MouseClick(Vector3 pos, int b)
+        {
+            EventSystem.current.SetPointerOver(null);
+            Input.mousePosition = pos;
+            Input.SetMouseButton(b, true); Engine.RunFrame();
+            Input.SetMouseButton(b, false); Engine.RunFrame();
+        }
+
         static KeyCode Key(string name)
         {
             var n = name.Trim().ToLowerInvariant();
@@ -113,14 +136,16 @@ namespace Host
 
         static Vector3 Pos(string[] a) => new Vector3(float.Parse(a[0], CultureInfo.InvariantCulture), float.Parse(a[1], CultureInfo.InvariantCulture), 0);
 
-        // An active object by name or path; among equal names, an interactable control first.
+        // An active object by name or path; among equal names, a listed control first (NAME#2: the second, as buttons numbers them).
         static GameObject Named(string name)
         {
             var g = GameObject.Find(name);
             if (g != null) return g;
+            int hash = name.LastIndexOf('#'), n = 1;
+            if (hash > 0 && int.TryParse(name.Substring(hash + 1), NumberStyles.None, CultureInfo.InvariantCulture, out var k)) { n = k; name = name.Substring(0, hash); }
             var found = Object.FindObjectsOfType<Transform>()
                 .Where(t => string.Equals(t.name, name, StringComparison.OrdinalIgnoreCase) || PathOf(t).EndsWith("/" + name, StringComparison.OrdinalIgnoreCase))
-                .OrderBy(t => t.GetComponent<Selectable>() is Selectable s && s.IsInteractable() ? 0 : 1).FirstOrDefault();
+                .OrderBy(t => t.GetComponents<Selectable>().Any(Listed) ? 0 : 1).ThenBy(t => PathOf(t), StringComparer.Ordinal).Skip(n - 1).FirstOrDefault();
             return found != null ? found.gameObject : throw new ArgumentException("no active object named " + name);
         }
 
@@ -133,7 +158,10 @@ namespace Host
             var tmp = c.GetComponentInChildren<TMP_Text>();
             if (tmp != null && !string.IsNullOrEmpty(tmp.text)) return tmp.text;
             var txt = c.GetComponentInChildren<Text>();
-            return txt != null ? txt.text : "";
+            if (txt != null && !string.IsNullOrEmpty(txt.text)) return txt.text;
+            // No text: the icon it shows (a stash or equipment slot's item), by its sprite's name.
+            var icon = c.GetComponentsInChildren<Image>().FirstOrDefault(i => i.gameObject != c.gameObject && i.sprite != null && i.color.a > 0);
+            return icon != null ? "icon: " + icon.sprite.name : "";
         }
 
         // Shown: active, enabled, under no disabled Canvas and no fully transparent CanvasGroup.
@@ -157,10 +185,45 @@ namespace Host
                 Console.WriteLine($"{path}: {text.Replace("\n", "\n    ")}");
         }
 
+        static bool Listed(Selectable s) => s.IsInteractable() && Shown(s);
+
+        // Controls that share a name are numbered NAME#1, NAME#2, … in this order.
         static void Buttons()
         {
-            foreach (var s in Object.FindObjectsOfType<Selectable>().Where(s => s.IsInteractable() && Shown(s)).OrderBy(s => PathOf(s.transform), StringComparer.Ordinal))
-                Console.WriteLine($"{s.name} ({s.GetType().Name}) {PathOf(s.transform)} \"{Label(s)}\"");
+            var list = Object.FindObjectsOfType<Selectable>().Where(Listed).OrderBy(s => PathOf(s.transform), StringComparer.Ordinal).ToList();
+            foreach (var s in list)
+            {
+                var same = list.Select(o => o.gameObject).Distinct().Where(o => string.Equals(o.name, s.name, StringComparison.OrdinalIgnoreCase)).ToList();
+                Console.WriteLine($"{s.name}{(same.Count > 1 ? "#" + (same.IndexOf(s.gameObject) + 1) : "")} ({s.GetType().Name}) {PathOf(s.transform)} \"{Label(s)}\"");
+            }
+        }
+
+        // The ship's map as the player sees it, top row first: '@' the crew, 'X' a tile drawn in the enemy colour, '*' a tile showing
+        // an icon (listed below), '.' scanned, '~' fog, '#' covered, blank: no tile or not seen.
+        static void Map()
+        {
+            var view = GameManager.HasInstance ? GameManager.Instance.MapView : null;
+            if (view == null || view.Map == null) { Console.WriteLine("no map"); return; }
+            var tiles = view.Map.Tiles;
+            int x0 = tiles.Min(t => t.Position.x), x1 = tiles.Max(t => t.Position.x), y0 = tiles.Min(t => t.Position.y), y1 = tiles.Max(t => t.Position.y);
+            var crew = GameManager.Player != null ? GameManager.Player.CurrentTile : null;
+            var icons = new List<string>();
+            Console.WriteLine($"map x {x0}..{x1}, y {y1}..{y0}; crew at {crew?.Position}");
+            Console.WriteLine("     " + string.Concat(Enumerable.Range(x0, x1 - x0 + 1).Select(x => (char)('0' + Math.Abs(x) % 10))));
+            for (int y = y1; y >= y0; y--)
+            {
+                var row = "";
+                for (int x = x0; x <= x1; x++)
+                {
+                    var t = view.Map.GetTile(x, y);
+                    var icon = t?.GetContents<TileIcon>()?.Icon;
+                    if (icon != null) icons.Add($"({x},{y}) {icon.name}");
+                    row += t == null || t.Coverage == TileCoverage.Invisible ? ' ' : t == crew ? '@' : t.Color == view.TileColors.enemy ? 'X' : icon != null ? '*'
+                        : t.Coverage == TileCoverage.Covered ? '#' : t.Coverage == TileCoverage.Fog ? '~' : '.';
+                }
+                Console.WriteLine($"{y,4} {row}");
+            }
+            if (icons.Count > 0) Console.WriteLine(string.Join("  ", icons));
         }
     }
 }

@@ -399,7 +399,9 @@ namespace Host
         {
             var cm = Go("CombatManager");
             Add<CombatManager>(cm); Add<CombatLog>(cm);
-            Add<Battlefield>(Go("Battlefield"));
+            // The scene's line-up: the crew's columns left, the enemies' right, rows apart in depth.
+            var field = Add<Battlefield>(Go("Battlefield"));
+            field.origin = new Vector2(-4, 1); field.lineSize = new Vector2(2, 2);
             CombatParts(Add<CombatUIManager>(Canvas("CombatUIManager")));
             Add<AnimationManager>(Go("AnimationManager"));
             ComicParts(Add<ComicSceneDirector>(Canvas("ComicSceneDirector")));

@@ -96,17 +96,28 @@ namespace UnityEngine.EventSystems
         }
 
         // Host: a full click on go (hover, press, release, click), as the standalone input module sends it.
-        public void Click(GameObject go, PointerEventData.InputButton button = PointerEventData.InputButton.Left, int clickCount = 1)
+        public void Click(GameObject go, PointerEventData.InputButton button = PointerEventData.InputButton.Left, int clickCount = 1) =>
+            Release(Press(go, button, clickCount), button, clickCount);
+
+        // Host: the pointer moves onto go and presses there; returns the object that took the press.
+        public GameObject Press(GameObject go, PointerEventData.InputButton button = PointerEventData.InputButton.Left, int clickCount = 1)
         {
             if (go != _hovered) SetPointerOver(go);
             var data = NewPointerData(button);
             data.clickCount = clickCount;
             if (ExecuteEvents.GetEventHandler<ISelectHandler>(go) != _selected) SetSelectedGameObject(null, data);
             var press = ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerDownHandler);
-            if (press == null) press = ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
+            return press != null ? press : ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
+        }
+
+        // Host: the press is released over the hovered object; a click when that is where the press went.
+        public void Release(GameObject press, PointerEventData.InputButton button = PointerEventData.InputButton.Left, int clickCount = 1)
+        {
+            var data = NewPointerData(button);
+            data.clickCount = clickCount;
             data.pointerPress = press;
             ExecuteEvents.Execute(press, data, ExecuteEvents.pointerUpHandler);
-            if (press != null && press == ExecuteEvents.GetEventHandler<IPointerClickHandler>(go))
+            if (press != null && press == ExecuteEvents.GetEventHandler<IPointerClickHandler>(_hovered))
                 ExecuteEvents.Execute(press, data, ExecuteEvents.pointerClickHandler);
         }
 

@@ -111,13 +111,19 @@ namespace UnityEngine
     public static class Input
     {
         static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), prev = new HashSet<KeyCode>();
-        public static Vector3 mousePosition { get; set; }
+        // The pointer starts at the screen's centre.
+        public static Vector3 mousePosition { get; set; } = new Vector3(Screen.width / 2f, Screen.height / 2f, 0);
         public static Vector2 mouseScrollDelta { get; set; }
         public static string inputString { get; set; } = "";
 
         // Called at the end of each frame: Down/Up compare the keys held now with those at the end of the last frame.
         internal static void EndFrame() { prev.Clear(); prev.UnionWith(held); inputString = ""; mouseScrollDelta = Vector2.zero; }
-        public static void SetKey(KeyCode key, bool down) { if (down) held.Add(key); else held.Remove(key); }
+        // A key going down types its character into inputString, as Unity's does: Backspace '\b', Return and Enter '\n'.
+        public static void SetKey(KeyCode key, bool down)
+        {
+            if (!down) held.Remove(key);
+            else if (held.Add(key)) inputString += key == KeyCode.Backspace ? "\b" : key == KeyCode.Return || key == KeyCode.KeypadEnter ? "\n" : "";
+        }
         public static void SetMouseButton(int button, bool down) => SetKey(KeyCode.Mouse0 + button, down);
         public static void ReleaseAll() => held.Clear();
 
@@ -127,7 +133,7 @@ namespace UnityEngine
         public static bool GetMouseButton(int b) => GetKey(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonDown(int b) => GetKeyDown(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonUp(int b) => GetKeyUp(KeyCode.Mouse0 + b);
-        internal static void ResetAll() { held.Clear(); prev.Clear(); mousePosition = Vector3.zero; inputString = ""; }
+        internal static void ResetAll() { held.Clear(); prev.Clear(); mousePosition = new Vector3(Screen.width / 2f, Screen.height / 2f, 0); inputString = ""; }
     }
 
     public static class Cursor
@@ -398,7 +404,11 @@ namespace UnityEngine
     public class BoxCollider2D : Collider2D
     {
         public Vector2 size = Vector2.one;
-        public override Bounds bounds => new Bounds(transform.position + (Vector3)offset, Vector3.Scale(size, transform.lossyScale));
+        // Never inverted: a mirrored transform (negative scale) mirrors the box, it does not turn it inside out.
+        public override Bounds bounds
+        {
+            get { var s = Vector3.Scale(size, transform.lossyScale); return new Bounds(transform.TransformPoint(offset), new Vector3(Mathf.Abs(s.x), Mathf.Abs(s.y), Mathf.Abs(s.z))); }
+        }
         public override bool OverlapPoint(Vector2 p) { var b = bounds; return p.x >= b.min.x && p.x <= b.max.x && p.y >= b.min.y && p.y <= b.max.y; }
     }
 

@@ -104,6 +104,24 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void ASelectionOfTheCrewsTeamIsAimedAtTheMirroredMerc()
+		{
+			Boot();
+			Assert.True(WaitForPlayerTurn());
+			var merc = Unit(CombatTeam.Player);
+			float shields = merc.Stats[StatType.Shields];
+			// As an ally-targeted card's script starts it; the click on the merc's view picks the merc.
+			PixelCrushers.DialogueSystem.Lua.Run("CombatUI.SelectUnit(function(ok, t) if ok then t:ChangeShieldsHealth(-1, 0) end Combat.EndAction(ok) end, {team = CombatTeam.Player})");
+			EventSystem.current.SetPointerOver(null);
+			Input.mousePosition = CombatUIManager.Instance.BattlefieldCamera.WorldToScreenPoint(merc.View.transform.position);
+			Engine.RunFrames(2);
+			Input.SetMouseButton(0, true); Engine.RunFrame();
+			Input.SetMouseButton(0, false); Engine.RunFrames(5);
+			Assert.Equal(shields - 1, merc.Stats[StatType.Shields]);
+			NoErrors();
+		}
+
+		[Fact]
 		public void DamageIsResistedThenReducedByArmourThenTakenFromShieldsBeforeHealth()
 		{
 			Boot();

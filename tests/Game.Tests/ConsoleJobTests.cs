@@ -100,7 +100,10 @@ namespace Game.Tests
 			Key(KeyCode.F8);
 			Assert.True(LuaConsole.Instance.IsVisible);
 			var panel = Object.FindObjectOfType<LuaConsolePanelScript>();
-			Type("1+2\n");
+			// Backspace erases, Return ends the edit and runs the line.
+			Type("1+23");
+			Key(KeyCode.Backspace);
+			Key(KeyCode.Return);
 			Assert.Equal("<color=#20f020>> 1+2</color>\n3\n", panel.scrollViewText.text);
 			Assert.Equal("", panel.inputField.text);
 			// Up recalls the last command; submitting runs it again.
