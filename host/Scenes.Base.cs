@@ -28,7 +28,12 @@ namespace Host
                 if (p.tabs == null || p.tabs.Length == 0) p.tabs = Tabs(p.transform, "CodexTab");
             }
             foreach (var p in root.GetComponentsInChildren<GameSettingsPanel>(true))
+            {
+                // Options hides the pause menu too: the settings sit beside it, as the codex does.
+                var menu = p.GetComponentInParent<PauseMenu>(true);
+                if (menu != null) p.transform.SetParent(menu.transform.parent, false);
                 if (p.tabs == null || p.tabs.Length == 0) p.tabs = Tabs(p.transform, "Tab");
+            }
             foreach (var p in root.GetComponentsInChildren<CharacterPanel>(true)) CharacterParts(p);
             foreach (var p in root.GetComponentsInChildren<AbilityPanel>(true))
             {

@@ -68,7 +68,7 @@ namespace Host
         {
             value = null;
             // In game the settings panel has no dialog of its own: its code then uses the crew UI's.
-            if (owner is GameSettingsPanel && field == "confirmDialog" && owner.GetComponentInParent<PauseMenu>(true) != null) return true;
+            if (owner is GameSettingsPanel && field == "confirmDialog" && owner.GetComponentInParent<MainMenu>(true) == null) return true;
             if (!field.EndsWith("Prefab", StringComparison.OrdinalIgnoreCase)) return false;
             foreach (var path in new[] { "Prefabs/" + owner.GetType().Name + "." + field, "Prefabs/" + field })
             {

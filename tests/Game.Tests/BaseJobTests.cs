@@ -277,10 +277,19 @@ namespace Game.Tests
 			Engine.RunFrames(5);
 			var music = Object.FindObjectsOfType<SettingsSlider>().Single(sl => sl.SettingName == "Audio/Music");
 			music.slider.value = 0.25f;
+			// A dropdown: the FPS limit's list opens and its "30" row is chosen.
+			Click("settingsPanel/Tab2");
+			Engine.RunFrames(5);
+			var fps = Object.FindObjectsOfType<SettingsTextDropdown>().Single(d => d.SettingName == "Video/FPSLimit");
+			Click(fps.button.gameObject);
+			Click(fps.dropdown.content.GetChild(1).gameObject);
+			Assert.Equal("30", fps.valueText.text);
 			Click("settingsPanel/applyButton");
 			Assert.Equal(0, PlayerPrefs.GetInt("Game/Show Tutorial Tips", -1));
 			Assert.Equal(1, PlayerPrefs.GetInt("Game/Edge Scrolling", -1));
 			Assert.Equal(0.25f, PlayerPrefs.GetFloat("Audio/Music", -1));
+			Assert.Equal(30, PlayerPrefs.GetInt("Video/FPSLimit", -1));
+			Assert.Equal(30, Application.targetFrameRate);
 		}
 
 		[Fact]
@@ -314,6 +323,27 @@ namespace Game.Tests
 			Click("CodexTab2");
 			Engine.RunFrames(10);
 			Assert.EndsWith("Shields absorb damage before health.", codex.description.text);
+		}
+
+		[Fact]
+		public void OptionsFromThePauseMenuShowTheSettingsAndBackAppliesThroughTheCrewDialog()
+		{
+			GameBoot.NewCampaignToBase();
+			GameBoot.Click("MenuButton");
+			Engine.RunFrames(30);
+			GameBoot.Click("settingsButton");
+			Engine.RunFrames(60);
+			var panel = GameSettingsPanel.ActivePanel;
+			Assert.True(panel.gameObject.activeInHierarchy);
+			var tips = Object.FindObjectsOfType<SettingsToggle>().Single(t => t.SettingName == "Game/Show Tutorial Tips");
+			Click(tips.toggle.gameObject);
+			Click("settingsPanel/BackButton");
+			Engine.RunFrames(30);
+			GameBoot.Click("ConfirmButton");   // Apply
+			Engine.RunFrames(60);
+			Assert.Equal(0, PlayerPrefs.GetInt("Game/Show Tutorial Tips", -1));
+			Assert.False(panel.gameObject.activeInHierarchy);
+			Assert.True(Object.FindObjectOfType<PauseMenu>().gameObject.activeInHierarchy);
 		}
 
 		[Fact]
