@@ -248,6 +248,12 @@ namespace Host
                 c.personalityText = Ui<TextMeshProUGUI>("Text", Ui<DetailsTooltip>("Personality", c.transform).transform);
                 c.skillLabels = Array.ConvertAll(new[] { "Weaponry", "Tech", "Medical", "Scavenging", "Speech" },
                     skill => Ui<TextMeshProUGUI>("Value", Ui<DetailsTooltip>(skill, c.transform).transform));
+                c.nameField = Ui<TMP_InputField>("NameField", c.transform);
+                c.nameField.onValueChanged.AddListener(c.OnNameChanged);
+                // Arrows beside the portrait, the class and the personality.
+                Btn(c.transform, "PreviousPortraitButton", "<", c.OnPreviousPortrait); Btn(c.transform, "NextPortraitButton", ">", c.OnNextPortrait);
+                Btn(c.transform, "PreviousClassButton", "<", c.OnPreviousClass); Btn(c.transform, "NextClassButton", ">", c.OnNextClass);
+                Btn(c.transform, "PreviousPersonalityButton", "<", c.OnPreviousPersonality); Btn(c.transform, "NextPersonalityButton", ">", c.OnNextPersonality);
             }
             crew.startButton = Btn(crew.transform, "StartButton", "Start", crew.OnStartButton);
             crew.backButton = Btn(crew.transform, "BackButton", "Back", crew.OnBackButton);

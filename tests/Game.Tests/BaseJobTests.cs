@@ -382,6 +382,13 @@ namespace Game.Tests
 			Assert.False(crew.startButton.interactable);
 			crew.crewName.text = "Night Shift";
 			Assert.True(crew.startButton.interactable);
+			crew.characterPanels[1].nameField.text = "";   // a crew member's name too
+			Assert.False(crew.startButton.interactable);
+			crew.characterPanels[1].nameField.text = "Ada";
+			Assert.True(crew.startButton.interactable);
+			var cls = crew.characterPanels[0].GetClass();
+			Click("Character1/NextClassButton");
+			Assert.NotEqual(cls, crew.characterPanels[0].GetClass());
 
 			GameBoot.Click("BackButton");
 			Engine.RunFrames(60);
