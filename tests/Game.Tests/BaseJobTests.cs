@@ -224,6 +224,8 @@ namespace Game.Tests
 			var crewUI = CrewUI.Instance;
 			Assert.True(crewUI.IsVisible);
 			var c = crewUI.GetCurrentCharacter();
+			var scavenging = crewUI.GetComponentsInChildren<SkillsIcon>().Single(i => i.skill == StatType.Scavenging);
+			Assert.Equal(((int)c.Stats[StatType.Scavenging]).ToString(), scavenging.text.text);
 
 			// Enough XP for level 2 gives one ability point; the level-2 ability of the class tree becomes available.
 			c.AddXP(GameManager.Config.GetLevelXP(2) - c.Experience);
