@@ -26,6 +26,8 @@ namespace Host
                 var menu = p.GetComponentInParent<PauseMenu>(true);
                 if (menu != null) p.transform.SetParent(menu.transform.parent, false);
                 if (p.tabs == null || p.tabs.Length == 0) p.tabs = Tabs(p.transform, "CodexTab");
+                foreach (var tab in p.tabs)   // the tab names are in the tutorial tips' table
+                    tab.label.GetComponent<LocalizedTMP>().localizedTextTable = Resources.Load<PixelCrushers.DialogueSystem.LocalizedTextTable>("Localized Texts/Tutorial Tips");
             }
             foreach (var p in root.GetComponentsInChildren<GameSettingsPanel>(true))
             {

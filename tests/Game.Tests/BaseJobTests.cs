@@ -322,6 +322,7 @@ namespace Game.Tests
 			Assert.Contains("<u>Energy</u>", codex.description.text);   // entries sorted by name: Energy first
 			Assert.EndsWith(Localize.GetText("Codex/1_Basics/Energy/Description", Localize.TextTable.TutorialTips), codex.description.text);
 			Assert.False(codex.tabs[2].gameObject.activeSelf);   // two tabs only
+			Assert.Equal(Localize.GetText("Codex/Tab/1_Basics", Localize.TextTable.TutorialTips), codex.tabs[0].label.text);
 			Click("CodexTab2");
 			Engine.RunFrames(10);
 			Assert.EndsWith("Shields absorb damage before health.", codex.description.text);
