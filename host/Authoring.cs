@@ -61,12 +61,30 @@ namespace Host
                 Btn(p.contractsButton.gameObject, "Contracts", p.OnContractsButton); Btn(p.mercenariesButton.gameObject, "Mercenaries", p.OnMercenariesButton);
                 Btn(p.transform, "CloseButton", "Close", p.OnCloseButton);
             }
-            foreach (var p in root.GetComponentsInChildren<ContractsPanel>(true)) Btn(p.acceptButton, "Accept", p.OnAcceptButton);
-            foreach (var p in root.GetComponentsInChildren<MercenariesPanel>(true)) { Btn(p.inspectButton, "Inspect", p.OnInspectButton); Btn(p.acceptButton, "Hire", p.OnAcceptButton); }
+            foreach (var p in root.GetComponentsInChildren<ContractsPanel>(true))
+            {
+                Btn(p.acceptButton, "Accept", p.OnAcceptButton);
+                if (p.contractListLayout.childCount == 0) Go("Spacer", p.contractListLayout);   // the list's last item: contracts go before it
+            }
+            foreach (var p in root.GetComponentsInChildren<MercenariesPanel>(true))
+            {
+                p.inspectButtonText = Btn(p.inspectButton, "", p.OnInspectButton).GetComponentInChildren<TextMeshProUGUI>();
+                p.acceptButtonText = Btn(p.acceptButton, "", p.OnAcceptButton).GetComponentInChildren<TextMeshProUGUI>();
+                p.hireSound = Resources.Load<AudioClip>("Audio/UI/Hire"); p.dismissSound = Resources.Load<AudioClip>("Audio/UI/Dismiss");
+            }
+            foreach (var s in root.GetComponentsInChildren<MercenaryInspectScreen>(true))
+            {
+                Btn(s.crewButton.gameObject, "Crew", s.OnCrewButton); Btn(s.forHireButton.gameObject, "For Hire", s.OnForHireButton);
+                s.acceptButtonText = Btn(s.acceptButton, "", s.OnAcceptButton).GetComponentInChildren<TextMeshProUGUI>();
+                Btn(s.transform, "PreviousButton", "<", s.OnPreviousButton); Btn(s.transform, "NextButton", ">", s.OnNextButton);
+                Btn(s.transform, "ReturnButton", "Return", s.OnReturnButton);
+                s.hireSound = Resources.Load<AudioClip>("Audio/UI/Hire"); s.dismissSound = Resources.Load<AudioClip>("Audio/UI/Dismiss");
+            }
             foreach (var p in root.GetComponentsInChildren<ShopPanel>(true))
             {
                 Btn(p.buyButton.gameObject, "Buy", p.OnBuyButton); Btn(p.sellButton.gameObject, "Sell", p.OnSellButton);
                 Btn(p.acceptButton, "Accept", p.OnAcceptButton); Btn(p.sellJunkButtonFrame.transform, "SellJunkButton", "Sell Junk", p.OnSellJunkButton);
+                p.NPCCreditsDisplay.gameObject.SetActive(false);   // shown only when trading with an NPC
                 Btn(Go("EnergyPanel", p.transform).transform, "EnergyButton", "Energy", p.OnEnergyButton); Btn(p.transform, "CloseButton", "Close", p.OnCloseButton);
             }
             foreach (var p in root.GetComponentsInChildren<MedicalScreen>(true)) Btn(p.transform, "CloseButton", "Close", p.OnCloseButton);

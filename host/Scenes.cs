@@ -69,6 +69,8 @@ namespace Host
             value = null;
             // In game the settings panel has no dialog of its own: its code then uses the crew UI's.
             if (owner is GameSettingsPanel && field == "confirmDialog" && owner.GetComponentInParent<MainMenu>(true) == null) return true;
+            // The bar's last selected rows are set by its list rows when they are selected.
+            if (owner is MercenariesPanel && (field == "selectedMerc" || field == "selectedCrew")) return true;
             if (!field.EndsWith("Prefab", StringComparison.OrdinalIgnoreCase)) return false;
             foreach (var path in new[] { "Prefabs/" + owner.GetType().Name + "." + field, "Prefabs/" + field })
             {

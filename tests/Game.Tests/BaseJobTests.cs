@@ -187,16 +187,23 @@ namespace Game.Tests
 				Assert.Equal(200 + Stats.RoundToInt(1.5f * MercenaryGenerator.GetEquipmentValue(m.Character.Inventory)), m.HireCost);
 			}
 
-			// Inspecting a mercenary opens the inspect screen.
-			Click("listPanel/layout/MercenaryListPanel.elementPrefab(Clone)");
+			// The left key selects the first mercenary; inspecting opens the inspect screen, whose tabs switch to the crew.
+			var panel = Object.FindObjectOfType<MercenariesPanel>();
+			Input.SetKey(KeyCode.LeftArrow, true);
+			Engine.RunFrame();
+			Input.SetKey(KeyCode.LeftArrow, false);
+			Assert.Equal(panel.listPanel.layout.GetChild(0).gameObject, UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject);
 			Click("mercenariesPanel/inspectButton");
 			Engine.RunFrames(30);
-			Assert.True(Object.FindObjectOfType<MercenaryInspectScreen>() != null);
-			Object.FindObjectOfType<MercenaryInspectScreen>().Hide();
+			var inspect = Object.FindObjectOfType<MercenaryInspectScreen>();
+			Assert.Equal(mercs[0].Character.Name, inspect.characterPanel.GetComponentInChildren<CharacterInfoPanel>().characterName.text);
+			Click("inspectScreen/crewButton");
+			Assert.Equal(Localize.GetText("Bar/Dismiss").ToUpper(), inspect.acceptButtonText.text);
+			Click("inspectScreen/ReturnButton");
 			Engine.RunFrames(30);
+			Assert.False(inspect.gameObject.activeSelf);
 
 			// A full roster cannot hire; dismiss the first crew member (confirmed), then hire.
-			var panel = Object.FindObjectOfType<MercenariesPanel>();
 			Assert.False(panel.acceptButton.interactable);
 			var dismissed = GameManager.State.Characters[0];
 			Click("crewListPanel/layout/MercenaryListPanel.elementPrefab(Clone)");
@@ -437,7 +444,10 @@ namespace Game.Tests
 			Engine.RunFrames(60);
 			GameBoot.Click("BarButton");
 			Engine.RunFrames(30);
-			Assert.Contains(deep, panel.contractListLayout.GetComponentsInChildren<ContractButton>().Select(b => b.titleText.text));
+			var listed = panel.contractListLayout.GetComponentsInChildren<ContractButton>();
+			Assert.Contains(deep, listed.Select(b => b.titleText.text));
+			Click(listed[1].gameObject);   // rows are in the list's order: the second row selects the second contract
+			Assert.Equal(listed[1].titleText.text, panel.title.text);
 
 			// With a free place but too few credits, a mercenary cannot be hired.
 			GameManager.State.Characters.RemoveAt(0);
