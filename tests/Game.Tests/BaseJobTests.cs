@@ -187,12 +187,15 @@ namespace Game.Tests
 				Assert.Equal(200 + Stats.RoundToInt(1.5f * MercenaryGenerator.GetEquipmentValue(m.Character.Inventory)), m.HireCost);
 			}
 
-			// The left key selects the first mercenary; inspecting opens the inspect screen, whose tabs switch to the crew.
+			// The right key selects the first crew row, the left key the first mercenary; inspecting opens the inspect screen, whose tabs switch to the crew.
 			var panel = Object.FindObjectOfType<MercenariesPanel>();
-			Input.SetKey(KeyCode.LeftArrow, true);
-			Engine.RunFrame();
-			Input.SetKey(KeyCode.LeftArrow, false);
-			Assert.Equal(panel.listPanel.layout.GetChild(0).gameObject, UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject);
+			foreach (var (key, list) in new[] { (KeyCode.RightArrow, panel.crewListPanel), (KeyCode.LeftArrow, panel.listPanel) })
+			{
+				Input.SetKey(key, true);
+				Engine.RunFrame();
+				Input.SetKey(key, false);
+				Assert.Equal(list.layout.GetChild(0).gameObject, UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject);
+			}
 			Click("mercenariesPanel/inspectButton");
 			Engine.RunFrames(30);
 			var inspect = Object.FindObjectOfType<MercenaryInspectScreen>();
@@ -434,20 +437,20 @@ namespace Game.Tests
 		public void ContractsAboveTheUnlockedTierAreHiddenAndHiringNeedsTheCost()
 		{
 			GameBoot.NewCampaignToBase();
+			GameManager.State.MaxTierUnlocked = 2;
 			GameBoot.Click("BarButton");
 			Engine.RunFrames(30);
 			var panel = Object.FindObjectOfType<ContractsPanel>();
 			string deep = QuestTracker.GetQuestTitle("Deep_Salvage_Contract").ToUpper();
-			Assert.DoesNotContain(deep, panel.contractListLayout.GetComponentsInChildren<ContractButton>().Select(b => b.titleText.text));
-			GameManager.State.MaxTierUnlocked = 2;
+			var titles = panel.contractListLayout.GetComponentsInChildren<ContractButton>().Select(b => b.titleText.text).ToList();
+			Assert.Contains(deep, titles);   // listed in the quest log's order
+			Assert.Equal(QuestLog.GetAllQuests(QuestState.Unassigned | QuestState.Active).Select(q => QuestTracker.GetQuestTitle(q).ToUpper()).Where(titles.Contains), titles);
+			GameManager.State.MaxTierUnlocked = 1;
 			Click("BarScreen/CloseButton");
 			Engine.RunFrames(60);
 			GameBoot.Click("BarButton");
 			Engine.RunFrames(30);
-			var listed = panel.contractListLayout.GetComponentsInChildren<ContractButton>();
-			Assert.Contains(deep, listed.Select(b => b.titleText.text));
-			Click(listed[1].gameObject);   // rows are in the list's order: the second row selects the second contract
-			Assert.Equal(listed[1].titleText.text, panel.title.text);
+			Assert.DoesNotContain(deep, panel.contractListLayout.GetComponentsInChildren<ContractButton>().Select(b => b.titleText.text));
 
 			// With a free place but too few credits, a mercenary cannot be hired.
 			GameManager.State.Characters.RemoveAt(0);
