@@ -265,13 +265,13 @@ namespace Host
             var group = Add<ToggleGroup>(difficulty.gameObject);
             difficulty.normalToggle = Ui<Toggle>("NormalToggle", difficulty.transform);
             difficulty.hardcoreToggle = Ui<Toggle>("HardcoreToggle", difficulty.transform);
+            difficulty.normalToggle.isOn = true;
             foreach (var toggle in new[] { difficulty.normalToggle, difficulty.hardcoreToggle })
             {
                 toggle.group = group;
                 Label(toggle.transform, toggle == difficulty.normalToggle ? "Normal" : "Hardcore");
                 toggle.onValueChanged.AddListener(on => difficulty.OnToggleValueChanged());
             }
-            difficulty.normalToggle.isOn = true;
         }
 
         // The crew screen's canvas, with the panels CrewUI finds by name.

@@ -94,8 +94,11 @@ namespace Game.Tests
 			Assert.Equal(new[] { "SavedGame_0.sav" }, SaveFiles);
 			Assert.Equal(77, GameManager.SaveManager.ReadSaveData("SavedGame_0.sav", out _).State.Credits);
 			GameManager.State.Credits = 78;
+			var exceptions = new List<string>();
+			Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Exception) exceptions.Add(text); };
 			GameBoot.Click("mainMenuButton");
 			RunToScene("MainMenu");
+			Assert.Empty(exceptions);
 			GameBoot.Click("ContinueButton");
 			RunToScene("Base");
 			Assert.Equal(78, GameManager.State.Credits);
