@@ -434,6 +434,8 @@ namespace Host
                 Ui<CanvasGroup>("Speech", panels[i].transform);
             }
             end.panel1 = panels[0]; end.panel2 = panels[1]; end.panel3 = panels[2]; end.panel4 = panels[3];
+            // The credits sit on a canvas of their own: the sequence's canvas fades out before they show.
+            end.creditsPanel = Ui<CreditsPanel>("CreditsPanel", Canvas("CreditsCanvas").transform);
         }
     }
 }

@@ -119,6 +119,9 @@ namespace Game.Tests
 			RunToScene("EndGame");
 			var credits = Object.FindObjectOfType<EndGameSequence>().creditsPanel;
 			Engine.RunUntil(() => credits.gameObject.activeInHierarchy, 3600);
+			Engine.RunFrames(30);
+			Assert.All(credits.GetComponentsInParent<CanvasGroup>(), g => Assert.True(g.alpha > 0));   // shown
+			Assert.NotEmpty(credits.textField.text);
 			GameBoot.Click("backButton");
 			RunToScene("MainMenu");
 			Assert.True(Steamworks.SteamUserStats.GetAchievement("ACH_FINISH_GAME", out bool finished) && finished);
