@@ -29,6 +29,7 @@ namespace Host
         {
             Engine.ReferenceSource = PrefabFor;
             Engine.FillEmptyCollections = true;
+            Application.cloudProjectId = "local-project";   // the project's settings: bug reports are filed under it
             Scene("SplashScreen", 0, Splash);
             Scene("Managers", 1, Managers);
             Scene("LoadingScene", -1, Loading);
@@ -200,6 +201,7 @@ namespace Host
             Add<PandaBehaviour>(gm).enabled = false;   // QuestContentGenerator enables it to run a recipe
             Add<Localize>(gm).languageFonts = Config<LanguageFonts>("LanguageFonts");
             Add<ObjectPool>(gm);   // pooled UI pieces (hand cards, popups, turn order cards) for every scene
+            Add<BugReportLogCollector>(gm);   // the log a bug report carries
 
             var sm = Canvas("GameSceneManager");
             var scenes = Add<GameSceneManager>(sm);

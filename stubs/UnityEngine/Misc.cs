@@ -65,6 +65,8 @@ namespace UnityEngine
         public static bool isPlaying => true;
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static string version { get; set; } = "1.0";
+        /// <summary>The project's cloud id (its settings); set by the host.</summary>
+        public static string cloudProjectId { get; set; } = "";
         public static int targetFrameRate { get; set; } = -1;
         public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
         /// <summary>Set once Quit was called.</summary>

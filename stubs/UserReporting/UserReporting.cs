@@ -1,7 +1,10 @@
-// Stands in for Unity User Reporting: a client that builds reports and answers its callbacks on the next update, sending nothing anywhere.
+// Stands in for Unity User Reporting: a client that builds reports and answers its callbacks on the next update; a sent report is
+// written to a folder under the persistent data path (report.txt and its attachments), sending nothing anywhere.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using Unity.Cloud.UserReporting.Client;
 using Unity.Cloud.UserReporting.Plugin;
 using UnityEngine;
@@ -133,8 +136,26 @@ namespace Unity.Cloud.UserReporting.Client
             _mainThread.Enqueue(() =>
             {
                 progressCallback?.Invoke(1f, 1f);
-                callback?.Invoke(true, userReport);
+                callback?.Invoke(Write(userReport), userReport);
             });
+        }
+
+        static bool Write(UserReport r)
+        {
+            try
+            {
+                string dir = Path.Combine(Application.persistentDataPath, "UserReports", DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff"));
+                Directory.CreateDirectory(dir);
+                string Values(string title, List<UserReportNamedValue> list) => title + ":\n" + string.Concat(list.Select(v => "  " + v.Name + ": " + v.Value + "\n"));
+                File.WriteAllText(Path.Combine(dir, "report.txt"), "Project: " + r.ProjectIdentifier + "\nSummary: " + r.Summary + "\n"
+                    + Values("Fields", r.Fields) + Values("Dimensions", r.Dimensions) + Values("Device", r.DeviceMetadata)
+                    + "Attachments:\n" + string.Concat(r.Attachments.Select(a => "  " + a.Name + " (" + a.FileName + ", " + (a.Data?.Length ?? 0) + " bytes)\n"))
+                    + "Events:\n" + string.Concat(r.Events.Select(e => "  " + e.Level + ": " + e.Message + "\n")));
+                foreach (var a in r.Attachments) File.WriteAllBytes(Path.Combine(dir, Path.GetFileName(a.FileName)), a.Data ?? new byte[0]);
+                Debug.Log("User report written to " + dir);
+                return true;
+            }
+            catch (IOException e) { Debug.LogWarning("User report not written: " + e.Message); return false; }
         }
 
         // Runs the callbacks queued so far (not ones they queue in turn).
@@ -152,11 +173,11 @@ namespace Unity.Cloud.UserReporting.Plugin
     {
         public static UserReportingClient CurrentClient { get; private set; }
         public static void Configure() => Configure(new UserReportingClientConfiguration());
-        // No cloud project exists here, so the project identifier is empty.
+        // The project identifier is the project's cloud id, from its settings.
         public static void Configure(UserReportingClientConfiguration configuration)
         {
             CurrentClient?.Detach();
-            CurrentClient = new UserReportingClient("", configuration);
+            CurrentClient = new UserReportingClient(Application.cloudProjectId, configuration);
         }
     }
 

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using Derelicts;
 using UnityEngine;
@@ -149,6 +150,11 @@ namespace Game.Tests
 			Assert.Single(sent);
 			Assert.False(panel.IsVisible);
 			Assert.False(panel.transform.parent.gameObject.activeSelf);
+			// The sent report can be read: its description, the game's log and the save.
+			var dir = Directory.GetDirectories(Path.Combine(Application.persistentDataPath, "UserReports")).Single();
+			Assert.Contains("Summary: The shop ate my credits", File.ReadAllText(Path.Combine(dir, "report.txt")));
+			Assert.Contains("*** take screenshot", File.ReadAllText(Path.Combine(dir, "output_log.txt")));
+			Assert.True(File.Exists(Path.Combine(dir, Path.GetFileName(GameManager.Instance.SaveFileName))));
 		}
 
 		[Fact]
@@ -195,10 +201,10 @@ namespace Game.Tests
 
 			LaunchToShip();
 			StarveCrew();
-			byte[] saved = System.IO.File.ReadAllBytes(System.IO.Path.Combine(Cloud, "SavedGame_0.sav"));
+			byte[] saved = File.ReadAllBytes(Path.Combine(Cloud, "SavedGame_0.sav"));
 			GameBoot.Click("QuitButton");
 			Assert.True(Application.QuitRequested);
-			Assert.Equal(saved, System.IO.File.ReadAllBytes(System.IO.Path.Combine(Cloud, "SavedGame_0.sav")));
+			Assert.Equal(saved, File.ReadAllBytes(Path.Combine(Cloud, "SavedGame_0.sav")));
 		}
 
 		[Fact]
@@ -231,7 +237,7 @@ namespace Game.Tests
 		{
 			Engine.Reset();
 			Engine.RethrowExceptions = false;
-			Application.persistentDataPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "game-tests-" + System.Guid.NewGuid().ToString("N"));
+			Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "game-tests-" + System.Guid.NewGuid().ToString("N"));
 			Host.Scenes.Register();
 			Host.Scenes.CombatTestUnits = new[] { "UnitTemplates/Combat/Combat Test Merc", "UnitTemplates/Enemies/Scrapper Drone" };
 			UnityEngine.SceneManagement.SceneManager.LoadScene(Host.Scenes.CombatTestScene);
