@@ -37,6 +37,14 @@ namespace Host
                 if (p.tabs == null || p.tabs.Length == 0) p.tabs = Tabs(p.transform, "Tab");
             }
             foreach (var p in root.GetComponentsInChildren<CharacterPanel>(true)) CharacterParts(p);
+            foreach (var p in root.GetComponentsInChildren<SkillsPanel>(true))   // an icon with its value per skill
+                if (p.layout.childCount == 0)
+                    foreach (var stat in new[] { StatType.Weaponry, StatType.Tech, StatType.Medical, StatType.Scavenging, StatType.Speech })
+                    {
+                        var icon = Ui<SkillsIcon>(stat.ToString(), p.layout);
+                        icon.skill = stat;
+                        Engine.FillReferences(icon.gameObject);
+                    }
             foreach (var p in root.GetComponentsInChildren<AbilityPanel>(true))
             {
                 // Apply and cancel sit in frames of their own, which the panel shows while changes are pending.

@@ -286,10 +286,7 @@ namespace Host
             var layout = Go("PanelLayout", g.transform);
             Ui<AbilityPanel>("AbilityPanel", layout.transform);
             var character = Ui<CharacterPanel>("CharacterPanel", layout.transform);
-            var skills = Ui<SkillsPanel>("SkillsPanel", Go("Frame", character.transform).transform);
-            skills.layout = Go("Layout", skills.transform, true).transform;
-            foreach (var stat in new[] { StatType.Weaponry, StatType.Tech, StatType.Medical, StatType.Scavenging, StatType.Speech })
-                Ui<SkillsIcon>(stat.ToString(), skills.layout).skill = stat;
+            Ui<SkillsPanel>("SkillsPanel", Go("Frame", character.transform).transform);
             Ui<EquipmentPanel>("EquipmentPanel", layout.transform);
             Ui<InventoryPanel>("InventoryPanel", layout.transform);
             Ui<HandPanel>("HandPanel", g.transform);
