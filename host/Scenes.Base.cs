@@ -26,10 +26,25 @@ namespace Host
                 var menu = p.GetComponentInParent<PauseMenu>(true);
                 if (menu != null) p.transform.SetParent(menu.transform.parent, false);
                 if (p.tabs == null || p.tabs.Length == 0) p.tabs = Tabs(p.transform, "CodexTab");
+                foreach (var tab in p.tabs)   // the tab names are in the tutorial tips' table
+                    tab.label.GetComponent<LocalizedTMP>().localizedTextTable = Resources.Load<PixelCrushers.DialogueSystem.LocalizedTextTable>("Localized Texts/Tutorial Tips");
             }
             foreach (var p in root.GetComponentsInChildren<GameSettingsPanel>(true))
+            {
+                // Options hides the pause menu too: the settings sit beside it, as the codex does.
+                var menu = p.GetComponentInParent<PauseMenu>(true);
+                if (menu != null) p.transform.SetParent(menu.transform.parent, false);
                 if (p.tabs == null || p.tabs.Length == 0) p.tabs = Tabs(p.transform, "Tab");
+            }
             foreach (var p in root.GetComponentsInChildren<CharacterPanel>(true)) CharacterParts(p);
+            foreach (var p in root.GetComponentsInChildren<SkillsPanel>(true))   // an icon with its value per skill
+                if (p.layout.childCount == 0)
+                    foreach (var stat in new[] { StatType.Weaponry, StatType.Tech, StatType.Medical, StatType.Scavenging, StatType.Speech })
+                    {
+                        var icon = Ui<SkillsIcon>(stat.ToString(), p.layout);
+                        icon.skill = stat;
+                        Engine.FillReferences(icon.gameObject);
+                    }
             foreach (var p in root.GetComponentsInChildren<AbilityPanel>(true))
             {
                 // Apply and cancel sit in frames of their own, which the panel shows while changes are pending.

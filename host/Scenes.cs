@@ -29,6 +29,7 @@ namespace Host
         {
             Engine.ReferenceSource = PrefabFor;
             Engine.FillEmptyCollections = true;
+            Application.cloudProjectId = "local-project";   // the project's settings: bug reports are filed under it
             Scene("SplashScreen", 0, Splash);
             Scene("Managers", 1, Managers);
             Scene("LoadingScene", -1, Loading);
@@ -68,7 +69,9 @@ namespace Host
         {
             value = null;
             // In game the settings panel has no dialog of its own: its code then uses the crew UI's.
-            if (owner is GameSettingsPanel && field == "confirmDialog" && owner.GetComponentInParent<PauseMenu>(true) != null) return true;
+            if (owner is GameSettingsPanel && field == "confirmDialog" && owner.GetComponentInParent<MainMenu>(true) == null) return true;
+            // The bar's last selected rows are set by its list rows when they are selected.
+            if (owner is MercenariesPanel && (field == "selectedMerc" || field == "selectedCrew")) return true;
             if (!field.EndsWith("Prefab", StringComparison.OrdinalIgnoreCase)) return false;
             foreach (var path in new[] { "Prefabs/" + owner.GetType().Name + "." + field, "Prefabs/" + field })
             {
@@ -198,6 +201,7 @@ namespace Host
             Add<PandaBehaviour>(gm).enabled = false;   // QuestContentGenerator enables it to run a recipe
             Add<Localize>(gm).languageFonts = Config<LanguageFonts>("LanguageFonts");
             Add<ObjectPool>(gm);   // pooled UI pieces (hand cards, popups, turn order cards) for every scene
+            Add<BugReportLogCollector>(gm);   // the log a bug report carries
 
             var sm = Canvas("GameSceneManager");
             var scenes = Add<GameSceneManager>(sm);
@@ -248,6 +252,12 @@ namespace Host
                 c.personalityText = Ui<TextMeshProUGUI>("Text", Ui<DetailsTooltip>("Personality", c.transform).transform);
                 c.skillLabels = Array.ConvertAll(new[] { "Weaponry", "Tech", "Medical", "Scavenging", "Speech" },
                     skill => Ui<TextMeshProUGUI>("Value", Ui<DetailsTooltip>(skill, c.transform).transform));
+                c.nameField = Ui<TMP_InputField>("NameField", c.transform);
+                c.nameField.onValueChanged.AddListener(c.OnNameChanged);
+                // Arrows beside the portrait, the class and the personality.
+                Btn(c.transform, "PreviousPortraitButton", "<", c.OnPreviousPortrait); Btn(c.transform, "NextPortraitButton", ">", c.OnNextPortrait);
+                Btn(c.transform, "PreviousClassButton", "<", c.OnPreviousClass); Btn(c.transform, "NextClassButton", ">", c.OnNextClass);
+                Btn(c.transform, "PreviousPersonalityButton", "<", c.OnPreviousPersonality); Btn(c.transform, "NextPersonalityButton", ">", c.OnNextPersonality);
             }
             crew.startButton = Btn(crew.transform, "StartButton", "Start", crew.OnStartButton);
             crew.backButton = Btn(crew.transform, "BackButton", "Back", crew.OnBackButton);
@@ -257,13 +267,13 @@ namespace Host
             var group = Add<ToggleGroup>(difficulty.gameObject);
             difficulty.normalToggle = Ui<Toggle>("NormalToggle", difficulty.transform);
             difficulty.hardcoreToggle = Ui<Toggle>("HardcoreToggle", difficulty.transform);
+            difficulty.normalToggle.isOn = true;
             foreach (var toggle in new[] { difficulty.normalToggle, difficulty.hardcoreToggle })
             {
                 toggle.group = group;
                 Label(toggle.transform, toggle == difficulty.normalToggle ? "Normal" : "Hardcore");
                 toggle.onValueChanged.AddListener(on => difficulty.OnToggleValueChanged());
             }
-            difficulty.normalToggle.isOn = true;
         }
 
         // The crew screen's canvas, with the panels CrewUI finds by name.
@@ -425,6 +435,8 @@ namespace Host
                 Ui<CanvasGroup>("Speech", panels[i].transform);
             }
             end.panel1 = panels[0]; end.panel2 = panels[1]; end.panel3 = panels[2]; end.panel4 = panels[3];
+            // The credits sit on a canvas of their own: the sequence's canvas fades out before they show.
+            end.creditsPanel = Ui<CreditsPanel>("CreditsPanel", Canvas("CreditsCanvas").transform);
         }
     }
 }

@@ -216,16 +216,26 @@ namespace Game.Tests
 				Assert.Equal(200 + Stats.RoundToInt(1.5f * MercenaryGenerator.GetEquipmentValue(m.Character.Inventory)), m.HireCost);
 			}
 
-			// Inspecting a mercenary opens the inspect screen.
-			Click("listPanel/layout/MercenaryListPanel.elementPrefab(Clone)");
+			// The right key selects the first crew row, the left key the first mercenary; inspecting opens the inspect screen, whose tabs switch to the crew.
+			var panel = Object.FindObjectOfType<MercenariesPanel>();
+			foreach (var (key, list) in new[] { (KeyCode.RightArrow, panel.crewListPanel), (KeyCode.LeftArrow, panel.listPanel) })
+			{
+				Input.SetKey(key, true);
+				Engine.RunFrame();
+				Input.SetKey(key, false);
+				Assert.Equal(list.layout.GetChild(0).gameObject, UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject);
+			}
 			Click("mercenariesPanel/inspectButton");
 			Engine.RunFrames(30);
-			Assert.True(Object.FindObjectOfType<MercenaryInspectScreen>() != null);
-			Object.FindObjectOfType<MercenaryInspectScreen>().Hide();
+			var inspect = Object.FindObjectOfType<MercenaryInspectScreen>();
+			Assert.Equal(mercs[0].Character.Name, inspect.characterPanel.GetComponentInChildren<CharacterInfoPanel>().characterName.text);
+			Click("inspectScreen/crewButton");
+			Assert.Equal(Localize.GetText("Bar/Dismiss").ToUpper(), inspect.acceptButtonText.text);
+			Click("inspectScreen/ReturnButton");
 			Engine.RunFrames(30);
+			Assert.False(inspect.gameObject.activeSelf);
 
 			// A full roster cannot hire; dismiss the first crew member (confirmed), then hire.
-			var panel = Object.FindObjectOfType<MercenariesPanel>();
 			Assert.False(panel.acceptButton.interactable);
 			var dismissed = GameManager.State.Characters[0];
 			Click("crewListPanel/layout/MercenaryListPanel.elementPrefab(Clone)");
@@ -253,6 +263,8 @@ namespace Game.Tests
 			var crewUI = CrewUI.Instance;
 			Assert.True(crewUI.IsVisible);
 			var c = crewUI.GetCurrentCharacter();
+			var scavenging = crewUI.GetComponentsInChildren<SkillsIcon>().Single(i => i.skill == StatType.Scavenging);
+			Assert.Equal(((int)c.Stats[StatType.Scavenging]).ToString(), scavenging.text.text);
 
 			// Enough XP for level 2 gives one ability point; the level-2 ability of the class tree becomes available.
 			c.AddXP(GameManager.Config.GetLevelXP(2) - c.Experience);
@@ -306,10 +318,19 @@ namespace Game.Tests
 			Engine.RunFrames(5);
 			var music = Object.FindObjectsOfType<SettingsSlider>().Single(sl => sl.SettingName == "Audio/Music");
 			music.slider.value = 0.25f;
+			// A dropdown: the FPS limit's list opens and its "30" row is chosen.
+			Click("settingsPanel/Tab2");
+			Engine.RunFrames(5);
+			var fps = Object.FindObjectsOfType<SettingsTextDropdown>().Single(d => d.SettingName == "Video/FPSLimit");
+			Click(fps.button.gameObject);
+			Click(fps.dropdown.content.GetChild(1).gameObject);
+			Assert.Equal("30", fps.valueText.text);
 			Click("settingsPanel/applyButton");
 			Assert.Equal(0, PlayerPrefs.GetInt("Game/Show Tutorial Tips", -1));
 			Assert.Equal(1, PlayerPrefs.GetInt("Game/Edge Scrolling", -1));
 			Assert.Equal(0.25f, PlayerPrefs.GetFloat("Audio/Music", -1));
+			Assert.Equal(30, PlayerPrefs.GetInt("Video/FPSLimit", -1));
+			Assert.Equal(30, Application.targetFrameRate);
 		}
 
 		[Fact]
@@ -340,9 +361,31 @@ namespace Game.Tests
 			Assert.Contains("<u>Energy</u>", codex.description.text);   // entries sorted by name: Energy first
 			Assert.EndsWith(Localize.GetText("Codex/1_Basics/Energy/Description", Localize.TextTable.TutorialTips), codex.description.text);
 			Assert.False(codex.tabs[2].gameObject.activeSelf);   // two tabs only
+			Assert.Equal(Localize.GetText("Codex/Tab/1_Basics", Localize.TextTable.TutorialTips), codex.tabs[0].label.text);
 			Click("CodexTab2");
 			Engine.RunFrames(10);
 			Assert.EndsWith("Shields absorb damage before health.", codex.description.text);
+		}
+
+		[Fact]
+		public void OptionsFromThePauseMenuShowTheSettingsAndBackAppliesThroughTheCrewDialog()
+		{
+			GameBoot.NewCampaignToBase();
+			GameBoot.Click("MenuButton");
+			Engine.RunFrames(30);
+			GameBoot.Click("settingsButton");
+			Engine.RunFrames(60);
+			var panel = GameSettingsPanel.ActivePanel;
+			Assert.True(panel.gameObject.activeInHierarchy);
+			var tips = Object.FindObjectsOfType<SettingsToggle>().Single(t => t.SettingName == "Game/Show Tutorial Tips");
+			Click(tips.toggle.gameObject);
+			Click("settingsPanel/BackButton");
+			Engine.RunFrames(30);
+			GameBoot.Click("ConfirmButton");   // Apply
+			Engine.RunFrames(60);
+			Assert.Equal(0, PlayerPrefs.GetInt("Game/Show Tutorial Tips", -1));
+			Assert.False(panel.gameObject.activeInHierarchy);
+			Assert.True(Object.FindObjectOfType<PauseMenu>().gameObject.activeInHierarchy);
 		}
 
 		[Fact]
@@ -381,6 +424,13 @@ namespace Game.Tests
 			Assert.False(crew.startButton.interactable);
 			crew.crewName.text = "Night Shift";
 			Assert.True(crew.startButton.interactable);
+			crew.characterPanels[1].nameField.text = "";   // a crew member's name too
+			Assert.False(crew.startButton.interactable);
+			crew.characterPanels[1].nameField.text = "Ada";
+			Assert.True(crew.startButton.interactable);
+			var cls = crew.characterPanels[0].GetClass();
+			Click("Character1/NextClassButton");
+			Assert.NotEqual(cls, crew.characterPanels[0].GetClass());
 
 			GameBoot.Click("BackButton");
 			Engine.RunFrames(60);
@@ -416,17 +466,20 @@ namespace Game.Tests
 		public void ContractsAboveTheUnlockedTierAreHiddenAndHiringNeedsTheCost()
 		{
 			GameBoot.NewCampaignToBase();
+			GameManager.State.MaxTierUnlocked = 2;
 			GameBoot.Click("BarButton");
 			Engine.RunFrames(30);
 			var panel = Object.FindObjectOfType<ContractsPanel>();
 			string deep = QuestTracker.GetQuestTitle("Deep_Salvage_Contract").ToUpper();
-			Assert.DoesNotContain(deep, panel.contractListLayout.GetComponentsInChildren<ContractButton>().Select(b => b.titleText.text));
-			GameManager.State.MaxTierUnlocked = 2;
+			var titles = panel.contractListLayout.GetComponentsInChildren<ContractButton>().Select(b => b.titleText.text).ToList();
+			Assert.Contains(deep, titles);   // listed in the quest log's order
+			Assert.Equal(QuestLog.GetAllQuests(QuestState.Unassigned | QuestState.Active).Select(q => QuestTracker.GetQuestTitle(q).ToUpper()).Where(titles.Contains), titles);
+			GameManager.State.MaxTierUnlocked = 1;
 			Click("BarScreen/CloseButton");
 			Engine.RunFrames(60);
 			GameBoot.Click("BarButton");
 			Engine.RunFrames(30);
-			Assert.Contains(deep, panel.contractListLayout.GetComponentsInChildren<ContractButton>().Select(b => b.titleText.text));
+			Assert.DoesNotContain(deep, panel.contractListLayout.GetComponentsInChildren<ContractButton>().Select(b => b.titleText.text));
 
 			// With a free place but too few credits, a mercenary cannot be hired.
 			GameManager.State.Characters.RemoveAt(0);
