@@ -23,9 +23,11 @@ namespace Game.Tests
 			DatabaseManager.Load(true);
 		}
 
+		// The game's own database again: a game booted later loads it only when none is there.
 		public void Dispose()
 		{
 			Application.streamingAssetsPath = null;
+			DatabaseManager.Load(true);
 		}
 
 		[Fact]
