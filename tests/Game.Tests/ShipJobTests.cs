@@ -94,14 +94,14 @@ namespace Game.Tests
 
 			var map = CurrentMap;
 			var info = GameManager.Instance.CurrentShip.Info;
-			Assert.Equal(64, map.Tiles.Count);   // 2x2 grid squares of 4x4 pieces
-			Assert.All(map.Tiles, t => Assert.Single(t.Tags));
+			Assert.Equal(80, map.Tiles.Count);   // five grid squares of 4x4 pieces
+			Assert.All(map.Tiles.Where(t => !t.HasStatus(MapTile.StatusFlags.Locked)), t => Assert.Single(t.Tags));
 			Assert.Equal(2, map.LandingTiles.Count);
 			Assert.Single(map.GetUnlockedLandingTiles());
 			Assert.Equal(map.GetUnlockedLandingTiles()[0], GameManager.Player.CurrentTile);
 			Assert.Equal(new[] { "landing" }, map.LandingTiles[0].Tags);
 			var spawns = map.Tiles.Select(t => t.GetContentData<EnemySpawnData>()).Where(d => d != null).ToList();
-			Assert.Equal(2, spawns.Count);   // 4 pieces at density 0.5
+			Assert.Equal(3, spawns.Count);   // 5 pieces at density 0.5
 			Assert.All(spawns, d => Assert.All(d.UnitTemplatePaths, p => Assert.EndsWith("/Scrapper Drone.prefab", p)));
 			Assert.Single(map.Tiles, t => t.GetContentData<TrapTileData>() != null);
 			Assert.Contains(map.Tiles, t => t.ContentTitle == "Loot");
@@ -346,6 +346,7 @@ namespace Game.Tests
 			var template = Resources.Load<ShipParametersTemplate>("Config/Ship Level1").Clone();
 			template.grid = new TextAsset(System.Text.Encoding.UTF8.GetString(text.ToArray()));
 			template.overridePieceSetPercentage = 0;   // a set name would be rolled; an exact piece is always used
+			template.minLockedSections = template.maxLockedSections = 0;
 			var parameters = template.GetParameters();
 			Assert.Equal(4, parameters.GridPositions.Length);
 			Assert.Equal("Special/Airlock", parameters.GridOverrides.Single().PieceSet);
