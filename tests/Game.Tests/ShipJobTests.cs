@@ -335,6 +335,19 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void StarmapShipsRollTheShippedConditionOnlyWithTheDlc()
+		{
+			GameBoot.ToMainMenu();
+			Steamworks.SteamApps.SetDlcOwnedForTest(new Steamworks.AppId_t(1), true);
+			try { Assert.Equal(2, StarmapGenerator.UpdateStarmap()); }
+			finally { Steamworks.SteamApps.SetDlcOwnedForTest(new Steamworks.AppId_t(1), false); }
+			Assert.All(GameManager.State.Starmap, s => Assert.Equal(new[] { "EnergyFlux" }, s.ShipConditions));
+			GameManager.State.Starmap.Clear();
+			StarmapGenerator.UpdateStarmap();
+			Assert.All(GameManager.State.Starmap, s => Assert.Empty(s.ShipConditions));
+		}
+
+		[Fact]
 		public void GridGeneratorTakesAnExactPieceFromATilesFirstTagAndFailsOnAnEmptyPieceSet()
 		{
 			GameBoot.ToMainMenu();
