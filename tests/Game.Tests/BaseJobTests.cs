@@ -286,15 +286,15 @@ namespace Game.Tests
 		[Fact]
 		public void QuestLogListsActiveQuestsAndTheCodexShowsItsTabs()
 		{
-			GameBoot.NewCampaignToBase();
-			QuestLog.StartQuest("Salvage_Contract");
+			GameBoot.NewCampaignToBase();   // the first ship's main quest is active from the start
 			GameBoot.Click("ScannerButton");
 			Engine.RunFrames(60);
 			GameBoot.Click("QuestLogButton");
 			Engine.RunFrames(30);
 			var log = Object.FindObjectOfType<QuestLogPanel>();
 			Assert.True(BaseUIManager.Instance.IsQuestLogVisible);
-			Assert.Equal(QuestTracker.GetQuestTitle("Salvage_Contract").ToUpper(), log.title.text);
+			Assert.Equal("FLIGHT RECORDER", log.title.text);
+			Assert.EndsWith("\n\n-<pos=6em>Find the flight recorder</pos>\n", log.details.text);   // its entry checklist
 			Assert.Single(log.questListLayout.GetComponentsInChildren<ContractButton>());
 			GameBoot.Click("QuestLogButton");
 			Engine.RunFrames(30);
