@@ -298,6 +298,89 @@ namespace Game.Tests
 			Assert.Equal(2, GameManager.Instance.CurrentShip.Info.VisitCount);
 		}
 
+		/// <summary>Teleports onto a tile whose encounter opens its conversation, and plays it.</summary>
+		static void Visit(MapTile tile)
+		{
+			if (GameSceneManager.Instance.ActiveScene == ActiveScene.Room) ToMap();
+			GameManager.Player.Teleport(tile);
+			Engine.RunUntil(() => DialogueManager.IsConversationActive, 1200);
+			PlayConversation();
+		}
+
+		[Fact]
+		public void ShipHoldsItsQuestsContentAndALockedSectionThatItsConsoleOpens()
+		{
+			GameBoot.NewCampaignToBase();
+			Assert.Equal(new[] { "Flight_Recorder", "Lost_Cargo" }, GameManager.State.Starmap[0].Quests);
+			Launch();
+			ToMap();
+			Assert.Single(CurrentMap.Tiles, t => t.ContentTitle == "Distress Beacon");
+			Assert.NotNull(CurrentMap.Tiles.Single(t => t.ContentTitle == "Cargo Crate").GetContentData<QuestTargetLocationData>());
+			var locked = CurrentMap.Tiles.Where(t => t.HasStatus(MapTile.StatusFlags.Locked)).ToList();
+			Assert.NotEmpty(locked);
+
+			Visit(CurrentMap.Tiles.Single(t => t.ContentTitle == "Console (Lock 1)"));   // "Open the doors."
+			Assert.All(locked, t => Assert.False(t.HasStatus(MapTile.StatusFlags.Locked)));
+
+			Visit(CurrentMap.Tiles.Single(t => t.ContentTitle == "Flight Recorder"));   // reaching it ticks the first entry; "Read the flight log."
+			Assert.Equal(QuestState.Success, QuestLog.GetQuestEntryState("Flight_Recorder", 1));
+			Assert.Equal(QuestState.Success, QuestLog.GetQuestState("Flight_Recorder"));
+			Assert.Equal(1, GameManager.State.Tier1DataFound);
+		}
+
+		[Fact]
+		public void EnemySharesGiveRoamersAndPatrollersThatMoveAsTurnsPass()
+		{
+			GameBoot.NewCampaignToBase();
+			Launch();
+			ToMap();
+			var parameters = GameManager.Instance.CurrentShip.Info.ShipParameters;
+			var generator = new EnemySpawnGenerator(CurrentMap, null);
+			var spawn = generator.CreateEnemySpawn(1, null, parameters, false);
+			var kinds = Enumerable.Range(0, 40).Select(i => generator.PickMoveType(spawn, parameters, i)?.BehaviourType).ToList();
+			Assert.Contains(MovingEnemy.BehaviourType.Roaming, kinds);
+			Assert.Contains(MovingEnemy.BehaviourType.Patrolling, kinds);
+
+			var patroller = CurrentMap.Tiles.SelectMany(t => t.Contents).OfType<MovingEnemy>().First(m => m.saveData.BehaviourType == MovingEnemy.BehaviourType.Patrolling);
+			var start = patroller.Tile;
+			for (int turn = 0; turn < 10 && patroller.Tile == start; turn++) { GameManager.Player.Wait(0); Engine.RunFrames(30); }
+			Assert.NotEqual(start, patroller.Tile);
+		}
+
+		[Fact]
+		public void MothershipConsolesOpenTheCoreAndItsBossFightEndsTheGame()
+		{
+			GameBoot.NewCampaignToBase();
+			Lua.Run("AddLocationData(3, 1)");   // the last tier's data, as the story gives it
+			Lua.Run("UpdateStarmap()");
+			Assert.Equal("ShipNames/Mothership", GameManager.State.Starmap[2].ShipName);
+			Launch(2);
+			ToMap();
+			var core = CurrentMap.Tiles.Where(t => t.HasTag("BossLock1")).ToList();
+			foreach (var console in new[] { "Toran", "Dolian", "Fushoo", "Epatre", "Lalegin" })
+			{
+				Assert.All(core, t => Assert.True(t.HasStatus(MapTile.StatusFlags.Locked)));
+				Visit(CurrentMap.Tiles.Single(t => t.ContentTitle == console));
+			}
+			Assert.All(core, t => Assert.False(t.HasStatus(MapTile.StatusFlags.Locked)));
+
+			Visit(CurrentMap.Tiles.Single(t => t.HasTag("boss")));   // its script calls StartCombat()
+			Engine.RunUntil(() => GameManager.Player.IsInCombat, 1200);
+			Assert.Contains(CombatManager.Instance.Units, u => u.Name == "Neurone");
+			Lua.Run("Win()");
+			CombatRewardsPanel rewards = null;
+			Engine.RunUntil(() => (rewards = Object.FindObjectOfType<CombatRewardsPanel>()) != null && rewards.takeAllButton.gameObject.activeInHierarchy, 900);
+			EventSystem.current.Click(rewards.takeAllButton.gameObject);
+			Engine.RunUntil(() => DialogueManager.IsConversationActive, 1200);
+			Assert.Equal("Mothership/EndDialogue", DialogueManager.LastConversationStarted);
+			PlayConversation();   // its script calls StartEndingSequence()
+			Engine.RunUntil(() => SceneManager.GetActiveScene().name == "EndGame", 3000);
+			var credits = Object.FindObjectOfType<EndGameSequence>().creditsPanel;
+			Assert.True(Engine.RunUntil(() => credits.gameObject.activeInHierarchy, 3600));
+			GameBoot.Click("backButton");
+			Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "MainMenu", 3600));
+		}
+
 		[Fact]
 		public void ArenaStartsFromTheMainMenuOnTheArenaMapWithoutAShipTemplate()
 		{
