@@ -94,14 +94,14 @@ namespace Game.Tests
 
 			var map = CurrentMap;
 			var info = GameManager.Instance.CurrentShip.Info;
-			Assert.Equal(64, map.Tiles.Count);   // 2x2 grid squares of 4x4 pieces
-			Assert.All(map.Tiles, t => Assert.Single(t.Tags));
+			Assert.Equal(80, map.Tiles.Count);   // five grid squares of 4x4 pieces
+			Assert.All(map.Tiles.Where(t => !t.HasStatus(MapTile.StatusFlags.Locked)), t => Assert.Single(t.Tags));
 			Assert.Equal(2, map.LandingTiles.Count);
 			Assert.Single(map.GetUnlockedLandingTiles());
 			Assert.Equal(map.GetUnlockedLandingTiles()[0], GameManager.Player.CurrentTile);
 			Assert.Equal(new[] { "landing" }, map.LandingTiles[0].Tags);
 			var spawns = map.Tiles.Select(t => t.GetContentData<EnemySpawnData>()).Where(d => d != null).ToList();
-			Assert.Equal(2, spawns.Count);   // 4 pieces at density 0.5
+			Assert.Equal(3, spawns.Count);   // 5 pieces at density 0.5
 			Assert.All(spawns, d => Assert.All(d.UnitTemplatePaths, p => Assert.EndsWith("/Scrapper Drone.prefab", p)));
 			Assert.Single(map.Tiles, t => t.GetContentData<TrapTileData>() != null);
 			Assert.Contains(map.Tiles, t => t.ContentTitle == "Loot");
@@ -298,6 +298,89 @@ namespace Game.Tests
 			Assert.Equal(2, GameManager.Instance.CurrentShip.Info.VisitCount);
 		}
 
+		/// <summary>Teleports onto a tile whose encounter opens its conversation, and plays it.</summary>
+		static void Visit(MapTile tile)
+		{
+			if (GameSceneManager.Instance.ActiveScene == ActiveScene.Room) ToMap();
+			GameManager.Player.Teleport(tile);
+			Engine.RunUntil(() => DialogueManager.IsConversationActive, 1200);
+			PlayConversation();
+		}
+
+		[Fact]
+		public void ShipHoldsItsQuestsContentAndALockedSectionThatItsConsoleOpens()
+		{
+			GameBoot.NewCampaignToBase();
+			Assert.Equal(new[] { "Flight_Recorder", "Lost_Cargo" }, GameManager.State.Starmap[0].Quests);
+			Launch();
+			ToMap();
+			Assert.Single(CurrentMap.Tiles, t => t.ContentTitle == "Distress Beacon");
+			Assert.NotNull(CurrentMap.Tiles.Single(t => t.ContentTitle == "Cargo Crate").GetContentData<QuestTargetLocationData>());
+			var locked = CurrentMap.Tiles.Where(t => t.HasStatus(MapTile.StatusFlags.Locked)).ToList();
+			Assert.NotEmpty(locked);
+
+			Visit(CurrentMap.Tiles.Single(t => t.ContentTitle == "Console (Lock 1)"));   // "Open the doors."
+			Assert.All(locked, t => Assert.False(t.HasStatus(MapTile.StatusFlags.Locked)));
+
+			Visit(CurrentMap.Tiles.Single(t => t.ContentTitle == "Flight Recorder"));   // reaching it ticks the first entry; "Read the flight log."
+			Assert.Equal(QuestState.Success, QuestLog.GetQuestEntryState("Flight_Recorder", 1));
+			Assert.Equal(QuestState.Success, QuestLog.GetQuestState("Flight_Recorder"));
+			Assert.Equal(1, GameManager.State.Tier1DataFound);
+		}
+
+		[Fact]
+		public void EnemySharesGiveRoamersAndPatrollersThatMoveAsTurnsPass()
+		{
+			GameBoot.NewCampaignToBase();
+			Launch();
+			ToMap();
+			var parameters = GameManager.Instance.CurrentShip.Info.ShipParameters;
+			var generator = new EnemySpawnGenerator(CurrentMap, null);
+			var spawn = generator.CreateEnemySpawn(1, null, parameters, false);
+			var kinds = Enumerable.Range(0, 40).Select(i => generator.PickMoveType(spawn, parameters, i)?.BehaviourType).ToList();
+			Assert.Contains(MovingEnemy.BehaviourType.Roaming, kinds);
+			Assert.Contains(MovingEnemy.BehaviourType.Patrolling, kinds);
+
+			var patroller = CurrentMap.Tiles.SelectMany(t => t.Contents).OfType<MovingEnemy>().First(m => m.saveData.BehaviourType == MovingEnemy.BehaviourType.Patrolling);
+			var start = patroller.Tile;
+			for (int turn = 0; turn < 10 && patroller.Tile == start; turn++) { GameManager.Player.Wait(0); Engine.RunFrames(30); }
+			Assert.NotEqual(start, patroller.Tile);
+		}
+
+		[Fact]
+		public void MothershipConsolesOpenTheCoreAndItsBossFightEndsTheGame()
+		{
+			GameBoot.NewCampaignToBase();
+			Lua.Run("AddLocationData(3, 1)");   // the last tier's data, as the story gives it
+			Lua.Run("UpdateStarmap()");
+			Assert.Equal("ShipNames/Mothership", GameManager.State.Starmap[2].ShipName);
+			Launch(2);
+			ToMap();
+			var core = CurrentMap.Tiles.Where(t => t.HasTag("BossLock1")).ToList();
+			foreach (var console in new[] { "Toran", "Dolian", "Fushoo", "Epatre", "Lalegin" })
+			{
+				Assert.All(core, t => Assert.True(t.HasStatus(MapTile.StatusFlags.Locked)));
+				Visit(CurrentMap.Tiles.Single(t => t.ContentTitle == console));
+			}
+			Assert.All(core, t => Assert.False(t.HasStatus(MapTile.StatusFlags.Locked)));
+
+			Visit(CurrentMap.Tiles.Single(t => t.HasTag("boss")));   // its script calls StartCombat()
+			Engine.RunUntil(() => GameManager.Player.IsInCombat, 1200);
+			Assert.Contains(CombatManager.Instance.Units, u => u.Name == "Neurone");
+			Lua.Run("Win()");
+			CombatRewardsPanel rewards = null;
+			Engine.RunUntil(() => (rewards = Object.FindObjectOfType<CombatRewardsPanel>()) != null && rewards.takeAllButton.gameObject.activeInHierarchy, 900);
+			EventSystem.current.Click(rewards.takeAllButton.gameObject);
+			Engine.RunUntil(() => DialogueManager.IsConversationActive, 1200);
+			Assert.Equal("Mothership/EndDialogue", DialogueManager.LastConversationStarted);
+			PlayConversation();   // its script calls StartEndingSequence()
+			Engine.RunUntil(() => SceneManager.GetActiveScene().name == "EndGame", 3000);
+			var credits = Object.FindObjectOfType<EndGameSequence>().creditsPanel;
+			Assert.True(Engine.RunUntil(() => credits.gameObject.activeInHierarchy, 3600));
+			GameBoot.Click("backButton");
+			Assert.True(Engine.RunUntil(() => SceneManager.GetActiveScene().name == "MainMenu", 3600));
+		}
+
 		[Fact]
 		public void ArenaStartsFromTheMainMenuOnTheArenaMapWithoutAShipTemplate()
 		{
@@ -335,6 +418,19 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void StarmapShipsRollTheShippedConditionOnlyWithTheDlc()
+		{
+			GameBoot.ToMainMenu();
+			Steamworks.SteamApps.SetDlcOwnedForTest(new Steamworks.AppId_t(1), true);
+			try { Assert.Equal(2, StarmapGenerator.UpdateStarmap()); }
+			finally { Steamworks.SteamApps.SetDlcOwnedForTest(new Steamworks.AppId_t(1), false); }
+			Assert.All(GameManager.State.Starmap, s => Assert.Equal(new[] { "EnergyFlux" }, s.ShipConditions));
+			GameManager.State.Starmap.Clear();
+			StarmapGenerator.UpdateStarmap();
+			Assert.All(GameManager.State.Starmap, s => Assert.Empty(s.ShipConditions));
+		}
+
+		[Fact]
 		public void GridGeneratorTakesAnExactPieceFromATilesFirstTagAndFailsOnAnEmptyPieceSet()
 		{
 			GameBoot.ToMainMenu();
@@ -346,6 +442,7 @@ namespace Game.Tests
 			var template = Resources.Load<ShipParametersTemplate>("Config/Ship Level1").Clone();
 			template.grid = new TextAsset(System.Text.Encoding.UTF8.GetString(text.ToArray()));
 			template.overridePieceSetPercentage = 0;   // a set name would be rolled; an exact piece is always used
+			template.minLockedSections = template.maxLockedSections = 0;
 			var parameters = template.GetParameters();
 			Assert.Equal(4, parameters.GridPositions.Length);
 			Assert.Equal("Special/Airlock", parameters.GridOverrides.Single().PieceSet);
