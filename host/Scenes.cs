@@ -381,7 +381,9 @@ namespace Host
             ui.stanceButtons = new Toggle[3];
             for (int i = 0; i < 3; i++) ui.stanceButtons[i] = Ui<Toggle>("Stance" + (i + 1), ui.stanceButtonsPanel.transform);
             var room = Canvas("RoomUICanvas");
-            Btn(room.transform, "ScannerButton", "CIMS", null);
+            Add<ButtonShiner>(Btn(room.transform, "ScannerButton", "CIMS", null).gameObject);   // blinks while the menu is closed
+            // The pause menu is drawn over both the map and the room: a canvas of its own.
+            ui.pauseMenu = Ui<PauseMenu>("PauseMenu", Canvas("PauseMenuCanvas").transform);
             CrewUICanvas();
         }
 
