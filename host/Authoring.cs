@@ -22,6 +22,8 @@ namespace Host
             {
                 Btn(d.cancelButton, "Cancel", d.OnCancelButton); Btn(d.optionButton, "Option", d.OnOptionButton);
                 Btn(d.transform, "ConfirmButton", "OK", d.OnConfirmButton);
+                // Links in the details (a cost's breakdown) pop up a details panel.
+                Add<TMPLinkPopup>(d.details.gameObject).panelPrefab = Resources.Load<GameObject>("Prefabs/detailsPanelPrefab");
             }
             foreach (var p in root.GetComponentsInChildren<SaveSlotPanel>(true))
             {

@@ -377,6 +377,13 @@ namespace Host
             ui.characterHealthPanels = new CharacterScannerHealthPanel[3];
             for (int i = 0; i < 3; i++) ui.characterHealthPanels[i] = Ui<CharacterScannerHealthPanel>("CharacterHealthPanel" + (i + 1), map.transform);
             ui.hazardIcons = new[] { Ui<Image>("HazardIcon1", map.transform), Ui<Image>("HazardIcon2", map.transform) };
+            foreach (var icon in ui.hazardIcons) Add<DetailsTooltip>(icon.gameObject);   // the hazard's name and description
+            // The crew's energy over the map, and the path-cost popup whose first child is its text.
+            var energy = Add<EnergyDisplay>(ui.topEnergyDisplay = Go("TopEnergyDisplay", map.transform, true));
+            energy.energyText = Ui<TextMeshProUGUI>("EnergyText", energy.transform);
+            energy.format = "{0}/{1}";
+            ui.energyUsagePopUp = Ui<MapViewPopup>("EnergyUsagePopUp", map.transform);
+            Ui<TextMeshProUGUI>("Text", ui.energyUsagePopUp.transform);
             ui.stanceButtonsPanel = Go("StanceButtons", map.transform, true);
             ui.stanceButtons = new Toggle[3];
             for (int i = 0; i < 3; i++) ui.stanceButtons[i] = Ui<Toggle>("Stance" + (i + 1), ui.stanceButtonsPanel.transform);

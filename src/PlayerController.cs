@@ -193,7 +193,7 @@ namespace Derelicts
 			}, true);
 			// The camera zooms out to show the whole map while the player chooses.
 			this._mainCamera.orthographicSize = this.GetMaxCameraSize();
-			this.ClampCameraPosition(this.GetCameraBounds().center);
+			this.MoveCamera(this.GetCameraBounds().center, false);
 		}
 
 		public void ScanTile(Vector2i position, int distance)

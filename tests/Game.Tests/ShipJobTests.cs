@@ -178,7 +178,11 @@ namespace Game.Tests
 			var spawn = lootTile.GetContents<LootSpawn>();
 			int rolled = spawn.NumItems;
 			Assert.InRange(rolled, 1, 2);   // GenericShipLoot: one or two drops from ShipSalvage
-			GameBoot.Click("TakeAllButton");
+			var slot = Object.FindObjectOfType<LootPanel>().GetComponentsInChildren<InventoryPanelSlotView>().First(v => v.Item != null);
+			EventSystem.current.Click(slot.gameObject);   // one item by a click
+			Engine.RunFrames(30);
+			Assert.Equal(itemsBefore + 1, GameManager.State.Inventory.GetItemCount());
+			if (rolled > 1) GameBoot.Click("TakeAllButton");
 			Engine.RunFrames(30);
 			Assert.True(spawn.IsCleared);
 			Assert.Equal(itemsBefore + rolled, GameManager.State.Inventory.GetItemCount());
