@@ -155,6 +155,33 @@ namespace Game.Tests
 			Assert.True(Object.FindObjectOfType<GameOverPanel>().OutOfEnergy);
 		}
 
+		[Fact]
+		public void DebrisAsksBeforeTheStepCancelStaysAndOkPaysItsEnergyAndClearsIt()
+		{
+			GameBoot.NewCampaignToBase();
+			Launch();
+			ToMap();
+			var debris = CurrentMap.Tiles.First(t => t.GetContentData<DebrisTileData>() != null);
+			var before = FreeNeighbor(debris);
+			GameManager.Player.Teleport(before);
+			Engine.RunUntil(() => GameManager.Player.CurrentTile == before && Settled, 600);
+			var dialog = CrewUI.Instance.confirmDialog;
+
+			ClickTile(debris);
+			Assert.True(Engine.RunUntil(() => dialog.gameObject.activeInHierarchy, 600));
+			GameBoot.Click("cancelButton");
+			Assert.True(Engine.RunUntil(() => Settled, 600));
+			Assert.Same(before, GameManager.Player.CurrentTile);
+
+			int energy = GameManager.State.Energy;
+			ClickTile(debris);
+			Assert.True(Engine.RunUntil(() => dialog.gameObject.activeInHierarchy, 600));
+			GameBoot.Click("ConfirmButton");
+			Engine.RunUntil(() => GameManager.Player.CurrentTile == debris && !GameManager.Player.IsMoving, 1200);
+			Assert.Null(debris.GetContentData<DebrisTileData>());
+			Assert.True(GameManager.State.Energy < energy - GameManager.State.GetMoveEnergyCost());
+		}
+
 		/// <summary>Puts the crew on a tile as the game's teleport does and waits for the room it opens.</summary>
 		static void TeleportInto(MapTile tile)
 		{
@@ -194,6 +221,20 @@ namespace Game.Tests
 			Engine.RunFrames(30);
 			Assert.Equal(cells - 1, GameManager.State.Inventory.GetItemCount("Small Energy Cell"));
 			Assert.True(GameManager.State.Energy > 500);
+		}
+
+		[Fact]
+		public void ARadiationRoomOpensWithItsHazardIcon()
+		{
+			GameBoot.NewCampaignToBase();
+			Launch();
+			ToMap();
+			var tile = CurrentMap.Tiles.First(t => t.HasStatus(MapTile.StatusFlags.Radiation) && t.ContentData.Length == 0);
+			GameManager.Player.Teleport(tile);
+			Engine.RunUntil(() => GameManager.Player.CurrentTile == tile && Settled, 600);
+			ClickTile(tile);   // a click on the crew's own tile enters its room
+			Assert.True(Engine.RunUntil(() => GameSceneManager.Instance.ActiveScene == ActiveScene.Room && Settled, 600));
+			Assert.True(UIManager.Instance.hazardIcons[0].gameObject.activeSelf);
 		}
 
 		/// <summary>Clicks through the open conversation: continues lines and takes the first response, until it ends.</summary>
@@ -269,6 +310,34 @@ namespace Game.Tests
 			Assert.NotNull(GameManager.SaveManager.LoadMap(info.MapName));
 			var save = GameManager.SaveManager.GetAllSaveFiles().Single(f => f.Filename.EndsWith(GameManager.Instance.SaveFileName));
 			Assert.True(GameManager.SaveManager.IsSaveFileValid(save.Filename));
+		}
+
+		[Fact]
+		public void ThePauseMenuOpensAboardOverTheRoomAndSavesToASlotThatLoadsBackAboard()
+		{
+			GameBoot.NewCampaignToBase();
+			Launch();
+			Input.SetKey(KeyCode.Escape, true); Engine.RunFrame();
+			Input.SetKey(KeyCode.Escape, false); Engine.RunFrames(30);
+			var menu = UIManager.Instance.pauseMenu;
+			Assert.True(menu.IsVisible);
+			Assert.All(menu.GetComponentsInParent<Canvas>(), c => Assert.True(c.enabled));   // drawn in the room view
+
+			GameBoot.Click("saveToFileButton");
+			Engine.RunFrames(30);
+			var panel = Object.FindObjectsOfType<SaveSlotPanel>().Single(p => p.IsVisible);
+			EventSystem.current.Click(panel.content.GetComponentsInChildren<SaveSlotElement>()[0].gameObject);   // the new slot
+			GameBoot.Click("StartButton");
+			Engine.RunFrames(60);
+			Assert.Equal("SavedGame_1.sav", GameManager.Instance.SaveFileName);
+
+			GameManager.State.Credits = 1;
+			GameBoot.Click("loadButton");
+			Engine.RunFrames(30);
+			GameBoot.Click("StartButton");   // the newest slot comes first
+			Engine.RunUntil(() => GameManager.State.Credits != 1 && SceneManager.GetActiveScene().name == "Ship" && GameSceneManager.Instance.ActiveScene == ActiveScene.Room && Settled, 3000);
+			Assert.NotEqual(1, GameManager.State.Credits);
+			Assert.NotNull(GameManager.Instance.CurrentShip);
 		}
 
 		[Fact]
