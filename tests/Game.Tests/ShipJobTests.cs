@@ -120,10 +120,16 @@ namespace Game.Tests
 			var next = FreeNeighbor(start);
 			int energy = GameManager.State.Energy, time = GameManager.State.Time;
 
+			Input.mousePosition = Camera.main.WorldToScreenPoint(GameManager.Instance.MapView.TileToWorldPosition(next.Position));
+			EventSystem.current.SetPointerOver(null);
+			Engine.RunFrames(2);   // the path's cost pops up over the pointed tile
+			Assert.NotEmpty(UIManager.Instance.energyUsagePopUp.transform.GetChild(0).GetComponent<TMPro.TextMeshProUGUI>().text);
 			WalkTo(next);
 			Assert.Equal(next.Position, GameManager.State.MapPosition);
 			Assert.Equal(energy - GameManager.State.GetMoveEnergyCost(), GameManager.State.Energy);
 			Assert.Equal(time + GameManager.Config.ticksPerPlayerTurn, GameManager.State.Time);
+			Engine.RunSeconds(1);
+			Assert.Equal(GameManager.State.Energy + "/" + GameManager.State.MaxEnergy, UIManager.Instance.topEnergyDisplay.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
 
 			energy = GameManager.State.Energy;
 			int scanCost = GameManager.State.GetScanEnergyCost(), scannedBefore = CurrentMap.Tiles.Count(t => t.Coverage == TileCoverage.Scanned);
