@@ -367,6 +367,11 @@ namespace Game.Tests
 				&& !GameSceneManager.Instance.IsInTransition, 3000);
 			Engine.RunFrames(60);
 			Assert.True(GameManager.Player.IsLanding);
+			foreach (var v in CurrentMap.Tiles.Select(t => Camera.main.WorldToViewportPoint(GameManager.Instance.MapView.TileToWorldPosition(t.Position))))
+			{
+				Assert.InRange(v.x, 0, 0.8f);   // the camera centres on the map, clear of the 356-pixel side panel
+				Assert.InRange(v.y, 0, 1);
+			}
 			var landing = CurrentMap.GetUnlockedLandingTiles().First(t => t.Position == second.Position);
 			ClickTile(landing);
 			Engine.RunUntil(() => GameSceneManager.Instance.ActiveScene == ActiveScene.Room && Settled, 1200);
@@ -392,11 +397,15 @@ namespace Game.Tests
 			Assert.NotNull(GameManager.State.ArenaScore);
 			Assert.Null(GameManager.Instance.CurrentShip.Info.ShipParameters);
 			Assert.Equal(3, GameManager.State.Characters.Count);
-			Assert.Equal(15, CurrentMap.Tiles.Count);
+			Assert.Equal(30, CurrentMap.Tiles.Count);
 			Assert.Equal(new Vector2i(0, 1), GameManager.Player.CurrentTile.Position);
 			var enemies = CurrentMap.GetTile(new Vector2i(4, 1)).GetContentData<EnemySpawnData>();
 			Assert.Equal(new[] { "Assets/Resources/UnitTemplates/Enemies/Scrapper Drone.prefab" }, enemies.UnitTemplatePaths);
 			Assert.Equal(0, GameManager.Instance.CurrentShip.Info.VisitCount);   // the arena counts as a load
+			ToMap();
+			float zoom = Camera.main.orthographicSize;
+			Engine.RunFrame();
+			Assert.Equal(zoom, Camera.main.orthographicSize);   // the map is tall enough for the scene's least zoom
 		}
 		[Fact]
 		public void StarmapUpdatesAddOnlyEachTiersShortfallUnderUnusedNames()
