@@ -408,12 +408,16 @@ namespace Host
         {
             var cm = Go("CombatManager");
             Add<CombatManager>(cm); Add<CombatLog>(cm);
-            Add<Battlefield>(Go("Battlefield"));
+            // Four columns about the centre (2 apart, a gap between the sides), rows 6 deep.
+            var field = Add<Battlefield>(Go("Battlefield"));
+            field.origin = new Vector2(-4, -3); field.lineSize = new Vector2(2, 6);
             CombatParts(Add<CombatUIManager>(Canvas("CombatUIManager")));
             Add<AnimationManager>(Go("AnimationManager"));
             ComicParts(Add<ComicSceneDirector>(Canvas("ComicSceneDirector")));
             Add<AudioListener>(Cam("CombatCamera").gameObject);
-            Cam("BattlefieldCamera");
+            // Looks down at 30 degrees on the field's centre, so depth shows.
+            var view = Cam("BattlefieldCamera").transform;
+            view.position = new Vector3(0, 5, -8.66f); view.rotation = Quaternion.Euler(30, 0, 0);
         }
 
         static void EndGame()

@@ -422,16 +422,16 @@ namespace UnityEngine
         public const int DefaultRaycastLayers = -5;
         public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => 0;
     }
-    // 2D queries test the active 2D colliders geometrically (a ray along the view axis hits what lies under its x,y).
+    // 2D queries test the active 2D colliders geometrically: a ray meets each collider in the collider's own z plane.
     public static class Physics2D
     {
         public const int DefaultRaycastLayers = -5;
-        static IEnumerable<Collider2D> Under(Vector2 p, int mask) =>
-            Object.FindObjectsOfType<Collider2D>().Where(c => c.enabled && (mask & (1 << c.gameObject.layer)) != 0 && c.OverlapPoint(p));
         public static int GetRayIntersectionNonAlloc(Ray ray, RaycastHit2D[] results, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
         {
-            var hits = Under(ray.origin, layerMask).Select(c => new RaycastHit2D { collider = c, point = ray.origin, distance = Math.Abs(c.transform.position.z - ray.origin.z) })
-                .OrderBy(h => h.distance).ToList();
+            var hits = Object.FindObjectsOfType<Collider2D>().Where(c => c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0)
+                .Select(c => new RaycastHit2D { collider = c, distance = (c.transform.position.z - ray.origin.z) / ray.direction.z })
+                .Select(h => { h.point = ray.GetPoint(h.distance); return h; })
+                .Where(h => h.distance >= 0 && h.distance <= distance && h.collider.OverlapPoint(h.point)).OrderBy(h => h.distance).ToList();
             int n = Math.Min(hits.Count, results.Length);
             for (int i = 0; i < n; i++) results[i] = hits[i];
             return n;

@@ -295,6 +295,9 @@ namespace Game.Tests
 			var drones = Combat.Units.Where(u => u.Team == CombatTeam.Enemy).ToList();
 			Assert.NotEmpty(drones);
 			Assert.All(drones, d => Assert.Equal("Scrapper Drone", d.Name));
+			// Each unit stands on its own spot of the screen.
+			var spots = Combat.Units.Select(u => (Vector2)CombatUIManager.Instance.BattlefieldCamera.WorldToScreenPoint(u.View.transform.position)).ToList();
+			Assert.All(spots, p => Assert.Single(spots, q => Vector2.Distance(p, q) < 100));
 
 			_turnStartedAt = Time.time;
 			Events.OnTurnStarted += u => _turnStartedAt = Time.time;
