@@ -376,8 +376,6 @@ namespace Host
             ui.scannerButton = Ui<ToggleButton>("ScannerButton", map.transform);
             ui.characterHealthPanels = new CharacterScannerHealthPanel[3];
             for (int i = 0; i < 3; i++) ui.characterHealthPanels[i] = Ui<CharacterScannerHealthPanel>("CharacterHealthPanel" + (i + 1), map.transform);
-            ui.hazardIcons = new[] { Ui<Image>("HazardIcon1", map.transform), Ui<Image>("HazardIcon2", map.transform) };
-            foreach (var icon in ui.hazardIcons) Add<DetailsTooltip>(icon.gameObject);   // the hazard's name and description
             // The crew's energy over the map, and the path-cost popup whose first child is its text.
             var energy = Add<EnergyDisplay>(ui.topEnergyDisplay = Go("TopEnergyDisplay", map.transform, true));
             energy.energyText = Ui<TextMeshProUGUI>("EnergyText", energy.transform);
@@ -388,6 +386,9 @@ namespace Host
             ui.stanceButtons = new Toggle[3];
             for (int i = 0; i < 3; i++) ui.stanceButtons[i] = Ui<Toggle>("Stance" + (i + 1), ui.stanceButtonsPanel.transform);
             var room = Canvas("RoomUICanvas");
+            // The room's hazards show in the room and in combat, each with its name and description as a tooltip.
+            ui.hazardIcons = new[] { Ui<Image>("HazardIcon1", room.transform), Ui<Image>("HazardIcon2", room.transform) };
+            foreach (var icon in ui.hazardIcons) Add<DetailsTooltip>(icon.gameObject);
             Add<ButtonShiner>(Btn(room.transform, "ScannerButton", "CIMS", null).gameObject);   // blinks while the menu is closed
             // The pause menu is drawn over both the map and the room: a canvas of its own.
             ui.pauseMenu = Ui<PauseMenu>("PauseMenu", Canvas("PauseMenuCanvas").transform);

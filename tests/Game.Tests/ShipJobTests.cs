@@ -240,7 +240,8 @@ namespace Game.Tests
 			Engine.RunUntil(() => GameManager.Player.CurrentTile == tile && Settled, 600);
 			ClickTile(tile);   // a click on the crew's own tile enters its room
 			Assert.True(Engine.RunUntil(() => GameSceneManager.Instance.ActiveScene == ActiveScene.Room && Settled, 600));
-			Assert.True(UIManager.Instance.hazardIcons[0].gameObject.activeSelf);
+			var icon = UIManager.Instance.hazardIcons[0];
+			Assert.True(icon.gameObject.activeSelf && icon.GetComponentInParent<Canvas>().enabled);   // drawn in the room view
 		}
 
 		/// <summary>Clicks through the open conversation: continues lines and takes the first response, until it ends.</summary>
