@@ -389,7 +389,7 @@ namespace Host
             // The room's hazards show in the room and in combat, each with its name and description as a tooltip.
             ui.hazardIcons = new[] { Ui<Image>("HazardIcon1", room.transform), Ui<Image>("HazardIcon2", room.transform) };
             foreach (var icon in ui.hazardIcons) Add<DetailsTooltip>(icon.gameObject);
-            Add<ButtonShiner>(Btn(room.transform, "ScannerButton", "CIMS", null).gameObject);   // blinks while the menu is closed
+            Add<ButtonShiner>(Btn(room.transform, "ScannerButton", "CIMS", null).gameObject);   // its shine, which the pause menu stops and restores
             // The pause menu is drawn over both the map and the room: a canvas of its own.
             ui.pauseMenu = Ui<PauseMenu>("PauseMenu", Canvas("PauseMenuCanvas").transform);
             CrewUICanvas();
