@@ -386,12 +386,22 @@ namespace Host
             ui.scannerButton = Ui<ToggleButton>("ScannerButton", map.transform);
             ui.characterHealthPanels = new CharacterScannerHealthPanel[3];
             for (int i = 0; i < 3; i++) ui.characterHealthPanels[i] = Ui<CharacterScannerHealthPanel>("CharacterHealthPanel" + (i + 1), map.transform);
-            ui.hazardIcons = new[] { Ui<Image>("HazardIcon1", map.transform), Ui<Image>("HazardIcon2", map.transform) };
+            // The crew's energy over the map, and the path-cost popup whose first child is its text.
+            var energy = Add<EnergyDisplay>(ui.topEnergyDisplay = Go("TopEnergyDisplay", map.transform, true));
+            energy.energyText = Ui<TextMeshProUGUI>("EnergyText", energy.transform);
+            energy.format = "{0}/{1}";
+            ui.energyUsagePopUp = Ui<MapViewPopup>("EnergyUsagePopUp", map.transform);
+            Ui<TextMeshProUGUI>("Text", ui.energyUsagePopUp.transform);
             ui.stanceButtonsPanel = Go("StanceButtons", map.transform, true);
             ui.stanceButtons = new Toggle[3];
             for (int i = 0; i < 3; i++) ui.stanceButtons[i] = Ui<Toggle>("Stance" + (i + 1), ui.stanceButtonsPanel.transform);
             var room = Canvas("RoomUICanvas");
-            Btn(room.transform, "ScannerButton", "CIMS", null);
+            // The room's hazards show in the room and in combat, each with its name and description as a tooltip.
+            ui.hazardIcons = new[] { Ui<Image>("HazardIcon1", room.transform), Ui<Image>("HazardIcon2", room.transform) };
+            foreach (var icon in ui.hazardIcons) Add<DetailsTooltip>(icon.gameObject);
+            Add<ButtonShiner>(Btn(room.transform, "ScannerButton", "CIMS", null).gameObject);   // its shine, which the pause menu stops and restores
+            // The pause menu is drawn over both the map and the room: a canvas of its own.
+            ui.pauseMenu = Ui<PauseMenu>("PauseMenu", Canvas("PauseMenuCanvas").transform);
             CrewUICanvas();
         }
 
@@ -409,14 +419,16 @@ namespace Host
         {
             var cm = Go("CombatManager");
             Add<CombatManager>(cm); Add<CombatLog>(cm);
-            // The scene's line-up: the crew's columns left, the enemies' right, rows apart in depth.
+            // Four columns about the centre (2 apart, a gap between the sides), rows 6 deep.
             var field = Add<Battlefield>(Go("Battlefield"));
-            field.origin = new Vector2(-4, 1); field.lineSize = new Vector2(2, 2);
+            field.origin = new Vector2(-4, -3); field.lineSize = new Vector2(2, 6);
             CombatParts(Add<CombatUIManager>(Canvas("CombatUIManager")));
             Add<AnimationManager>(Go("AnimationManager"));
             ComicParts(Add<ComicSceneDirector>(Canvas("ComicSceneDirector")));
             Add<AudioListener>(Cam("CombatCamera").gameObject);
-            Cam("BattlefieldCamera");
+            // Looks down at 30 degrees on the field's centre, so depth shows.
+            var view = Cam("BattlefieldCamera").transform;
+            view.position = new Vector3(0, 5, -8.66f); view.rotation = Quaternion.Euler(30, 0, 0);
         }
 
         static void EndGame()

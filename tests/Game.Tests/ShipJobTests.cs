@@ -120,10 +120,16 @@ namespace Game.Tests
 			var next = FreeNeighbor(start);
 			int energy = GameManager.State.Energy, time = GameManager.State.Time;
 
+			Input.mousePosition = Camera.main.WorldToScreenPoint(GameManager.Instance.MapView.TileToWorldPosition(next.Position));
+			EventSystem.current.SetPointerOver(null);
+			Engine.RunFrames(2);   // the path's cost pops up over the pointed tile
+			Assert.NotEmpty(UIManager.Instance.energyUsagePopUp.transform.GetChild(0).GetComponent<TMPro.TextMeshProUGUI>().text);
 			WalkTo(next);
 			Assert.Equal(next.Position, GameManager.State.MapPosition);
 			Assert.Equal(energy - GameManager.State.GetMoveEnergyCost(), GameManager.State.Energy);
 			Assert.Equal(time + GameManager.Config.ticksPerPlayerTurn, GameManager.State.Time);
+			Engine.RunSeconds(1);
+			Assert.Equal(GameManager.State.Energy + "/" + GameManager.State.MaxEnergy, UIManager.Instance.topEnergyDisplay.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
 
 			energy = GameManager.State.Energy;
 			int scanCost = GameManager.State.GetScanEnergyCost(), scannedBefore = CurrentMap.Tiles.Count(t => t.Coverage == TileCoverage.Scanned);
@@ -155,6 +161,33 @@ namespace Game.Tests
 			Assert.True(Object.FindObjectOfType<GameOverPanel>().OutOfEnergy);
 		}
 
+		[Fact]
+		public void DebrisAsksBeforeTheStepCancelStaysAndOkPaysItsEnergyAndClearsIt()
+		{
+			GameBoot.NewCampaignToBase();
+			Launch();
+			ToMap();
+			var debris = CurrentMap.Tiles.First(t => t.GetContentData<DebrisTileData>() != null);
+			var before = FreeNeighbor(debris);
+			GameManager.Player.Teleport(before);
+			Engine.RunUntil(() => GameManager.Player.CurrentTile == before && Settled, 600);
+			var dialog = CrewUI.Instance.confirmDialog;
+
+			ClickTile(debris);
+			Assert.True(Engine.RunUntil(() => dialog.gameObject.activeInHierarchy, 600));
+			GameBoot.Click("cancelButton");
+			Assert.True(Engine.RunUntil(() => Settled, 600));
+			Assert.Same(before, GameManager.Player.CurrentTile);
+
+			int energy = GameManager.State.Energy;
+			ClickTile(debris);
+			Assert.True(Engine.RunUntil(() => dialog.gameObject.activeInHierarchy, 600));
+			GameBoot.Click("ConfirmButton");
+			Engine.RunUntil(() => GameManager.Player.CurrentTile == debris && !GameManager.Player.IsMoving, 1200);
+			Assert.Null(debris.GetContentData<DebrisTileData>());
+			Assert.True(GameManager.State.Energy < energy - GameManager.State.GetMoveEnergyCost());
+		}
+
 		/// <summary>Puts the crew on a tile as the game's teleport does and waits for the room it opens.</summary>
 		static void TeleportInto(MapTile tile)
 		{
@@ -178,7 +211,11 @@ namespace Game.Tests
 			var spawn = lootTile.GetContents<LootSpawn>();
 			int rolled = spawn.NumItems;
 			Assert.InRange(rolled, 1, 2);   // GenericShipLoot: one or two drops from ShipSalvage
-			GameBoot.Click("TakeAllButton");
+			var slot = Object.FindObjectOfType<LootPanel>().GetComponentsInChildren<InventoryPanelSlotView>().First(v => v.Item != null);
+			EventSystem.current.Click(slot.gameObject);   // one item by a click
+			Engine.RunFrames(30);
+			Assert.Equal(itemsBefore + 1, GameManager.State.Inventory.GetItemCount());
+			if (rolled > 1) GameBoot.Click("TakeAllButton");
 			Engine.RunFrames(30);
 			Assert.True(spawn.IsCleared);
 			Assert.Equal(itemsBefore + rolled, GameManager.State.Inventory.GetItemCount());
@@ -190,6 +227,21 @@ namespace Game.Tests
 			Engine.RunFrames(30);
 			Assert.Equal(cells - 1, GameManager.State.Inventory.GetItemCount("Small Energy Cell"));
 			Assert.True(GameManager.State.Energy > 500);
+		}
+
+		[Fact]
+		public void ARadiationRoomOpensWithItsHazardIcon()
+		{
+			GameBoot.NewCampaignToBase();
+			Launch();
+			ToMap();
+			var tile = CurrentMap.Tiles.First(t => t.HasStatus(MapTile.StatusFlags.Radiation));
+			GameManager.Player.Teleport(tile);
+			Engine.RunUntil(() => GameManager.Player.CurrentTile == tile && Settled, 600);
+			ClickTile(tile);   // a click on the crew's own tile enters its room
+			Assert.True(Engine.RunUntil(() => GameSceneManager.Instance.ActiveScene == ActiveScene.Room && Settled, 600));
+			var icon = UIManager.Instance.hazardIcons[0];
+			Assert.True(icon.gameObject.activeSelf && icon.GetComponentInParent<Canvas>().enabled);   // drawn in the room view
 		}
 
 		/// <summary>Clicks through the open conversation: continues lines and takes the first response, until it ends.</summary>
@@ -268,6 +320,34 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void ThePauseMenuOpensAboardOverTheRoomAndSavesToASlotThatLoadsBackAboard()
+		{
+			GameBoot.NewCampaignToBase();
+			Launch();
+			Input.SetKey(KeyCode.Escape, true); Engine.RunFrame();
+			Input.SetKey(KeyCode.Escape, false); Engine.RunFrames(30);
+			var menu = UIManager.Instance.pauseMenu;
+			Assert.True(menu.IsVisible);
+			Assert.All(menu.GetComponentsInParent<Canvas>(), c => Assert.True(c.enabled));   // drawn in the room view
+
+			GameBoot.Click("saveToFileButton");
+			Engine.RunFrames(30);
+			var panel = Object.FindObjectsOfType<SaveSlotPanel>().Single(p => p.IsVisible);
+			EventSystem.current.Click(panel.content.GetComponentsInChildren<SaveSlotElement>()[0].gameObject);   // the new slot
+			GameBoot.Click("StartButton");
+			Engine.RunFrames(60);
+			Assert.Equal("SavedGame_1.sav", GameManager.Instance.SaveFileName);
+
+			GameManager.State.Credits = 1;
+			GameBoot.Click("loadButton");
+			Engine.RunFrames(30);
+			GameBoot.Click("StartButton");   // the newest slot comes first
+			Engine.RunUntil(() => GameManager.State.Credits != 1 && SceneManager.GetActiveScene().name == "Ship" && GameSceneManager.Instance.ActiveScene == ActiveScene.Room && Settled, 3000);
+			Assert.NotEqual(1, GameManager.State.Credits);
+			Assert.NotNull(GameManager.Instance.CurrentShip);
+		}
+
+		[Fact]
 		public void LandingOnARevisitPicksAmongTheUnlockedLandingTiles()
 		{
 			GameBoot.NewCampaignToBase();
@@ -288,6 +368,11 @@ namespace Game.Tests
 				&& !GameSceneManager.Instance.IsInTransition, 3000);
 			Engine.RunFrames(60);
 			Assert.True(GameManager.Player.IsLanding);
+			foreach (var v in CurrentMap.Tiles.Select(t => Camera.main.WorldToViewportPoint(GameManager.Instance.MapView.TileToWorldPosition(t.Position))))
+			{
+				Assert.InRange(v.x, 0, 0.8f);   // the camera centres on the map, clear of the 356-pixel side panel
+				Assert.InRange(v.y, 0, 1);
+			}
 			var landing = CurrentMap.GetUnlockedLandingTiles().First(t => t.Position == second.Position);
 			ClickTile(landing);
 			Engine.RunUntil(() => GameSceneManager.Instance.ActiveScene == ActiveScene.Room && Settled, 1200);
@@ -396,11 +481,15 @@ namespace Game.Tests
 			Assert.NotNull(GameManager.State.ArenaScore);
 			Assert.Null(GameManager.Instance.CurrentShip.Info.ShipParameters);
 			Assert.Equal(3, GameManager.State.Characters.Count);
-			Assert.Equal(15, CurrentMap.Tiles.Count);
+			Assert.Equal(30, CurrentMap.Tiles.Count);
 			Assert.Equal(new Vector2i(0, 1), GameManager.Player.CurrentTile.Position);
 			var enemies = CurrentMap.GetTile(new Vector2i(4, 1)).GetContentData<EnemySpawnData>();
 			Assert.Equal(new[] { "Assets/Resources/UnitTemplates/Enemies/Scrapper Drone.prefab" }, enemies.UnitTemplatePaths);
 			Assert.Equal(0, GameManager.Instance.CurrentShip.Info.VisitCount);   // the arena counts as a load
+			ToMap();
+			float zoom = Camera.main.orthographicSize;
+			Engine.RunFrame();
+			Assert.Equal(zoom, Camera.main.orthographicSize);   // the map is tall enough for the scene's least zoom
 		}
 		[Fact]
 		public void StarmapUpdatesAddOnlyEachTiersShortfallUnderUnusedNames()
