@@ -186,6 +186,7 @@ namespace Game.Tests
 			Engine.RunUntil(() => GameManager.Player.CurrentTile == debris && !GameManager.Player.IsMoving, 1200);
 			Assert.Null(debris.GetContentData<DebrisTileData>());
 			Assert.True(GameManager.State.Energy < energy - GameManager.State.GetMoveEnergyCost());
+			Assert.True(DialogueHelpers.RollItem("AnyJunk", 1).IsJunk);   // the junk that cleared debris leaves to search
 		}
 
 		/// <summary>Puts the crew on a tile as the game's teleport does and waits for the room it opens.</summary>
