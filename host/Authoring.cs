@@ -173,7 +173,7 @@ namespace Host
             Faded<ClassInfoPanel>(root, true); Faded<PortraitSelectorPanel>(root, true); Faded<CodexPanel>(root, true); Faded<PauseMenu>(root, true);
             Faded<ListBox>(root, true); Faded<TextDropdown>(root, true); Faded<CardTipPanel>(root, true); Faded<MercenaryInspectScreen>(root, true);
             Faded<NPCContractsPanel>(root, true); Faded<ShopPanel>(root, true); Faded<CrewActionMenu>(root, true); Faded<AbilitySpecializationPanel>(root, true);
-            Faded<QuestLogPanel>(root, false); Faded<StarmapScreen>(root, false); Faded<GovernorOfficeScreen>(root, true); Faded<BarScreen>(root, false);
+            Faded<QuestLogPanel>(root, true); Faded<StarmapScreen>(root, false); Faded<GovernorOfficeScreen>(root, true); Faded<BarScreen>(root, false);
             Faded<BaseShop>(root, false); Faded<MedicalScreen>(root, false); Faded<ResearchScreen>(root, false);
             foreach (var b in root.GetComponentsInChildren<BaseShop>(true)) b.shopPanel.gameObject.SetActive(true);   // shown through the BaseShop's fader
         }
