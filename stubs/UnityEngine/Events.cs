@@ -17,7 +17,8 @@ namespace UnityEngine.Events
         readonly List<Delegate> listeners = new List<Delegate>();
         protected void Add(Delegate d) { if (d != null) listeners.Add(d); }
         protected void Remove(Delegate d) { int i = listeners.LastIndexOf(d); if (i >= 0) listeners.RemoveAt(i); }
-        protected IEnumerable<T> Each<T>() where T : Delegate => listeners.ToList().Cast<T>();
+        // As in Unity, a listener whose target object has been destroyed is skipped.
+        protected IEnumerable<T> Each<T>() where T : Delegate => listeners.ToList().Where(d => !(d.Target is Object o) || o != null).Cast<T>();
         public void RemoveAllListeners() => listeners.Clear();
         // Persistent calls, as an asset's inspector holds them: a target object's method by name, with the event's arguments or one fixed argument.
         internal sealed class Call { public Object target; public string method; public bool hasArg; public object arg; }
