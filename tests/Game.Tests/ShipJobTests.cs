@@ -412,6 +412,10 @@ namespace Game.Tests
 			Assert.Equal(QuestState.Success, QuestLog.GetQuestEntryState("Flight_Recorder", 1));
 			Assert.Equal(QuestState.Success, QuestLog.GetQuestState("Flight_Recorder"));
 			Assert.Equal(1, GameManager.State.Tier1DataFound);
+			ToMap();
+			GameBoot.Click("MapCanvas/QuestLogButton");
+			Engine.RunFrames(30);
+			Assert.True(UIManager.Instance.questLogPanel.gameObject.activeInHierarchy);   // the map's quest log opens on the first click
 		}
 
 		[Fact]
