@@ -743,14 +743,15 @@ namespace Derelicts
                     var fp = new TileMapPathfinder(_map);
                     var path = new List<MapTile>();
                     MapTile selectedTile = null;
-                    // Redraws random candidate tiles until one has no enemy spawn, no landing
-                    // content and a path of 4 or more tiles to the landing tile. This never ends
-                    // if no candidate qualifies, for example when every free tile is near the
-                    // landing spot or already taken. An unreachable tile passes the distance
-                    // check, because FindPath returns false for it.
-                    while (selectedTile == null)
+                    // Draws random candidate tiles, each at most once, until one has no enemy
+                    // spawn, no landing content and a path of 4 or more tiles to the landing tile;
+                    // when none qualifies, no more spawns are placed. An unreachable tile passes
+                    // the distance check, because FindPath returns false for it.
+                    var untried = candidates.ToList();
+                    while (selectedTile == null && untried.Count > 0)
                     {
-                        selectedTile = candidates[UnityEngine.Random.Range(0, candidates.Length)];
+                        selectedTile = untried[UnityEngine.Random.Range(0, untried.Count)];
+                        untried.Remove(selectedTile);
                         if (selectedTile.GetContentData<EnemySpawnData>() != null)
                         {
                             selectedTile = null;
@@ -768,6 +769,10 @@ namespace Derelicts
                             selectedTile = null;
                             continue;
                         }
+                    }
+                    if (selectedTile == null)
+                    {
+                        break;
                     }
 
                     // The serial is incremented before use, so each spawn gets a fresh id. The id

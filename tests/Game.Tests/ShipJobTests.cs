@@ -434,6 +434,20 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void ASpawnWithNoTileFarEnoughFromTheLandingIsSkipped()
+		{
+			GameBoot.NewCampaignToBase();
+			Launch();
+			ToMap();
+			var landing = CurrentMap.GetLandingTiles()[0];
+			var near = FreeNeighbor(landing);
+			var placing = System.Threading.Tasks.Task.Run(() => new EnemySpawnGenerator(CurrentMap, null)
+				.PlaceSpawns(GameManager.Instance.CurrentShip.Info.ShipParameters, 1, null, t => t == near));
+			Assert.True(placing.Wait(10000));
+			Assert.Empty(placing.Result);
+		}
+
+		[Fact]
 		public void MothershipConsolesOpenTheCoreAndItsBossFightEndsTheGame()
 		{
 			GameBoot.NewCampaignToBase();
