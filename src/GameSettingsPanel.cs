@@ -330,8 +330,8 @@ namespace Derelicts
         {
             Debug.Log("*** SHOW BUG REPORT " + automatic);
 
-            // The panel is deactivated while the bug report is open and fades back only when the
-            // report was opened by hand.
+            // The panel is deactivated while the bug report is open and fades back only when it was
+            // shown and the report was opened by hand.
             this.gameObject.SetActive(false);
 
             if (this.confirmDialog != null)
@@ -344,7 +344,7 @@ namespace Derelicts
                 {
                     MainMenu.Instance.ShowOverlay(false);
                 }
-                if (!automatic)
+                if (!automatic && IsVisible)
                 {
                     this.GetComponent<PanelFader>().Show(true);
                 }

@@ -153,6 +153,8 @@ namespace Game.Tests
 			Assert.Single(sent);
 			Assert.False(panel.IsVisible);
 			Assert.False(panel.transform.parent.gameObject.activeSelf);
+			Engine.RunFrames(30);
+			Assert.False(Object.FindObjectOfType<PauseMenu>().settingsPanel.gameObject.activeSelf);   // never opened, so not faded in
 			// The sent report can be read: its description, the game's log and the save.
 			var dir = Directory.GetDirectories(Path.Combine(Application.persistentDataPath, "UserReports")).Single();
 			Assert.Contains("Summary: The shop ate my credits", File.ReadAllText(Path.Combine(dir, "report.txt")));
