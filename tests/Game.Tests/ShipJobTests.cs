@@ -94,14 +94,14 @@ namespace Game.Tests
 
 			var map = CurrentMap;
 			var info = GameManager.Instance.CurrentShip.Info;
-			Assert.Equal(80, map.Tiles.Count);   // five grid squares of 4x4 pieces
+			Assert.Equal(112, map.Tiles.Count);   // seven grid squares of 4x4 pieces
 			Assert.All(map.Tiles.Where(t => !t.HasStatus(MapTile.StatusFlags.Locked)), t => Assert.Single(t.Tags));
 			Assert.Equal(2, map.LandingTiles.Count);
 			Assert.Single(map.GetUnlockedLandingTiles());
 			Assert.Equal(map.GetUnlockedLandingTiles()[0], GameManager.Player.CurrentTile);
 			Assert.Equal(new[] { "landing" }, map.LandingTiles[0].Tags);
 			var spawns = map.Tiles.Select(t => t.GetContentData<EnemySpawnData>()).Where(d => d != null).ToList();
-			Assert.Equal(3, spawns.Count);   // 5 pieces at density 0.5
+			Assert.Equal(4, spawns.Count);   // 7 pieces at density 0.5
 			Assert.All(spawns, d => Assert.All(d.UnitTemplatePaths, p => Assert.EndsWith("/Scrapper Drone.prefab", p)));
 			Assert.Single(map.Tiles, t => t.GetContentData<TrapTileData>() != null);
 			Assert.Contains(map.Tiles, t => t.ContentTitle == "Loot");
@@ -404,6 +404,7 @@ namespace Game.Tests
 			Assert.NotNull(CurrentMap.Tiles.Single(t => t.ContentTitle == "Cargo Crate").GetContentData<QuestTargetLocationData>());
 			var locked = CurrentMap.Tiles.Where(t => t.HasStatus(MapTile.StatusFlags.Locked)).ToList();
 			Assert.NotEmpty(locked);
+			Assert.Contains(CurrentMap.Tiles, t => t.ContentTitle == "Console");   // a generic console, far from the landing
 
 			Visit(CurrentMap.Tiles.Single(t => t.ContentTitle == "Console (Lock 1)"));   // "Open the doors."
 			Assert.All(locked, t => Assert.False(t.HasStatus(MapTile.StatusFlags.Locked)));
