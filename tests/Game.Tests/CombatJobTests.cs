@@ -59,12 +59,18 @@ namespace Game.Tests
 			var panel = CombatUIManager.Instance.TurnOrderPanel.HandPanel.GetComponentsInChildren<CardPanel>().First(p => p.Card != null && p.Card.Name == cardName);
 			EventSystem.current.Click(panel.gameObject);
 			Engine.RunFrame();
+			ClickUnit(target);
+			Engine.RunUntil(() => !Combat.IsCombatActive || Combat.GetCurrentUnit() != actor, 1500);
+		}
+
+		// As the player: point at the unit on the battlefield and click it.
+		static void ClickUnit(CombatUnit target)
+		{
 			EventSystem.current.SetPointerOver(null);
 			Input.mousePosition = CombatUIManager.Instance.BattlefieldCamera.WorldToScreenPoint(target.View.transform.position);
 			Engine.RunFrames(2);
 			Input.SetMouseButton(0, true); Engine.RunFrame();
 			Input.SetMouseButton(0, false); Engine.RunFrame();
-			Engine.RunUntil(() => !Combat.IsCombatActive || Combat.GetCurrentUnit() != actor, 1500);
 		}
 
 		static void EndTurn()
@@ -112,11 +118,8 @@ namespace Game.Tests
 			float shields = merc.Stats[StatType.Shields];
 			// As an ally-targeted card's script starts it; the click on the merc's view picks the merc.
 			PixelCrushers.DialogueSystem.Lua.Run("CombatUI.SelectUnit(function(ok, t) if ok then t:ChangeShieldsHealth(-1, 0) end Combat.EndAction(ok) end, {team = CombatTeam.Player})");
-			EventSystem.current.SetPointerOver(null);
-			Input.mousePosition = CombatUIManager.Instance.BattlefieldCamera.WorldToScreenPoint(merc.View.transform.position);
-			Engine.RunFrames(2);
-			Input.SetMouseButton(0, true); Engine.RunFrame();
-			Input.SetMouseButton(0, false); Engine.RunFrames(5);
+			ClickUnit(merc);
+			Engine.RunFrames(4);
 			Assert.Equal(shields - 1, merc.Stats[StatType.Shields]);
 			NoErrors();
 		}

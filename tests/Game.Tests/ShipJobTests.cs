@@ -42,19 +42,9 @@ namespace Game.Tests
 			Engine.RunUntil(() => GameSceneManager.Instance.ActiveScene == ActiveScene.Map && Settled, 600);
 		}
 
-		/// <summary>Points the mouse at a map tile and clicks it.</summary>
-		static void ClickTile(MapTile tile)
-		{
-			Input.mousePosition = Camera.main.WorldToScreenPoint(GameManager.Instance.MapView.TileToWorldPosition(tile.Position));
-			EventSystem.current.SetPointerOver(null);
-			Engine.RunFrame();
-			Input.SetMouseButton(0, true); Engine.RunFrame();
-			Input.SetMouseButton(0, false); Engine.RunFrame();
-		}
-
 		static void WalkTo(MapTile tile)
 		{
-			ClickTile(tile);
+			ConsoleJobTests.ClickTile(tile);
 			Engine.RunUntil(() => GameManager.Player.CurrentTile == tile && !GameManager.Player.IsMoving && !GameSceneManager.Instance.IsInTransition, 1200);
 			Engine.RunFrames(30);
 		}
@@ -142,7 +132,7 @@ namespace Game.Tests
 			energy = GameManager.State.Energy;   // a focused scan picks one tile in range and costs the scan times the powered multiplier
 			GameBoot.Click("FocusedScanButton");
 			Assert.True(UIManager.TilePicker.IsActive);
-			ClickTile(start);
+			ConsoleJobTests.ClickTile(start);
 			Engine.RunFrames(10);
 			Assert.False(UIManager.TilePicker.IsActive);
 			Assert.Equal(energy - scanCost * GameManager.Config.poweredScanEnergyCostMultiplier, GameManager.State.Energy);
@@ -173,14 +163,14 @@ namespace Game.Tests
 			Engine.RunUntil(() => GameManager.Player.CurrentTile == before && Settled, 600);
 			var dialog = CrewUI.Instance.confirmDialog;
 
-			ClickTile(debris);
+			ConsoleJobTests.ClickTile(debris);
 			Assert.True(Engine.RunUntil(() => dialog.gameObject.activeInHierarchy, 600));
 			GameBoot.Click("cancelButton");
 			Assert.True(Engine.RunUntil(() => Settled, 600));
 			Assert.Same(before, GameManager.Player.CurrentTile);
 
 			int energy = GameManager.State.Energy;
-			ClickTile(debris);
+			ConsoleJobTests.ClickTile(debris);
 			Assert.True(Engine.RunUntil(() => dialog.gameObject.activeInHierarchy, 600));
 			GameBoot.Click("ConfirmButton");
 			Engine.RunUntil(() => GameManager.Player.CurrentTile == debris && !GameManager.Player.IsMoving, 1200);
@@ -239,7 +229,7 @@ namespace Game.Tests
 			var tile = CurrentMap.Tiles.First(t => t.HasStatus(MapTile.StatusFlags.Radiation));
 			GameManager.Player.Teleport(tile);
 			Engine.RunUntil(() => GameManager.Player.CurrentTile == tile && Settled, 600);
-			ClickTile(tile);   // a click on the crew's own tile enters its room
+			ConsoleJobTests.ClickTile(tile);   // a click on the crew's own tile enters its room
 			Assert.True(Engine.RunUntil(() => GameSceneManager.Instance.ActiveScene == ActiveScene.Room && Settled, 600));
 			var icon = UIManager.Instance.hazardIcons[0];
 			Assert.True(icon.gameObject.activeSelf && icon.GetComponentInParent<Canvas>().enabled);   // drawn in the room view
@@ -358,7 +348,7 @@ namespace Game.Tests
 			GameManager.Player.Teleport(second);   // entering the second landing unlocks it
 			Engine.RunUntil(() => GameManager.Player.CurrentTile == second && Settled, 600);
 			Assert.Equal(2, CurrentMap.GetUnlockedLandingTiles().Count);
-			ClickTile(second);   // a click on the crew's own tile enters its room
+			ConsoleJobTests.ClickTile(second);   // a click on the crew's own tile enters its room
 			Engine.RunUntil(() => GameSceneManager.Instance.ActiveScene == ActiveScene.Room && Settled, 600);
 			GameBoot.Click("ReturnToStationButton(Clone)");
 			Engine.RunUntil(() => GameObject.Find("ShipButton") != null && !GameSceneManager.Instance.IsInTransition, 1200);
@@ -375,7 +365,7 @@ namespace Game.Tests
 				Assert.InRange(v.y, 0, 1);
 			}
 			var landing = CurrentMap.GetUnlockedLandingTiles().First(t => t.Position == second.Position);
-			ClickTile(landing);
+			ConsoleJobTests.ClickTile(landing);
 			Engine.RunUntil(() => GameSceneManager.Instance.ActiveScene == ActiveScene.Room && Settled, 1200);
 
 			Assert.Equal(second.Position, GameManager.Player.CurrentTile.Position);
