@@ -336,7 +336,7 @@ namespace Game.Tests
 		[Fact]
 		public void QuestLogListsActiveQuestsAndTheCodexShowsItsTabs()
 		{
-			GameBoot.NewCampaignToBase();   // the first ship's main quest is active from the start
+			GameBoot.NewCampaignToBase();   // each ship's main quest is active from the start
 			GameBoot.Click("ScannerButton");
 			Engine.RunFrames(60);
 			GameBoot.Click("QuestLogButton");
@@ -345,7 +345,7 @@ namespace Game.Tests
 			Assert.True(BaseUIManager.Instance.IsQuestLogVisible);
 			Assert.Equal("FLIGHT RECORDER", log.title.text);
 			Assert.EndsWith("\n\n-<pos=6em>Find the flight recorder</pos>\n", log.details.text);   // its entry checklist
-			Assert.Single(log.questListLayout.GetComponentsInChildren<ContractButton>());
+			Assert.Equal(2, log.questListLayout.GetComponentsInChildren<ContractButton>().Length);
 			GameBoot.Click("QuestLogButton");
 			Engine.RunFrames(30);
 			GameBoot.Click("CloseScannerButton");
@@ -406,6 +406,24 @@ namespace Game.Tests
 			Assert.False(DialogueManager.IsConversationActive);
 			Assert.True(DialogueLua.GetVariable("GovernorMet").AsBool);
 			Assert.Equal(BaseUIManager.UIState.Base, BaseUIManager.Instance.State);
+		}
+
+		[Fact]
+		public void GovernorTellsOfNewShipsOnceLocationDataIsFoundAndTheStarmapListsThem()
+		{
+			GameBoot.NewCampaignToBase();
+			int ships = GameManager.State.Starmap.Count;
+			for (int visit = 0; visit < 2; visit++)
+			{
+				if (visit == 1) GameManager.State.AddLocationData(1, 1);   // as a tier-1 data quest's success does
+				GameBoot.Click("GovernorButton");
+				Engine.RunUntil(() => DialogueManager.IsConversationActive, 600);
+				for (int i = 0; i < 3 && DialogueManager.IsConversationActive; i++) { GameBoot.Click("Conversation Area"); Engine.RunFrames(60); }
+				Engine.RunUntil(() => BaseUIManager.Instance.State == BaseUIManager.UIState.Base, 1200);
+				if (visit == 0) Assert.Equal(ships, GameManager.State.Starmap.Count);   // a later visit with nothing found: a greeting only
+			}
+			Assert.True(GameManager.State.Starmap.Count > ships);
+			Assert.Contains(GameManager.State.Starmap, s => s.ShipParameters.ShipLevel == 3);
 		}
 
 		// ---------- rules the jobs rest on ----------
