@@ -18,7 +18,7 @@ namespace Host
         const string Help =
 @"commands: key K | hold K | release K | type TEXT | click NAME [right|middle] [double] | submit | move up|down|left|right
           pick NAME INDEX | drag FROM TO | mouse X Y | mclick X Y [right] | scroll D | frames N | wait S
-          map | tile X Y | texts | buttons | scenes | find NAME | help | quit
+          map | tile X Y | unit NAME | texts | buttons | scenes | find NAME | help | quit
           (K: a KeyCode name such as F8, Return, Backspace, Escape, A; NAME#2: the second of that name, as buttons numbers them)";
 
         public static int Main(string[] args)
@@ -97,6 +97,14 @@ namespace Host
                     var view = GameManager.HasInstance ? GameManager.Instance.MapView : null;
                     if (view == null) throw new ArgumentException("no map");
                     MouseClick(Camera.main.WorldToScreenPoint(view.TileToWorldPosition(new Vector2i(int.Parse(a[0], CultureInfo.InvariantCulture), int.Parse(a[1], CultureInfo.InvariantCulture)))), 0);
+                    break;
+                case "unit":   // a combat unit, clicked where the battlefield camera shows it (NAME#2: the second of that name)
+                    int hash = rest.LastIndexOf('#'), n = 1;
+                    string name = hash > 0 && int.TryParse(rest.Substring(hash + 1), NumberStyles.None, CultureInfo.InvariantCulture, out n) ? rest.Substring(0, hash) : rest;
+                    var unit = CombatManager.Instance.Units.Where(u => u.Name == name && !u.IsDead).Skip(Math.Max(n, 1) - 1).FirstOrDefault() ?? throw new ArgumentException("no unit named " + name);
+                    var at = CombatUIManager.Instance.BattlefieldCamera.WorldToScreenPoint(unit.View.transform.position);
+                    Input.mousePosition = at; Engine.RunFrames(2);
+                    MouseClick(at, 0);
                     break;
                 case "map": Map(); break;
                 case "scroll": Input.mouseScrollDelta = new Vector2(0, float.Parse(rest, CultureInfo.InvariantCulture)); Engine.RunFrame(); break;
