@@ -200,7 +200,10 @@ namespace Host
             Add<GridShipGenerator>(gm); Add<ShipGenerator>(gm); Add<QuestContentGenerator>(gm);
             Add<PandaBehaviour>(gm).enabled = false;   // QuestContentGenerator enables it to run a recipe
             Add<Localize>(gm).languageFonts = Config<LanguageFonts>("LanguageFonts");
-            Add<ObjectPool>(gm);   // pooled UI pieces (hand cards, popups, turn order cards) for every scene
+            // Pooled UI pieces for every scene (hand cards, combat text popups, tooltip and link details panels, comic result texts), keyed by
+            // the very prefab objects their users' fields hold: Resources hands back the same one.
+            Add<ObjectPool>(gm).poolInfo = Array.ConvertAll(new[] { ("HandPanel.cardPrefab", 10), ("CombatUIManager.textPopupPrefab", 4), ("detailsPanelPrefab", 2), ("ComicPanel.resultTextPrefab", 4) },
+                p => new ObjectPool.PoolInfo { prefab = Resources.Load<GameObject>("Prefabs/" + p.Item1), preload = p.Item2 });
             Add<BugReportLogCollector>(gm);   // the log a bug report carries
 
             var sm = Canvas("GameSceneManager");

@@ -26,6 +26,7 @@ namespace Game.Tests
 			Application.logMessageReceived += (text, stack, type) =>
 			{
 				if (type == LogType.Exception || (type == LogType.Error && !text.Contains("itemicons") && !text.StartsWith("Quips"))) _log.Add(type + ": " + text + "\n" + stack);
+				if (text.EndsWith("is not pooled!")) _log.Add(text);   // hand cards, popups and comic texts come from the managers' pool
 			};
 			Host.Scenes.Register();
 			Host.Scenes.CombatTestUnits = units.Length > 0 ? units : new[] { Merc, Drone };
