@@ -45,6 +45,7 @@ namespace Host
                     }
                 }
                 Btn(p.applyButton, "Apply", p.OnApplyButton); Btn(p.transform, "BackButton", "Back", p.OnBackButton);
+                Btn(p.bugReportButton, "Report a Bug", p.OnBugReportButton);
             }
             foreach (var p in root.GetComponentsInChildren<PauseMenu>(true))
             {

@@ -58,5 +58,23 @@ namespace Game.Tests
 			Assert.True(InputManager.Actions.MoveLeft.IsPressed);
 			Input.SetKey(KeyCode.J, false);
 		}
+
+		[Fact]
+		public void ReportABugInTheMainMenusSettingsSendsAReportAndReturnsToTheSettings()
+		{
+			GameBoot.ToMainMenu();
+			GameBoot.Click("SettingsButton");
+			Engine.RunFrames(60);
+			var panel = GameSettingsPanel.ActivePanel;
+			Click(panel.bugReportButton);
+			Assert.True(panel.bugReportPanel.IsVisible);
+
+			panel.bugReportPanel.descriptionField.text = "The music never stops";
+			Click(panel.bugReportPanel.sendButton.gameObject);
+			Engine.RunFrames(30);
+			var dir = System.IO.Directory.GetDirectories(System.IO.Path.Combine(Application.persistentDataPath, "UserReports")).Single();
+			Assert.Contains("Summary: The music never stops", System.IO.File.ReadAllText(System.IO.Path.Combine(dir, "report.txt")));
+			Assert.True(panel.gameObject.activeSelf && panel.IsVisible);   // opened by hand from the shown panel: it fades back
+		}
 	}
 }
