@@ -131,9 +131,15 @@ namespace Host
             }
             foreach (var c in root.GetComponentsInChildren<CardSelectorPanel>(true))
                 if (c.transform.Find("OkButton") == null) Btn(c.transform, "OkButton", "OK", null);
+            // The combat unit popup: its info panel and equipment stats, and the unit's hand, in "Contents".
             foreach (var c in root.GetComponentsInChildren<CharacterCombatPopup>(true))
                 if (c.transform.Find("Contents/HandPanelLayout/HandPanel") == null)
-                    Ui<HandPanel>("HandPanel", Go("HandPanelLayout", Go("Contents", c.transform, true).transform).transform);
+                {
+                    var contents = Go("Contents", c.transform, true).transform;
+                    Engine.FillReferences(Ui<CharacterInfoPanel>("InfoPanel", contents).gameObject);
+                    Engine.FillReferences(Ui<EquipmentStatsPanel>("EquipmentStats", contents).gameObject);
+                    Ui<HandPanel>("HandPanel", Go("HandPanelLayout", contents).transform);
+                }
             foreach (var v in root.GetComponentsInChildren<DragAndDropSlotView>(true))
             {
                 Add<Image>(v.gameObject);

@@ -263,6 +263,24 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void ClickingTheDronesTurnOrderElementShowsItsDetailsUntilAClickElsewhere()
+		{
+			Boot();
+			Assert.True(WaitForPlayerTurn());
+			var drone = Unit(CombatTeam.Enemy);
+			EventSystem.current.Click(UnityEngine.Object.FindObjectsOfType<TurnOrderElement>().First(e => e.Unit == drone).gameObject);
+			Engine.RunFrames(2);
+			var popup = CombatUIManager.Instance.characterPopup;
+			var info = popup.GetComponentInChildren<CharacterInfoPanel>();
+			Assert.True(popup.IsVisible);
+			Assert.Equal("Scrapper Drone", info.characterName.text);
+			Assert.Equal("HEALTH: 20/20", info.health.text);
+			ClickUnit(Unit(CombatTeam.Player));
+			Assert.False(popup.IsVisible);
+			NoErrors();
+		}
+
+		[Fact]
 		public void TheDroneClawsATauntingMercAndNeverAnInvisibleOne()
 		{
 			Boot(Merc, Merc, Drone);
