@@ -99,9 +99,8 @@ namespace Host
                     MouseClick(Camera.main.WorldToScreenPoint(view.TileToWorldPosition(new Vector2i(int.Parse(a[0], CultureInfo.InvariantCulture), int.Parse(a[1], CultureInfo.InvariantCulture)))), 0);
                     break;
                 case "unit":   // a combat unit, clicked where the battlefield camera shows it (NAME#2: the second of that name)
-                    int hash = rest.LastIndexOf('#'), n = 1;
-                    string name = hash > 0 && int.TryParse(rest.Substring(hash + 1), NumberStyles.None, CultureInfo.InvariantCulture, out n) ? rest.Substring(0, hash) : rest;
-                    var unit = CombatManager.Instance.Units.Where(u => u.Name == name && !u.IsDead).Skip(Math.Max(n, 1) - 1).FirstOrDefault() ?? throw new ArgumentException("no unit named " + name);
+                    string name = Numbered(rest, out int n);
+                    var unit = CombatManager.Instance.Units.Where(u => u.Name == name && !u.IsDead).Skip(n - 1).FirstOrDefault() ?? throw new ArgumentException("no unit named " + name);
                     var at = CombatUIManager.Instance.BattlefieldCamera.WorldToScreenPoint(unit.View.transform.position);
                     Input.mousePosition = at; Engine.RunFrames(2);
                     MouseClick(at, 0);
@@ -149,12 +148,20 @@ namespace Host
         {
             var g = GameObject.Find(name);
             if (g != null) return g;
-            int hash = name.LastIndexOf('#'), n = 1;
-            if (hash > 0 && int.TryParse(name.Substring(hash + 1), NumberStyles.None, CultureInfo.InvariantCulture, out var k)) { n = k; name = name.Substring(0, hash); }
+            name = Numbered(name, out int n);
             var found = Object.FindObjectsOfType<Transform>()
                 .Where(t => string.Equals(t.name, name, StringComparison.OrdinalIgnoreCase) || PathOf(t).EndsWith("/" + name, StringComparison.OrdinalIgnoreCase))
                 .OrderBy(t => t.GetComponents<Selectable>().Any(Listed) ? 0 : 1).ThenBy(t => PathOf(t), StringComparer.Ordinal).Skip(n - 1).FirstOrDefault();
             return found != null ? found.gameObject : throw new ArgumentException("no active object named " + name);
+        }
+
+        // "NAME#2": the name and which of that name (1 when no number follows).
+        static string Numbered(string name, out int n)
+        {
+            int hash = name.LastIndexOf('#');
+            if (hash > 0 && int.TryParse(name.Substring(hash + 1), NumberStyles.None, CultureInfo.InvariantCulture, out n)) return name.Substring(0, hash);
+            n = 1;
+            return name;
         }
 
         static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;

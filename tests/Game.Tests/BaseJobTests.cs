@@ -412,16 +412,19 @@ namespace Game.Tests
 		public void GovernorTellsOfNewShipsOnceLocationDataIsFoundAndTheStarmapListsThem()
 		{
 			GameBoot.NewCampaignToBase();
-			int ships = GameManager.State.Starmap.Count;
-			for (int visit = 0; visit < 2; visit++)
+			void VisitGovernor()
 			{
-				if (visit == 1) GameManager.State.AddLocationData(1, 1);   // as a tier-1 data quest's success does
 				GameBoot.Click("GovernorButton");
 				Engine.RunUntil(() => DialogueManager.IsConversationActive, 600);
 				for (int i = 0; i < 3 && DialogueManager.IsConversationActive; i++) { GameBoot.Click("Conversation Area"); Engine.RunFrames(60); }
 				Engine.RunUntil(() => BaseUIManager.Instance.State == BaseUIManager.UIState.Base, 1200);
-				if (visit == 0) Assert.Equal(ships, GameManager.State.Starmap.Count);   // a later visit with nothing found: a greeting only
 			}
+			int ships = GameManager.State.Starmap.Count;
+			VisitGovernor();
+			Assert.Equal(ships, GameManager.State.Starmap.Count);   // a later visit with nothing found: a greeting only
+
+			GameManager.State.AddLocationData(1, 1);   // as a tier-1 data quest's success does
+			VisitGovernor();
 			Assert.True(GameManager.State.Starmap.Count > ships);
 			Assert.Contains(GameManager.State.Starmap, s => s.ShipParameters.ShipLevel == 3);
 		}
