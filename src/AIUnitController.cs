@@ -212,13 +212,14 @@ namespace Derelicts
 
         /// <summary>
         /// Counts ticks across the whole turn and is reset only in StartTurn, so the 50-tick limit
-        /// covers every running tick of the turn, not each card. Ticks where the tree has already
-        /// finished are not counted. Past the limit the turn is forced to end.
+        /// covers every tick of the turn where the tree has finished, not each card. Ticks where
+        /// the tree is still running, such as waiting on a card, are not counted. Past the limit
+        /// the turn is forced to end.
         /// </summary>
         int _loopSafeguard;
         void Watchdog()
         {
-            if (_panda.status == Status.Running)
+            if (_panda.status != Status.Running)
                 _loopSafeguard++;
 
             if (_loopSafeguard > 50)
@@ -2115,7 +2116,7 @@ namespace Derelicts
             if(friends.Count < 1)
                 return false;
 
-            int unitIndex = 0;
+            int unitIndex = (friends[0] == _unit && friends.Count > 1) ? 1 : 0;
             for(int i = 0; i < friends.Count; i ++) 
             {
                 if(friends[i] != _unit) 
