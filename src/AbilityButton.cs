@@ -23,8 +23,8 @@ namespace Derelicts {
 
         public void Initialize() {
             GetComponent<Button>().onClick.AddListener(OnButtonClick);
-            // The card buttons are optional children, yet ShowCardButtons dereferences both, so a
-            // prefab missing either would fail here.
+            // The card buttons are optional children; ShowCardButtons skips whichever one is
+            // missing.
             var addButton = transform.Find("CardButton+");
             if (addButton != null) {
                 _addCardButton = addButton.GetComponent<Button>();
@@ -138,8 +138,12 @@ namespace Derelicts {
         }
 
         private void ShowCardButtons(bool show) {
-            _addCardButton.gameObject.SetActive(show);
-            _removeCardButton.gameObject.SetActive(show);
+            if (_addCardButton != null) {
+                _addCardButton.gameObject.SetActive(show);
+            }
+            if (_removeCardButton != null) {
+                _removeCardButton.gameObject.SetActive(show);
+            }
         }
 
         public void OnAddCardButton() {
