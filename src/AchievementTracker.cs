@@ -390,9 +390,9 @@ namespace Derelicts
                 if(result.totalDamage >= 100 && attack.attacker != null && attack.attacker.Team == CombatTeam.Player)
                 {
                     GameManager.Achievements.UnlockAchievement("ACH_BIG_DAMAGE_ATTACK");
-                    break;
                 }
-                else if(result.totalDamage > 0 && result.target.Team == CombatTeam.Player && result.target.Summoner == null)
+
+                if(result.totalDamage > 0 && result.target.Team == CombatTeam.Player && result.target.Summoner == null)
                 {
                     _noCombatDamageReceived = false;
                 }
