@@ -91,6 +91,7 @@ namespace Derelicts {
             IsVisible = true;
 
             // Starts 500 units right of the resting position and slides back in over 0.3 seconds.
+            _rt.DOKill();
             _rt.anchoredPosition = _position + new Vector2(500, 0);
             _rt.DOAnchorPosX(_position.x, 0.3f).SetEase(Ease.OutSine);
         }
