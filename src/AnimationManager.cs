@@ -102,7 +102,10 @@ namespace Derelicts
 
         public void AnimationComplete(GameObject obj)
         {
-            _animatingObjects.Remove(obj);
+            if (_animatingObjects != null)
+            {
+                _animatingObjects.Remove(obj);
+            }
             if (_isListening && _animatingObjects.Count == 0)
             {
                 EndWait();
@@ -121,6 +124,7 @@ namespace Derelicts
                 if (_callbacks.Count > 0)
                 {
                     StartCoroutine(InvokeCompletionCallback(delay, new List<Action>(_callbacks)));
+                    _callbacks.Clear();
                 }
                 else
                 {
@@ -131,7 +135,9 @@ namespace Derelicts
             {
                 _isListening = false;
                 // A copy is iterated, so callbacks that queue new ones do not disturb the loop.
-                foreach (var callback in new List<Action>(_callbacks))
+                var callbacks = new List<Action>(_callbacks);
+                _callbacks.Clear();
+                foreach (var callback in callbacks)
                 {
                     callback.SafeInvoke();
                 }
