@@ -45,7 +45,7 @@ namespace Derelicts
         {
             foreach (string t in tags)
             {
-                if (Array.FindIndex(Tags, (tag) => String.Equals(tag, t, StringComparison.OrdinalIgnoreCase)) == -1)
+                if (Tags == null || Array.FindIndex(Tags, (tag) => String.Equals(tag, t, StringComparison.OrdinalIgnoreCase)) == -1)
                 {
                     return false;
                 }
