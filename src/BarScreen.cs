@@ -93,6 +93,7 @@ namespace Derelicts {
                 mercenariesPanel.gameObject.SetActive(false);
                 contractsPanel.SelectContractButton();
 
+                InputManager.Instance.RemoveListener(InputManager.Actions.Select, contractsPanel.OnAcceptButton);
                 InputManager.Instance.AddListener(InputManager.Actions.Select, contractsPanel.OnAcceptButton);
                 InputManager.Instance.RemoveListener(InputManager.Actions.AlternativeAction, mercenariesPanel.OnAcceptButton);
                 InputManager.Instance.RemoveListener(InputManager.Actions.AlternativeAction2, mercenariesPanel.OnInspectButton);
@@ -107,6 +108,8 @@ namespace Derelicts {
                 mercenariesPanel.listPanel.SelectMercButton();
 
                 InputManager.Instance.RemoveListener(InputManager.Actions.Select, contractsPanel.OnAcceptButton);
+                InputManager.Instance.RemoveListener(InputManager.Actions.AlternativeAction, mercenariesPanel.OnAcceptButton);
+                InputManager.Instance.RemoveListener(InputManager.Actions.AlternativeAction2, mercenariesPanel.OnInspectButton);
                 InputManager.Instance.AddListener(InputManager.Actions.AlternativeAction, mercenariesPanel.OnAcceptButton);
                 InputManager.Instance.AddListener(InputManager.Actions.AlternativeAction2, mercenariesPanel.OnInspectButton);
             }
