@@ -32,15 +32,17 @@ namespace Derelicts {
 
             // The inventory is made only once and kept in game state, so stock survives between
             // visits.
+            bool isNewInventory = false;
             if (GameManager.State.ShopInventory == null) {
                 GameManager.State.ShopInventory = new ItemInventory(shopPanel.inventoryPanel.GetSlotsPerPage());
                 GameManager.State.ShopInventory.CanStretch = true;
+                isNewInventory = true;
             }
 
             shopPanel.SetInventory(GameManager.State.ShopInventory);
 
-            // The fixed item list is added on every Initialize, on top of any stock already there.
-            if (useItemList) {
+            // The fixed item list is added only when the inventory is first made.
+            if (useItemList && isNewInventory) {
                 foreach (var itemName in shopItems) {
                     AddItem(InventoryItem.CreateItem(itemName));
                 }
