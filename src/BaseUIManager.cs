@@ -301,7 +301,7 @@ namespace Derelicts
             // Start alpha for the fade: 0 when showing, 1 when hiding.
             scannerCanvasGroup.alpha = (float)(show ? 0 : 1);
 
-            if ( show && !scannerCanvasGroup.gameObject.activeSelf )
+            if ( show )
             {
                 scannerCanvasGroup.gameObject.SetActive( true );
 
