@@ -183,7 +183,7 @@ namespace Derelicts
         public void OnSendController() {
             // Controller actions run only for device input, so mouse and keyboard use the buttons
             // instead.
-            if (InputManager.Actions.LastInputType != InControl.BindingSourceType.DeviceBindingSource) {
+            if (InputManager.Actions.LastInputType != InControl.BindingSourceType.DeviceBindingSource || !sendButton.interactable) {
                 return;
             }
             
@@ -191,7 +191,7 @@ namespace Derelicts
         }
         
         private void OnCancelController() {
-            if (InputManager.Actions.LastInputType != InControl.BindingSourceType.DeviceBindingSource) {
+            if (InputManager.Actions.LastInputType != InControl.BindingSourceType.DeviceBindingSource || !cancelButton.interactable) {
                 return;
             }
             
