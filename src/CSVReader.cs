@@ -1,6 +1,7 @@
 using UnityEngine;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
+using System.Globalization;
 
 namespace Derelicts
 {
@@ -19,7 +20,7 @@ namespace Derelicts
         public float GetFloat(int row, string column)
         {
             float val = 0;
-            float.TryParse(this[row][column], out val);
+            float.TryParse(this[row][column], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out val);
             return val;
         }
 
@@ -48,7 +49,7 @@ namespace Derelicts
             }
 
             float x, y;
-            if (float.TryParse(tokens[0], out x) && float.TryParse(tokens[1], out y))
+            if (float.TryParse(tokens[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out x) && float.TryParse(tokens[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out y))
             {
                 return Random.Range(x, y);
             }
@@ -79,7 +80,7 @@ namespace Derelicts
             }
 
             float x, y;
-            if (float.TryParse(tokens[0], out x) && float.TryParse(tokens[1], out y))
+            if (float.TryParse(tokens[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out x) && float.TryParse(tokens[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out y))
             {
                 // The curve reshapes the random value. E.g. "10-20" with the curve giving 0.25
                 // returns 12.5.
@@ -343,11 +344,14 @@ namespace Derelicts
 
                 if (tokens[0] == "")
                 {
-                    if (currentName != null && current.Count > 0)
+                    if (currentName != null && headers != null)
                     {
                         // end of table
-                        current.Name = currentName;
-                        AppendToTable(tables, currentName, current);
+                        if (current.Count > 0)
+                        {
+                            current.Name = currentName;
+                            AppendToTable(tables, currentName, current);
+                        }
                         return true;
                     }
                 }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Globalization;
 using PixelCrushers.DialogueSystem;
 using UnityEngine;
 
@@ -793,7 +794,7 @@ namespace Derelicts
 				return 0;
 			}
 			float flatBonus;
-			if (float.TryParse(args[0], out flatBonus)) {
+			if (float.TryParse(args[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out flatBonus)) {
 				float multiplier = ParseValue(args[1], itemValues);
 				float result;
 				if (modifierData[modifierIndex]["StatModifierType"] == "Multiply") {
@@ -968,7 +969,7 @@ namespace Derelicts
 				negative = true;
 			}
 			float number;
-			if (!float.TryParse(numberStr, out number)) {
+			if (!float.TryParse(numberStr, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out number)) {
 				Debug.LogError("Error parsing value: " + numberStr);
 				return 0;
 			}
@@ -997,7 +998,7 @@ namespace Derelicts
 				negative = true;
 			}
 			float number;
-			if (!float.TryParse(numberStr, out number)) {
+			if (!float.TryParse(numberStr, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out number)) {
 				Debug.LogError("Error parsing value: " + numberStr);
 				return 0;
 			}
