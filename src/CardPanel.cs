@@ -364,10 +364,10 @@ namespace Derelicts
                 _positionTweener = null;
             }
 
-            // Moving the pivot to the center and shifting by half the size keeps the card in place
+            // Moving the pivot to the center and shifting up by half the scaled height keeps the card in place
             // visually, and it then shrinks toward its center.
             _rt.pivot = new Vector2(0.5f, 0.5f);
-            _rt.anchoredPosition += _rt.sizeDelta * 0.5f;
+            _rt.anchoredPosition += new Vector2(0, _rt.sizeDelta.y * 0.5f * _rt.localScale.y);
             _rt.DOScale(0, 0.3f).OnComplete(delegate
             {
                 CombatUIManager.Instance.TurnOrderPanel.HandPanel.EnableZoom();
