@@ -22,11 +22,20 @@ namespace Derelicts
         void OnEnable()
         {
             panel.OnComplete += OnPanelComplete;
+            // A run that was interrupted by disabling carries on from where it stopped.
+            if (_queueRoutine != null)
+            {
+                _queueRoutine = StartCoroutine(RunQueue());
+            }
         }
 
         void OnDisable()
         {
             panel.OnComplete -= OnPanelComplete;
+            if (_queueRoutine != null)
+            {
+                StopCoroutine(_queueRoutine);
+            }
         }
 
         public void SelectCards(Card[] cards, int amount, string panelTitle, string panelDescription, Action<bool, List<Card>> onComplete, bool allowSelectingDisabled)
@@ -52,6 +61,11 @@ namespace Derelicts
 
         IEnumerator RunQueue()
         {
+            // A resumed run first waits for a request that is still open on the panel.
+            while (_waitingForPanel)
+            {
+                yield return null;
+            }
             while (_queue.Count > 0)
             {
                 _waitingForPanel = true;
