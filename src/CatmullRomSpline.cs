@@ -87,9 +87,9 @@ namespace Derelicts
 			var p2 = _points[ClampPointIndex(index + 1)];
 			var p3 = _points[ClampPointIndex(index + 2)];
 
-			// Maps t to a local parameter of 1/3 to 2/3 over the span, not 0 to 1. With 4 points
-			// and t = 0.3, index 1 and t2 = 0.4.
-			var t2 = ((t - index * (1.0f / _points.Count)) / (1.0f / _points.Count) + 1.0f) * 0.33333334f;
+			// Maps t to a local parameter of 0 to 1 over the span. With 4 points
+			// and t = 0.3, index 1 and t2 = 0.2.
+			var t2 = (t - index * (1.0f / _points.Count)) / (1.0f / _points.Count);
 			var a = 2f * p1;
 			var b = p2 - p0;
 			var c = 2f * p0 - 5f * p1 + 4f * p2 - p3;
