@@ -388,7 +388,11 @@ namespace Derelicts {
 
 		public List<Stat> GetAbilityStats() {
 			var stats = new List<Stat> ();
-			foreach (var skill in Abilities.Values) {
+			foreach (var entry in Abilities) {
+				var skill = entry.Value;
+				if (skill.ability == null) {
+					skill.ability = Database.Instance.GetEntry<CharacterAbility> (entry.Key);
+				}
 				stats.AddRange (skill.ability.GetStats(skill.rank));
 			}
 			return stats;
