@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 using System.Linq;
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -235,7 +236,7 @@ namespace Derelicts {
 				float val = 0f;
 				// A numeric Value is used as-is; anything else is treated as the name of an
 				// ability value at this rank.
-				if( float.TryParse( bonus.Value, out val ) ) {
+				if( float.TryParse( bonus.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out val ) ) {
 					stat.Value = val;
 				} else {
 					stat.Value = GetValue(bonus.Value, rank);
