@@ -86,6 +86,7 @@ namespace Derelicts
 		{
 			if (show)
 			{
+				_canvasGroup.DOKill();
 				gameObject.SetActive(true);
 				_handPanel.ShowHiddenCards = CombatUIManager.Instance.AreEnemyCardsVisible;
 				_canvasGroup.DOFade(1, 0.1f);
