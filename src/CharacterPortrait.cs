@@ -134,6 +134,7 @@ namespace Derelicts
 		/// <param name="assetPath">Relative path between the streaming assets folder and the portrait. includes file extention</param>		
 		public static Texture2D LoadStreamingAssetsPortrait( string assetPath ) {
 			UnityWebRequest www = UnityWebRequestTexture.GetTexture("file://" + System.IO.Path.Combine( UnityEngine.Application.streamingAssetsPath, assetPath ));
+			www.SendWebRequest();
 			while ( !www.isDone );
 			
 			if (!string.IsNullOrEmpty(www.error)) {
@@ -147,6 +148,7 @@ namespace Derelicts
 		
 		public static Sprite LoadStreamingAssetsPortraitSprite( string assetPath ) {
 			UnityWebRequest www = UnityWebRequestTexture.GetTexture("file://" + System.IO.Path.Combine( UnityEngine.Application.streamingAssetsPath, assetPath ));
+			www.SendWebRequest();
 			while ( !www.isDone );
 			
 			if (!string.IsNullOrEmpty(www.error)) {

@@ -103,7 +103,7 @@ namespace UnityEngine.Networking
         internal Texture2D texture;
         public static Texture2D GetContent(UnityWebRequest www) => (www.downloadHandler as DownloadHandlerTexture)?.texture;
     }
-    // Only file:// and plain paths are served; the request completes as soon as it is made.
+    // Only file:// and plain paths are served; the request completes as soon as it is sent.
     public class UnityWebRequest : IDisposable
     {
         public string url { get; set; }
@@ -111,7 +111,8 @@ namespace UnityEngine.Networking
         public string error { get; private set; }
         public bool isDone { get; private set; }
         public UnityWebRequest(string url) { this.url = url; }
-        internal void Fetch()
+        public void SendWebRequest() => Fetch();
+        void Fetch()
         {
             var path = url.StartsWith("file://") ? url.Substring(7) : url;
             if (File.Exists(path)) downloadHandler.bytes = File.ReadAllBytes(path);
@@ -129,7 +130,7 @@ namespace UnityEngine.Networking
     public static class UnityWebRequestTexture
     {
         public static UnityWebRequest GetTexture(string uri) => GetTexture(uri, false);
-        public static UnityWebRequest GetTexture(string uri, bool nonReadable) { var r = new UnityWebRequest(uri) { downloadHandler = new DownloadHandlerTexture() }; r.Fetch(); return r; }
+        public static UnityWebRequest GetTexture(string uri, bool nonReadable) { var r = new UnityWebRequest(uri) { downloadHandler = new DownloadHandlerTexture() }; return r; }
     }
 }
 
