@@ -76,8 +76,8 @@ namespace Derelicts
 				if (_selectedIndex == -1) _selectedIndex = 0;
 				if (_selectedTabIndex == -1) _selectedTabIndex = 0;
 				
-				// Assumes the list has elements; an empty tab would make this index throw.
-				EventSystem.current.SetSelectedGameObject(_elements[_selectedIndex]);
+				// The list may still be empty here (empty tab or list not yet built).
+				if (_selectedIndex < _elements.Count) EventSystem.current.SetSelectedGameObject(_elements[_selectedIndex]);
 				SelectEntry(_selectedIndex);
 				return;
 			}
