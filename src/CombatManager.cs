@@ -1645,6 +1645,7 @@ namespace Derelicts
                         _currentCard = null;
                         LuaCombat.UpdateCurrentCard(null);
                         IsPlayingCard = false;
+                        _currentCardAction = null;
                     }
                 }
             }
