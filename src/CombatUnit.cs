@@ -800,6 +800,10 @@ namespace Derelicts
 			}
 
 			var action = PrepareHealAction(shields, health, addTechBonus, false);
+			if (action == null)
+			{
+				return null;
+			}
 
 			int shieldsChange, healthChange;
 			ChangeShieldsHealth(Stats.RoundToInt(action.healStats[StatType.Shields]), Stats.RoundToInt(action.healStats[StatType.Health]), out shieldsChange, out healthChange);

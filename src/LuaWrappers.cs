@@ -328,8 +328,8 @@ namespace Derelicts
 			{
 				// Preview how the unit would be healed
 				var heal = target.PrepareHealAction(points, percentage, forceHealth, true);
-				int shieldAmt = Derelicts.Stats.RoundToInt(heal.healStats.GetValue(StatType.Shields));
-				int healthAmt = Derelicts.Stats.RoundToInt(heal.healStats.GetValue(StatType.Health));
+				int shieldAmt = heal != null ? Derelicts.Stats.RoundToInt(heal.healStats.GetValue(StatType.Shields)) : 0;
+				int healthAmt = heal != null ? Derelicts.Stats.RoundToInt(heal.healStats.GetValue(StatType.Health)) : 0;
 
 				if (shieldAmt > 0)
 				{
