@@ -374,7 +374,7 @@ namespace Derelicts
         {
           // Repeats an auto-repeating sound once per shot of the first result, and at least once.
           if (audioAsset.AutoRepeat)
-            audioAsset.RepeatCount = Mathf.Max(results[0].shotResults.Length, 1);
+            audioAsset.RepeatCount = Mathf.Max(results != null ? results[0].shotResults.Length : 0, 1);
           AudioManager.Instance.PlayAsset(audioAsset, attackers[0].transform.position, 0.0f, pan1);
         }
       }
