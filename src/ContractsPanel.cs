@@ -253,9 +253,9 @@ namespace Derelicts
                 {
                     DialogueHelpers.ClearItemGoal(quest, 0, true);
                 }
-                // Entry item goals are numbered from 1. This loop stops before the last entry; the
+                // Entry item goals are numbered from 1. This loop runs through the last entry; the
                 // contract's own goal uses index 0.
-                for (int i = 1; i < QuestLog.GetQuestEntryCount(quest); ++i)
+                for (int i = 1; i <= QuestLog.GetQuestEntryCount(quest); ++i)
                 {
                     if (!string.IsNullOrEmpty(DialogueLua.GetQuestField(quest, QuestTracker.GetEntryItemGoalFieldName(i)).AsString))
                     {
