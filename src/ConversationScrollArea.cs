@@ -118,6 +118,7 @@ namespace Derelicts
 			}
 
 			// Reset size
+			content.DOKill();
 			content.sizeDelta = new Vector2(content.sizeDelta.x, 0);
 		}
 		/// <summary>
