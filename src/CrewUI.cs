@@ -190,6 +190,10 @@ namespace Derelicts {
 			Events.OnSlotSelected -= OnSlotSelected;
 			Events.OnSlotClicked -= OnSlotClicked;
 			Events.OnSlotDeselected -= OnSlotDeselected;
+			if ( InputManager.HasInstance ) {
+				InputManager.Instance.onControllerChanged -= OnControllerChanged;
+			}
+			UnbindActions();
 			if ( InventoryPanel != null ) {
 				InventoryPanel.OnSlotMenuClick -= OnSlotMenuClick;
 				InventoryPanel.OnShowPage -= OnInventoryPageChanged;				
@@ -621,6 +625,7 @@ namespace Derelicts {
 				_fader.Kill();
 			}
 
+			gameObject.SetActive( true );
 			_inventoryPanel.SetInventory( GameManager.State.Inventory, 0 );
 			HandPanel.IsActive = true;
 			GameManager.State.Inventory.OnItemChanged += OnInventoryItemChanged;
