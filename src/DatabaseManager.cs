@@ -235,7 +235,8 @@ public static class DatabaseManager
 
         var dlcAssets = Database.Instance.GetEntries<CharacterPortrait>().Where(p => p.BundleName == "DLC1/CharacterPortraits").ToArray();
         var leonie = dlcAssets.FirstOrDefault(p => p.AssetPath.Contains("leonie"));
-        Debug.Log("*** tags " + leonie.Tags.Length);
+        if (leonie != null)
+            Debug.Log("*** tags " + leonie.Tags.Length);
         SaveAssetsToXML<CharacterPortrait>(DLC1PortraitXMLPath, PortraitXMLFilename, dlcAssets);
     }
 
