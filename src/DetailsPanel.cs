@@ -122,7 +122,7 @@ namespace Derelicts
                 }
 
                 // A null camera is what RectTransformUtility expects for overlay canvases.
-                RectTransformUtility.ScreenPointToLocalPointInRectangle(rt, cursorScreenPosition, null, out screenPosition);
+                RectTransformUtility.ScreenPointToLocalPointInRectangle((RectTransform)rt.parent, cursorScreenPosition, null, out screenPosition);
                 rt.anchoredPosition = screenPosition;
             }
         }
