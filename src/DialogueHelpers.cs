@@ -1775,11 +1775,11 @@ namespace Derelicts
             if (npcObj1.saveData.CharacterMaps != null)
             {
                 // When the target has no character maps yet, a null-filled array is created at its
-                // new path length, which already includes the copied paths. The source maps are
+                // original path length, before the copied paths. The source maps are
                 // then appended after it.
                 if (npcObj2.saveData.CharacterMaps == null)
                 {
-                    npcObj2.saveData.CharacterMaps = new string[npcObj2.saveData.UnitTemplatePaths.Length];
+                    npcObj2.saveData.CharacterMaps = new string[npcObj2.saveData.UnitTemplatePaths.Length - npcObj1.saveData.UnitTemplatePaths.Length];
                 }
 
                 var charList = new List<string>(npcObj2.saveData.CharacterMaps);
