@@ -241,6 +241,7 @@ namespace Derelicts
                         _destinationSlot.DragCancelled(_draggedObject);
                         _destinationSlot = null;
                     }
+                    Events.DragAndDropFinished();
                 }
             }
         }
