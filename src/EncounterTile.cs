@@ -225,12 +225,17 @@ namespace Derelicts
 
 				Destroy(_talkButton);
 				_talkButton = null;
+				InputManager.Instance.RemoveListener(InputManager.Actions.Select, StartConversation);
 
 				CreateTalkButton();
 
 				if (_talkButton != null)
 				{
 					_talkButton.SetActive(active);
+					if (!active)
+					{
+						InputManager.Instance.RemoveListener(InputManager.Actions.Select, StartConversation);
+					}
 				}
 			}
 			else
