@@ -26,7 +26,8 @@ namespace Derelicts
                 if (saveData.CharacterMaps == null || saveData.CharacterMaps.Length < saveData.UnitTemplatePaths.Length)
                 {
                     saveData.CharacterMaps = new string[saveData.UnitTemplatePaths.Length];
-                    Array.Copy(npc.saveData.CharacterMaps, saveData.CharacterMaps, Mathf.Min(saveData.UnitTemplatePaths.Length, npc.saveData.CharacterMaps.Length));
+                    if (npc.saveData.CharacterMaps != null)
+                        Array.Copy(npc.saveData.CharacterMaps, saveData.CharacterMaps, Mathf.Min(saveData.UnitTemplatePaths.Length, npc.saveData.CharacterMaps.Length));
                 }
                 return;
             }
