@@ -41,6 +41,8 @@ namespace Derelicts
 
             if (changePopup != null)
             {
+                changePopup.DOComplete();
+                changePopup.transform.DOComplete();
                 changePopup.gameObject.SetActive(true);
                 var rt = changePopup.transform as RectTransform;
                 

@@ -106,6 +106,18 @@ namespace DG.Tweening
             }
             return n;
         }
+
+        internal static int CompleteTarget(object target)
+        {
+            int n = 0;
+            foreach (var t in TweenManager.Alive())
+            {
+                if (!ReferenceEquals(t.target, target) || !t.active) continue;
+                t.CompleteNow();
+                n++;
+            }
+            return n;
+        }
     }
 
     public static class DOVirtual

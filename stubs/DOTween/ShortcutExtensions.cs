@@ -58,5 +58,8 @@ namespace DG.Tweening
 
         // Kills the tweens whose target is this object; returns how many.
         public static int DOKill(this Component target, bool complete = false) => DOTween.KillTarget(target, complete);
+
+        // Sends the tweens whose target is this object to their end; returns how many.
+        public static int DOComplete(this Component target) => DOTween.CompleteTarget(target);
     }
 }
