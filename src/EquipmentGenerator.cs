@@ -86,12 +86,16 @@ namespace Derelicts
 			}
 
 			int row = validUniqueWeapons[UnityEngine.Random.Range(0, validUniqueWeapons.Count)];
+			var prevBaseItem = _loot.BaseItem;
+			var prevMinLevel = _loot.MinLevel;
 			_loot.BaseItem = uniqueTable[row]["BaseItem"];
 			// Raises the minimum level so the rolled item level cannot fall below the unique's own
 			// LevelMin.
 			_loot.MinLevel = Mathf.Max(_loot.MinLevel, uniqueTable.GetInt(row, "LevelMin"));
 
 			InventoryItem mod = GenerateMod();
+			_loot.BaseItem = prevBaseItem;
+			_loot.MinLevel = prevMinLevel;
 			// If the base item cannot be built, the request falls back to ordinary loot with
 			// BaseItem cleared, and the unique is not marked as generated.
 			if (mod == null) { // Failed to find a matching unique mod type
