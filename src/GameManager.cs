@@ -1006,7 +1006,13 @@ namespace Derelicts
                 case GameOverPanel.GameOverResult.Reload:
                     IsGameOver = false;
                     string error;
-                    LoadGameFromFile(SaveFileName, out error);
+                    if (!LoadGameFromFile(SaveFileName, out error))
+                    {
+                        Debug.LogError(error);
+                        ResetState();
+                        GameSceneManager.Instance.ShowLoadingScreen(true);
+                        Invoke("RestartAfterGameOver", 1f);
+                    }
                     break;
                 default:
                     Debug.Log("Unhandled GameOverResult: " + result + "???");
