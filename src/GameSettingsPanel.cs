@@ -362,6 +362,7 @@ namespace Derelicts
             else if (result == ConfirmDialogResult.Ok)
             {
                 GameManager.Settings.Save();
+                GameManager.Settings.ApplyVideoSettings(this._prevFullscreenMode);
             }
             Show(false);
         }
