@@ -20,9 +20,11 @@ namespace Derelicts
 
         public void Show(bool show)
         {
-            // Each Show call adds the end listener again, including when hiding. It is removed
-            // only when a conversation ends.
-            DialogueManager.Instance.GetComponent<DialogueSystemEvents>().conversationEvents.onConversationEnd.AddListener(OnConversationEnd);
+            // Each Show call clears the end listener and adds it again only when showing. It is
+            // also removed when a conversation ends.
+            DialogueManager.Instance.GetComponent<DialogueSystemEvents>().conversationEvents.onConversationEnd.RemoveListener(OnConversationEnd);
+            if (show)
+                DialogueManager.Instance.GetComponent<DialogueSystemEvents>().conversationEvents.onConversationEnd.AddListener(OnConversationEnd);
             
             PanelFader panel = GetComponent<PanelFader>();
 
