@@ -613,12 +613,12 @@ namespace Derelicts
 			}
 
 			// Attempt to spread landing zones out
-			var eqSep = Mathf.FloorToInt(longestPath.Count / (shipParameters.AdditionalLandingTiles + 1));
+			var eqSep = Mathf.Max(1, Mathf.FloorToInt(longestPath.Count / (shipParameters.AdditionalLandingTiles + 1)));
 			for (var i = 0; i < shipParameters.AdditionalLandingTiles; i++)
             {
-				// If the path is shorter than AdditionalLandingTiles + 1, eqSep is 0 and this
-				// index equals Count, which is out of range.
-				var node = longestPath[longestPath.Count - (i + 1) * eqSep];
+				// If the path is shorter than AdditionalLandingTiles + 1, eqSep is 1 and the
+				// index stops at the first node of the path.
+				var node = longestPath[Mathf.Max(0, longestPath.Count - (i + 1) * eqSep)];
 				var landingTile = PickLandingTile(node, firstLanding);
 
 				// Without a free reachable tile near the chosen node, that extra landing is
