@@ -94,7 +94,7 @@ namespace Derelicts
 			var path = new List<MapTile>();
 			var pathfinder = new TileMapPathfinder(_map);
 			// Up to 10 random seeds are tried; each try lays Locked flags on its spread, and a
-			// failed try leaves them set.
+			// failed try clears them again.
 			while (!regionReady && tries++ < 10)
 			{
 				MapTile seed = possibles[Random.Range(0, possibles.Length)];
@@ -109,17 +109,15 @@ namespace Derelicts
 						// Every spread tile starts locked, then each one is unlocked in turn; the
 						// first whose path from landing succeeds becomes the entry, and the others
 						// stay locked.
-						t.ClearRoomCondition();
 						t.SetStatusFlag (MapTile.StatusFlags.Locked, true);
 					}
 					foreach (var t in spread)
 					{
 						t.SetStatusFlag (MapTile.StatusFlags.Locked, false);
-						// The filter tests the captured loop tile t, not the tile argument it is
-						// given.
+						// The filter tests the tile argument it is given.
 						pathfinder.SetFilterCallback ((tile) => {
 							// Flood in target habitation but don't flood through it
-							return !spread.Contains(t) || spread.Contains(t) && !t.HasStatus(MapTile.StatusFlags.Locked);
+							return !spread.Contains(tile) || spread.Contains(tile) && !tile.HasStatus(MapTile.StatusFlags.Locked);
 						});
 						if (pathfinder.FindPath(landing, t, path, PathFinderOptions.NoRestrictions))
 						{
@@ -132,6 +130,9 @@ namespace Derelicts
 					// Make sure no paths to the outer tiles are blocked
 					if (entryTile != null && CheckBlockedPaths(entryTile, spread))
 						regionReady = true;
+					else
+						foreach (var t in spread)
+							t.SetStatusFlag (MapTile.StatusFlags.Locked, false);
 				}
 			}
 
@@ -143,7 +144,10 @@ namespace Derelicts
 
 			// No spawning here
 			foreach (var t in spread)
+			{
+				t.ClearRoomCondition();
 				t.AddTag("nospawn");
+			}
 
 			// Quests are generated before the NPC so their item goals can be kept out of the entry
 			// loot.
