@@ -616,7 +616,13 @@ namespace Derelicts
 
 				if (controllerBindings.Any())
 				{
-					destination.ClearBindings();
+					for (int bindingIdx = destination.Bindings.Count - 1; bindingIdx >= 0; bindingIdx--)
+					{
+						if (destination.Bindings[bindingIdx].BindingSourceType == BindingSourceType.DeviceBindingSource)
+						{
+							destination.RemoveBindingAt(bindingIdx);
+						}
+					}
 					foreach (DeviceBindingSource deviceBinding in controllerBindings)
 					{
 						destination.AddBinding(new DeviceBindingSource(deviceBinding.Control));
