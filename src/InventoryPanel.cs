@@ -263,9 +263,9 @@ namespace Derelicts
 			// Example: 25 mapped items at 4x3 = 12 slots per page gives CeilToInt(25/12) = 3
 			// pages.
 			_numPages = Mathf.CeilToInt((float)_slotMap.Length / (float)_slotsPerPage);
-			// With an empty map _numPages is 0, so the clamp range is 0..-1 and Mathf.Clamp
-			// returns -1.
-			_currentPage = Mathf.Clamp(_initialPage, 0, _numPages - 1);
+			// With an empty map _numPages is 0, so the upper bound is kept at 0 and the page
+			// is 0.
+			_currentPage = Mathf.Clamp(_initialPage, 0, Mathf.Max(0, _numPages - 1));
 
 			// Layout is valid.
 			_isInLayout = false;
@@ -285,8 +285,8 @@ namespace Derelicts
 			{
 				var nav = _slotViews[i].navigation;
 				nav.mode = Navigation.Mode.Explicit;
-				// Slots are treated as column-major with pageHeight per column: up is i -
-				// pageHeight, right is i + 1 unless i + 1 is a multiple of pageHeight.
+				// CalculateGridLayoutDimensions gives rows first, so pageHeight holds the column
+				// count: up is i - pageHeight, right is i + 1 unless i + 1 is a multiple of it.
 				nav.selectOnUp = (i < pageHeight) ? null : _slotViews[i - pageHeight];
 				nav.selectOnRight = ((i + 1) % pageHeight == 0) ? null : _slotViews[i + 1];
 				nav.selectOnLeft = _slotViews[i].FindSelectableOnLeft();
@@ -317,7 +317,7 @@ namespace Derelicts
 		public void ShowPage(int page)
 		{
 			// Set the page indicator.
-			_currentPage = Mathf.Clamp(page, 0, _numPages - 1);
+			_currentPage = Mathf.Clamp(page, 0, Mathf.Max(0, _numPages - 1));
 			if (titleText != null)
 			{
 				// The title uses the requested page, not the clamped one.
@@ -430,7 +430,7 @@ namespace Derelicts
 			if (_currentPage < _numPages - 1)
 				return start + _slotsPerPage - 1;
 			else
-				return Mathf.Min(start + _slotsPerPage - 1, _inventory.Length - 1);
+				return Mathf.Min(start + _slotsPerPage - 1, _slotMap.Length - 1);
 		}
 
 		public int SlotIdToInventoryIndex(int slotId)
