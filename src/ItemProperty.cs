@@ -901,10 +901,12 @@ namespace Derelicts
 
 			if (other.Values != null)
 			{
-				// AddRange copies the list but not its elements, so the clone shares the same
-				// NamedItemValue instances with the source, even though NamedItemValue has its own
-				// Clone method.
-				Values.AddRange(other.Values);
+				// Each element is copied with its own Clone method, so the clone does not share
+				// NamedItemValue instances with the source.
+				foreach (NamedItemValue value in other.Values)
+				{
+					Values.Add(value != null ? value.Clone() : null);
+				}
 			}
 		}
 		
