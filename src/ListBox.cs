@@ -7,7 +7,7 @@ using UnityEngine.UI;
 
 namespace Derelicts
 {
-	public class ListBox : MonoBehaviour
+	public class ListBox : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
 	{
 		public GameObject buttonPrefab;
 		public TextMeshProUGUI title;
@@ -25,6 +25,12 @@ namespace Derelicts
 		public void Show(string titleText, IEnumerable<string> entries, Action<int> callback)
 		{
 			_callback = callback;
+			// A list shown again from the selection callback cuts the hide fade short, and so its
+			// removal of the old buttons; they are removed here instead.
+			if (_buttons != null)
+				foreach (var button in _buttons)
+					if (button != null)
+						Destroy(button.gameObject);
 			_buttons = new List<Button>();
 
 			if (!string.IsNullOrEmpty(titleText))
@@ -62,19 +68,20 @@ namespace Derelicts
 		public void Hide()
 		{
 			_isVisible = false;
+			var buttons = _buttons;
 			GetComponent<PanelFader>().Show(false, delegate
 			{
 				// Buttons are destroyed only after the fade completes so they stay visible while
 				// fading.
-				foreach (var button in _buttons)
+				foreach (var button in buttons)
 					Destroy(button.gameObject);
 			}, 0f);
 		}
 
 		public void OnEntrySelected(int index)
 		{
-			_callback.SafeInvoke(index);
 			Hide();
+			_callback.SafeInvoke(index);
 		}
 
 		private void Update()
