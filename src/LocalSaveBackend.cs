@@ -29,9 +29,10 @@ namespace Derelicts
 			string fullPath = Path.Combine(Application.persistentDataPath, filename);
 			try
 			{
-				// File.Create truncates any existing save first, so a write that fails partway
-				// leaves a partial file behind.
-				using (var fs = File.Create(fullPath))
+				// The data goes to a temporary file that then replaces any existing save, so a
+				// write that fails partway leaves the previous save intact.
+				string tempPath = fullPath + ".tmp";
+				using (var fs = File.Create(tempPath))
 				{
 					if (compress)
 					{
@@ -47,6 +48,8 @@ namespace Derelicts
 						fs.Write(data, 0, data.Length);
 					}
 				}
+				if (File.Exists(fullPath)) File.Replace(tempPath, fullPath, null);
+				else File.Move(tempPath, fullPath);
 			}
 			catch (Exception e)
 			{
