@@ -241,7 +241,7 @@ namespace Derelicts
                 if (includeUniques && UnityEngine.Random.value < 0.05) {
                     return unique.ToArray()[UnityEngine.Random.Range(0, unique.Count())].Clone(true);
                 }
-                return RollWeightedAnyItem(items.ToArray());
+                return RollWeightedAnyItem(items.ToArray()).Clone(true);
             }
 
             // Uniques already handed out in this save are excluded, so each unique drops at most
