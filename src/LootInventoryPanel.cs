@@ -59,15 +59,16 @@ namespace Derelicts
         {
             if (CheckInventorySpace)
             {
-                // Only the first availableSpace slot indices are taken, so an empty slot in that
-                // range uses up a place while a later item stays behind.
+                // Items are taken in slot order until availableSpace places are used; empty slots
+                // use up no place.
                 var availableSpace = GameManager.State.Inventory.GetAvailableSpace();
-                for (int i = 0; i < Mathf.Min(_inventory.Length, availableSpace); i++)
+                for (int i = 0; i < _inventory.Length && availableSpace > 0; i++)
                 {
                     if (_inventory.GetItem(i) != null)
                     {
                         OnTakeItem.SafeInvoke(_inventory.GetItem(i));
                         _inventory.SetItem(i, null);
+                        availableSpace--;
                     }
                 }
 
