@@ -50,6 +50,7 @@ namespace Derelicts
 				});
 			// At most half the spawns are forced into nodes with two edges or fewer.
 			int minDeadEnds = Mathf.Min(nodes.Count(n => n.edges.Count <= 2), numSpawns / 2);
+			var deadEnds = nodes.GetRange(0, minDeadEnds);
 			var availableTiles = new Dictionary<ShipGraphNode, List<Vector2i>>();
 			for (int i = 0; i < numSpawns; i++)
 			{
@@ -58,8 +59,7 @@ namespace Derelicts
 					// Don't place loot in edge tiles
 					List<Vector2i> connectorPositions = node.GetAllConnectors();
 					// Free tiles are recomputed every pass because each spawn takes a tile, and
-					// emptied nodes are then removed, which shifts the indices used for the
-					// dead-end picks.
+					// emptied nodes are then removed from the random picks.
 					availableTiles[node] = node.piece.Tiles.Where(t => {
 						var tile = _map.GetTile(t.Position);
 						return tile.GetContentData<LootSpawnData>() == null &&
@@ -75,9 +75,9 @@ namespace Derelicts
 					return;
 				}
 				ShipGraphNode node1;
-				if (i < minDeadEnds)
+				if (i < minDeadEnds && availableTiles[deadEnds[i]].Count > 0)
 				{
-					node1 = nodes[i];
+					node1 = deadEnds[i];
 				}
 				else
 				{
