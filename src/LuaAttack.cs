@@ -216,9 +216,11 @@ namespace Derelicts
 			{
 				var newStats = args[2].Value as Stats;
 
-				// This replaces only additionalStats, so the target's attackStats keeps its
-				// earlier values.
+				// This replaces additionalStats and rebuilds attackStats as base plus extra.
 				attack.targets[number].additionalStats = newStats;
+				var stats = attack.baseAttackStats.Clone();
+				stats.AddStats(newStats);
+				attack.targets[number].attackStats = stats;
 			}
 
 			return LuaNil.Nil;
