@@ -410,7 +410,7 @@ namespace Derelicts {
 				// Turning wide cover off does not undo this sharing.
 				var unitsOnSide = CombatManager.Instance.Units.Where(u => u != coverCarrier && u.Team == coverCarrier.Team && u.Summoner == null);
 				foreach (CombatUnit unitOnSide in unitsOnSide) {
-					if (unitOnSide.Cover != null) {
+					if (unitOnSide.Cover != null && unitOnSide.Cover != coverCarrier.Cover) {
 						unitOnSide.Cover.Remove();
 					}
 					unitOnSide.Cover = coverCarrier.Cover;
