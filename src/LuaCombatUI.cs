@@ -307,8 +307,8 @@ namespace Derelicts
 			{
 				// The unit is confused, just pick a random card
 				Hand hand = CombatManager.Instance.GetCurrentUnit().Hand;
-				// With an empty hand this passes 0, which then indexes the hand in OnCardSelected.
-				OnCardSelected(UnityEngine.Random.Range(0, hand.Cards.Count), callback, owner);
+				// With an empty hand this passes -1, which OnCardSelected treats as no selection.
+				OnCardSelected(hand.Cards.Count > 0 ? UnityEngine.Random.Range(0, hand.Cards.Count) : -1, callback, owner);
 			}
 
 			// Always return nil, because the reovery is asynchronous
