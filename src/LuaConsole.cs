@@ -269,6 +269,12 @@ namespace Derelicts
                 
             }
             _inputHistoryDropdown.options.Clear();
+            _inputHistoryDropdown.RefreshShownValue();
+            _history.Clear();
+            _tempDropdownOptionsList.Clear();
+            _output = string.Empty;
+            _scrollViewText.text = _output;
+            _inputFieldHistoryIndex = 0;
         }
     }
 }

@@ -133,7 +133,7 @@ namespace UnityEngine.UI
             }
         }
 
-        void RefreshShownValue()
+        public void RefreshShownValue()
         {
             var data = m_Value >= 0 && m_Value < m_Options.Count ? m_Options[m_Value] : null;
             if (captionText != null) captionText.text = data != null ? data.text ?? "" : "";
