@@ -229,6 +229,9 @@ namespace Derelicts
                 }
                 catch(Exception e)
                 {
+                    LuaWrappers.PopCurrentCallback();
+                    LuaCombat.SetCallbackOwner(callbackOwner);
+                    callbackOwnerUnit = currentOwnerUnit;
                     Debug.LogError(e);
                     if (UIManager.HasInstance && !UIManager.Instance.pauseMenu.bugReportPanel.IsVisible)
                     {
@@ -287,10 +290,11 @@ namespace Derelicts
                 // modifies.
                 _currentHandlerStack.Add(eventCallback);
                 // The handler is pushed on the stack before this check, so a skipped Attack or
-                // Defense handler on a reaction result stays on the stack for the rest of the
-                // loop. The cast assumes T is AttackResult for these two handler types.
+                // Defense handler on a reaction result is popped again before moving on. The
+                // cast assumes T is AttackResult for these two handler types.
                 if ((eventCallback.type == LuaHandlerType.Attack || eventCallback.type == LuaHandlerType.Defense) && ((AttackResult)(object)arg).isReaction)
                 {
+                    _currentHandlerStack.RemoveAt(_currentHandlerStack.Count - 1);
                     continue;
                 }
 
@@ -310,16 +314,25 @@ namespace Derelicts
 
                 Debug.Log("invoke " + handlerType + " handler: " + (eventCallback.source != null ? eventCallback.source.Description : "<null>"));
 
+                bool abilityPopped = false;
                 try
                 {
                     LuaMultiValue returnValue = eventCallback.callback.Invoke(callbackArgs.ToArray()) as LuaMultiValue;
                     if (returnValue == null)
                     {
                         Debug.LogError(string.Format("LuaEvents: Invalid return values from handler callback (source {0}), expected a boolean and a value", LuaCombat.GetCallbackOwnerDefaultName()));
+                        LuaWrappers.PopCurrentAbility();
+                        LuaCombat.SetCallbackOwner(callbackOwner);
+                        callbackOwnerUnit = currentOwnerUnit;
+                        if (_currentHandlerStack.Count > 0)
+                        {
+                            _currentHandlerStack.RemoveAt(_currentHandlerStack.Count - 1);
+                        }
                         continue;
                     }
 
                     LuaWrappers.PopCurrentAbility();
+                    abilityPopped = true;
                     LuaCombat.SetCallbackOwner(callbackOwner);
                     callbackOwnerUnit = currentOwnerUnit;
 
@@ -346,6 +359,12 @@ namespace Derelicts
                 }
                 catch (Exception e)
                 {
+                    if (!abilityPopped)
+                    {
+                        LuaWrappers.PopCurrentAbility();
+                    }
+                    LuaCombat.SetCallbackOwner(callbackOwner);
+                    callbackOwnerUnit = currentOwnerUnit;
                     Debug.LogError(e);
                     if (UIManager.HasInstance && !UIManager.Instance.pauseMenu.bugReportPanel.IsVisible)
                     {
