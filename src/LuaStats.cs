@@ -264,7 +264,7 @@ namespace Derelicts
 			var mod = new StatModifier(statType, value, turnsDuration, source, sourceName, type, flags);
 			// This picks a defender for negative modifiers, but the result feeds no later call;
 			// the modifier is added to the Stats passed in.
-			if (mod.IsNegative() && owner.Defenders.Count > 0)
+			if (mod.IsNegative() && owner != null && owner.Defenders.Count > 0)
 				owner = owner.Defenders[UnityEngine.Random.Range(0, owner.Defenders.Count)];
 			return LuaWrappers.StatModifier(stats.AddModifier(statType, value, turnsDuration, source, sourceName, type, flags, false));
 		}
