@@ -254,7 +254,7 @@ public static class LuaUnit
     /// Draws the first deck card that the predicate accepts. When nothing matches and the card is
     /// headed for the hand, the deck is shuffled and searched once more. The same flag also stops
     /// the deck from being reshuffled once the draw empties it. The card is added to the hand and
-    /// HandChanged is raised even when doNotAddToHand is true.
+    /// HandChanged is raised only when doNotAddToHand is false.
     /// </summary>
     private static LuaValue DrawMatchingCard(LuaValue[] args)
     {
@@ -277,7 +277,7 @@ public static class LuaUnit
             Card card = unit.Deck.DrawCard(index);
             if (unit.Deck.Count == 0 && !doNotAddToHand)
                 unit.Deck.Shuffle();
-            if (card != null)
+            if (card != null && !doNotAddToHand)
             {
                 // HandChanged is raised before the card is actually added to the hand.
                 Events.HandChanged(unit, true, new[] { card });
