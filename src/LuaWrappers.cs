@@ -122,7 +122,7 @@ namespace Derelicts
 
 		public static void PushCurrentAbility(CharacterAbility ability, int rank)
 		{
-			_currentAbilityStack.Enqueue(new CurrentAbility { ability = ability, rank = rank });
+			_currentAbilityStack = new Queue<CurrentAbility>(new[] { new CurrentAbility { ability = ability, rank = rank } }.Concat(_currentAbilityStack));
 		}
 
 		public static CharacterAbility GetCurrentAbility()
@@ -422,6 +422,9 @@ namespace Derelicts
 					}
 				}
 			}
+
+			if (ability == null)
+				return new LuaNumber(result);
 
 			// Apply skill bonus if unit is assigned
 			if (unit != null)
