@@ -63,6 +63,7 @@ namespace Derelicts
             }
             else
             {
+                _isMagnetic = false;
                 // Random.Range(4, 11) returns 4 to 10 turns.
                 _nextChangeTime = Derelicts.GameManager.Clock.Time + UnityEngine.Random.Range(4, 11) * Derelicts.GameManager.Config.ticksPerPlayerTurn;
             }
