@@ -63,14 +63,18 @@ namespace Derelicts
             _instance = this;
         }
 
+        private void OnDestroy()
+        {
+            InputManager.Actions.OnLastInputTypeChanged -= OnInputTypeChanged;
+        }
+
         private void Start()
         {
             buildVersion.text = "1.2.1";
             AssetLoader.LoadBundle("characterclasspreviewimages");
             settingsPanel.OnHide = OnOptionsReady;
 
-            // Subscribed here and never removed in this class, so the handler stays registered on
-            // the actions object after this menu is destroyed.
+            // Subscribed here and removed in OnDestroy, so the handler does not outlive this menu.
             InputManager.Actions.OnLastInputTypeChanged += OnInputTypeChanged;
 
             AudioManager.Instance.PlayRandomMusic(GameManager.Config.mainMenuMusic, 2);
