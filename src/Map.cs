@@ -250,7 +250,7 @@ namespace Derelicts
                 {
                     var orgTile = _tiles[position];
 
-                    _tiles.Remove(orgTile.Position);
+                    _tiles.Remove(position);
 
                     OnTileRemoved.SafeInvoke(orgTile);
                     RecalculateBounds();
