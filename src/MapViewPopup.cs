@@ -102,7 +102,7 @@ namespace Derelicts {
 
 		public void SetTile (MapTile tile) {
 			// Re-hovering the visible tile returns early, so the details delay is not restarted.
-			if (_tile == tile && _isVisible) {
+			if (_tile == tile && (_isVisible || tile == null)) {
 				return;
 			}
 
@@ -145,6 +145,7 @@ namespace Derelicts {
 			// Details need a visited encounter or a scanned tile; otherwise only the text lines
 			// show.
 			if ((encounter == null || encounter.HasBeenVisited == false) && tile.Coverage != TileCoverage.Scanned) {
+				CancelDetails ();
 				return;
 			}
 
@@ -235,9 +236,9 @@ namespace Derelicts {
 
                     // If no "real" unit templates have a portrait, look for a portrait in the dialogue system actors' texture list
                     if (!hasPortrait) {
-                        // Encounter may be null here; ActorHasPortrait then reads
-                        // encounter.ConversationTitle on it.
-                        hasPortrait = ActorHasPortrait(encounter);
+                        // Encounter may be null here; ActorHasPortrait is then
+                        // skipped.
+                        hasPortrait = encounter != null && ActorHasPortrait(encounter);
                         if (hasPortrait) {
                             // only pick the first unit template when using the dialogue actors
                             templatePaths = new string [] { tileNPCData.UnitTemplatePaths[0] };
