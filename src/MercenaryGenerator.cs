@@ -126,6 +126,7 @@ namespace Derelicts{
                     oab.numCardsSelected = ab.GetNumberOfCards(oab.rank);
 				}
 			}
+			c.Level = targetLevel;
 		}
 		
 		public static void CreateEquipment(Character c)
