@@ -238,6 +238,8 @@ namespace Derelicts
 
                     //IsPlayerClose if not already in leashActive
                     isPlayerClose = IsTileClose(acquisitionRange, GameManager.Player.CurrentTile);
+                    if (!isPlayerClose)
+                        isHuntingPlayer = false;
 
                     //Leash Activation
                     if (isPlayerClose && !isLeashActive)
@@ -541,7 +543,7 @@ namespace Derelicts
                     flashDuration * turnInvisibleDuration).SetEase(Ease.InCubic));
             // Joined with the fade-out, so the move happens during that step.
             s.Join(transform.DOMove(v, flashDuration * moveDuration));
-            s.Join(
+            s.Append(
                 DOTween.To(
                     () => _spriteRenderer.color,
                     (Color c) => {
