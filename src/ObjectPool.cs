@@ -194,13 +194,17 @@ public class ObjectPool : MonoBehaviour
             Debug.Log("FreeObject " + obj.name + " " + obj.GetInstanceID() + " " + delay);
         }
 
-        // An object may have only one pending delayed free; a second call before it ends throws on
-        // the duplicate key.
+        // An object may have only one pending delayed free; a second call before it ends replaces
+        // the first.
         if (Instance.activeObjects.ContainsKey(obj))
         {
+            if (Instance.delayedObjects.ContainsKey(obj))
+            {
+                Instance.StopCoroutine(Instance.delayedObjects[obj]);
+            }
             var co = Instance.DelayedFree(obj, delay);
             Instance.StartCoroutine(co);
-            Instance.delayedObjects.Add(obj, co);
+            Instance.delayedObjects[obj] = co;
         }
         else
         {
