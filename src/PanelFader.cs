@@ -19,7 +19,7 @@ namespace Derelicts
 
         /// <summary>
         /// An overrideDuration of zero or less falls back to fadeTime. The callback runs only when
-        /// a fade actually starts; showing an active panel or hiding an inactive one does nothing.
+        /// a fade actually starts; showing a fully visible active panel or hiding an inactive one does nothing.
         /// </summary>
         public void Show(bool show, System.Action callback = null, float overrideDuration = 0f)
         {
@@ -31,12 +31,13 @@ namespace Derelicts
             float duration = overrideDuration > 0 ? overrideDuration : fadeTime;
 
             var group = GetComponent<CanvasGroup>();
-            // Fade-in starts from alpha 0 only when the object was inactive; show on an active
-            // object takes the fade-out branch below.
-            if (show && !gameObject.activeSelf)
+            // Fade-in starts from alpha 0 only when the object was inactive; show on an active,
+            // partly faded object fades in from its current alpha.
+            if (show && (!gameObject.activeSelf || group.alpha < 1))
             {
+                if (!gameObject.activeSelf)
+                    group.alpha = 0;
                 gameObject.SetActive(true);
-                group.alpha = 0;
                 OnFadeStart.SafeInvoke(this, show);
                 _fader = group.DOFade(1, duration)
                     .OnComplete(() =>
@@ -45,7 +46,7 @@ namespace Derelicts
                         OnFadeComplete.SafeInvoke(this, true);
                     });
             }
-            else if (gameObject.activeSelf)
+            else if (!show && gameObject.activeSelf)
             {
                 OnFadeStart.SafeInvoke(this, show);
                 _fader = group.DOFade(0, duration)
