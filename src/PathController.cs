@@ -31,6 +31,7 @@ namespace Derelicts
 					{
 						mapTiles.RemoveAt(i);
 						_pathLength--;
+						i--;
 					}
 				}
 			}
