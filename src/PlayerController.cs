@@ -2053,7 +2053,7 @@ namespace Derelicts
 			foreach (MapTile mapTile in unlockedLandingTiles)
 			{
 				this._pathfinder.FindPath(this._currentTile, mapTile, list2, PathFinderOptions.UncoveredOnly);
-				if (list2.Count < num)
+				if (list2.Count > 0 && list2.Count < num)
 				{
 					num = list2.Count;
 					list.Clear();
