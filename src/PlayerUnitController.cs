@@ -483,7 +483,7 @@ namespace Derelicts
             }
             else
             {
-                if (_unit.Stats[StatType.Confusion] > 0f || _unit.Stats[StatType.Fear] > 0f)
+                if ((_unit.Stats[StatType.Confusion] > 0f || _unit.Stats[StatType.Fear] > 0f) && !action.card.HasProperty("environmental"))
                 {
                     DOVirtual.DelayedCall(0.2f, EndTurn);
                 }
@@ -693,7 +693,7 @@ namespace Derelicts
                 }
                 else
                 {
-                    _handPanel.CardPanels[i].SetEnabled(_unit.Hand[i].Type == queuedCard.nextCardType);
+                    _handPanel.CardPanels[i].SetEnabled(_unit.Hand.Cards[i].Enabled && _unit.Hand[i].Type == queuedCard.nextCardType);
                 }
             }
         }
