@@ -76,6 +76,11 @@ namespace Derelicts
                         _warpDestinations.Clear();
                     }
                 }
+                else
+                {
+                    _warpSources.Clear();
+                    _warpDestinations.Clear();
+                }
             }
             else
             {
