@@ -620,7 +620,7 @@ namespace Derelicts
         {
             // Pending data belongs to the previous tile and must be written out before the state
             // is reset, otherwise it would be lost.
-            if (_contentData.Count > 0) {
+            if (_contentData.Count > 0 || _enemyTemplatePaths.Count > 0 || _lootIds.Count > 0) {
                 FinalizeTile ();
             }
             _contentTile = null;
@@ -757,11 +757,12 @@ namespace Derelicts
         [Task]
         private bool SetLockedLocation (string sectionName, string preferredDistance)
         {
-            if (_contentData.Count > 0) {
+            if (_contentData.Count > 0 || _enemyTemplatePaths.Count > 0 || _lootIds.Count > 0) {
                 FinalizeTile ();
             }
             _contentTile = null;
             _contentData.Clear ();
+            _enemySpawnIndex = 0;
             _enemyTemplatePaths.Clear ();
 
             _lootIds.Clear();
@@ -966,6 +967,9 @@ namespace Derelicts
             }
             // Each call opens a new wave; later Enemy calls fill it. Calling it before any Enemy
             // leaves the first wave empty.
+            if (_enemyTemplatePaths.Count == 0) {
+                _enemyTemplatePaths.Add (new List<string>{ });
+            }
             _enemySpawnIndex++;
             _enemyTemplatePaths.Add (new List<string>{ });
 
