@@ -106,7 +106,7 @@ namespace Derelicts
             foreach (var content in data)
             {
                 // Exact type match; subclasses of the tracked type do not count.
-                if (content.GetType() == _trackedContentType)
+                if (saveData.IsActive && content.GetType() == _trackedContentType)
                 {
                     GameManager.QuestTracker.IncreaseEntryProgress(saveData.QuestId, saveData.QuestEntry, 1);
                     AudioManager.PlayUISound("Mission Updated", false);
