@@ -721,8 +721,8 @@ namespace Derelicts
             foreach (var quest in quests)
             {
                 var unitName = DialogueLua.GetQuestField(quest, "Kill_Goal").AsString;
-                // Kill goals match the unit's Name exactly. Unlike item entries, the entry state
-                // is not checked before counting a kill.
+                // Kill goals match the unit's Name exactly. Only active entries count a kill;
+                // unassigned and succeeded ones are skipped.
                 if (unitName == unit.Name)
                 {
                     UpdateKillProgress(quest, 0);
@@ -732,7 +732,7 @@ namespace Derelicts
                 for (var entry = 1; entry <= entryCount; entry++)
                 {
                     unitName = DialogueLua.GetQuestField(quest, GetEntryKillGoalFieldName(entry)).AsString;
-                    if (unitName == unit.Name)
+                    if (unitName == unit.Name && QuestLog.GetQuestEntryState(quest, entry) == QuestState.Active)
                     {
                         UpdateKillProgress(quest, entry);
                     }
@@ -767,7 +767,8 @@ namespace Derelicts
                         var unitTag = DialogueLua.GetQuestField(quest, GetEntryKillSpawnGoalFieldName(entry)).AsString;
                         // One victory adds one to each matching entry, however many enemies the
                         // fight had.
-                        if (!string.IsNullOrEmpty(unitTag) && unitTags.HasTag(unitTag))
+                        if (!string.IsNullOrEmpty(unitTag) && unitTags.HasTag(unitTag) &&
+                            QuestLog.GetQuestEntryState(quest, entry) == QuestState.Active)
                         {
                             UpdateKillProgress(quest, entry);
                         }
