@@ -142,8 +142,10 @@ namespace Derelicts
             // One turn is added to the configured count, e.g. 3 bonus turns at 10 ticks per turn
             // gives 40 ticks.
             GameManager.State.RestBonusDuration = (GameManager.Config.restBonusTurns + 1) * GameManager.Config.ticksPerPlayerTurn;
-            // Each Execute subscribes again without unsubscribing first, so resting while the
-            // bonus runs adds another tick and draw handler.
+            // Each Execute unsubscribes before subscribing, so resting while the bonus runs
+            // keeps a single tick and draw handler.
+            Events.OnTick -= OnTick;
+            Events.OnCombatStarted -= AddCards;
             Events.OnTick += OnTick;
             Events.OnCombatStarted += AddCards;
             if (_iconId == -1) {
