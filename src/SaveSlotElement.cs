@@ -133,7 +133,8 @@ namespace Derelicts
 
             // While a slot is selected, the second alternative action opens its delete
             // confirmation; OnDeselect removes this again.
-            InputManager.Instance.AddListener(InputManager.Actions.AlternativeAction2, OnDeleteButton);
+            if (!newSaveContainer.activeSelf)
+                InputManager.Instance.AddListener(InputManager.Actions.AlternativeAction2, OnDeleteButton);
         }
 
         public void OnDeselect(BaseEventData data)
@@ -153,6 +154,8 @@ namespace Derelicts
             // Reset button layout
             if (deleteButtonContainer.activeSelf)
             {
+                InputManager.Instance.PopListeners();
+                RemoveListeners();
                 textContainer.SetActive(true);
                 deleteButtonContainer.SetActive(false);
             }
