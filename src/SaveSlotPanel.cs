@@ -22,6 +22,7 @@ namespace Derelicts
         private int _selectedSlotIndex;
         private bool _isSaveDialog;
         private bool _allowDelete;
+        private bool _hasNewSlot;
 
         private List<SaveSlotElement> _elements = new List<SaveSlotElement>();
 
@@ -130,6 +131,7 @@ namespace Derelicts
                     saveSlot.GetComponent<ScrollButton>().controller = content.parent.parent.GetComponent<ScrollController>();
             }
 
+            _hasNewSlot = first == 1;
             // Starts after the new slot if one was added, so the real save data begins at 1.
             for (int i = first; i < _saveData.Length; i++)
             {
@@ -180,7 +182,7 @@ namespace Derelicts
             }
 
             // New game
-            if (index == 0)
+            if (index == 0 && _hasNewSlot)
             {
                 AudioManager.PlayUISound("Main Menu Button");
                 // The short unscaled delay lets the click sound start before the callback changes
