@@ -92,8 +92,8 @@ namespace Derelicts
             {
                 this.ShipParameters = info.shipTemplate.GetParameters();
             }
-            // This assumes a template was set. Without one ShipParameters is null and this throws.
-            if (info.shipLevel > 0)
+            // The level only applies when a template was set and ShipParameters exists.
+            if (info.shipLevel > 0 && this.ShipParameters != null)
             {
                 this.ShipParameters.ShipLevel = info.shipLevel;
             }
