@@ -84,6 +84,10 @@ namespace Derelicts
                 lerp = Mathf.Clamp(lerp, 0f, 1f);
                 yield return null;
             }
+            if (_scrollRect.horizontal)
+                _scrollRect.horizontalNormalizedPosition = _targetValue;
+            else if (_scrollRect.vertical)
+                _scrollRect.verticalNormalizedPosition = (1 - _targetValue);
         }
     }
 }
