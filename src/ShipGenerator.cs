@@ -452,13 +452,13 @@ namespace Derelicts
             // put in the graph if placement succeeds.
             var adjacentNodes = new Dictionary<ShipPiece, List<Vector2i>>();
 
-            // The piece origin lands one tile from the map connector, on the first side found in
-            // the order Right, Down, Left, Up.
+            // The piece origin lands one tile from the map connector, on the side given by
+            // direction.
             var offset = mapConnector.position;
-            if ((mapConnector.directions & ShipPiece.Direction.Right) != 0) offset.x++;
-            else if ((mapConnector.directions & ShipPiece.Direction.Down) != 0) offset.y--;
-            else if ((mapConnector.directions & ShipPiece.Direction.Left) != 0) offset.x--;
-            else if ((mapConnector.directions & ShipPiece.Direction.Up) != 0) offset.y++;
+            if ((direction & ShipPiece.Direction.Right) != 0) offset.x++;
+            else if ((direction & ShipPiece.Direction.Down) != 0) offset.y--;
+            else if ((direction & ShipPiece.Direction.Left) != 0) offset.x--;
+            else if ((direction & ShipPiece.Direction.Up) != 0) offset.y++;
 
             // Loop through piece tiles
             foreach (var tile in piece.Tiles)
