@@ -70,9 +70,9 @@ namespace Derelicts
 
             if (charsSinceNewline >= 300 || lineCount >= 10)
             {
-                // Cuts at the last newline seen; if none was seen, newlineIndex is 0 and only
-                // "[...]" remains.
-                text = text.Substring(0, newlineIndex) + "[...]";
+                // Cuts at the last newline seen; if none was seen, newlineIndex is 0 and the text
+                // is cut after 300 characters.
+                text = text.Substring(0, newlineIndex > 0 ? newlineIndex : 300) + "[...]";
             }
             
             itemDetails.text = text;
