@@ -258,6 +258,9 @@ namespace Derelicts
         /// </summary>
         public void OnSellJunkButton()
         {
+            if (!SellJunkAvailable || _mode == ShopMode.Buy)
+                return;
+
             var junkValue = 0;
             for (int i = 0; i < GameManager.State.Inventory.Length; ++i)
             {
