@@ -187,7 +187,8 @@ namespace Derelicts
             var availableShipsWithoutData = new List<ShipToAdd>(addQueue);
             // Marks up to the missing number of queued ships, picked at random without repeats, as
             // needing a data quest; a zero or negative gap marks none.
-            for (int i = 0; i < Mathf.Min(minDataQuestsInTier - shipsWithDatasInStarmap, availableShipsWithoutData.Count); i++)
+            int dataShipsToMark = Mathf.Min(minDataQuestsInTier - shipsWithDatasInStarmap, availableShipsWithoutData.Count);
+            for (int i = 0; i < dataShipsToMark; i++)
             {
                 var shipToAdd = availableShipsWithoutData[UnityEngine.Random.Range(0, availableShipsWithoutData.Count)];
                 shipToAdd.alwaysHasData = true;
