@@ -354,8 +354,8 @@ namespace Derelicts
             infoLayout.gameObject.SetActive(true);
 
             _selectedShipIndex = shipIndex;
-            // Starting the coroutine again while a previous one still runs lets both write the
-            // rows.
+            // Any previous info coroutine is stopped so only the latest selection writes the rows.
+            StopAllCoroutines();
             StartCoroutine(ShowInfoText(shipIndex));
         }
 
