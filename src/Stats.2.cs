@@ -385,7 +385,7 @@ namespace Derelicts {
                     resultmod.FreeTick = true;
                 }
 
-                var resultmodView = resultmod.Owner.View;
+                var resultmodView = resultmod.Owner != null ? resultmod.Owner.View : null;
                 if (resultmodView != null && resultmodView.HUD != null && resultmodView.HUD.Icons != null) {
                     // The icon refresh is forced here because the duration may not change and then
                     // no change notification would fire.
@@ -436,7 +436,7 @@ namespace Derelicts {
 
                 // The modifier is stored on the Owner's Stats, which is this instance when the
                 // owner is a CombatUnit.
-                resultmod.Owner.Stats.modifiers.Add(resultmod);
+                (resultmod.Owner != null ? resultmod.Owner.Stats.modifiers : modifiers).Add(resultmod);
                 Events.StatModifierAdded(resultmod.Owner, resultmod);
                 // Marks the unit as affected so card targeting refreshes.
                 CombatManager.Instance.CardTargets.Add(resultmod.Owner);
@@ -1122,7 +1122,7 @@ namespace Derelicts {
                     // damage that was not spent. Example: 10 damage with 50% amp and 9 shields
                     // gives shields 9 and health 10 − 9/1.5 = 4.
                     var amp = shot.damage * shieldAmp;
-                    shot.shieldDamage = Mathf.Min(amp, target.targetUnit.Stats[StatType.Shields]);
+                    shot.shieldDamage = Mathf.Min(amp, target.targetUnit.Stats[StatType.Shields] - result.totalShieldDamage);
                     if (attackStats[StatType.ShieldDamageOnly] == 0) {
                         shot.healthDamage = Mathf.Max(shot.damage - shot.shieldDamage / shieldAmp, 0);
                         if (attackStats[StatType.HealthDamage] > 0) {
@@ -1134,7 +1134,7 @@ namespace Derelicts {
                 }
                 else if (attackStats[StatType.ShieldDamageOnly] == 0) {
                     // regular damage
-                    shot.healthDamage = Mathf.Max(shot.damage - target.targetUnit.Stats[StatType.Shields], 0);
+                    shot.healthDamage = Mathf.Max(shot.damage - (target.targetUnit.Stats[StatType.Shields] - result.totalShieldDamage), 0);
                     if (attackStats[StatType.HealthDamage] > 0) {
                         shot.healthDamage *= 1 + attackStats[StatType.HealthDamage] / 100f;
                     }
@@ -1145,7 +1145,7 @@ namespace Derelicts {
                 }
                 else {
                     // shield damage only, so no health damage
-                    shot.shieldDamage = Mathf.Min(shot.damage, target.targetUnit.Stats[StatType.Shields]);
+                    shot.shieldDamage = Mathf.Min(shot.damage, target.targetUnit.Stats[StatType.Shields] - result.totalShieldDamage);
                     shot.healthDamage = 0;
                 }
 
