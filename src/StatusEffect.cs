@@ -297,8 +297,8 @@ namespace Derelicts {
 
 					if (statusMatch) {
 						// Take the larger value of the two
-						clone.Value = Mathf.Max(effect1.Value, effect2.Value);
-						clone.Turns = Mathf.Max(effect1.Turns, effect2.Turns);
+						clone.Value = Mathf.Max(clone.Value, effect2.Value);
+						clone.Turns = Mathf.Max(clone.Turns, effect2.Turns);
 						usedEffects.Add(effect2);  // Track the used effects
 					}
 				}
