@@ -27,6 +27,7 @@ namespace Derelicts
         private RectTransform _rt;
         private Sprite _icon;
         private Sprite _durationIcon;
+        private bool _showDuration = true;
 
         public Sprite DurationIcon
         {
@@ -55,7 +56,7 @@ namespace Derelicts
             icon.transform.localScale = new Vector3(1.5f, 1.5f, 1);
             
             icon.transform.DOScale(Vector3.one, 0.3f).SetEase(Ease.InQuad).
-                OnComplete(() => { durationIcon.enabled = true; });
+                OnComplete(() => { durationIcon.enabled = _showDuration; });
             // From() fades in from transparent to the current alpha.
             icon.DOFade(0, 0.3f).From().SetEase(Ease.OutCubic);
 
@@ -68,6 +69,7 @@ namespace Derelicts
 
         public void SetDuration(int turns)
         {
+            _showDuration = turns > 0;
             // Zero or negative turns hide the counter.
             if (turns <= 0)
             {
