@@ -118,11 +118,11 @@ namespace Derelicts
             Vector2 newFrameSize = _frameRT.sizeDelta;
             _layoutRT.anchoredPosition = new Vector2(_layoutRT.anchoredPosition.x, flipVertical ? 0 : -newFrameSize.y);
 
-            if (_alignment == TextAnchor.MiddleCenter)
+            if (_alignment == TextAnchor.MiddleCenter || _tail == null)
             {
                 // Centred bubbles have no tail, and their returned size leaves out the tail's
                 // height.
-                _tail.enabled = false;
+                if (_tail != null) _tail.enabled = false;
                 return newFrameSize;
             }
 
