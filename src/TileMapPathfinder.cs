@@ -7,7 +7,7 @@ namespace Derelicts
   public class TileMapPathfinder
   {
     /// <summary>
-    /// Fixed node pool; a search touching more than 1000 distinct tiles overruns the array.
+    /// Fixed node pool; a search touching more than 1000 distinct tiles gives up and reports no path.
     /// </summary>
     const int MaxNodes = 1000;
     int _numNodes;
@@ -90,6 +90,10 @@ namespace Derelicts
               }
 
               int neighborIndex = GetNode(neighbor);
+              if (neighborIndex < 0)
+              {
+                return false;
+              }
 
               if (_filterCallback != null)
               {
@@ -195,6 +199,11 @@ namespace Derelicts
         {
           return i;
         }
+      }
+
+      if (_numNodes >= MaxNodes)
+      {
+        return -1;
       }
 
       _nodes[_numNodes].tile = tile;
