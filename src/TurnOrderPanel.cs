@@ -590,6 +590,8 @@ namespace Derelicts
             {
                 CombatUnit unit = CombatManager.Instance.NextRoundOrder[i];
                 TurnOrderElement element = GetUnitElement(unit);
+                if (element == null)
+                    continue;
 
                 // Move element
                 element.Move(elementPos, true, !element.WasMovedToNextRound);
