@@ -75,7 +75,7 @@ namespace Derelicts {
             float width = screenTR.x / Screen.width * ppw - screenBL.x / Screen.width * ppw;
             float height = screenBL.y / Screen.height * refRosolution.y - screenTR.y / Screen.height * refRosolution.y;
 
-            rows = Mathf.FloorToInt((height - grid.padding.vertical) / (grid.cellSize.y + grid.spacing.y));
+            rows = Mathf.FloorToInt((height - grid.padding.vertical + grid.spacing.y) / (grid.cellSize.y + grid.spacing.y));
             float widthNoPadding = width - grid.padding.horizontal;
             // n columns need only n-1 spacings, hence the spacing added back. Example: width 500,
             // padding 20, cell 100, spacing 10 gives (480 + 10) / 110 = 4.45, so 4 columns.
