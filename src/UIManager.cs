@@ -789,7 +789,9 @@ namespace Derelicts {
             } else if (CanShowInventory()) {
                 _crewUI.gameObject.SetActive(true);
                 ShowScannerConsole(false);
-                SetState(UIState.CrewUI);
+                if (State != UIState.CrewUI) {
+                    SetState(UIState.CrewUI);
+                }
                 scannerButton.SetSelected(false);
                 topPrompt.gameObject.SetActive(false);
                 InputManager.Instance.SetCursorEnabled(false);
