@@ -81,6 +81,8 @@ namespace Derelicts
 
         void OnDisable()
         {
+            // Unity stops coroutines when the object is deactivated.
+            _updateCoroutine = null;
             if (_panel != null)
             {
                 _panel.OnElementHover -= OnElementHover;
