@@ -341,11 +341,15 @@ namespace Derelicts
 
             // Setup level
             character.Level = Mathf.Clamp(level, 1, 10);
-            // Only an XP value of zero triggers the level-based default; a nonzero XP field is not
-            // assigned by this method.
+            // Only an XP value of zero triggers the level-based default; a nonzero XP field is
+            // assigned as is.
             if (XP == 0)
             {
                 character.Experience = GameManager.Config.GetLevelXP(character.Level);
+            }
+            else
+            {
+                character.Experience = XP;
             }
             if (!string.IsNullOrEmpty(classID))
             {
