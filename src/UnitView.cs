@@ -422,13 +422,32 @@ namespace Derelicts
             SetHighlight(active);
         }
 
+        Dictionary<SpriteRenderer, Material> _originalMaterials = new Dictionary<SpriteRenderer, Material>();
+
         public void SetHighlight(bool highlight)
         {
             SpriteRenderer[] renderers = GetComponentsInChildren<SpriteRenderer>();
             foreach (SpriteRenderer r in renderers)
             {
-                // Turning the highlight off puts back spriteMaterial, not whatever material the
-                // renderer had before.
+                if (spriteMaterial == null)
+                {
+                    if (highlight && r.sharedMaterial != _highlightMaterial)
+                    {
+                        _originalMaterials[r] = r.sharedMaterial;
+                    }
+                    else if (!highlight)
+                    {
+                        Material original;
+                        if (_originalMaterials.TryGetValue(r, out original))
+                        {
+                            r.sharedMaterial = original;
+                        }
+                        continue;
+                    }
+                }
+
+                // Turning the highlight off puts back spriteMaterial, or, with none assigned, the
+                // material the renderer had before.
                 r.sharedMaterial = (highlight ? _highlightMaterial : spriteMaterial);
             }
         }
