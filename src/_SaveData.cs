@@ -246,11 +246,15 @@ namespace Derelicts
 		public List<StringArrayWrapper> ExtraSpawnTemplatePathsWrapper { get; set; }
 
 		/// <summary>
-		/// This auto-property does not read or write _autoAdvanceWaves, so that serialized field
-		/// has no effect on what is saved here.
+		/// This property reads and writes _autoAdvanceWaves, so that serialized field is what is
+		/// saved here.
 		/// </summary>
 		[ProtoMember(8)]
-		public bool AutoAdvanceWaves { get; set; }
+		public bool AutoAdvanceWaves
+		{
+			get { return _autoAdvanceWaves; }
+			set { _autoAdvanceWaves = value; }
+		}
 
 		/// <summary>
 		/// Copies the nested collections into wrapper types that protobuf-net can write. When a
