@@ -52,5 +52,23 @@ namespace Game.Tests
 			Assert.Equal(3, loot.GetInt(1, "Count"));
 			Assert.Equal(2, tables["Other"].GetInt(0, "B"));
 		}
+
+		[Fact]
+		public void CsvDecimalsReadTheSameUnderACommaDecimalCulture()
+		{
+			var culture = System.Globalization.CultureInfo.CurrentCulture;
+			System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+			try
+			{
+				var tables = new Dictionary<string, CSVTable>();
+				CSVReader.Parse("Mods\nName,Multiplier,Range\nAccurate,0.5,1.5-2.5\n,,\n", tables);
+				Assert.Equal(0.5f, tables["Mods"].GetFloat(0, "Multiplier"));
+				Assert.InRange(tables["Mods"].GetRangedFloat(0, "Range"), 1.5f, 2.5f);
+			}
+			finally
+			{
+				System.Globalization.CultureInfo.CurrentCulture = culture;
+			}
+		}
 	}
 }
