@@ -290,6 +290,19 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void CrewButtonOpensTheCrewScreenWithItsCharacter()
+		{
+			GameBoot.NewCampaignToBase();
+			Click("BaseCanvas/CrewButton");
+			Engine.RunFrames(60);
+			var crewUI = CrewUI.Instance;
+			Assert.Equal(CrewUI.UIMode.Character, crewUI.Mode);
+			Assert.True(crewUI.gameObject.activeInHierarchy);
+			var scavenging = crewUI.GetComponentsInChildren<SkillsIcon>().Single(i => i.skill == StatType.Scavenging);
+			Assert.Equal(((int)crewUI.GetCurrentCharacter().Stats[StatType.Scavenging]).ToString(), scavenging.text.text);
+		}
+
+		[Fact]
 		public void HardcoreDifficultyIsKeptInTheNewCampaignsSave()
 		{
 			GameBoot.NewCampaignToBase(hardcore: true);
