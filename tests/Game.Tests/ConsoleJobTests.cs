@@ -213,6 +213,19 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void GameOverReloadOfADamagedSaveRestartsAtTheMainMenu()
+		{
+			ContinueToBase();
+			LaunchToShip();
+			StarveCrew();
+			File.WriteAllText(Path.Combine(Cloud, "SavedGame_0.sav"), "not a save");
+			GameBoot.Click("LoadButton");
+			RunToScene("LoadingScene");
+			RunToScene("MainMenu");
+			Assert.False(Object.FindObjectOfType<MainMenu>().continueButton.interactable);
+		}
+
+		[Fact]
 		public void HardcoreGameOverDeletesTheSaveAndRestartsAtTheMainMenu()
 		{
 			GameBoot.ToMainMenu();
