@@ -272,6 +272,39 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void WithNoNewSlotLeftSavingOverTheFirstSlotAsksFirst()
+		{
+			GameBoot.ToMainMenu();
+			NewCampaign();
+			// The cloud is full: copies of the first save take it up to its file limit.
+			QuitAndRestart(() =>
+			{
+				for (int i = 1; Directory.GetFiles(Cloud, "*", SearchOption.AllDirectories).Length < SteamCloudSaveBackend.MaxSaveFiles; i++)
+					File.Copy(Path.Combine(Cloud, "SavedGame_0.sav"), Path.Combine(Cloud, "SavedGame_" + i + ".sav"));
+			});
+			GameBoot.Click("ContinueButton");
+			RunToScene("Base");
+
+			GameManager.State.Credits = 555;
+			GameBoot.Click("MenuButton");
+			Engine.RunFrames(30);
+			GameBoot.Click("saveToFileButton");
+			Engine.RunFrames(30);
+			var panel = UnityEngine.Object.FindObjectsOfType<SaveSlotPanel>().Single(p => p.IsVisible);
+			var slots = Slots(panel);
+			Assert.Equal(SaveFiles.Length, slots.Length);
+			// The first slot is an existing save: nothing is written until the overwrite is confirmed.
+			Click(slots[0].gameObject);
+			Click(panel.startButton);
+			Engine.RunFrames(60);
+			Func<int> saved = () => SaveFiles.Count(f => GameManager.SaveManager.ReadSaveData(f, out _).State.Credits == 555);
+			Assert.Equal(0, saved());
+			Click(CrewUI.Instance.confirmDialog.transform.Find("ConfirmButton").gameObject);
+			Engine.RunFrames(60);
+			Assert.Equal(1, saved());
+		}
+
+		[Fact]
 		public void AppliedSettingsAreKeptAcrossARestartAndUnappliedOnesAreNot()
 		{
 			GameBoot.ToMainMenu();
