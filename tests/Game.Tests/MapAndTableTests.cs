@@ -36,6 +36,15 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void ASearchOverMoreThanAThousandTilesToAWalledOffGoalReportsNoPath()
+		{
+			// 38 columns of 40 open tiles lie before the wall, more than the pathfinder's 1000 nodes.
+			var wall = Enumerable.Range(0, 40).Select(y => (38, y)).ToArray();
+			var map = Grid(40, 40, wall);
+			Assert.False(new TileMapPathfinder(map).FindPath(map.GetTile(new Vector2i(0, 0)), map.GetTile(new Vector2i(39, 0)), new List<MapTile>()));
+		}
+
+		[Fact]
 		public void CsvTablesSkipCommentsKeepQuotedCommasAndAppendByName()
 		{
 			var tables = new Dictionary<string, CSVTable>();
