@@ -221,6 +221,30 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void TakeAllFillsTheLastFreeSlotWithLootLeftBehindAnEmptiedSlot()
+		{
+			GameBoot.NewCampaignToBase();
+			Launch();
+			ToMap();
+			var lootTile = CurrentMap.Tiles.First(t => t.ContentTitle == "Loot");
+			TeleportInto(lootTile);
+			var spawn = lootTile.GetContents<LootSpawn>();
+			while (spawn.NumItems < 2) spawn.Items.Add(InventoryItem.CreateItemNamed("Small Energy Cell"));
+			var inventory = GameManager.State.Inventory;
+			while (inventory.GetAvailableSpace() > 2) inventory.AddItem(InventoryItem.CreateItemNamed("Small Energy Cell"));
+
+			GameBoot.Click("LootButton(Clone)");
+			Engine.RunSeconds(1.5f);
+			var slot = Object.FindObjectOfType<LootPanel>().GetComponentsInChildren<InventoryPanelSlotView>().First(v => v.Item != null);
+			EventSystem.current.Click(slot.gameObject);   // the first slot is emptied, one free slot is left
+			Engine.RunFrames(30);
+			GameBoot.Click("TakeAllButton");
+			Engine.RunFrames(30);
+			Assert.True(spawn.IsCleared);
+			Assert.Equal(0, inventory.GetAvailableSpace());
+		}
+
+		[Fact]
 		public void ARadiationRoomOpensWithItsHazardIcon()
 		{
 			GameBoot.NewCampaignToBase();
