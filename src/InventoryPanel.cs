@@ -241,9 +241,9 @@ namespace Derelicts
 		public void LayoutSlots()
 		{
 			// Create the slot blueprints first (if not created ahead of time).
-			UIHelpers.CalculateGridLayoutDimensions(_layout.GetComponent<GridLayoutGroup>(), out var pageWidth, out var pageHeight, true);
-			if (_slotsPerPage == 0 || pageWidth * pageHeight != _slotsPerPage)
-				_slotsPerPage = pageWidth * pageHeight;
+			UIHelpers.CalculateGridLayoutDimensions(_layout.GetComponent<GridLayoutGroup>(), out var pageRows, out var pageColumns, true);
+			if (_slotsPerPage == 0 || pageRows * pageColumns != _slotsPerPage)
+				_slotsPerPage = pageRows * pageColumns;
 
 			// Clean up the old list from a previous inventory.
 			foreach (var slot in _slotViews)
@@ -259,7 +259,7 @@ namespace Derelicts
 			}
 
 			// Calculate the page count.
-			_pageSize = new Vector2i(pageWidth, pageHeight);
+			_pageSize = new Vector2i(pageRows, pageColumns);
 			// Example: 25 mapped items at 4x3 = 12 slots per page gives CeilToInt(25/12) = 3
 			// pages.
 			_numPages = Mathf.CeilToInt((float)_slotMap.Length / (float)_slotsPerPage);
@@ -277,18 +277,17 @@ namespace Derelicts
 		public void SetNavigation()
 		{
 			// Create the slot blueprints first (if not created ahead of time).
-			UIHelpers.CalculateGridLayoutDimensions(_layout.GetComponent<GridLayoutGroup>(), out var pageWidth, out var pageHeight, true);
-			if (_slotsPerPage == 0 || pageWidth * pageHeight != _slotsPerPage)
-				_slotsPerPage = pageWidth * pageHeight;
+			UIHelpers.CalculateGridLayoutDimensions(_layout.GetComponent<GridLayoutGroup>(), out var pageRows, out var pageColumns, true);
+			if (_slotsPerPage == 0 || pageRows * pageColumns != _slotsPerPage)
+				_slotsPerPage = pageRows * pageColumns;
 
 			for (int i = 0; i < _slotsPerPage; i++)
 			{
 				var nav = _slotViews[i].navigation;
 				nav.mode = Navigation.Mode.Explicit;
-				// CalculateGridLayoutDimensions gives rows first, so pageHeight holds the column
-				// count: up is i - pageHeight, right is i + 1 unless i + 1 is a multiple of it.
-				nav.selectOnUp = (i < pageHeight) ? null : _slotViews[i - pageHeight];
-				nav.selectOnRight = ((i + 1) % pageHeight == 0) ? null : _slotViews[i + 1];
+				// Up is i - pageColumns, right is i + 1 unless i + 1 is a multiple of pageColumns.
+				nav.selectOnUp = (i < pageColumns) ? null : _slotViews[i - pageColumns];
+				nav.selectOnRight = ((i + 1) % pageColumns == 0) ? null : _slotViews[i + 1];
 				nav.selectOnLeft = _slotViews[i].FindSelectableOnLeft();
 				nav.selectOnDown = _slotViews[i].FindSelectableOnDown();
 				_slotViews[i].navigation = nav;

@@ -118,8 +118,8 @@ namespace Derelicts
 
         public int GetSlotsPerPage()
         {
-            UIHelpers.CalculateGridLayoutDimensions(inventorySlotLayout, out int cols, out int rows, true);
-            return cols * rows;
+            UIHelpers.CalculateGridLayoutDimensions(inventorySlotLayout, out int rows, out int cols, true);
+            return rows * cols;
         }
         
         public InventoryItem GetSelectedItem()
