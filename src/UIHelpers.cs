@@ -241,10 +241,10 @@ namespace Derelicts {
                 int index = int.Parse(m.Groups["index"].Value);
                 return Pluralize(Stats.RoundToInt(values[index]), m.Groups["singular"].Value);
             });
-            var xxx = values.Select(v => Stats.RoundToInt(v).ToString()).ToArray();
+            var roundedValues = values.Select(v => Stats.RoundToInt(v).ToString()).ToArray();
             // Pluralized text also passes through String.Format. Any brace in the format or in a
             // localized plural is read as a placeholder, so literal braces must be doubled.
-            text = String.Format(text, xxx);
+            text = String.Format(text, roundedValues);
             return text;
         }
 
