@@ -55,41 +55,41 @@ namespace Derelicts
       this._textMesh.color = color;
       // Area panels use one size step larger. Example: small text uses normalSize on an area panel
       // and smallSize otherwise.
-      float num1 = small ? this.normalSize : this.largeSize;
-      float num2 = small ? this.smallSize : this.normalSize;
-      this._textMesh.fontSize = this.Panel.IsAreaPanel ? num1 : num2;
+      float areaPanelFontSize = small ? this.normalSize : this.largeSize;
+      float fontSize = small ? this.smallSize : this.normalSize;
+      this._textMesh.fontSize = this.Panel.IsAreaPanel ? areaPanelFontSize : fontSize;
       Camera camera = this.Panel.UnitCamera.Camera;
       // Half the visible height at the panel's distance: distance × tan(fov/2). This treats the
       // unit camera as a perspective camera.
-      float num3 = (camera.transform.position - this.Panel.BasePosition).magnitude * Mathf.Tan(camera.fieldOfView * 0.5f * ((float) Math.PI / 180f));
-      Vector3 b = this.Panel.BasePosition + this.transform.up * num3 * 0.6f;
-      Vector3 position1 = position + this.Offset;
+      float halfHeight = (camera.transform.position - this.Panel.BasePosition).magnitude * Mathf.Tan(camera.fieldOfView * 0.5f * ((float) Math.PI / 180f));
+      Vector3 topLimit = this.Panel.BasePosition + this.transform.up * halfHeight * 0.6f;
+      Vector3 textPosition = position + this.Offset;
       // Caps the height at 60% of the half-height above the panel's base.
-      position1.y = Mathf.Min(position1.y, b.y);
-      this.transform.position = position1;
+      textPosition.y = Mathf.Min(textPosition.y, topLimit.y);
+      this.transform.position = textPosition;
       // Rebuilds the mesh so textBounds reflects the new text before it is clamped.
       this._textMesh.ForceMeshUpdate();
       Vector2 sizeDelta = ((RectTransform) ((Component) this.Panel).transform).sizeDelta;
       // The half-width is the half-height times the panel's aspect ratio. Example: 10 × (400/200)
       // gives 20.
-      float num4 = num3 * (sizeDelta.x / sizeDelta.y);
-      float num5 = this.Panel.BasePosition.x - num4;
-      float num6 = this.Panel.BasePosition.x + num4;
-      if ((double) this._textMesh.textBounds.min.x + (double) position1.x < (double) num5)
+      float halfWidth = halfHeight * (sizeDelta.x / sizeDelta.y);
+      float leftEdge = this.Panel.BasePosition.x - halfWidth;
+      float rightEdge = this.Panel.BasePosition.x + halfWidth;
+      if ((double) this._textMesh.textBounds.min.x + (double) textPosition.x < (double) leftEdge)
       {
         // Pushes the text back inside the edge with a 0.1 margin.
-        position1.x += (float) ((double) num5 - ((double) this._textMesh.textBounds.min.x + (double) position1.x) + 0.10000000149011612);
-        this.transform.position = position1;
+        textPosition.x += (float) ((double) leftEdge - ((double) this._textMesh.textBounds.min.x + (double) textPosition.x) + 0.10000000149011612);
+        this.transform.position = textPosition;
       }
-      else if ((double) this._textMesh.textBounds.max.x + (double) position1.x > (double) num6)
+      else if ((double) this._textMesh.textBounds.max.x + (double) textPosition.x > (double) rightEdge)
       {
-        position1.x -= (float) ((double) this._textMesh.textBounds.max.x + (double) position1.x - (double) num6 + 0.10000000149011612);
-        this.transform.position = position1;
+        textPosition.x -= (float) ((double) this._textMesh.textBounds.max.x + (double) textPosition.x - (double) rightEdge + 0.10000000149011612);
+        this.transform.position = textPosition;
       }
       // With a zero Offset the text does not move or fade, and so stays visible.
       if (!(this.Offset != Vector3.zero))
         return;
-      this._positionTweener = this.transform.DOMove(position1 + this.Offset * UnityEngine.Random.Range(this.offsetMultiplierRange.x, this.offsetMultiplierRange.y), this.moveDuration).SetEase<Tweener>(Ease.OutQuad);
+      this._positionTweener = this.transform.DOMove(textPosition + this.Offset * UnityEngine.Random.Range(this.offsetMultiplierRange.x, this.offsetMultiplierRange.y), this.moveDuration).SetEase<Tweener>(Ease.OutQuad);
       this._colorTweener = this._textMesh.DOFade(0.0f, this.fadeDuration).SetDelay<Tweener>(this.fadeDelay * fadeDelayMultiplier);
     }
   }
