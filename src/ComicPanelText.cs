@@ -1,5 +1,4 @@
 using DG.Tweening;
-using System;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -61,7 +60,7 @@ namespace Derelicts
       Camera camera = this.Panel.UnitCamera.Camera;
       // Half the visible height at the panel's distance: distance × tan(fov/2). This treats the
       // unit camera as a perspective camera.
-      float halfHeight = (camera.transform.position - this.Panel.BasePosition).magnitude * Mathf.Tan(camera.fieldOfView * 0.5f * ((float) Math.PI / 180f));
+      float halfHeight = (camera.transform.position - this.Panel.BasePosition).magnitude * Mathf.Tan(camera.fieldOfView * 0.5f * Mathf.Deg2Rad);
       Vector3 topLimit = this.Panel.BasePosition + this.transform.up * halfHeight * 0.6f;
       Vector3 textPosition = position + this.Offset;
       // Caps the height at 60% of the half-height above the panel's base.

@@ -203,7 +203,7 @@ namespace Derelicts
                             pos.y = 0.01f;
                             // Without feet data, the sprite offset is projected onto the ground
                             // plane using the view's x tilt.
-                            pos.z -= unit.View.spriteOffset.y * Mathf.Tan(Mathf.PI / 180 * unit.View.transform.rotation.eulerAngles.x) / 2;
+                            pos.z -= unit.View.spriteOffset.y * Mathf.Tan(Mathf.Deg2Rad * unit.View.transform.rotation.eulerAngles.x) / 2;
                             center += pos;
                             minZ = Mathf.Min(minZ, pos.z);
                             maxZ = Mathf.Max(maxZ, pos.z);
