@@ -35,12 +35,12 @@ namespace Derelicts
       if (this._positionTweener != null)
       {
         this._positionTweener.Kill();
-        this._positionTweener = (Tweener) null;
+        this._positionTweener = null;
       }
       if (this._colorTweener == null)
         return;
       this._colorTweener.Kill();
-      this._colorTweener = (Tweener) null;
+      this._colorTweener = null;
     }
 
     public void Place(
@@ -68,7 +68,7 @@ namespace Derelicts
       this.transform.position = textPosition;
       // Rebuilds the mesh so textBounds reflects the new text before it is clamped.
       this._textMesh.ForceMeshUpdate();
-      Vector2 sizeDelta = ((RectTransform) ((Component) this.Panel).transform).sizeDelta;
+      Vector2 sizeDelta = ((RectTransform) this.Panel.transform).sizeDelta;
       // The half-width is the half-height times the panel's aspect ratio. Example: 10 × (400/200)
       // gives 20.
       float halfWidth = halfHeight * (sizeDelta.x / sizeDelta.y);
