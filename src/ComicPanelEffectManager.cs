@@ -41,15 +41,15 @@ namespace Derelicts
 
     public static Sprite LoadEffect(ComicPanelEffect effect)
     {
-      string withoutExtension = Path.GetFileNameWithoutExtension(effect.Filename);
-      UnityEngine.Object @object = (UnityEngine.Object) null;
+      string assetName = Path.GetFileNameWithoutExtension(effect.Filename);
+      UnityEngine.Object asset = (UnityEngine.Object) null;
       // Only the exact value "DLC1" selects the DLC bundle; any other value, null included, uses
       // the base bundle.
       if (effect.BundleName == "DLC1")
-        @object = AssetLoader.LoadAsset("dlc1/comicpaneleffects", withoutExtension);
+        asset = AssetLoader.LoadAsset("dlc1/comicpaneleffects", assetName);
       else
-        @object = AssetLoader.LoadAsset("comicpaneleffects", withoutExtension);
-      return @object as Sprite;
+        asset = AssetLoader.LoadAsset("comicpaneleffects", assetName);
+      return asset as Sprite;
     }
 
     /// <summary>
@@ -72,10 +72,10 @@ namespace Derelicts
         // tags when nothing matches. Example: level 5 adds "tier2".
         if (level > 0)
         {
-          string[] strArray = new string[tags.Length + 1];
-          Array.Copy((Array) tags, (Array) strArray, tags.Length);
-          strArray[tags.Length] = this.GetTierTag(level);
-          source = ((IEnumerable<ComicPanelEffect>) this._effects).Where<ComicPanelEffect>((Func<ComicPanelEffect, bool>) (e => this.MatchesTags(e, strArray)));
+          string[] tieredTags = new string[tags.Length + 1];
+          Array.Copy((Array) tags, (Array) tieredTags, tags.Length);
+          tieredTags[tags.Length] = this.GetTierTag(level);
+          source = ((IEnumerable<ComicPanelEffect>) this._effects).Where<ComicPanelEffect>((Func<ComicPanelEffect, bool>) (e => this.MatchesTags(e, tieredTags)));
         }
         if (source == null || !source.Any<ComicPanelEffect>())
           source = ((IEnumerable<ComicPanelEffect>) this._effects).Where<ComicPanelEffect>((Func<ComicPanelEffect, bool>) (e => this.MatchesTags(e, tags)));
@@ -85,17 +85,17 @@ namespace Derelicts
           str = str + comicPanelEffect.DatabaseID + " ";
         if (source.Any<ComicPanelEffect>())
         {
-          bool flag = false;
-          foreach (string strB in tags)
+          bool isStreak = false;
+          foreach (string tag in tags)
           {
             // Any tag that contains "streak", in any case, switches to one streak per shot.
-            if (strB.IndexOf("streak", 0, StringComparison.OrdinalIgnoreCase) != -1)
+            if (tag.IndexOf("streak", 0, StringComparison.OrdinalIgnoreCase) != -1)
             {
-              flag = true;
+              isStreak = true;
               break;
             }
           }
-          if (flag)
+          if (isStreak)
             this.PlaceStreaks(attack, source, gameObjectList, attackResults);
           else if (((IEnumerable<string>) tags).Contains<string>("random"))
           {
@@ -198,16 +198,16 @@ namespace Derelicts
     /// </summary>
     private void PlayHitReactionSound(UnitView defender, AttackResult result, float pan)
     {
-      bool flag = false;
+      bool anyHit = false;
       foreach (ShotResult shotResult in result.shotResults)
       {
         if (shotResult.hit == HitResult.Hit)
         {
-          flag = true;
+          anyHit = true;
           break;
         }
       }
-      if (!flag)
+      if (!anyHit)
         return;
       float delay = UnityEngine.Random.Range(this.minHitSoundDelay, this.maxHitSoundDelay);
       if ((double) result.totalHealthDamage <= 0.0)
@@ -215,24 +215,24 @@ namespace Derelicts
         Equipment equipment = defender.Unit.Inventory.GetEquipment("Equipment_Shield");
         if ((UnityEngine.Object) equipment != (UnityEngine.Object) null)
         {
-          List<string> stringList1 = new List<string>();
-          List<string> stringList2 = new List<string>();
+          List<string> shieldTags = new List<string>();
+          List<string> tieredShieldTags = new List<string>();
           // Only the first mod of the shield is read, so the shield must have at least one mod.
           DefenderEffectTagsProperty property = equipment.Mods[0].GetProperty<DefenderEffectTagsProperty>(false);
           AudioAsset soundEffect = (AudioAsset) null;
           if (property != null)
           {
-            stringList1.AddRange((IEnumerable<string>) property.DefenderEffectTags);
-            stringList2.AddRange((IEnumerable<string>) property.DefenderEffectTags);
-            stringList2.Add(this.GetTierTag(equipment.Mods[0].Level));
-            stringList2.Add("shield");
+            shieldTags.AddRange((IEnumerable<string>) property.DefenderEffectTags);
+            tieredShieldTags.AddRange((IEnumerable<string>) property.DefenderEffectTags);
+            tieredShieldTags.Add(this.GetTierTag(equipment.Mods[0].Level));
+            tieredShieldTags.Add("shield");
             // Tries the tier-specific tag set first, then falls back to the set without the tier.
-            soundEffect = this.GetSoundEffect(stringList2.ToArray());
+            soundEffect = this.GetSoundEffect(tieredShieldTags.ToArray());
           }
           if (soundEffect == null)
           {
-            stringList1.Add("shield");
-            soundEffect = this.GetSoundEffect(stringList1.ToArray());
+            shieldTags.Add("shield");
+            soundEffect = this.GetSoundEffect(shieldTags.ToArray());
           }
           if (soundEffect != null)
           {
@@ -267,81 +267,81 @@ namespace Derelicts
       List<UnitView> attackers,
       List<UnitView> defenders)
     {
-      List<AudioAsset> audioAssetList1 = new List<AudioAsset>();
-      List<AudioAsset> audioAssetList2 = new List<AudioAsset>();
-      float pan1 = 0.0f;
-      float pan2 = 0.0f;
+      List<AudioAsset> attackerSounds = new List<AudioAsset>();
+      List<AudioAsset> defenderSounds = new List<AudioAsset>();
+      float attackerPan = 0.0f;
+      float defenderPan = 0.0f;
       // Only ranged attacks are panned, so melee stays centered. Player units go to the negative
       // (left) side.
       if (card != null && !card.IsMelee && attackers.Count > 0)
-        pan1 = attackers[0].Unit.Team == CombatTeam.Player ? -this.unitSidePan : this.unitSidePan;
+        attackerPan = attackers[0].Unit.Team == CombatTeam.Player ? -this.unitSidePan : this.unitSidePan;
       if (card != null && !card.IsMelee && defenders.Count > 0)
-        pan2 = defenders[0].Unit.Team == CombatTeam.Player ? -this.unitSidePan : this.unitSidePan;
-      string[] tags1 = (string[]) null;
-      string[] strArray = (string[]) null;
+        defenderPan = defenders[0].Unit.Team == CombatTeam.Player ? -this.unitSidePan : this.unitSidePan;
+      string[] effectTags = (string[]) null;
+      string[] tieredEffectTags = (string[]) null;
       // Effect tags on the card take priority over those on the equipment. The tiered set exists
       // only when the tags come from the equipment.
       if (card != null && card.Mod != null)
       {
         AttackerEffectTagsProperty cardProperty = card.Mod.GetProperty<AttackerEffectTagsProperty>(false);
         if (cardProperty != null && cardProperty.AttackerEffectTags.Length != 0)
-          tags1 = cardProperty.AttackerEffectTags;
+          effectTags = cardProperty.AttackerEffectTags;
       }
-      if (tags1 == null || tags1.Length == 0)
+      if (effectTags == null || effectTags.Length == 0)
       {
         if (attack != null && (UnityEngine.Object) attack.equipment != (UnityEngine.Object) null)
         {
           AttackerEffectTagsProperty equipmentProperty = attack.equipment.Mods[0].GetProperty<AttackerEffectTagsProperty>(false);
           if (equipmentProperty != null)
           {
-            tags1 = equipmentProperty.AttackerEffectTags;
-            strArray = new string[tags1.Length + 1];
-            Array.Copy((Array) tags1, (Array) strArray, tags1.Length);
-            strArray[tags1.Length] = this.GetTierTag(attack.equipment.Mods[0].Level);
+            effectTags = equipmentProperty.AttackerEffectTags;
+            tieredEffectTags = new string[effectTags.Length + 1];
+            Array.Copy((Array) effectTags, (Array) tieredEffectTags, effectTags.Length);
+            tieredEffectTags[effectTags.Length] = this.GetTierTag(attack.equipment.Mods[0].Level);
           }
         }
       }
       // Each sound tag entry can hold several tags separated by commas or spaces.
-      char[] chArray = new char[2]{ ',', ' ' };
+      char[] tagSeparators = new char[2]{ ',', ' ' };
       string[] attackerSoundTags = card != null ? card.AttackerSoundTags : (string[]) null;
       // Director overrides replace the card's tags even when the card has none.
       if (ComicSceneDirector.Instance.ForceAttackerSoundTags != null)
         attackerSoundTags = ComicSceneDirector.Instance.ForceAttackerSoundTags;
       if (attackers.Count > 0 && card != null && ((IEnumerable<string>) attackerSoundTags).Count<string>() != 0)
       {
-        foreach (string str1 in attackerSoundTags)
+        foreach (string soundTagEntry in attackerSoundTags)
         {
-          string[] strArray1 = str1.Split(chArray, StringSplitOptions.RemoveEmptyEntries);
-          if (strArray1.Length != 0)
+          string[] entryTags = soundTagEntry.Split(tagSeparators, StringSplitOptions.RemoveEmptyEntries);
+          if (entryTags.Length != 0)
           {
             AudioAsset soundEffect = (AudioAsset) null;
-            List<string> list = new List<string>((IEnumerable<string>) strArray1);
+            List<string> list = new List<string>((IEnumerable<string>) entryTags);
             // "noequip" is a marker: it is removed, and the equipment or card effect tags are not
             // appended.
-            int index1 = list.IndexOf("noequip");
-            if (index1 != -1)
+            int noEquipIndex = list.IndexOf("noequip");
+            if (noEquipIndex != -1)
             {
-              list.RemoveAt(index1);
+              list.RemoveAt(noEquipIndex);
               soundEffect = this.GetSoundEffect(list.ToArray());
             }
             else
             {
               // Tries the equipment tags with the tier first, then the untiered tags.
-              if (strArray != null)
+              if (tieredEffectTags != null)
               {
-                List<string> stringList = new List<string>((IEnumerable<string>) strArray1);
-                stringList.AddRange((IEnumerable<string>) strArray);
-                soundEffect = this.GetSoundEffect(stringList.ToArray());
+                List<string> tieredTags = new List<string>((IEnumerable<string>) entryTags);
+                tieredTags.AddRange((IEnumerable<string>) tieredEffectTags);
+                soundEffect = this.GetSoundEffect(tieredTags.ToArray());
               }
               if (soundEffect == null)
               {
-                if (tags1 != null)
-                  list.AddRange((IEnumerable<string>) tags1);
+                if (effectTags != null)
+                  list.AddRange((IEnumerable<string>) effectTags);
                 soundEffect = this.GetSoundEffect(list.ToArray());
               }
             }
             if (soundEffect != null)
-              audioAssetList1.Add(soundEffect);
+              attackerSounds.Add(soundEffect);
           }
         }
       }
@@ -350,44 +350,44 @@ namespace Derelicts
         defenderSoundTags = ComicSceneDirector.Instance.ForceDefenderSoundTags;
       if (defenders.Count > 0 && card != null && defenderSoundTags.Length != 0)
       {
-        foreach (string str2 in defenderSoundTags)
+        foreach (string soundTagEntry in defenderSoundTags)
         {
-          string[] strArray2 = str2.Split(chArray, StringSplitOptions.RemoveEmptyEntries);
-          if (strArray2.Length != 0)
+          string[] entryTags = soundTagEntry.Split(tagSeparators, StringSplitOptions.RemoveEmptyEntries);
+          if (entryTags.Length != 0)
           {
-            List<string> list = new List<string>((IEnumerable<string>) strArray2);
-            int index2 = list.IndexOf("noequip");
+            List<string> list = new List<string>((IEnumerable<string>) entryTags);
+            int noEquipIndex = list.IndexOf("noequip");
             // Defender sounds never use the tier tag.
-            if (index2 == -1 && tags1 != null)
-              list.AddRange((IEnumerable<string>) tags1);
-            if (index2 != -1)
-              list.RemoveAt(index2);
+            if (noEquipIndex == -1 && effectTags != null)
+              list.AddRange((IEnumerable<string>) effectTags);
+            if (noEquipIndex != -1)
+              list.RemoveAt(noEquipIndex);
             AudioAsset soundEffect = this.GetSoundEffect(list.ToArray());
             if (soundEffect != null)
-              audioAssetList2.Add(soundEffect);
+              defenderSounds.Add(soundEffect);
           }
         }
       }
-      if (audioAssetList1.Count > 0)
+      if (attackerSounds.Count > 0)
       {
-        foreach (AudioAsset audioAsset in audioAssetList1)
+        foreach (AudioAsset audioAsset in attackerSounds)
         {
           // Repeats an auto-repeating sound once per shot of the first result, and at least once.
           if (audioAsset.AutoRepeat)
             audioAsset.RepeatCount = Mathf.Max(results != null ? results[0].shotResults.Length : 0, 1);
-          AudioManager.Instance.PlayAsset(audioAsset, attackers[0].transform.position, 0.0f, pan1);
+          AudioManager.Instance.PlayAsset(audioAsset, attackers[0].transform.position, 0.0f, attackerPan);
         }
       }
-      if (audioAssetList2.Count > 0)
+      if (defenderSounds.Count > 0)
       {
-        foreach (AudioAsset audioAsset in audioAssetList2)
-          AudioManager.Instance.PlayAsset(audioAsset, defenders[0].transform.position, this.defenderSoundDelay, pan2);
+        foreach (AudioAsset audioAsset in defenderSounds)
+          AudioManager.Instance.PlayAsset(audioAsset, defenders[0].transform.position, this.defenderSoundDelay, defenderPan);
       }
       if (results == null)
         return;
       // Assumes results holds at least one entry per defender, in the same order.
       for (int index = 0; index < defenders.Count; ++index)
-        this.PlayHitReactionSound(defenders[index], results[index], pan2);
+        this.PlayHitReactionSound(defenders[index], results[index], defenderPan);
     }
   }
 }
