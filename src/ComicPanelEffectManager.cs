@@ -163,11 +163,10 @@ namespace Derelicts
     /// </summary>
     private bool MatchesTags(ComicPanelEffect effect, string[] tags)
     {
-      foreach (string tag1 in tags)
+      foreach (string t in tags)
       {
-        if (!(tag1 == "random"))
+        if (!(t == "random"))
         {
-          string t = tag1;
           if (Array.FindIndex<string>(effect.Tags, (Predicate<string>) (tag => string.Equals(tag, t, StringComparison.OrdinalIgnoreCase))) == -1)
             return false;
         }
