@@ -27,7 +27,7 @@ namespace Derelicts
     private AudioAsset[] _soundEffects;
 
     [Conditional("UNITY_EDITOR")]
-    private static void Log(string text) => UnityEngine.Debug.Log((object) text);
+    private static void Log(string text) => UnityEngine.Debug.Log(text);
 
     private void Start()
     {
@@ -42,7 +42,7 @@ namespace Derelicts
     public static Sprite LoadEffect(ComicPanelEffect effect)
     {
       string assetName = Path.GetFileNameWithoutExtension(effect.Filename);
-      UnityEngine.Object asset = (UnityEngine.Object) null;
+      UnityEngine.Object asset = null;
       // Only the exact value "DLC1" selects the DLC bundle; any other value, null included, uses
       // the base bundle.
       if (effect.BundleName == "DLC1")
@@ -63,22 +63,22 @@ namespace Derelicts
       int level = 0)
     {
       if (this._effects == null || this._effects.Length == 0 || tagList == null)
-        return (GameObject[]) null;
+        return null;
       List<GameObject> gameObjectList = new List<GameObject>();
       foreach (string[] tags in tagList)
       {
-        IEnumerable<ComicPanelEffect> source = (IEnumerable<ComicPanelEffect>) null;
+        IEnumerable<ComicPanelEffect> source = null;
         // With a level, it first tries the tag set plus a tier tag and falls back to the plain
         // tags when nothing matches. Example: level 5 adds "tier2".
         if (level > 0)
         {
           string[] tieredTags = new string[tags.Length + 1];
-          Array.Copy((Array) tags, (Array) tieredTags, tags.Length);
+          Array.Copy(tags, tieredTags, tags.Length);
           tieredTags[tags.Length] = this.GetTierTag(level);
-          source = ((IEnumerable<ComicPanelEffect>) this._effects).Where<ComicPanelEffect>((Func<ComicPanelEffect, bool>) (e => this.MatchesTags(e, tieredTags)));
+          source = this._effects.Where<ComicPanelEffect>(e => this.MatchesTags(e, tieredTags));
         }
         if (source == null || !source.Any<ComicPanelEffect>())
-          source = ((IEnumerable<ComicPanelEffect>) this._effects).Where<ComicPanelEffect>((Func<ComicPanelEffect, bool>) (e => this.MatchesTags(e, tags)));
+          source = this._effects.Where<ComicPanelEffect>(e => this.MatchesTags(e, tags));
         // Collects the matched IDs; the string is not used after this.
         string str = "";
         foreach (ComicPanelEffect comicPanelEffect in source)
@@ -100,7 +100,7 @@ namespace Derelicts
           else if (((IEnumerable<string>) tags).Contains<string>("random"))
           {
             GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(this.anchoredEffectPrefab);
-            if ((UnityEngine.Object) gameObject != (UnityEngine.Object) null)
+            if (gameObject != null)
             {
               // "random" picks a single matching effect. Only anchored effects are created in the
               // branch below.
@@ -112,10 +112,10 @@ namespace Derelicts
           {
             foreach (ComicPanelEffect effect in source)
             {
-              GameObject gameObject = (GameObject) null;
+              GameObject gameObject = null;
               if (effect.Type == ComicPanelEffectType.Anchored)
                 gameObject = UnityEngine.Object.Instantiate<GameObject>(this.anchoredEffectPrefab);
-              if ((UnityEngine.Object) gameObject != (UnityEngine.Object) null)
+              if (gameObject != null)
               {
                 gameObject.GetComponent<IComicPanelEffect>().EffectData = effect;
                 gameObjectList.Add(gameObject);
@@ -144,12 +144,12 @@ namespace Derelicts
       AttackResult[] attackResults)
     {
       // One streak per shot across all targets, so an attack with no shots creates none.
-      int count = attack.targets.SelectMany<AttackTarget, ShotResult>((Func<AttackTarget, IEnumerable<ShotResult>>) (at => (IEnumerable<ShotResult>) at.shotResults)).Count<ShotResult>();
+      int count = attack.targets.SelectMany<AttackTarget, ShotResult>(at => at.shotResults).Count<ShotResult>();
       for (int index = 0; index < count; ++index)
       {
         ComicPanelEffect comicPanelEffect = effects.ElementAt<ComicPanelEffect>(UnityEngine.Random.Range(0, effects.Count<ComicPanelEffect>()));
         GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(this.streakEffectPrefab);
-        if ((UnityEngine.Object) gameObject != (UnityEngine.Object) null)
+        if (gameObject != null)
         {
           gameObject.GetComponent<IComicPanelEffect>().EffectData = comicPanelEffect;
           result.Add(gameObject);
@@ -167,7 +167,7 @@ namespace Derelicts
       {
         if (!(t == "random"))
         {
-          if (Array.FindIndex<string>(effect.Tags, (Predicate<string>) (tag => string.Equals(tag, t, StringComparison.OrdinalIgnoreCase))) == -1)
+          if (Array.FindIndex<string>(effect.Tags, tag => string.Equals(tag, t, StringComparison.OrdinalIgnoreCase)) == -1)
             return false;
         }
       }
@@ -181,14 +181,14 @@ namespace Derelicts
     public AudioAsset GetSoundEffect(string[] tags)
     {
       if (this._soundEffects == null || this._soundEffects.Length == 0)
-        return (AudioAsset) null;
+        return null;
       if (tags == null || tags.Length == 0)
-        return (AudioAsset) null;
-      IEnumerable<AudioAsset> source = ((IEnumerable<AudioAsset>) this._soundEffects).Where<AudioAsset>((Func<AudioAsset, bool>) (e => e.MatchesTags(tags)));
+        return null;
+      IEnumerable<AudioAsset> source = this._soundEffects.Where<AudioAsset>(e => e.MatchesTags(tags));
       string str = "";
       foreach (AudioAsset audioAsset in source)
         str = str + audioAsset.DatabaseID + " ";
-      return source.Any<AudioAsset>() ? source.ElementAt<AudioAsset>(UnityEngine.Random.Range(0, source.Count<AudioAsset>())) : (AudioAsset) null;
+      return source.Any<AudioAsset>() ? source.ElementAt<AudioAsset>(UnityEngine.Random.Range(0, source.Count<AudioAsset>())) : null;
     }
 
     /// <summary>
@@ -209,20 +209,20 @@ namespace Derelicts
       if (!anyHit)
         return;
       float delay = UnityEngine.Random.Range(this.minHitSoundDelay, this.maxHitSoundDelay);
-      if ((double) result.totalHealthDamage <= 0.0)
+      if (result.totalHealthDamage <= 0f)
       {
         Equipment equipment = defender.Unit.Inventory.GetEquipment("Equipment_Shield");
-        if ((UnityEngine.Object) equipment != (UnityEngine.Object) null)
+        if (equipment != null)
         {
           List<string> shieldTags = new List<string>();
           List<string> tieredShieldTags = new List<string>();
           // Only the first mod of the shield is read, so the shield must have at least one mod.
           DefenderEffectTagsProperty property = equipment.Mods[0].GetProperty<DefenderEffectTagsProperty>(false);
-          AudioAsset soundEffect = (AudioAsset) null;
+          AudioAsset soundEffect = null;
           if (property != null)
           {
-            shieldTags.AddRange((IEnumerable<string>) property.DefenderEffectTags);
-            tieredShieldTags.AddRange((IEnumerable<string>) property.DefenderEffectTags);
+            shieldTags.AddRange(property.DefenderEffectTags);
+            tieredShieldTags.AddRange(property.DefenderEffectTags);
             tieredShieldTags.Add(this.GetTierTag(equipment.Mods[0].Level));
             tieredShieldTags.Add("shield");
             // Tries the tier-specific tag set first, then falls back to the set without the tier.
@@ -247,7 +247,7 @@ namespace Derelicts
           AudioClip damagedSound = defender.damagedSounds[UnityEngine.Random.Range(0, defender.damagedSounds.Length)];
           AudioManager.Instance.PlayDelayed(damagedSound, AudioMixerType.Effects, delay, defender.transform.position, false, 1f).panStereo = pan;
         }
-        if ((double) defender.Unit.Stats[StatType.Health] <= 0.0 && defender.deathSounds != null && defender.deathSounds.Length != 0)
+        if (defender.Unit.Stats[StatType.Health] <= 0f && defender.deathSounds != null && defender.deathSounds.Length != 0)
         {
           AudioClip deathSound = defender.deathSounds[UnityEngine.Random.Range(0, defender.deathSounds.Length)];
           AudioManager.Instance.PlayDelayed(deathSound, AudioMixerType.Effects, delay, defender.transform.position, false, 1f).panStereo = pan;
@@ -276,8 +276,8 @@ namespace Derelicts
         attackerPan = attackers[0].Unit.Team == CombatTeam.Player ? -this.unitSidePan : this.unitSidePan;
       if (card != null && !card.IsMelee && defenders.Count > 0)
         defenderPan = defenders[0].Unit.Team == CombatTeam.Player ? -this.unitSidePan : this.unitSidePan;
-      string[] effectTags = (string[]) null;
-      string[] tieredEffectTags = (string[]) null;
+      string[] effectTags = null;
+      string[] tieredEffectTags = null;
       // Effect tags on the card take priority over those on the equipment. The tiered set exists
       // only when the tags come from the equipment.
       if (card != null && card.Mod != null)
@@ -288,33 +288,33 @@ namespace Derelicts
       }
       if (effectTags == null || effectTags.Length == 0)
       {
-        if (attack != null && (UnityEngine.Object) attack.equipment != (UnityEngine.Object) null)
+        if (attack != null && attack.equipment != null)
         {
           AttackerEffectTagsProperty equipmentProperty = attack.equipment.Mods[0].GetProperty<AttackerEffectTagsProperty>(false);
           if (equipmentProperty != null)
           {
             effectTags = equipmentProperty.AttackerEffectTags;
             tieredEffectTags = new string[effectTags.Length + 1];
-            Array.Copy((Array) effectTags, (Array) tieredEffectTags, effectTags.Length);
+            Array.Copy(effectTags, tieredEffectTags, effectTags.Length);
             tieredEffectTags[effectTags.Length] = this.GetTierTag(attack.equipment.Mods[0].Level);
           }
         }
       }
       // Each sound tag entry can hold several tags separated by commas or spaces.
       char[] tagSeparators = new char[2]{ ',', ' ' };
-      string[] attackerSoundTags = card != null ? card.AttackerSoundTags : (string[]) null;
+      string[] attackerSoundTags = card != null ? card.AttackerSoundTags : null;
       // Director overrides replace the card's tags even when the card has none.
       if (ComicSceneDirector.Instance.ForceAttackerSoundTags != null)
         attackerSoundTags = ComicSceneDirector.Instance.ForceAttackerSoundTags;
-      if (attackers.Count > 0 && card != null && ((IEnumerable<string>) attackerSoundTags).Count<string>() != 0)
+      if (attackers.Count > 0 && card != null && attackerSoundTags.Count<string>() != 0)
       {
         foreach (string soundTagEntry in attackerSoundTags)
         {
           string[] entryTags = soundTagEntry.Split(tagSeparators, StringSplitOptions.RemoveEmptyEntries);
           if (entryTags.Length != 0)
           {
-            AudioAsset soundEffect = (AudioAsset) null;
-            List<string> list = new List<string>((IEnumerable<string>) entryTags);
+            AudioAsset soundEffect = null;
+            List<string> list = new List<string>(entryTags);
             // "noequip" is a marker: it is removed, and the equipment or card effect tags are not
             // appended.
             int noEquipIndex = list.IndexOf("noequip");
@@ -328,14 +328,14 @@ namespace Derelicts
               // Tries the equipment tags with the tier first, then the untiered tags.
               if (tieredEffectTags != null)
               {
-                List<string> tieredTags = new List<string>((IEnumerable<string>) entryTags);
-                tieredTags.AddRange((IEnumerable<string>) tieredEffectTags);
+                List<string> tieredTags = new List<string>(entryTags);
+                tieredTags.AddRange(tieredEffectTags);
                 soundEffect = this.GetSoundEffect(tieredTags.ToArray());
               }
               if (soundEffect == null)
               {
                 if (effectTags != null)
-                  list.AddRange((IEnumerable<string>) effectTags);
+                  list.AddRange(effectTags);
                 soundEffect = this.GetSoundEffect(list.ToArray());
               }
             }
@@ -344,7 +344,7 @@ namespace Derelicts
           }
         }
       }
-      string[] defenderSoundTags = card != null ? card.DefenderSoundTags : (string[]) null;
+      string[] defenderSoundTags = card != null ? card.DefenderSoundTags : null;
       if (ComicSceneDirector.Instance.ForceDefenderSoundTags != null)
         defenderSoundTags = ComicSceneDirector.Instance.ForceDefenderSoundTags;
       if (defenders.Count > 0 && card != null && defenderSoundTags.Length != 0)
@@ -354,11 +354,11 @@ namespace Derelicts
           string[] entryTags = soundTagEntry.Split(tagSeparators, StringSplitOptions.RemoveEmptyEntries);
           if (entryTags.Length != 0)
           {
-            List<string> list = new List<string>((IEnumerable<string>) entryTags);
+            List<string> list = new List<string>(entryTags);
             int noEquipIndex = list.IndexOf("noequip");
             // Defender sounds never use the tier tag.
             if (noEquipIndex == -1 && effectTags != null)
-              list.AddRange((IEnumerable<string>) effectTags);
+              list.AddRange(effectTags);
             if (noEquipIndex != -1)
               list.RemoveAt(noEquipIndex);
             AudioAsset soundEffect = this.GetSoundEffect(list.ToArray());
