@@ -177,14 +177,14 @@ namespace Derelicts
 			UIManager.Instance.EnableScannerButtons(false);
 			UIManager.Instance.EnableTopMenu(false);
 			this._playerView.gameObject.SetActive(false);
-			MapTile[] array = this._mapView.Map.GetUnlockedLandingTiles().ToArray<MapTile>();
-			foreach (MapTile mapTile in array)
+			MapTile[] landingTiles = this._mapView.Map.GetUnlockedLandingTiles().ToArray<MapTile>();
+			foreach (MapTile mapTile in landingTiles)
 			{
 				mapTile.SetStatusFlag(MapTile.StatusFlags.Scanned, true);
 			}
 			string text = string.Format("<color=#beb4b4>{0}</color>", Localize.GetText("UI/SelectLandingZone", Localize.TextTable.Default));
 			// Picking a tile shows the loading screen first, and the landing runs behind it.
-			UIManager.TilePicker.PickTile(array, text, delegate(MapTile tile)
+			UIManager.TilePicker.PickTile(landingTiles, text, delegate(MapTile tile)
 			{
 				GameSceneManager.Instance.ShowLoadingScreen(true, delegate
 				{
@@ -313,12 +313,12 @@ namespace Derelicts
 
 		public bool CheckCrewHealthGameOver()
 		{
-			int num = Enumerable.Count<Character>(GameManager.State.Characters, (Character c) => c.Health > 0);
-			if (num == 0)
+			int livingCount = Enumerable.Count<Character>(GameManager.State.Characters, (Character c) => c.Health > 0);
+			if (livingCount == 0)
 			{
 				GameManager.Instance.GameOver(false);
 			}
-			return num > 0;
+			return livingCount > 0;
 		}
 
 		/// <summary>
@@ -569,8 +569,8 @@ namespace Derelicts
 
 		public MapTile GetTileUnderMouseCursor()
 		{
-			Vector3 vector = Camera.main.ScreenToWorldPoint(InputManager.Instance.CursorPosition);
-			Vector2i tilePosition = this._mapView.WorldToTilePosition(vector);
+			Vector3 cursorWorldPosition = Camera.main.ScreenToWorldPoint(InputManager.Instance.CursorPosition);
+			Vector2i tilePosition = this._mapView.WorldToTilePosition(cursorWorldPosition);
 			return this._mapView.Map.GetTile(tilePosition);
 		}
 
@@ -596,18 +596,18 @@ namespace Derelicts
 		private Rect GetCameraBounds()
 		{
 			Rect result = default(Rect);
-			Vector2 vector = new Vector2(6f, 6f);
+			Vector2 padding = new Vector2(6f, 6f);
 			Rect bounds = this._mapView.Map.Bounds;
 			Rect rect = default(Rect);
 			rect.min = this._mapView.TileToWorldPosition(new Vector2i(bounds.min));
 			rect.max = this._mapView.TileToWorldPosition(new Vector2i(bounds.max));
 			// The camera half-extents in world units are the orthographic size times the aspect
-			// ratio, and the orthographic size. num reserves the part of the screen covered by a
-			// 356-pixel panel on the reference resolution.
-			Vector2 vector2 = new Vector2(this._mainCamera.orthographicSize * this._mainCamera.aspect, this._mainCamera.orthographicSize);
-			float num = vector2.x * (356f / UIHelpers.ScaledResolution().x);
-			result.min = rect.min - vector + new Vector2(vector2.x / 2f + num, vector2.y / 2f);
-			result.max = rect.max + vector - new Vector2(vector2.x / 2f - num, vector2.y / 2f);
+			// ratio, and the orthographic size. panelWidth reserves the part of the screen covered
+			// by a 356-pixel panel on the reference resolution.
+			Vector2 viewSize = new Vector2(this._mainCamera.orthographicSize * this._mainCamera.aspect, this._mainCamera.orthographicSize);
+			float panelWidth = viewSize.x * (356f / UIHelpers.ScaledResolution().x);
+			result.min = rect.min - padding + new Vector2(viewSize.x / 2f + panelWidth, viewSize.y / 2f);
+			result.max = rect.max + padding - new Vector2(viewSize.x / 2f - panelWidth, viewSize.y / 2f);
 			return result;
 		}
 
@@ -632,31 +632,31 @@ namespace Derelicts
 			{
 				return;
 			}
-			float num = this._mainCamera.orthographicSize;
+			float cameraSize = this._mainCamera.orthographicSize;
 			if (InputManager.MapActions.Zoom.Value != 0f)
 			{
-				num -= InputManager.MapActions.Zoom.Value * this.triggerZoomSensitivity * Time.deltaTime;
+				cameraSize -= InputManager.MapActions.Zoom.Value * this.triggerZoomSensitivity * Time.deltaTime;
 			}
 			else if (InputManager.MapActions.ZoomWheel.Value != 0f && !EventSystem.current.IsPointerOverGameObject())
 			{
-				num -= InputManager.MapActions.ZoomWheel.Value * this.zoomSensitivity;
+				cameraSize -= InputManager.MapActions.ZoomWheel.Value * this.zoomSensitivity;
 			}
-			num = Mathf.Clamp(num, this.cameraSizeMin, this.GetMaxCameraSize());
-			this._mainCamera.orthographicSize = num;
+			cameraSize = Mathf.Clamp(cameraSize, this.cameraSizeMin, this.GetMaxCameraSize());
+			this._mainCamera.orthographicSize = cameraSize;
 			this._mainCamera.transform.position = this.ClampCameraPosition(this._mainCamera.transform.position);
 		}
 
 		private void MoveCamera(Vector3 position, bool animated = true)
 		{
 			// Ten units back along the Z axis keeps the map in front of the camera.
-			Vector3 vector = position - Vector3.forward * 10f;
-			vector = this.ClampCameraPosition(vector);
+			Vector3 targetPosition = position - Vector3.forward * 10f;
+			targetPosition = this.ClampCameraPosition(targetPosition);
 			if (animated)
 			{
-				this._mainCamera.transform.DOMove(vector, 1.5f, false).SetEase(Ease.InOutSine);
+				this._mainCamera.transform.DOMove(targetPosition, 1.5f, false).SetEase(Ease.InOutSine);
 				return;
 			}
-			this._mainCamera.transform.position = vector;
+			this._mainCamera.transform.position = targetPosition;
 		}
 
 		/// <summary>
@@ -666,26 +666,26 @@ namespace Derelicts
 		/// </summary>
 		private void MoveCamera(Vector3 position, int index, int last, bool animated = true)
 		{
-			Vector3 vector = position - Vector3.forward * 10f;
-			vector = this.ClampCameraPosition(vector);
+			Vector3 targetPosition = position - Vector3.forward * 10f;
+			targetPosition = this.ClampCameraPosition(targetPosition);
 			if (animated)
 			{
 				if (index == 0)
 				{
-					this._mainCamera.transform.DOMove(vector, 1f * this.AnimationSpeed, false).SetEase(Ease.InSine);
+					this._mainCamera.transform.DOMove(targetPosition, 1f * this.AnimationSpeed, false).SetEase(Ease.InSine);
 					return;
 				}
 				if (index == last - 1)
 				{
-					this._mainCamera.transform.DOMove(vector, 1f * this.AnimationSpeed, false).SetEase(Ease.OutSine);
+					this._mainCamera.transform.DOMove(targetPosition, 1f * this.AnimationSpeed, false).SetEase(Ease.OutSine);
 					return;
 				}
-				this._mainCamera.transform.DOMove(vector, 0.5f * this.AnimationSpeed, false).SetEase(Ease.Linear);
+				this._mainCamera.transform.DOMove(targetPosition, 0.5f * this.AnimationSpeed, false).SetEase(Ease.Linear);
 				return;
 			}
 			else
 			{
-				this._mainCamera.transform.position = vector;
+				this._mainCamera.transform.position = targetPosition;
 			}
 		}
 
@@ -700,32 +700,32 @@ namespace Derelicts
 				return;
 			}
 			Vector3 position = this._mainCamera.transform.position;
-			float num = this._mainCamera.orthographicSize * this._mainCamera.aspect;
-			float num2 = this._mainCamera.orthographicSize;
-			float num3 = position.x - num / 2f + num * this.followCameraMargins.x * 0.5f;
-			float num4 = position.x + num / 2f - num * this.followCameraMargins.x * 0.5f;
-			float num5 = position.y - num2 / 2f + num2 * this.followCameraMargins.y * 0.5f;
-			float num6 = position.y + num2 / 2f - num2 * this.followCameraMargins.y * 0.5f;
+			float viewWidth = this._mainCamera.orthographicSize * this._mainCamera.aspect;
+			float viewHeight = this._mainCamera.orthographicSize;
+			float minX = position.x - viewWidth / 2f + viewWidth * this.followCameraMargins.x * 0.5f;
+			float maxX = position.x + viewWidth / 2f - viewWidth * this.followCameraMargins.x * 0.5f;
+			float minY = position.y - viewHeight / 2f + viewHeight * this.followCameraMargins.y * 0.5f;
+			float maxY = position.y + viewHeight / 2f - viewHeight * this.followCameraMargins.y * 0.5f;
 			Vector2 value = this._cameraTarget.Value;
-			Vector3 vector = this._mainCamera.transform.position;
-			if (num3 > value.x)
+			Vector3 targetPosition = this._mainCamera.transform.position;
+			if (minX > value.x)
 			{
-				vector.x -= num3 - value.x;
+				targetPosition.x -= minX - value.x;
 			}
-			else if (num4 < value.x)
+			else if (maxX < value.x)
 			{
-				vector.x += value.x - num4;
+				targetPosition.x += value.x - maxX;
 			}
-			if (num5 > value.y)
+			if (minY > value.y)
 			{
-				vector.y -= num5 - value.y;
+				targetPosition.y -= minY - value.y;
 			}
-			else if (num6 < value.y)
+			else if (maxY < value.y)
 			{
-				vector.y += value.y - num6;
+				targetPosition.y += value.y - maxY;
 			}
-			this._mainCamera.transform.position = Vector3.SmoothDamp(this._mainCamera.transform.position, vector, ref this._cameraVelocity, 1f);
-			if (Vector3.Distance(this._mainCamera.transform.position, vector) < 0.1f)
+			this._mainCamera.transform.position = Vector3.SmoothDamp(this._mainCamera.transform.position, targetPosition, ref this._cameraVelocity, 1f);
+			if (Vector3.Distance(this._mainCamera.transform.position, targetPosition) < 0.1f)
 			{
 				this.ResetCameraTarget();
 			}
@@ -794,32 +794,32 @@ namespace Derelicts
 			Vector2 cursorPosition = InputManager.Instance.CursorPosition;
 			// The edge zones are a percentage of the screen size. The top zone is a quarter of the
 			// height of the bottom zone.
-			float num = (float)Screen.width * this.edgeScrollAreaPct.x / 100f;
-			float num2 = (float)Screen.height * this.edgeScrollAreaPct.y / 100f;
-			Vector2 vector = Vector2.zero;
+			float edgeWidth = (float)Screen.width * this.edgeScrollAreaPct.x / 100f;
+			float edgeHeight = (float)Screen.height * this.edgeScrollAreaPct.y / 100f;
+			Vector2 scrollVelocity = Vector2.zero;
 			cursorPosition.x = Mathf.Clamp(cursorPosition.x, 0f, (float)Screen.width);
 			cursorPosition.y = Mathf.Clamp(cursorPosition.y, 0f, (float)Screen.height);
-			if (cursorPosition.x < num)
+			if (cursorPosition.x < edgeWidth)
 			{
 				// On the low edges, speed grows linearly from 0 at the inner border of the zone to
 				// the full negative maximum at the screen edge.
-				vector.x = this.maxEdgeScrollSpeed.x * ((cursorPosition.x - num) / num);
+				scrollVelocity.x = this.maxEdgeScrollSpeed.x * ((cursorPosition.x - edgeWidth) / edgeWidth);
 			}
-			else if (cursorPosition.x > (float)Screen.width - num)
+			else if (cursorPosition.x > (float)Screen.width - edgeWidth)
 			{
-				vector.x = this.maxEdgeScrollSpeed.x * Mathf.Clamp01((cursorPosition.x - ((float)Screen.width - num)) / num);
+				scrollVelocity.x = this.maxEdgeScrollSpeed.x * Mathf.Clamp01((cursorPosition.x - ((float)Screen.width - edgeWidth)) / edgeWidth);
 			}
-			if (cursorPosition.y < num2)
+			if (cursorPosition.y < edgeHeight)
 			{
-				vector.y = this.maxEdgeScrollSpeed.y * ((cursorPosition.y - num2) / num2);
+				scrollVelocity.y = this.maxEdgeScrollSpeed.y * ((cursorPosition.y - edgeHeight) / edgeHeight);
 			}
-			else if (cursorPosition.y > (float)Screen.height - num2 / 4f)
+			else if (cursorPosition.y > (float)Screen.height - edgeHeight / 4f)
 			{
-				vector.y = this.maxEdgeScrollSpeed.y * Mathf.Clamp01((cursorPosition.y - ((float)Screen.height - num2 / 4f)) / (num2 / 4f));
+				scrollVelocity.y = this.maxEdgeScrollSpeed.y * Mathf.Clamp01((cursorPosition.y - ((float)Screen.height - edgeHeight / 4f)) / (edgeHeight / 4f));
 			}
-			if (vector != Vector2.zero)
+			if (scrollVelocity != Vector2.zero)
 			{
-				this.MoveCamera((Vector3)((Vector2)this._mainCamera.transform.position + vector * Time.deltaTime), false);
+				this.MoveCamera((Vector3)((Vector2)this._mainCamera.transform.position + scrollVelocity * Time.deltaTime), false);
 				this.ResetCameraTarget();
 			}
 		}
@@ -1277,30 +1277,30 @@ namespace Derelicts
 			}
 			// Locked tiles that border the scanned area and are still invisible get a one-turn
 			// scan, so their edges show.
-			foreach (MapTile mapTile2 in scanned)
+			foreach (MapTile scannedTile in scanned)
 			{
-				using (IEnumerator<MapTile> enumerator2 = Enumerable.Where<MapTile>(this._mapView.Map.GetNeighbors(mapTile2), (MapTile tt) => tt != null && tt.Coverage == TileCoverage.Invisible).GetEnumerator())
+				using (IEnumerator<MapTile> enumerator2 = Enumerable.Where<MapTile>(this._mapView.Map.GetNeighbors(scannedTile), (MapTile tt) => tt != null && tt.Coverage == TileCoverage.Invisible).GetEnumerator())
 				{
 					while (enumerator2.MoveNext())
 					{
-						MapTile mapTile3 = enumerator2.Current;
-						if (mapTile3.HasStatus(MapTile.StatusFlags.Locked))
+						MapTile hiddenNeighbor = enumerator2.Current;
+						if (hiddenNeighbor.HasStatus(MapTile.StatusFlags.Locked))
 						{
-							this.ScanTile(mapTile3, 1);
+							this.ScanTile(hiddenNeighbor, 1);
 						}
 					}
 				}
 			}
 			// Any tile still invisible next to the scanned area is only outlined as Covered, which
 			// shows the ship's shape without its contents.
-			foreach (MapTile tile2 in scanned)
+			foreach (MapTile scannedTile in scanned)
 			{
-				using (IEnumerator<MapTile> enumerator2 = Enumerable.Where<MapTile>(this._mapView.Map.GetNeighbors(tile2, true), (MapTile tt) => tt != null && tt.Coverage == TileCoverage.Invisible).GetEnumerator())
+				using (IEnumerator<MapTile> enumerator2 = Enumerable.Where<MapTile>(this._mapView.Map.GetNeighbors(scannedTile, true), (MapTile tt) => tt != null && tt.Coverage == TileCoverage.Invisible).GetEnumerator())
 				{
 					while (enumerator2.MoveNext())
 					{
-						MapTile mapTile4 = enumerator2.Current;
-						this.ScanShipShape(mapTile4);
+						MapTile hiddenNeighbor = enumerator2.Current;
+						this.ScanShipShape(hiddenNeighbor);
 					}
 				}
 			}
@@ -1378,9 +1378,9 @@ namespace Derelicts
 		public void RevealAdjacentTiles(MapTile currentTile, int radius)
 		{
 			List<MapTile> list = new List<MapTile>();
-			List<MapTile> list2 = new List<MapTile>();
-			List<MapTile> list3 = new List<MapTile>();
-			list2.Add(currentTile);
+			List<MapTile> tiles = new List<MapTile>();
+			List<MapTile> nextTiles = new List<MapTile>();
+			tiles.Add(currentTile);
 			// The current tile is rescanned only once its earlier scan has expired, so a longer
 			// active scan is not cut down to one turn.
 			if (currentTile.ScanDurationRemaining == 0)
@@ -1390,8 +1390,8 @@ namespace Derelicts
 			list.Add(currentTile);
 			for (int i = 1; i <= radius + 1; i++)
 			{
-				list3.Clear();
-				using (List<MapTile>.Enumerator enumerator = list2.GetEnumerator())
+				nextTiles.Clear();
+				using (List<MapTile>.Enumerator enumerator = tiles.GetEnumerator())
 				{
 					while (enumerator.MoveNext())
 					{
@@ -1413,14 +1413,14 @@ namespace Derelicts
 								}
 								if (mapTile == null || !mapTile.HasStatus(MapTile.StatusFlags.Locked))
 								{
-									list3.Add(mapTile);
+									nextTiles.Add(mapTile);
 								}
 							}
 						}
 					}
 				}
-				list2.Clear();
-				list2.AddRange(list3);
+				tiles.Clear();
+				tiles.AddRange(nextTiles);
 			}
 			UIManager.Instance.UpdateThreatDisplay(true);
 			this._mapView.RefreshTileColors();
@@ -1486,9 +1486,9 @@ namespace Derelicts
 				this.ScanTile(mapTile.Position, 0);
 			}
 			yield return new WaitForSeconds(0.5f);
-			foreach (MapTile mapTile2 in tiles)
+			foreach (MapTile mapTile in tiles)
 			{
-				mapTile2.GetContents<TileIcon>(0).saveData.MapIconType = MapIconType.None;
+				mapTile.GetContents<TileIcon>(0).saveData.MapIconType = MapIconType.None;
 			}
 			this._mapView.UpdateIcons();
 			yield return new WaitForSeconds(0.5f);
@@ -1532,32 +1532,32 @@ namespace Derelicts
 			{
 				if (args[0] is LuaNumber)
 				{
-					int num = (int)((LuaNumber)args[0]).Number;
+					int spawnIndex = (int)((LuaNumber)args[0]).Number;
 					EnemySpawn enemySpawn = Array.Find<TileContents>(this._currentTile.Contents, (TileContents c) => c is EnemySpawn) as EnemySpawn;
-					if (num > 0)
+					if (spawnIndex > 0)
 					{
 						// A wave index greater than the number of extra waves is rejected, and no
 						// spawn data is changed.
-						if (enemySpawn == null || enemySpawn.saveData.ExtraSpawnTemplatePaths.Count < num)
+						if (enemySpawn == null || enemySpawn.saveData.ExtraSpawnTemplatePaths.Count < spawnIndex)
 						{
-							Debug.LogError("Spawn not found or spawn index out of bounds for StartCombat: " + num);
+							Debug.LogError("Spawn not found or spawn index out of bounds for StartCombat: " + spawnIndex);
 							return LuaNil.Nil;
 						}
-						Debug.Log("copy spawn " + num);
-						string[] array = enemySpawn.saveData.ExtraSpawnTemplatePaths[num - 1];
-						enemySpawn.saveData.UnitTemplatePaths = new string[array.Length];
-						Array.Copy(array, enemySpawn.saveData.UnitTemplatePaths, array.Length);
+						Debug.Log("copy spawn " + spawnIndex);
+						string[] templatePaths = enemySpawn.saveData.ExtraSpawnTemplatePaths[spawnIndex - 1];
+						enemySpawn.saveData.UnitTemplatePaths = new string[templatePaths.Length];
+						Array.Copy(templatePaths, enemySpawn.saveData.UnitTemplatePaths, templatePaths.Length);
 					}
 					// Clearing CharacterMaps makes StartCombat pick new character maps for a new
 					// wave, or every time on auto-advancing spawns.
-					if (enemySpawn != null && (num > 0 || enemySpawn.saveData.AutoAdvanceWaves))
+					if (enemySpawn != null && (spawnIndex > 0 || enemySpawn.saveData.AutoAdvanceWaves))
 					{
 						enemySpawn.saveData.CharacterMaps = null;
 					}
 					if (enemySpawn != null)
 					{
-						Debug.Log("set spawn index  " + num);
-						enemySpawn.saveData.LastCombatSpawnIndex = num;
+						Debug.Log("set spawn index  " + spawnIndex);
+						enemySpawn.saveData.LastCombatSpawnIndex = spawnIndex;
 					}
 				}
 			}
@@ -1625,10 +1625,10 @@ namespace Derelicts
 						CombatManager.Instance.RemoveUnit(combatUnit);
 					}
 				}
-				UnitTemplate[] array = EnemySpawnGenerator.RollSpawnLevelsAndEquipment(spawn, this._mapView.Map, GameManager.Instance.CurrentShipLevel);
+				UnitTemplate[] templates = EnemySpawnGenerator.RollSpawnLevelsAndEquipment(spawn, this._mapView.Map, GameManager.Instance.CurrentShipLevel);
 				// Big units get a sort key of 10 plus their index. This puts them after normal
 				// units, as long as a spawn has no more than ten units.
-				int[] array2 = array.Select((UnitTemplate t, int index) => new
+				int[] spawnOrder = templates.Select((UnitTemplate t, int index) => new
 				{
 					Template = t,
 					Index = index
@@ -1643,32 +1643,32 @@ namespace Derelicts
 				}).Select(t => t.Index).ToArray<int>();
 				// The map array is only ever grown. Entries that were picked earlier are kept, so
 				// a repeat fight reuses the same character maps.
-				if (spawn.saveData.CharacterMaps == null || spawn.saveData.CharacterMaps.Length < array2.Length)
+				if (spawn.saveData.CharacterMaps == null || spawn.saveData.CharacterMaps.Length < spawnOrder.Length)
 				{
-					spawn.saveData.CharacterMaps = new string[array2.Length];
+					spawn.saveData.CharacterMaps = new string[spawnOrder.Length];
 				}
-				foreach (int num in array2)
+				foreach (int unitIndex in spawnOrder)
 				{
 					// A new map is picked when the slot is empty or when this fight is a numbered
 					// wave, since those waves always roll new looks.
-					if (spawn.saveData.CharacterMaps[num] == null || spawn.saveData.LastCombatSpawnIndex > 0)
+					if (spawn.saveData.CharacterMaps[unitIndex] == null || spawn.saveData.LastCombatSpawnIndex > 0)
 					{
-						spawn.saveData.CharacterMaps[num] = array[num].PickCharacterMap();
+						spawn.saveData.CharacterMaps[unitIndex] = templates[unitIndex].PickCharacterMap();
 					}
-					CombatUnit combatUnit2;
+					CombatUnit spawnedUnit;
 					// Rolled equipment that is saved for this slot overrides the default loadout.
 					// Without it, the unit is built with its default equipment.
-					if (spawn.saveData.RolledEquipment.Count <= num || spawn.saveData.RolledEquipment[num] == null || spawn.saveData.RolledEquipment[num].Count <= 0)
+					if (spawn.saveData.RolledEquipment.Count <= unitIndex || spawn.saveData.RolledEquipment[unitIndex] == null || spawn.saveData.RolledEquipment[unitIndex].Count <= 0)
 					{
-						combatUnit2 = array[num].GetUnit(spawn.saveData.OverrideLevels[num], true);
+						spawnedUnit = templates[unitIndex].GetUnit(spawn.saveData.OverrideLevels[unitIndex], true);
 					}
 					else
 					{
-						combatUnit2 = array[num].GetUnit(spawn.saveData.OverrideLevels[num], false);
-						combatUnit2.SetEquipment(spawn.saveData.RolledEquipment[num]);
-						combatUnit2.AddEquipmentStats();
+						spawnedUnit = templates[unitIndex].GetUnit(spawn.saveData.OverrideLevels[unitIndex], false);
+						spawnedUnit.SetEquipment(spawn.saveData.RolledEquipment[unitIndex]);
+						spawnedUnit.AddEquipmentStats();
 					}
-					CombatManager.Instance.AddUnit(combatUnit2, array[num].GetUnitView(), spawn.saveData.CharacterMaps[num]);
+					CombatManager.Instance.AddUnit(spawnedUnit, templates[unitIndex].GetUnitView(), spawn.saveData.CharacterMaps[unitIndex]);
 				}
 				this._startCombatAfterConversation = false;
 				CombatManager.Instance.StartCombat();
@@ -1838,23 +1838,23 @@ namespace Derelicts
 		private void ShowCombatResults()
 		{
 			AudioManager.PlayUISound("Combat End", false);
-			int num = 0;
+			int averageLevel = 0;
 			using (List<Character>.Enumerator enumerator = GameManager.State.Characters.GetEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{
 					Character character = enumerator.Current;
-					num += character.Level;
+					averageLevel += character.Level;
 				}
 			}
-			num = (int)((float)num / (float)GameManager.State.Characters.Count);
+			averageLevel = (int)((float)averageLevel / (float)GameManager.State.Characters.Count);
 			this._lastCombatResult.xpGained = 0;
 			foreach (CombatUnit combatUnit in this._defeatedEnemies)
 			{
 				if (combatUnit.Summoner == null)
 				{
 					Debug.Log(combatUnit.Template.name + " " + combatUnit.Level);
-					this._lastCombatResult.xpGained += GameConfiguration.CalculateScaledEnemyXP(combatUnit.Template.XP, num, Mathf.Clamp(combatUnit.Level, 1, 10));
+					this._lastCombatResult.xpGained += GameConfiguration.CalculateScaledEnemyXP(combatUnit.Template.XP, averageLevel, Mathf.Clamp(combatUnit.Level, 1, 10));
 				}
 			}
 			GameManager.Achievements.IncrementStat("NumEnemiesKilled", this._defeatedEnemies.Count);
@@ -1888,7 +1888,7 @@ namespace Derelicts
 					{
 						// The crew's total scavenging bonus is truncated to an int before it is
 						// passed to the loot roll.
-						float num2 = (float)Enumerable.Sum<Character>(GameManager.State.Characters, (Character c) => (float)Skills.ScavengingLootBonus(c.Stats.GetValue(StatType.Scavenging)));
+						float scavengingBonus = (float)Enumerable.Sum<Character>(GameManager.State.Characters, (Character c) => (float)Skills.ScavengingLootBonus(c.Stats.GetValue(StatType.Scavenging)));
 						if (this._lootSpawn.saveData.GenerateParameters != null && this._lootSpawn.saveData.GenerateParameters.Count > 0)
 						{
 							this._lootSpawn.RollLootWithParameters(this._lootSpawn.saveData.GenerateParameters);
@@ -1896,7 +1896,7 @@ namespace Derelicts
 						else
 						{
 							EnemySpawn enemySpawn = Array.Find<TileContents>(this._currentTile.Contents, (TileContents c) => c is EnemySpawn) as EnemySpawn;
-							this._lootSpawn.RollEnemyLoot(enemySpawn.saveData.UnitTemplatePaths, GameManager.Instance.CurrentShipLevel, (int)num2);
+							this._lootSpawn.RollEnemyLoot(enemySpawn.saveData.UnitTemplatePaths, GameManager.Instance.CurrentShipLevel, (int)scavengingBonus);
 						}
 					}
 					if (this._lootSpawn.NumItems > 0)
@@ -2046,21 +2046,21 @@ namespace Derelicts
 		/// </summary>
 		public List<MapTile> GetPathToLandingTile()
 		{
-			List<MapTile> list = new List<MapTile>();
+			List<MapTile> shortestPath = new List<MapTile>();
 			List<MapTile> unlockedLandingTiles = this._mapView.Map.GetUnlockedLandingTiles();
-			int num = 100000;
-			List<MapTile> list2 = new List<MapTile>();
+			int shortestLength = 100000;
+			List<MapTile> path = new List<MapTile>();
 			foreach (MapTile mapTile in unlockedLandingTiles)
 			{
-				this._pathfinder.FindPath(this._currentTile, mapTile, list2, PathFinderOptions.UncoveredOnly);
-				if (list2.Count > 0 && list2.Count < num)
+				this._pathfinder.FindPath(this._currentTile, mapTile, path, PathFinderOptions.UncoveredOnly);
+				if (path.Count > 0 && path.Count < shortestLength)
 				{
-					num = list2.Count;
-					list.Clear();
-					list.AddRange(list2);
+					shortestLength = path.Count;
+					shortestPath.Clear();
+					shortestPath.AddRange(path);
 				}
 			}
-			return list;
+			return shortestPath;
 		}
 
 		/// <summary>
