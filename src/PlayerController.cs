@@ -539,10 +539,10 @@ namespace Derelicts
 				{
 					if (this._underlyingIconSpriteRenderer == null)
 					{
-						TileIcon contents = this._currentTile.GetContents<TileIcon>(0);
-						if (contents != null)
+						TileIcon icon = this._currentTile.GetContents<TileIcon>(0);
+						if (icon != null)
 						{
-							this._underlyingIconSpriteRenderer = contents.ReturnSpriteRenderer();
+							this._underlyingIconSpriteRenderer = icon.ReturnSpriteRenderer();
 							this._playerView.VisibilitySwitchingOn(this._underlyingIconSpriteRenderer, null);
 							return;
 						}
@@ -551,8 +551,8 @@ namespace Derelicts
 					}
 					else
 					{
-						LootSpawn contents2 = this._currentTile.GetContents<LootSpawn>(0);
-						if (contents2 != null && contents2.IsCleared)
+						LootSpawn lootSpawn = this._currentTile.GetContents<LootSpawn>(0);
+						if (lootSpawn != null && lootSpawn.IsCleared)
 						{
 							this._playerView.KillVisibilitySwitching(this._underlyingIconSpriteRenderer);
 							return;
@@ -1320,13 +1320,13 @@ namespace Derelicts
 			bool result = false;
 			if (tile.Coverage == TileCoverage.Invisible || tile.Coverage == TileCoverage.Covered)
 			{
-				LootSpawn contents = tile.GetContents<LootSpawn>(0);
-				if (contents != null && !contents.IsCleared)
+				LootSpawn lootSpawn = tile.GetContents<LootSpawn>(0);
+				if (lootSpawn != null && !lootSpawn.IsCleared)
 				{
 					result = true;
 				}
-				EncounterTile contents2 = tile.GetContents<EncounterTile>(0);
-				if (contents2 != null && !contents2.IsCleared)
+				EncounterTile encounter = tile.GetContents<EncounterTile>(0);
+				if (encounter != null && !encounter.IsCleared)
 				{
 					result = true;
 				}
@@ -1577,10 +1577,10 @@ namespace Derelicts
 				this.StartCombat();
 				return;
 			}
-			EncounterTile contents = this._currentTile.GetContents<EncounterTile>(0);
-			if (contents != null)
+			EncounterTile encounter = this._currentTile.GetContents<EncounterTile>(0);
+			if (encounter != null)
 			{
-				contents.ShowTalkButton();
+				encounter.ShowTalkButton();
 			}
 		}
 
@@ -1605,10 +1605,10 @@ namespace Derelicts
 				Debug.LogError("No spawn found for StartCombat()");
 				return;
 			}
-			EncounterTile contents = this._currentTile.GetContents<EncounterTile>(0);
-			if (contents != null)
+			EncounterTile encounter = this._currentTile.GetContents<EncounterTile>(0);
+			if (encounter != null)
 			{
-				contents.HideTalkButton();
+				encounter.HideTalkButton();
 			}
 			this.IsInCombat = true;
 			UIManager.Instance.LockRoomUI();
@@ -1861,26 +1861,26 @@ namespace Derelicts
 			this._defeatedEnemies.Clear();
 			this._lastCombatResult.loot = new List<InventoryItem>();
 			this._lootSpawn = null;
-			MovingEnemy contents = this._currentTile.GetContents<MovingEnemy>(0);
+			MovingEnemy movingSpawn = this._currentTile.GetContents<MovingEnemy>(0);
 			// For a moving enemy, only the loot that shares its MovableObjectId belongs to this
 			// fight.
-			if (contents != null)
+			if (movingSpawn != null)
 			{
 				this._lastCombatResult.lootSpawnIsMovable = true;
 				this._lootSpawn = (from c in this._currentTile.Contents
-				where c is LootSpawn && ((LootSpawn)c).SaveData.MovableObjectId == contents.SaveData.MovableObjectId
+				where c is LootSpawn && ((LootSpawn)c).SaveData.MovableObjectId == movingSpawn.SaveData.MovableObjectId
 				select c).FirstOrDefault<TileContents>() as LootSpawn;
 			}
 			else
 			{
 				this._lootSpawn = (Array.Find<TileContents>(this._currentTile.Contents, (TileContents c) => c is LootSpawn) as LootSpawn);
 			}
-			EnemySpawn contents2 = this._currentTile.GetContents<EnemySpawn>(0);
-			Debug.Log("set defeated index " + contents2.saveData.LastCombatSpawnIndex);
-			contents2.saveData.LastDefeatedSpawnIndex = contents2.saveData.LastCombatSpawnIndex;
+			EnemySpawn combatSpawn = this._currentTile.GetContents<EnemySpawn>(0);
+			Debug.Log("set defeated index " + combatSpawn.saveData.LastCombatSpawnIndex);
+			combatSpawn.saveData.LastDefeatedSpawnIndex = combatSpawn.saveData.LastCombatSpawnIndex;
 			// Loot is granted only after the final wave, or when the spawn has no extra waves at
 			// all.
-			if (contents2.saveData.ExtraSpawnTemplatePaths == null || contents2.saveData.ExtraSpawnTemplatePaths.Count == 0 || contents2.saveData.LastCombatSpawnIndex >= contents2.saveData.ExtraSpawnTemplatePaths.Count)
+			if (combatSpawn.saveData.ExtraSpawnTemplatePaths == null || combatSpawn.saveData.ExtraSpawnTemplatePaths.Count == 0 || combatSpawn.saveData.LastCombatSpawnIndex >= combatSpawn.saveData.ExtraSpawnTemplatePaths.Count)
 			{
 				if (this._lootSpawn != null)
 				{
@@ -1941,8 +1941,8 @@ namespace Derelicts
 					UnityEngine.Object.Destroy(tileContents);
 				}
 			}
-			HabitationTile contents = this._currentTile.GetContents<HabitationTile>(0);
-			if (contents != null)
+			HabitationTile habitation = this._currentTile.GetContents<HabitationTile>(0);
+			if (habitation != null)
 			{
 				DialogueHelpers.DestroyHabitation();
 			}
@@ -1999,13 +1999,13 @@ namespace Derelicts
 
 		private void ReturnFromCombat()
 		{
-			EnemySpawn contents = this._currentTile.GetContents<EnemySpawn>(0);
+			EnemySpawn enemySpawn = this._currentTile.GetContents<EnemySpawn>(0);
 			// The encounter, spawn and loot are deleted only for single-wave spawns. Spawns with
 			// extra waves are kept, so their waves can be fought again later.
-			if (contents == null || contents.saveData.ExtraSpawnTemplatePaths == null || contents.saveData.ExtraSpawnTemplatePaths.Count == 0)
+			if (enemySpawn == null || enemySpawn.saveData.ExtraSpawnTemplatePaths == null || enemySpawn.saveData.ExtraSpawnTemplatePaths.Count == 0)
 			{
-				EncounterTile contents2 = this._currentTile.GetContents<EncounterTile>(0);
-				if (contents2 != null && !contents2.saveData.DontDeleteAfterCombat)
+				EncounterTile encounter = this._currentTile.GetContents<EncounterTile>(0);
+				if (encounter != null && !encounter.saveData.DontDeleteAfterCombat)
 				{
 					this._currentTile.DeleteContents<EncounterTile>(true);
 					this._currentTile.DeleteContents<TileIcon>(true);
@@ -2019,13 +2019,13 @@ namespace Derelicts
 			this._currentTile.DeleteContents<MovingEnemy>(true);
 			this._mapView.RefreshTileColors();
 			UIManager.Instance.UnlockRoomUI();
-			SearchableLootTile contents3 = this._currentTile.GetContents<SearchableLootTile>(0);
-			if (contents3 != null)
+			SearchableLootTile searchableLoot = this._currentTile.GetContents<SearchableLootTile>(0);
+			if (searchableLoot != null)
 			{
-				LootSpawn contents4 = this._currentTile.GetContents<LootSpawn>(0);
-				if (contents4 != null && !contents4.IsCleared)
+				LootSpawn lootSpawn = this._currentTile.GetContents<LootSpawn>(0);
+				if (lootSpawn != null && !lootSpawn.IsCleared)
 				{
-					contents3.ShowLootButton(true);
+					searchableLoot.ShowLootButton(true);
 				}
 				else
 				{
