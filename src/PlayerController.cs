@@ -1100,8 +1100,7 @@ namespace Derelicts
 				}
 				// The index advances only at the end of a full step, so a break leaves it pointing
 				// at the tile that was not finished.
-				int num = nextTileIndex;
-				nextTileIndex = num + 1;
+				nextTileIndex++;
 			}
 			this.AnimationSpeed = 1f;
 			UIManager.Instance.ShowMoveHint(false);
