@@ -770,11 +770,11 @@ namespace Derelicts
 				{
 					PointerEventData pointerEventData = new PointerEventData(EventSystem.current);
 					pointerEventData.position = Input.mousePosition;
-					List<RaycastResult> list = new List<RaycastResult>();
-					EventSystem.current.RaycastAll(pointerEventData, list);
-					if (list.Count > 0)
+					List<RaycastResult> raycastResults = new List<RaycastResult>();
+					EventSystem.current.RaycastAll(pointerEventData, raycastResults);
+					if (raycastResults.Count > 0)
 					{
-						using (List<RaycastResult>.Enumerator enumerator = list.GetEnumerator())
+						using (List<RaycastResult>.Enumerator enumerator = raycastResults.GetEnumerator())
 						{
 							while (enumerator.MoveNext())
 							{
@@ -1613,11 +1613,11 @@ namespace Derelicts
 			UIManager.Instance.LockRoomUI();
 			GameSceneManager.Instance.TransitionToCombat(this._currentTile.Position, delegate
 			{
-				List<CombatUnit> list = new List<CombatUnit>();
-				list.AddRange(CombatManager.Instance.Units);
+				List<CombatUnit> units = new List<CombatUnit>();
+				units.AddRange(CombatManager.Instance.Units);
 				// The unit list is copied first, because RemoveUnit changes CombatManager.Units
 				// while it is being walked.
-				foreach (CombatUnit combatUnit in list)
+				foreach (CombatUnit combatUnit in units)
 				{
 					if (combatUnit.Team == CombatTeam.Enemy)
 					{
@@ -1811,8 +1811,8 @@ namespace Derelicts
 			UIManager.Instance.EnableScannerButtons(false);
 			UIManager.Instance.EnableTopMenu(false);
 			this._pawnState = ExplorationState.Retreating;
-			MapTile[] array = Enumerable.ToArray<MapTile>(Enumerable.Where<MapTile>(this._mapView.Map.GetNeighbors(this._currentTile.Position, true), (MapTile t) => !t.HasStatus(MapTile.StatusFlags.Locked)));
-			UIManager.TilePicker.PickTile(array, Localize.GetText("UI/ChooseRetreatDirection", Localize.TextTable.Default), new Action<MapTile>(this.RetreatToTile), true);
+			MapTile[] retreatTiles = Enumerable.ToArray<MapTile>(Enumerable.Where<MapTile>(this._mapView.Map.GetNeighbors(this._currentTile.Position, true), (MapTile t) => !t.HasStatus(MapTile.StatusFlags.Locked)));
+			UIManager.TilePicker.PickTile(retreatTiles, Localize.GetText("UI/ChooseRetreatDirection", Localize.TextTable.Default), new Action<MapTile>(this.RetreatToTile), true);
 		}
 
 		private void RetreatToTile(MapTile tile)
@@ -1933,8 +1933,8 @@ namespace Derelicts
 			MovingEnemy movingSpawn = this._currentTile.GetContents<MovingEnemy>(0);
 			if (movingSpawn != null)
 			{
-				List<TileContents> list = this._currentTile.Contents.Where((TileContents c) => c.SaveData.MovableObjectId == movingSpawn.SaveData.MovableObjectId && !(c is CombatTileTrigger)).ToList<TileContents>();
-				foreach (TileContents tileContents in list)
+				List<TileContents> movingContents = this._currentTile.Contents.Where((TileContents c) => c.SaveData.MovableObjectId == movingSpawn.SaveData.MovableObjectId && !(c is CombatTileTrigger)).ToList<TileContents>();
+				foreach (TileContents tileContents in movingContents)
 				{
 					this._currentTile.RemoveContent(tileContents, true);
 					UnityEngine.Object.Destroy(tileContents);
