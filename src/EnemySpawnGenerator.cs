@@ -624,16 +624,16 @@ namespace Derelicts
             // Roll is in 1..totalWeight; subtracting weights in list order stops on the first
             // spawn whose running sum reaches the roll. Example: weights 2,5,3 (total 10), roll 7
             // picks the second, roll 8 the third. If totalWeight is 0, Random.Range(0,0) returns
-            // 0, index1 is 1 and the loop only ends once a subtraction brings it to 0 or below.
-            int index1 = Random.Range(0, totalWeight) + 1;
-            int index2 = -1;
+            // 0, roll is 1 and the loop only ends once a subtraction brings it to 0 or below.
+            int roll = Random.Range(0, totalWeight) + 1;
+            int spawnIndex = -1;
             do
             {
-                index2++;
-                index1 -= GetSpawnWeight(spawns, allowedSpawns[index2], shipParams);
-            } while (index1 > 0);
+                spawnIndex++;
+                roll -= GetSpawnWeight(spawns, allowedSpawns[spawnIndex], shipParams);
+            } while (roll > 0);
 
-            return allowedSpawns[index2];
+            return allowedSpawns[spawnIndex];
         }
 
         public EnemySpawn CreateSpawnFromTable(string tableName)

@@ -221,15 +221,15 @@ namespace Derelicts
             StringBuilder sb = new StringBuilder();
             sb.Append(Localize.GetText("UI/InstalledContent", Localize.TextTable.Default));
             sb.Append(" ");
-            List<string> strArray = new List<string>();
+            List<string> dlcNames = new List<string>();
             foreach (var dlcIndex in indexes)
             {
                 // Installed DLC indexes start at 0 but are shown starting at 1.
                 string dlcNumberStr = string.Format(Localize.GetText("UI/DLCShortFormat", Localize.TextTable.Default), dlcIndex + 1);
                 string dlcName = Localize.GetText($"UI/DLC{dlcIndex + 1}/DLCName", Localize.TextTable.Default);
-                strArray.Add($"{dlcNumberStr} - {dlcName}");
+                dlcNames.Add($"{dlcNumberStr} - {dlcName}");
             }
-            sb.Append(string.Join(", ", strArray));
+            sb.Append(string.Join(", ", dlcNames));
             dlcListText.text = sb.ToString();
         }
 
