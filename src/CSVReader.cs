@@ -20,7 +20,7 @@ namespace Derelicts
         public float GetFloat(int row, string column)
         {
             float val = 0;
-            float.TryParse(this[row][column], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out val);
+            CSVReader.TryParseFloat(this[row][column], out val);
             return val;
         }
 
@@ -49,7 +49,7 @@ namespace Derelicts
             }
 
             float x, y;
-            if (float.TryParse(tokens[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out x) && float.TryParse(tokens[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out y))
+            if (CSVReader.TryParseFloat(tokens[0], out x) && CSVReader.TryParseFloat(tokens[1], out y))
             {
                 return Random.Range(x, y);
             }
@@ -80,7 +80,7 @@ namespace Derelicts
             }
 
             float x, y;
-            if (float.TryParse(tokens[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out x) && float.TryParse(tokens[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out y))
+            if (CSVReader.TryParseFloat(tokens[0], out x) && CSVReader.TryParseFloat(tokens[1], out y))
             {
                 // The curve reshapes the random value. E.g. "10-20" with the curve giving 0.25
                 // returns 12.5.
@@ -193,6 +193,14 @@ namespace Derelicts
         private static readonly string SPLIT_RE = @",(?=(?:[^""]*""[^""]*"")*(?![^""]*""))"; // split on commas not inside quotes
         private static readonly string LINE_SPLIT_RE = @"\r\n|\n\r|\n|\r";
         private static readonly char[] TRIM_CHARS = new char[] { '\"' };
+
+        /// <summary>
+        /// Table numbers always use a decimal point, so they are read the same under every culture.
+        /// </summary>
+        public static bool TryParseFloat(string text, out float value)
+        {
+            return float.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
+        }
 
         static string _currentSheet;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using System.Globalization;
 using PixelCrushers.DialogueSystem;
 using UnityEngine;
 
@@ -798,7 +797,7 @@ namespace Derelicts
 				return 0;
 			}
 			float flatBonus;
-			if (float.TryParse(args[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out flatBonus)) {
+			if (CSVReader.TryParseFloat(args[0], out flatBonus)) {
 				float multiplier = ParseValue(args[1], itemValues);
 				float result;
 				if (modifierData[modifierIndex]["StatModifierType"] == "Multiply") {
@@ -973,7 +972,7 @@ namespace Derelicts
 				negative = true;
 			}
 			float number;
-			if (!float.TryParse(numberStr, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out number)) {
+			if (!CSVReader.TryParseFloat(numberStr, out number)) {
 				Debug.LogError("Error parsing value: " + numberStr);
 				return 0;
 			}
@@ -1002,7 +1001,7 @@ namespace Derelicts
 				negative = true;
 			}
 			float number;
-			if (!float.TryParse(numberStr, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out number)) {
+			if (!CSVReader.TryParseFloat(numberStr, out number)) {
 				Debug.LogError("Error parsing value: " + numberStr);
 				return 0;
 			}
