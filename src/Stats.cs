@@ -1089,6 +1089,9 @@ namespace Derelicts {
                     shot.triggeredEffects.Add(StatType.ShieldDamageOnly);
                 }
 
+                // Shields left after earlier shots in this result.
+                var curShield = target.targetUnit.Stats[StatType.Shields] - result.totalShieldDamage;
+
                 // check for puncture chance
                 var punctureChance = attackStats[StatType.PunctureChance];
                 if (attackStats[StatType.HealthDamageOnly] > 0) {
@@ -1108,7 +1111,6 @@ namespace Derelicts {
                     // Puncture sends half to shields, rounded down and capped by the shields left
                     // after earlier shots in this result. The rest goes to health.
                     shot.shieldDamage = Mathf.FloorToInt(shot.damage * 0.5f);
-                    var curShield = target.targetUnit.Stats[StatType.Shields] - result.totalShieldDamage;
                     shot.shieldDamage = Mathf.Min(shot.shieldDamage, curShield);
                     shot.healthDamage = shot.damage - shot.shieldDamage;
                     if (attackStats[StatType.HealthDamage] > 0) {
@@ -1122,7 +1124,7 @@ namespace Derelicts {
                     // damage that was not spent. Example: 10 damage with 50% amp and 9 shields
                     // gives shields 9 and health 10 − 9/1.5 = 4.
                     var amp = shot.damage * shieldAmp;
-                    shot.shieldDamage = Mathf.Min(amp, target.targetUnit.Stats[StatType.Shields] - result.totalShieldDamage);
+                    shot.shieldDamage = Mathf.Min(amp, curShield);
                     if (attackStats[StatType.ShieldDamageOnly] == 0) {
                         shot.healthDamage = Mathf.Max(shot.damage - shot.shieldDamage / shieldAmp, 0);
                         if (attackStats[StatType.HealthDamage] > 0) {
@@ -1134,7 +1136,7 @@ namespace Derelicts {
                 }
                 else if (attackStats[StatType.ShieldDamageOnly] == 0) {
                     // regular damage
-                    shot.healthDamage = Mathf.Max(shot.damage - (target.targetUnit.Stats[StatType.Shields] - result.totalShieldDamage), 0);
+                    shot.healthDamage = Mathf.Max(shot.damage - curShield, 0);
                     if (attackStats[StatType.HealthDamage] > 0) {
                         shot.healthDamage *= 1 + attackStats[StatType.HealthDamage] / 100f;
                     }
@@ -1145,7 +1147,7 @@ namespace Derelicts {
                 }
                 else {
                     // shield damage only, so no health damage
-                    shot.shieldDamage = Mathf.Min(shot.damage, target.targetUnit.Stats[StatType.Shields] - result.totalShieldDamage);
+                    shot.shieldDamage = Mathf.Min(shot.damage, curShield);
                     shot.healthDamage = 0;
                 }
 
