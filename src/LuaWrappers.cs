@@ -20,7 +20,7 @@ namespace Derelicts
 		}
 
 		private static Dictionary<object, LuaValue> _wrappers;
-		private static Queue<CurrentAbility> _currentAbilityStack;
+		private static Stack<CurrentAbility> _currentAbilityStack;
 		private static List<LuaEventCallback> _currentCallbackStack;
 
 		/// <summary>
@@ -33,7 +33,7 @@ namespace Derelicts
 			// The caches are recreated here, so a repeated Initialize discards all earlier
 			// wrappers and pending ability and callback entries.
 			_wrappers = new Dictionary<object, LuaValue>();
-			_currentAbilityStack = new Queue<CurrentAbility>();
+			_currentAbilityStack = new Stack<CurrentAbility>();
 
 			_currentCallbackStack = new List<LuaEventCallback>();
 
@@ -122,7 +122,7 @@ namespace Derelicts
 
 		public static void PushCurrentAbility(CharacterAbility ability, int rank)
 		{
-			_currentAbilityStack = new Queue<CurrentAbility>(new[] { new CurrentAbility { ability = ability, rank = rank } }.Concat(_currentAbilityStack));
+			_currentAbilityStack.Push(new CurrentAbility { ability = ability, rank = rank });
 		}
 
 		public static CharacterAbility GetCurrentAbility()
@@ -144,7 +144,7 @@ namespace Derelicts
 		public static void PopCurrentAbility()
 		{
 			if (_currentAbilityStack.Count > 0)
-				_currentAbilityStack.Dequeue();
+				_currentAbilityStack.Pop();
 		}
 
 		public static void PushCurrentCallback(LuaEventCallback handler)
