@@ -221,22 +221,22 @@ namespace Derelicts
                             callbacks.Remove(validCallbacks[i]);
                         }
                     }
-                    // Restore the outer owner and owner unit after each call so nested event
-                    // dispatch sees the caller's context again.
-                    LuaWrappers.PopCurrentCallback();
-                    LuaCombat.SetCallbackOwner(callbackOwner);
-                    callbackOwnerUnit = currentOwnerUnit;
                 }
                 catch(Exception e)
                 {
-                    LuaWrappers.PopCurrentCallback();
-                    LuaCombat.SetCallbackOwner(callbackOwner);
-                    callbackOwnerUnit = currentOwnerUnit;
                     Debug.LogError(e);
                     if (UIManager.HasInstance && !UIManager.Instance.pauseMenu.bugReportPanel.IsVisible)
                     {
                         UIManager.Instance.pauseMenu.ShowBugReportPanel(true);
                     }
+                }
+                finally
+                {
+                    // Restore the outer owner and owner unit after each call, also a failed one,
+                    // so nested event dispatch sees the caller's context again.
+                    LuaWrappers.PopCurrentCallback();
+                    LuaCombat.SetCallbackOwner(callbackOwner);
+                    callbackOwnerUnit = currentOwnerUnit;
                 }
             }
         }
