@@ -1006,14 +1006,13 @@ namespace Derelicts
                 case GameOverPanel.GameOverResult.Reload:
                     IsGameOver = false;
                     string error;
-                    if (!LoadGameFromFile(SaveFileName, out error))
+                    if (LoadGameFromFile(SaveFileName, out error))
                     {
-                        Debug.LogError(error);
-                        ResetState();
-                        GameSceneManager.Instance.ShowLoadingScreen(true);
-                        Invoke("RestartAfterGameOver", 1f);
+                        break;
                     }
-                    break;
+                    // A save that can't be loaded restarts the game instead.
+                    Debug.LogError(error);
+                    goto case GameOverPanel.GameOverResult.Restart;
                 default:
                     Debug.Log("Unhandled GameOverResult: " + result + "???");
                     break;
