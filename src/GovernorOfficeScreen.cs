@@ -22,9 +22,10 @@ namespace Derelicts
         {
             // Each Show call clears the end listener and adds it again only when showing. It is
             // also removed when a conversation ends.
-            DialogueManager.Instance.GetComponent<DialogueSystemEvents>().conversationEvents.onConversationEnd.RemoveListener(OnConversationEnd);
+            var onConversationEnd = DialogueManager.Instance.GetComponent<DialogueSystemEvents>().conversationEvents.onConversationEnd;
+            onConversationEnd.RemoveListener(OnConversationEnd);
             if (show)
-                DialogueManager.Instance.GetComponent<DialogueSystemEvents>().conversationEvents.onConversationEnd.AddListener(OnConversationEnd);
+                onConversationEnd.AddListener(OnConversationEnd);
             
             PanelFader panel = GetComponent<PanelFader>();
 
