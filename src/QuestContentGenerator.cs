@@ -33,6 +33,9 @@ namespace Derelicts
 
         public MapTile HabitationOrigin { get; set; }
 
+        // Content, enemies or loot gathered for the current tile and not yet written to it.
+        private bool HasPendingContent => _contentData.Count > 0 || _enemyTemplatePaths.Count > 0 || _lootIds.Count > 0;
+
         /// <summary>
         /// Builds the recipe and variation tables once; later calls return immediately because
         /// _questRecipes is already set.
@@ -620,7 +623,7 @@ namespace Derelicts
         {
             // Pending data belongs to the previous tile and must be written out before the state
             // is reset, otherwise it would be lost.
-            if (_contentData.Count > 0 || _enemyTemplatePaths.Count > 0 || _lootIds.Count > 0) {
+            if (HasPendingContent) {
                 FinalizeTile ();
             }
             _contentTile = null;
@@ -757,7 +760,7 @@ namespace Derelicts
         [Task]
         private bool SetLockedLocation (string sectionName, string preferredDistance)
         {
-            if (_contentData.Count > 0 || _enemyTemplatePaths.Count > 0 || _lootIds.Count > 0) {
+            if (HasPendingContent) {
                 FinalizeTile ();
             }
             _contentTile = null;
