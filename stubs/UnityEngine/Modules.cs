@@ -111,8 +111,7 @@ namespace UnityEngine.Networking
         public string error { get; private set; }
         public bool isDone { get; private set; }
         public UnityWebRequest(string url) { this.url = url; }
-        public void SendWebRequest() => Fetch();
-        void Fetch()
+        public void SendWebRequest()
         {
             var path = url.StartsWith("file://") ? url.Substring(7) : url;
             if (File.Exists(path)) downloadHandler.bytes = File.ReadAllBytes(path);
@@ -130,7 +129,7 @@ namespace UnityEngine.Networking
     public static class UnityWebRequestTexture
     {
         public static UnityWebRequest GetTexture(string uri) => GetTexture(uri, false);
-        public static UnityWebRequest GetTexture(string uri, bool nonReadable) { var r = new UnityWebRequest(uri) { downloadHandler = new DownloadHandlerTexture() }; return r; }
+        public static UnityWebRequest GetTexture(string uri, bool nonReadable) => new UnityWebRequest(uri) { downloadHandler = new DownloadHandlerTexture() };
     }
 }
 
