@@ -200,6 +200,14 @@ namespace Game.Tests
 		static void Click(GameObject go) { UnityEngine.EventSystems.EventSystem.current.Click(go); Engine.RunFrame(); }
 		static SaveSlotElement[] Slots(SaveSlotPanel panel) => panel.content.GetComponentsInChildren<SaveSlotElement>();
 
+		// Clicks a pause menu button that opens the save slot panel, and gives the panel.
+		static SaveSlotPanel OpenSlotPanel(string menuButton)
+		{
+			GameBoot.Click(menuButton);
+			Engine.RunFrames(30);
+			return UnityEngine.Object.FindObjectsOfType<SaveSlotPanel>().Single(p => p.IsVisible);
+		}
+
 		[Fact]
 		public void LoadListDeletesASlotAndLoadsAnother()
 		{
@@ -244,9 +252,7 @@ namespace Game.Tests
 			GameManager.State.Credits = 555;
 			GameBoot.Click("MenuButton");
 			Engine.RunFrames(30);
-			GameBoot.Click("saveToFileButton");
-			Engine.RunFrames(30);
-			var panel = UnityEngine.Object.FindObjectsOfType<SaveSlotPanel>().Single(p => p.IsVisible);
+			var panel = OpenSlotPanel("saveToFileButton");
 			var slots = Slots(panel);
 			Assert.Equal(2, slots.Length);
 			// In game a slot has no delete button; the first slot is the new one.
@@ -258,9 +264,7 @@ namespace Game.Tests
 			Assert.Equal("SavedGame_1.sav", GameManager.Instance.SaveFileName);
 
 			GameManager.State.Credits = 1;
-			GameBoot.Click("loadButton");
-			Engine.RunFrames(30);
-			panel = UnityEngine.Object.FindObjectsOfType<SaveSlotPanel>().Single(p => p.IsVisible);
+			panel = OpenSlotPanel("loadButton");
 			slots = Slots(panel);
 			Assert.Equal(2, slots.Length);
 			Click(slots[0].gameObject);
@@ -288,9 +292,7 @@ namespace Game.Tests
 			GameManager.State.Credits = 555;
 			GameBoot.Click("MenuButton");
 			Engine.RunFrames(30);
-			GameBoot.Click("saveToFileButton");
-			Engine.RunFrames(30);
-			var panel = UnityEngine.Object.FindObjectsOfType<SaveSlotPanel>().Single(p => p.IsVisible);
+			var panel = OpenSlotPanel("saveToFileButton");
 			var slots = Slots(panel);
 			Assert.Equal(SaveFiles.Length, slots.Length);
 			// The first slot is an existing save: nothing is written until the overwrite is confirmed.
