@@ -97,24 +97,24 @@ namespace Derelicts
         public void OnCancelButton()
         {
 	        AudioManager.PlayUISound("Cancel");
-            // The callback runs before Hide, so any dialog it opens pushes listeners that this
-            // Hide then pops.
-            _callback.SafeInvoke(ConfirmDialogResult.Cancel);
+            // Hide runs before the callback, so listeners the callback pushes or removes belong
+            // to the screen it returns to.
             Hide();
+            _callback.SafeInvoke(ConfirmDialogResult.Cancel);
         }
 
         public void OnOptionButton()
         {
 	        AudioManager.PlayUISound("Confirm");
-	        _callback.SafeInvoke(ConfirmDialogResult.Option);
 	        Hide();
+	        _callback.SafeInvoke(ConfirmDialogResult.Option);
         }
 
         public void OnConfirmButton()
         {
 	        AudioManager.PlayUISound("Confirm");
-	        _callback.SafeInvoke(ConfirmDialogResult.Ok);
             Hide();
+	        _callback.SafeInvoke(ConfirmDialogResult.Ok);
         }
     }
 }

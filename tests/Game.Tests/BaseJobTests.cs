@@ -290,6 +290,33 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void ClosingTheScannerWithAnUnappliedAbilityAsksAndOkAppliesAndClosesTheCrewScreenAndItsKeys()
+		{
+			GameBoot.NewCampaignToBase();
+			GameBoot.Click("ScannerButton");
+			Engine.RunFrames(60);
+			var crewUI = CrewUI.Instance;
+			var c = crewUI.GetCurrentCharacter();
+			c.AddXP(GameManager.Config.GetLevelXP(2) - c.Experience);
+			crewUI.Refresh();
+			Engine.RunFrames(5);
+			var level2 = Database.Instance.GetEntries<CharacterAbility>().Single(a => a.Tree.Equals(c.Class.AbilityTree) && a.Level == 2);
+			Click(crewUI.AbilityPanel.GetComponentsInChildren<AbilityButton>(true).Single(b => b.GetAbility() == level2).gameObject);
+
+			GameBoot.Click("CloseScannerButton");
+			Engine.RunFrames(60);
+			Click("ConfirmDialog/ConfirmButton");
+			Engine.RunFrames(60);
+			Assert.False(crewUI.AbilityPanel.HasUnsavedChanges());
+			Assert.Equal(1, c.GetAbilityRank(level2));
+			Assert.Equal(BaseUIManager.UIState.Base, BaseUIManager.Instance.State);
+			// The crew screen's tab key opens nothing once the screen is closed.
+			Input.SetKey(KeyCode.Alpha2, true); Engine.RunFrame();
+			Input.SetKey(KeyCode.Alpha2, false); Engine.RunFrames(60);
+			Assert.False(crewUI.IsVisible);
+		}
+
+		[Fact]
 		public void CrewButtonOpensTheCrewScreenWithItsCharacter()
 		{
 			GameBoot.NewCampaignToBase();
@@ -440,6 +467,27 @@ namespace Game.Tests
 			VisitGovernor();
 			Assert.True(GameManager.State.Starmap.Count > ships);
 			Assert.Contains(GameManager.State.Starmap, s => s.ShipParameters.ShipLevel == 3);
+		}
+
+		[Fact]
+		public void ASkillCheckLineStillHeldWhenTheConversationEndsIsNotShownInTheNextOne()
+		{
+			GameBoot.NewCampaignToBase();
+			var area = DerelictsDialogueUI.Instance.conversationArea;
+			for (int visit = 0; visit < 2; visit++)
+			{
+				GameBoot.Click("GovernorButton");
+				Engine.RunUntil(() => DialogueManager.IsConversationActive, 600);
+				Engine.RunFrames(120);
+				if (visit == 1) Assert.DoesNotContain(area.content.GetComponentsInChildren<TMPro.TMP_Text>(true), t => t.text.Contains("passed a", System.StringComparison.OrdinalIgnoreCase));
+				for (int i = 0; i < 3 && DialogueManager.IsConversationActive; i++)
+				{
+					// As a response's condition runs it; its success line waits for the next line, which after the last one never comes.
+					if (visit == 0) Assert.True(Lua.Run("return SkillCheck('Scavenging', 0)").AsBool);
+					GameBoot.Click("Conversation Area"); Engine.RunFrames(60);
+				}
+				Engine.RunUntil(() => BaseUIManager.Instance.State == BaseUIManager.UIState.Base, 1200);
+			}
 		}
 
 		// ---------- rules the jobs rest on ----------
