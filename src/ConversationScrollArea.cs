@@ -81,8 +81,8 @@ namespace Derelicts
 				_lineCoroutine = StartCoroutine(AddLines());
 		}
 		/// <summary>
-		/// Holds a line until the next ShowConversationLine call; a line whose conversation and
-		/// dialogue id are already held is ignored.
+		/// Holds a line until the next ShowConversationLine call, or drops it at EndConversation; a
+		/// line whose conversation and dialogue id are already held is ignored.
 		/// </summary>
 		public void QueueLine(ConversationLine line)
 		{
@@ -104,6 +104,7 @@ namespace Derelicts
 
 			// Clear the queue
 			_lineQueue.Clear();
+			_queuedLines.Clear();
 			// _lines is cleared too, so GetConversationId returns -1 and the next line is never
 			// taken as a repeat.
 			_lines.Clear();
