@@ -348,6 +348,7 @@ namespace Derelicts
                     var maxHealth = unit.Stats.GetBaseValue(StatType.MaxHealth);
                     maxHealth = Stats.RoundToInt(maxHealth + pair.Value);
                     unit.Stats.SetBaseValue(StatType.MaxHealth, maxHealth);
+                    unit.Stats.SetBaseValue(StatType.Health, maxHealth);
                 }
                 else if (pair.Key == StatType.MaxShields)
                 {

@@ -96,8 +96,8 @@ namespace Derelicts
             if (hitUnit != null && ValidateUnit(hitUnit))
             {
                 _result.isValid = true;
-                UpdateHighlight(hitUnit);
                 _result.units.Add(hitUnit);
+                UpdateHighlight(hitUnit);
             }
             else
             {

@@ -126,6 +126,43 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void AClickInTheFrameThePointerReachesTheDroneSelectsItOnce()
+		{
+			Boot();
+			Assert.True(WaitForPlayerTurn());
+			var actor = Combat.GetCurrentUnit();
+			var drone = Unit(CombatTeam.Enemy);
+			Input.mousePosition = Vector3.zero;
+			EventSystem.current.Click(CombatUIManager.Instance.TurnOrderPanel.HandPanel.GetComponentsInChildren<CardPanel>().First(p => p.Card != null && p.Card.Name == "Shoot").gameObject);
+			Engine.RunFrame();
+			// The pointer moves onto the drone and presses in one frame, as a quick flick and click does.
+			EventSystem.current.SetPointerOver(null);
+			Input.mousePosition = CombatUIManager.Instance.BattlefieldCamera.WorldToScreenPoint(drone.View.transform.position);
+			Input.SetMouseButton(0, true); Engine.RunFrame();
+			Assert.Equal(new[] { drone }, CombatUIManager.Instance.SelectorTargets);
+			Input.SetMouseButton(0, false); Engine.RunFrame();
+			Engine.RunUntil(() => !Combat.IsCombatActive || Combat.GetCurrentUnit() != actor, 1500);
+			Assert.True(drone.Stats[StatType.Health] < drone.Stats[StatType.MaxHealth]);
+			NoErrors();
+		}
+
+		[Fact]
+		public void ADroneSummonedUnderAnEnemyStatsSheetStartsAtItsRaisedFullHealth()
+		{
+			Boot();
+			var drone = Unit(CombatTeam.Enemy);
+			CSVReader.Parse("EnemyStats/Scrapper Drone\nMinLevel,MaxLevel,StatType,Base,Increase\n1,10,MaxHealth,10,0\n", CSVReader.GetAllTables());
+			try
+			{
+				var summoned = Combat.SummonUnit("Enemies/Scrapper Drone", drone, 1, 1, 3).Single();
+				Assert.Equal(30f, summoned.Stats[StatType.MaxHealth]);   // 20 from the Enemies row, 10 from the sheet
+				Assert.Equal(30f, summoned.Stats[StatType.Health]);
+			}
+			finally { CSVReader.GetAllTables().Remove("EnemyStats/Scrapper Drone"); }
+			NoErrors();
+		}
+
+		[Fact]
 		public void DamageIsResistedThenReducedByArmourThenTakenFromShieldsBeforeHealth()
 		{
 			Boot();
