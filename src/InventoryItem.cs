@@ -364,8 +364,8 @@ namespace Derelicts
             if (statsProperty == null || statsProperty.ItemValues == null) return fixedText;
 
             var randomValues = this.GetProperty<RandomItemValuesProperty>();
+            if (randomValues == null) return fixedText;
             int i = 0;
-            // Throws when ItemValues is set but the item has no RandomItemValuesProperty.
             foreach (var namedValue in randomValues.Values)
             {
                 if (statsProperty.ItemValues.Length <= i) break;

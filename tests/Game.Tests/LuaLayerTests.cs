@@ -48,6 +48,15 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void AnItemWithStatsButNoRolledValuesRunsItsUseScript()
+		{
+			var item = new InventoryItem();
+			item.AddProperty(new ScriptsProperty { OnUseScript = "return true" });
+			item.AddProperty(new StatsProperty());
+			Assert.True(item.Use());
+		}
+
+		[Fact]
 		public void HandlerEditsTheShotTableAndTheGameConvertsItBack()
 		{
 			Lua.Run("function DoubleDamage(shot) shot.damage = shot.damage * 2; table.insert(shot.effects, 5); return shot end", false, true);
