@@ -96,12 +96,10 @@ namespace Derelicts
                 var text = GetComponentInChildren<TextMeshProUGUI>();
                 text.color = normalTextColor;
 
-                // The hover state gets the font's normal material and vice versa, as the code
-                // stands.
                 if (hovering) {
-                    text.fontSharedMaterial = _normalMaterial != null ? _normalMaterial : normalTextMaterial;
-                } else {
                     text.fontSharedMaterial = _hoverMaterial != null ? _hoverMaterial : hoverTextMaterial;
+                } else {
+                    text.fontSharedMaterial = _normalMaterial != null ? _normalMaterial : normalTextMaterial;
                 }
             }
         }
