@@ -92,15 +92,15 @@ namespace Derelicts
 
 		public void Hide()
 		{
-			// Remove listeners
-			InputManager.Instance.PopListeners();
-
 			// Skip if already hidden or in transition
 			var panelFader = GetComponent<PanelFader>();
 			if (!IsVisible || panelFader.IsFading)
 				return;
 
 			IsVisible = false;
+
+			// Remove listeners
+			InputManager.Instance.PopListeners();
 
 			// Hide
 			panelFader.Show(false, () =>
