@@ -79,11 +79,11 @@ namespace Derelicts {
             // Only the database ID is stored; loading resolves it back to the class entry.
             get { return _character.Class == null ? null : _character.Class.DatabaseID.ToString(); }
             set {
-                // Null leaves the class unchanged. An unknown ID sets the class to null, so
-                // reading EquipmentSlotTypes then fails.
+                // Null leaves the class unchanged. An unknown ID sets the class to null, and the
+                // inventory's slot types are then left as they are.
                 if (value != null) {
                     _character.Class = Database.Instance.GetEntry<CharacterClass>(value);
-                    if (_character.Inventory != null) {
+                    if (_character.Inventory != null && _character.Class != null) {
                         _character.Inventory.AllowedEquipmentTypes = _character.Class.EquipmentSlotTypes;
                     }
                 }
