@@ -110,7 +110,7 @@ public static class LuaUnit
         unit.Stats.SetBaseValue(StatType.MaxHealth, Stats.RoundToInt(maxHealth));
         unit.Stats.SetBaseValue(StatType.Health, Stats.RoundToInt(maxHealth));
         unit.Stats.SetBaseValue(StatType.Initiative, Stats.RoundToInt(initiative));
-        EnemySpawnGenerator.SetEquipmentDamage(unit, meleeDamage, rangedDamage, otherDamage);
+        EnemySpawnGenerator.SetEquipmentDamage(unit, otherDamage, meleeDamage, rangedDamage);
         bool foundShields = false;
         // Looks for an existing additive MaxShields entry among the fixed stats and overwrites the
         // first one it can use. It can use an entry whose value is about zero, or one where both

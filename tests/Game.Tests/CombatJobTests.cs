@@ -163,6 +163,19 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void SetBaseStatsFromAScriptGivesTheDronesClawsTheMeleeDamage()
+		{
+			Boot();
+			var drone = Unit(CombatTeam.Enemy);
+			PixelCrushers.DialogueSystem.Lua.Environment.SetNameValue("drone", LuaWrappers.Unit(drone));
+			PixelCrushers.DialogueSystem.Lua.Run("drone:SetBaseStats(30, 5, 12, 8, 6, 0)");
+			var claws = drone.Inventory.Equipment.Single(e => e != null);
+			Assert.Equal(12f, claws.Stats.fixedStats.Single(st => st.StatType == StatType.Damage && st.ModifierType == StatModifierType.Add).Value);
+			Assert.Equal(30f, drone.Stats[StatType.Health]);
+			NoErrors();
+		}
+
+		[Fact]
 		public void DamageIsResistedThenReducedByArmourThenTakenFromShieldsBeforeHealth()
 		{
 			Boot();
