@@ -252,6 +252,10 @@ namespace Game.Tests
 			Assert.Equal(3, GameManager.State.Characters.Count);
 			Assert.Contains(merc.Character, GameManager.State.Characters);
 			Assert.Equal(500 - merc.HireCost, Credits);
+
+			// The hired mercenary's portrait is kept through a save and a load.
+			Assert.True(GameManager.Instance.SaveGame());
+			Assert.NotNull(GameManager.SaveManager.ReadSaveData(GameManager.Instance.SaveFileName, out _).Characters.Last().GetCharacter().Portrait);
 		}
 
 		[Fact]
