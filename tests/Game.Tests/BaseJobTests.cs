@@ -452,17 +452,19 @@ namespace Game.Tests
 			Assert.Equal(BaseUIManager.UIState.Base, BaseUIManager.Instance.State);
 		}
 
+		/// <summary>Opens the governor's office and clicks through his lines back to the base, running atEachLine before each click.</summary>
+		static void VisitGovernor(System.Action atEachLine = null)
+		{
+			GameBoot.Click("GovernorButton");
+			Engine.RunUntil(() => DialogueManager.IsConversationActive, 600);
+			for (int i = 0; i < 3 && DialogueManager.IsConversationActive; i++) { atEachLine?.Invoke(); GameBoot.Click("Conversation Area"); Engine.RunFrames(60); }
+			Engine.RunUntil(() => BaseUIManager.Instance.State == BaseUIManager.UIState.Base, 1200);
+		}
+
 		[Fact]
 		public void GovernorTellsOfNewShipsOnceLocationDataIsFoundAndTheStarmapListsThem()
 		{
 			GameBoot.NewCampaignToBase();
-			void VisitGovernor()
-			{
-				GameBoot.Click("GovernorButton");
-				Engine.RunUntil(() => DialogueManager.IsConversationActive, 600);
-				for (int i = 0; i < 3 && DialogueManager.IsConversationActive; i++) { GameBoot.Click("Conversation Area"); Engine.RunFrames(60); }
-				Engine.RunUntil(() => BaseUIManager.Instance.State == BaseUIManager.UIState.Base, 1200);
-			}
 			int ships = GameManager.State.Starmap.Count;
 			VisitGovernor();
 			Assert.Equal(ships, GameManager.State.Starmap.Count);   // a later visit with nothing found: a greeting only
@@ -478,20 +480,13 @@ namespace Game.Tests
 		{
 			GameBoot.NewCampaignToBase();
 			var area = DerelictsDialogueUI.Instance.conversationArea;
-			for (int visit = 0; visit < 2; visit++)
+			// As a response's condition runs it; its success line waits for the next line, which after the last one never comes.
+			VisitGovernor(() => Assert.True(Lua.Run("return SkillCheck('Scavenging', 0)").AsBool));
+			VisitGovernor(() =>
 			{
-				GameBoot.Click("GovernorButton");
-				Engine.RunUntil(() => DialogueManager.IsConversationActive, 600);
 				Engine.RunFrames(120);
-				if (visit == 1) Assert.DoesNotContain(area.content.GetComponentsInChildren<TMPro.TMP_Text>(true), t => t.text.Contains("passed a", System.StringComparison.OrdinalIgnoreCase));
-				for (int i = 0; i < 3 && DialogueManager.IsConversationActive; i++)
-				{
-					// As a response's condition runs it; its success line waits for the next line, which after the last one never comes.
-					if (visit == 0) Assert.True(Lua.Run("return SkillCheck('Scavenging', 0)").AsBool);
-					GameBoot.Click("Conversation Area"); Engine.RunFrames(60);
-				}
-				Engine.RunUntil(() => BaseUIManager.Instance.State == BaseUIManager.UIState.Base, 1200);
-			}
+				Assert.DoesNotContain(area.content.GetComponentsInChildren<TMPro.TMP_Text>(true), t => t.text.Contains("passed a", System.StringComparison.OrdinalIgnoreCase));
+			});
 		}
 
 		// ---------- rules the jobs rest on ----------

@@ -57,11 +57,17 @@ namespace Game.Tests
 		static void PlayCardOn(string cardName, CombatUnit target)
 		{
 			var actor = Combat.GetCurrentUnit();
+			ClickCard(cardName);
+			ClickUnit(target);
+			Engine.RunUntil(() => !Combat.IsCombatActive || Combat.GetCurrentUnit() != actor, 1500);
+		}
+
+		// As the player: click the named card in the hand.
+		static void ClickCard(string cardName)
+		{
 			var panel = CombatUIManager.Instance.TurnOrderPanel.HandPanel.GetComponentsInChildren<CardPanel>().First(p => p.Card != null && p.Card.Name == cardName);
 			EventSystem.current.Click(panel.gameObject);
 			Engine.RunFrame();
-			ClickUnit(target);
-			Engine.RunUntil(() => !Combat.IsCombatActive || Combat.GetCurrentUnit() != actor, 1500);
 		}
 
 		// As the player: point at the unit on the battlefield and click it.
@@ -133,8 +139,7 @@ namespace Game.Tests
 			var actor = Combat.GetCurrentUnit();
 			var drone = Unit(CombatTeam.Enemy);
 			Input.mousePosition = Vector3.zero;
-			EventSystem.current.Click(CombatUIManager.Instance.TurnOrderPanel.HandPanel.GetComponentsInChildren<CardPanel>().First(p => p.Card != null && p.Card.Name == "Shoot").gameObject);
-			Engine.RunFrame();
+			ClickCard("Shoot");
 			// The pointer moves onto the drone and presses in one frame, as a quick flick and click does.
 			EventSystem.current.SetPointerOver(null);
 			Input.mousePosition = CombatUIManager.Instance.BattlefieldCamera.WorldToScreenPoint(drone.View.transform.position);
